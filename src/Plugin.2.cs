@@ -63,6 +63,23 @@ namespace RenteNo {
    if (mini && mini.GetComponent<Growup>() && mini.GetComponent<Growup>().m_grownPrefab && mini.GetComponent<Growup>().m_grownPrefab.name == "Bjorn") { p.m_offspring = mini; mini.GetComponent<Growup>().m_growTime = Plugin.BearGrowth.Value; }
    return true;
   }
+  internal static void LimitList(Dictionary<string, LetMeTameYou.LetMeTameYou.TameConfig> list) {
+   // A client whose config has not arrived yet leaves the list alone, so local defaults never
+   // overwrite values the server is about to send.
+   if (ZNet.instance && !ZNet.instance.IsServer() && !Plugin.ConfigReady) return;
+   var meats=ProgressMath.ParseMeats(Plugin.Meats.Value);
+   foreach (var name in Allowed) {
+    // Greyling and Greydwarf share the seed food list. Only Bjorn and Hare get
+    // procreation, so the Hare breeding numbers assigned to the other two have no effect
+    // while procreation is false.
+    var wanted=new LetMeTameYou.LetMeTameYou.TameConfig{commandable=true,tamingTime=name=="Bjorn"?Plugin.BearTime.Value:name=="Hare"?Plugin.HareTime.Value:name=="Greyling"?Plugin.GreylingTime.Value:Plugin.GreydwarfTime.Value,consumeItems=name=="Bjorn"?string.Join(",",meats.Keys):name=="Hare"?"Carrot,Turnip,Cloudberry":"Dandelion,AncientSeed",procreation=name=="Bjorn"||name=="Hare",pregnancyDuration=name=="Bjorn"?Plugin.BearPregnancy.Value:Plugin.HarePregnancy.Value,growTime=name=="Bjorn"?Plugin.BearGrowth.Value:Plugin.HareGrowth.Value,maxCreatures=name=="Bjorn"?Plugin.BearDensity.Value:Plugin.HareDensity.Value,offspringName=name=="Bjorn"?"Ourson":"Levreau",fedDuration=600f,pregnancyChance=.66f,consumeRange=name=="Bjorn"?2f:1.5f,consumeSearchRange=15f,consumeSearchInterval=10f};
+    // A name that is missing is added in full. An existing entry is overwritten only in
+    // the groups this add-on owns: taming fields through OwnTames, breeding fields through
+    // OwnBreeding.
+    if (!list.TryGetValue(name,out var live)) list[name]=wanted;
+    else { if (MountRegistry.OwnTames){live.commandable=wanted.commandable;live.tamingTime=wanted.tamingTime;live.consumeItems=wanted.consumeItems;live.fedDuration=wanted.fedDuration;live.consumeRange=wanted.consumeRange;live.consumeSearchRange=wanted.consumeSearchRange;live.consumeSearchInterval=wanted.consumeSearchInterval;} if(MountRegistry.OwnBreeding){live.procreation=wanted.procreation;live.pregnancyDuration=wanted.pregnancyDuration;live.growTime=wanted.growTime;live.maxCreatures=wanted.maxCreatures;live.offspringName=wanted.offspringName;live.pregnancyChance=wanted.pregnancyChance;} }
+   }
+  }
   internal static void LimitList(IDictionary<string, TameRule> list) {
    // A client that has not yet received the server's settings leaves the list alone. Otherwise its
    // local values would overwrite the synced ones.
