@@ -56,6 +56,16 @@ namespace RenteNo
         internal static void Update(Hud current, Player player)
         {
             Sadle sadle = player.GetDoodadController() as Sadle;
+            // This runs for any saddle, supported or not. It re-activates the stamina bar, and its
+            // parent when that parent lies inside the mount panel.
+            if (sadle && current.m_mountStaminaBar && current.m_mountHealthBarFast)
+            {
+                Transform barParent = current.m_mountStaminaBar.transform.parent;
+                if (barParent && barParent.IsChildOf(current.m_mountPanel.transform) && !barParent.gameObject.activeSelf)
+                    barParent.gameObject.SetActive(true);
+                if (!current.m_mountStaminaBar.gameObject.activeSelf)
+                    current.m_mountStaminaBar.gameObject.SetActive(true);
+            }
             // Hiding the hint on unsupported or untamed mounts stops it staying visible after
             // switching mounts.
             if (!MountInteractions.Supported(sadle) || !sadle.GetCharacter().IsTamed())
