@@ -14,7 +14,9 @@ internal enum MountThemeArea
     Saddle = 0,
     Rider = 1,
     Panniers = 2,
-    Management = 3
+    Management = 3,
+    Pack = Panniers,
+    Menu = Management
 }
 
 /// <summary>
@@ -27,6 +29,7 @@ internal enum PlacementParts
     Saddle = 1,
     Rider = 2,
     Packs = 4,
+    Pannier = Packs,
     All = 7
 }
 
@@ -34,5 +37,7 @@ internal enum SexMode
 {
     Disabled = 0,
     MaleFemale = 1,
-    Hermaphrodite = 2
+    Hermaphrodite = 2,
+    None = Disabled,
+    Off = Disabled
 }

@@ -40,6 +40,8 @@ internal sealed class MountSpeciesRecord
     public int levelCap = 3;
     public bool saddles;
     public bool storage;
+    public bool automatic;
+    public bool controls;
     public StorageCapacity capacity = new StorageCapacity();
     public float[] reference = { 1, 1, 1 };
     /// <summary>

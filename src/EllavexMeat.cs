@@ -26,6 +26,11 @@ namespace RenteNo
   static internal bool HasPregnancyStart(ZDO z)
   { return z.GetLong(PregnancyStart, -1L) >= 0L || z.GetBool(SignedPregnancy, false); }
   /// <summary>
+  /// A ZDO without a stored health counts as dead, so only a creature with health left is alive.
+  /// </summary>
+  static internal bool Alive(ZDO z)
+  { return z.GetFloat(ZDOVars.s_health, 0f) > 0f; }
+  /// <summary>
   /// Only the owning peer may write these keys, and zdo is null whenever false is returned.
   /// </summary>
   static internal bool Owner(Component component, out ZDO zdo)

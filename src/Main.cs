@@ -137,6 +137,27 @@ namespace RenteNo
             // species or scope does not verify.
             return parts.Length == 2 && Guid.TryParseExact(parts[0], "N", out g) && parts[1] == Sign(parts[0], species);
         }
+        /// <summary>
+        /// Saddlebag pairs a species may carry: the capacity of its registry record when storage is
+        /// allowed there, otherwise none.
+        /// </summary>
+        internal static int PackLimit(string species)
+        {
+            MountSpeciesRecord record = MountRegistry.Get(species);
+            return record != null && record.storage ? record.capacity.pairs : 0;
+        }
+        internal static void SaveServerSetting(ConfigEntry<string> entry, string value) { SaveServerSettings((entry, value)); }
+        /// <summary>
+        /// The config is backed up once, every value is written and the file saved once; the edited
+        /// species rules are then published to the rules in force and to the connected clients.
+        /// </summary>
+        internal static void SaveServerSettings(params (ConfigEntry<string> entry, string value)[] settings)
+        {
+            ConfigMigrations.Backup(Plugin.Instance.Config);
+            foreach ((ConfigEntry<string> entry, string value) in settings) entry.Value = value;
+            Plugin.Instance.Config.Save();
+            StandaloneSettings.PublishEdits();
+        }
         internal static bool TestMarker(Character c)
         {
             ZNetView view = c ? c.GetComponent<ZNetView>() : null;
@@ -202,6 +223,12 @@ namespace RenteNo
                     // throws here and the stored setting is left unchanged.
                     string serialized = PresetJson.ToJson(all.ToDictionary(e => e.Key, e => e.Value.ToString()), false); SpeciesSexRules.Parse(serialized); ConfigMigrations.Backup(Plugin.Instance.Config);
                     AnimalSexState.SpeciesOverrides.Value = serialized; Plugin.Instance.Config.Save();
+                }
+                else if (operation == "speciesRules")
+                {
+                    // Save refuses the edit when the snapshot it carries no longer matches the saved
+                    // rules, so another administrator's change is never overwritten.
+                    (PresetJson.FromJson<AdminSpeciesEdit>(data) ?? throw new InvalidDataException("Missing species edit")).Save(species);
                 }
                 else if (operation == "spawn")
                 {

@@ -147,6 +147,18 @@ internal sealed class MountPackStorage : MonoBehaviour
   catch (Exception error) { failedData=data;failedSecond=second;nextLoad=Time.realtimeSinceStartup+3;Fault(error.Message); return false; }
  }
  internal void Save() { if (!CanEdit || Inventory == null) return; Write(Inventory); }
+ /// <summary>
+ /// A portal that does not allow all items refuses a mount whose packs hold an item that cannot
+ /// teleport; packs that cannot be read refuse too.
+ /// </summary>
+ internal bool PortalAllowed(bool allowAllItems)
+ {
+  if (allowAllItems || !Equipped) return true;
+  ZDO z = View.GetZDO(); int width = z.GetInt(Width, 0), height = z.GetInt(Height, 0);
+  try { return Enumerable.Range(0, PairCount).Select(pair => z.GetByteArray(DataKey(pair), null)).Where(data => data is { Length: > 0 })
+   .All(data => MountPackCodec.Read(data, width, height, null, 1).GetAllItems().All(item => item.m_shared.m_teleportable)); }
+  catch (Exception) { return false; }
+ }
  void Write(Inventory inventory)
  {
   // The combined inventory is split back into per-pair slices. The first pair's dimensions are

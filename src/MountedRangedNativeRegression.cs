@@ -22,7 +22,7 @@ internal static class MountedRangedNativeRegression {
   /// routed control call can be detected without the mount actually moving.
   /// </summary>
   private static bool Movement(Sadle __instance) { if (__instance != inputSaddle) return true; moves++; return false; }
-  internal static int Inspect(Func<string, Character> actor) {
+  internal static int Inspect(Func<string, Character> actor, string[] mounts = null) {
     int checks = 0;
     foreach (string id in new[] { "Bow", "BowFineWood", "CrossbowArbalest" }) {
       ItemDrop.ItemData item = PrefabManager.Instance.GetPrefab(id)?.GetComponent<ItemDrop>()?.m_itemData;
@@ -106,7 +106,7 @@ internal static class MountedRangedNativeRegression {
       MethodInfo queue = AccessTools.Method(typeof(Player), "UpdateActionQueue");
       // Each mount reuses the same player and animator. The AI, saddle and attachment fields are
       // rewired here, and the ZDO user is set to the player so that the rider lease is valid.
-      foreach (string mountedId in new[] { "Lox", "Asksvin" }) {
+      foreach (string mountedId in mounts ?? new[] { "Lox", "Asksvin" }) {
         Character mount = actor(mountedId);
         MonsterAI ai = mount.GetComponent<MonsterAI>();
         AccessTools.Field(typeof(BaseAI), "m_character").SetValue(ai, mount);

@@ -16,6 +16,10 @@ namespace RenteNo {
   private static List<ItemDrop> bearFoods;
   private static readonly HashSet<string> Allowed = new HashSet<string>(new[] { "Greyling", "Greydwarf", "Hare", "Bjorn" }, StringComparer.Ordinal);
   internal static void QueueRefresh() => refresh = true;
+  /// <summary>
+  /// An explicit removeTameable rule blocks the creature, so its own control method is kept.
+  /// </summary>
+  internal static bool Blocks(LetMeTameYou.LetMeTameYou.TameConfig config) => config.removeTameable;
   internal static bool RefreshBear(Tameable tame) {
    if (!tame || !Plugin.ConfigReady || !ObjectDB.instance || !ZNetScene.instance || Plugin.ValidMeats == null) return false;
    if (Providers.Tames.TryGetValue("Bjorn", out var bearRule) && bearRule.removeTameable) return false;

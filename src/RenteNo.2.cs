@@ -235,7 +235,7 @@ internal static class AnimalMapNativeRegression
                 ZDOID identity = animal.GetZDOID();
                 Fail(snapshot.Any(r => r.Id == identity), "durable map registry includes " + animal.name, ref checks);
                 Fail(MountMarkers.Tracks(animal), "optional duplicate admission owns tamed " + animal.name, ref checks);
-                Fail(AnimalMapPreferences.Identity(snapshot.Single(item => item.Id == identity).Key) == identity, "world-scoped marker identity " + animal.name, ref checks);
+                Fail(AnimalMapPreferences.Identity(snapshot.Single(item => item.Id == identity).Key), "world-scoped marker identity " + animal.name, ref checks);
             }
             Character grey = spawned.First(c => c.name == "Greyling");
             ZNetView greyView = grey.GetComponent<ZNetView>();

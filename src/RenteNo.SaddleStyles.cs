@@ -13,9 +13,11 @@ internal sealed class SaddleAnimationFrame
     private readonly Vector3 pivot;
     private readonly Quaternion rotation;
     private readonly Quaternion rest;
-    internal SaddleAnimationFrame(Transform geometry, Transform bone, Transform visual, Matrix4x4 construction)
+    private readonly bool limitTurn;
+    internal SaddleAnimationFrame(Transform geometry, Transform bone, Transform visual, Matrix4x4 construction, bool limitTurn = false)
     {
         this.visual = visual;
+        this.limitTurn = limitTurn;
         position = geometry.localPosition;
         rotation = geometry.localRotation;
         // The pivot is the bone position in construction-local space, so rotations turn about the
@@ -29,6 +31,8 @@ internal sealed class SaddleAnimationFrame
         // Pose is how far the bone has turned from rest relative to the visual; with follow off
         // the frame returns to rest.
         Quaternion pose = follow ? Quaternion.Inverse(visual.rotation) * bone.rotation * Quaternion.Inverse(rest) : Quaternion.identity;
+        // A limited frame follows the bone's turn by at most 35 degrees, as the mount's model does.
+        if (limitTurn) pose = Quaternion.RotateTowards(Quaternion.identity, pose, 35f);
         // Converts the pose into the geometry's parent space so the offset from the pivot can be
         // rotated.
         Quaternion rotationDelta = rotation * pose * Quaternion.Inverse(rotation);

@@ -28,7 +28,7 @@ internal static class SaddleVariantScroll
 	[HarmonyPostfix]
 	private static void Postfix(VariantDialog __instance, ItemDrop.ItemData item, List<GameObject> ___m_elements)
 	{
-		string[] species = SaddleStyles.Species(item);
+		string species = SaddleStyles.Species(item);
 		if (species.Length == 0 || ___m_elements.Count == 0) return;
 
 		RectTransform listRoot = (RectTransform)__instance.m_listRoot;

@@ -1,0 +1,721 @@
+// Stand-in of the Unity engine (UnityEngine, IMGUI module): GUI, GUILayout (+ scopes), GUIUtility, GUIStyle,
+// GUISkin, GUIContent, Event, Font, CharacterInfo. There is no screen: each frame, OnGUI runs once per
+// KeyDown of the frame and once as Repaint; the Repaint pass records what is drawn (EngineLoop.Drawn), and a
+// click or text queued by the host (EngineLoop.Click/Type) is delivered to the matching control in that pass.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class ExitGUIException : Exception { }
+
+    public enum EventType
+    {
+        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7,
+        Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14,
+        DragExited = 15, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21
+    }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+
+    public sealed class Event
+    {
+        public static Event current { get; set; }
+        public EventType type { get; set; } = EventType.Layout;
+        public EventType rawType { get; internal set; } = EventType.Layout;
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public string commandName { get; set; } = "";
+        public bool shift => (modifiers & EventModifiers.Shift) != 0;
+        public bool control => (modifiers & EventModifiers.Control) != 0;
+        public bool alt => (modifiers & EventModifiers.Alt) != 0;
+        public bool command => (modifiers & EventModifiers.Command) != 0;
+        public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
+        public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
+        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
+        public bool isMouse => rawType <= EventType.MouseDrag || rawType == EventType.ContextClick;
+        public bool isScrollWheel => rawType == EventType.ScrollWheel;
+        public void Use() { type = EventType.Used; }
+        public EventType GetTypeForControl(int controlID) => type;
+        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, rawType = EventType.KeyDown, keyCode = Enum.TryParse(key, true, out KeyCode k) ? k : KeyCode.None };
+    }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextClipping { Overflow, Clip }
+    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum FocusType { Native, Keyboard = 1, Passive = 2 }
+
+    public class RectOffset
+    {
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
+        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
+        internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
+        public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
+    }
+
+    public class GUIContent
+    {
+        public string text { get; set; } = "";
+        public Texture image { get; set; }
+        public string tooltip { get; set; } = "";
+        public GUIContent() { }
+        public GUIContent(string text) { this.text = text ?? ""; }
+        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
+        public GUIContent(Texture image) { this.image = image; }
+        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
+        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
+        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
+        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
+        public static GUIContent none => new GUIContent("");
+        internal string Caption => !string.IsNullOrEmpty(text) ? text : image != null ? image.name : "";
+        public override string ToString() => text;
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background { get; set; }
+        public Color textColor { get; set; } = Color.black;
+        public Texture2D[] scaledBackgrounds { get; set; } = Array.Empty<Texture2D>();
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor, scaledBackgrounds = scaledBackgrounds };
+    }
+
+    public sealed class GUIStyle
+    {
+        public string name { get; set; } = "";
+        public GUIStyleState normal { get; set; } = new();
+        public GUIStyleState hover { get; set; } = new();
+        public GUIStyleState active { get; set; } = new();
+        public GUIStyleState focused { get; set; } = new();
+        public GUIStyleState onNormal { get; set; } = new();
+        public GUIStyleState onHover { get; set; } = new();
+        public GUIStyleState onActive { get; set; } = new();
+        public GUIStyleState onFocused { get; set; } = new();
+        public RectOffset border { get; set; } = new();
+        public RectOffset margin { get; set; } = new();
+        public RectOffset padding { get; set; } = new();
+        public RectOffset overflow { get; set; } = new();
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public TextClipping clipping { get; set; }
+        public ImagePosition imagePosition { get; set; }
+        public Vector2 contentOffset { get; set; }
+        public float fixedWidth { get; set; }
+        public float fixedHeight { get; set; }
+        public bool stretchWidth { get; set; } = true;
+        public bool stretchHeight { get; set; }
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            name = other.name;
+            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
+            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
+            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition;
+            contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+        }
+        public static GUIStyle none => new GUIStyle { name = "none" };
+        public float lineHeight => Size * 1.15f;
+        public bool isHeightDependantOnWidth => wordWrap && fixedHeight == 0f;
+        int Size => fontSize > 0 ? fontSize : (font != null && font.fontSize > 0 ? font.fontSize : 13);
+        float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f);
+        static string Plain(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
+
+        public Vector2 CalcSize(GUIContent content)
+        {
+            string[] lines = Plain(content?.text).Split('\n');
+            float w = lines.Max(l => l.Length) * CharWidth + padding.horizontal;
+            float h = Math.Max(1, lines.Length) * lineHeight + padding.vertical;
+            if (content?.image != null) { w += content.image.width; h = Math.Max(h, content.image.height + padding.vertical); }
+            return new Vector2(fixedWidth > 0f ? fixedWidth : w, fixedHeight > 0f ? fixedHeight : h);
+        }
+        public float CalcHeight(GUIContent content, float width)
+        {
+            if (fixedHeight > 0f) return fixedHeight;
+            string[] lines = Plain(content?.text).Split('\n');
+            int perLine = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
+            int count = wordWrap ? lines.Sum(l => Math.Max(1, (int)Math.Ceiling(l.Length / (double)perLine))) : lines.Length;
+            return count * lineHeight + padding.vertical;
+        }
+        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
+        {
+            maxWidth = CalcSize(content).x;
+            minWidth = wordWrap ? Math.Min(maxWidth, CharWidth * 8 + padding.horizontal) : maxWidth;
+        }
+        public Vector2 CalcScreenSize(Vector2 contentSize) => contentSize + new Vector2(padding.horizontal, padding.vertical);
+        public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
+        public override string ToString() => $"GUIStyle '{name}'";
+    }
+
+    public sealed class GUISettings
+    {
+        public bool doubleClickSelectsWord { get; set; } = true;
+        public bool tripleClickSelectsLine { get; set; } = true;
+        public Color cursorColor { get; set; } = Color.white;
+        public float cursorFlashSpeed { get; set; } = -1f;
+        public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f, 1f);
+    }
+
+    public sealed class GUISkin : ScriptableObject
+    {
+        public Font font { get; set; }
+        public GUIStyle box { get; set; } = new() { name = "box", padding = new RectOffset(4, 4, 4, 4) };
+        public GUIStyle label { get; set; } = new() { name = "label", wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
+        public GUIStyle textField { get; set; } = new() { name = "textfield", padding = new RectOffset(3, 3, 3, 3) };
+        public GUIStyle textArea { get; set; } = new() { name = "textarea", wordWrap = true, padding = new RectOffset(3, 3, 3, 3) };
+        public GUIStyle button { get; set; } = new() { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
+        public GUIStyle toggle { get; set; } = new() { name = "toggle", padding = new RectOffset(15, 0, 3, 0) };
+        public GUIStyle window { get; set; } = new() { name = "window", padding = new RectOffset(8, 8, 20, 8) };
+        public GUIStyle horizontalSlider { get; set; } = new() { name = "horizontalslider" };
+        public GUIStyle horizontalSliderThumb { get; set; } = new() { name = "horizontalsliderthumb" };
+        public GUIStyle verticalSlider { get; set; } = new() { name = "verticalslider" };
+        public GUIStyle verticalSliderThumb { get; set; } = new() { name = "verticalsliderthumb" };
+        public GUIStyle horizontalScrollbar { get; set; } = new() { name = "horizontalscrollbar" };
+        public GUIStyle horizontalScrollbarThumb { get; set; } = new() { name = "horizontalscrollbarthumb" };
+        public GUIStyle horizontalScrollbarLeftButton { get; set; } = new() { name = "horizontalscrollbarleftbutton" };
+        public GUIStyle horizontalScrollbarRightButton { get; set; } = new() { name = "horizontalscrollbarrightbutton" };
+        public GUIStyle verticalScrollbar { get; set; } = new() { name = "verticalscrollbar" };
+        public GUIStyle verticalScrollbarThumb { get; set; } = new() { name = "verticalscrollbarthumb" };
+        public GUIStyle verticalScrollbarUpButton { get; set; } = new() { name = "verticalscrollbarupbutton" };
+        public GUIStyle verticalScrollbarDownButton { get; set; } = new() { name = "verticalscrollbardownbutton" };
+        public GUIStyle scrollView { get; set; } = new() { name = "scrollview" };
+        public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
+        public GUISettings settings { get; } = new();
+        IEnumerable<GUIStyle> All() => new[] { box, label, textField, textArea, button, toggle, window, horizontalSlider, horizontalSliderThumb,
+            verticalSlider, verticalSliderThumb, horizontalScrollbar, horizontalScrollbarThumb, horizontalScrollbarLeftButton, horizontalScrollbarRightButton,
+            verticalScrollbar, verticalScrollbarThumb, verticalScrollbarUpButton, verticalScrollbarDownButton, scrollView }.Concat(customStyles ?? Array.Empty<GUIStyle>());
+        public GUIStyle FindStyle(string styleName) => All().FirstOrDefault(s => s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
+        public GUIStyle GetStyle(string styleName)
+        {
+            GUIStyle s = FindStyle(styleName);
+            if (s == null) { Debug.LogWarning($"Unable to find style '{styleName}' in skin '{name}' Repaint"); return GUIStyle.none; }
+            return s;
+        }
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal enum Type { fixedWidth, fixedHeight, minWidth, maxWidth, minHeight, maxHeight, stretchWidth, stretchHeight }
+        internal Type type;
+        internal object value;
+        internal GUILayoutOption(Type type, object value) { this.type = type; this.value = value; }
+    }
+
+    public static class GUIUtility
+    {
+        static int s_Next;
+        public static int hotControl { get; set; }
+        public static int keyboardControl
+        {
+            get => string.IsNullOrEmpty(GUI.s_Focused) ? 0 : Math.Abs(GUI.s_Focused.GetHashCode()) | 1;
+            set { if (value == 0) GUI.s_Focused = null; }
+        }
+        public static string systemCopyBuffer { get; set; } = "";
+        public static void ExitGUI() => throw new ExitGUIException();
+        public static int GetControlID(FocusType focus) => ++s_Next;
+        public static int GetControlID(int hint, FocusType focus) => ++s_Next;
+        public static int GetControlID(FocusType focus, Rect position) => ++s_Next;
+        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
+        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
+        public static Rect GUIToScreenRect(Rect guiRect) => guiRect;
+        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) =>
+            GUI.matrix = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one) * GUI.matrix;
+        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) =>
+            GUI.matrix = Matrix4x4.TRS(pivotPoint, Quaternion.identity, new Vector3(scale.x, scale.y, 1)) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one) * GUI.matrix;
+        public static void ExitGUIIfNeeded() { }
+    }
+
+    public class GUI
+    {
+        // ---- frame recording and host input (see EngineLoop) ----
+        internal static readonly List<string> s_PendingClicks = new();
+        internal static readonly List<string> s_PendingText = new();
+        internal static IReadOnlyList<string> s_LastDrawn = Array.Empty<string>();
+        static List<string> s_Drawn = new();
+        static List<string> s_Clicks = new();
+        static List<string> s_Text = new();
+        static bool s_Recording;
+        internal static string s_Focused;
+        static string s_NextName;
+        static readonly List<(int id, Rect rect, WindowFunction func, string title)> s_Windows = new();
+        static int s_Depth;
+
+        static GUISkin s_DefaultSkin, s_Skin;
+        public static GUISkin skin
+        {
+            get { if (!s_DefaultSkin) s_DefaultSkin = new GUISkin { name = "GameSkin", hideFlags = HideFlags.HideAndDontSave }; return s_Skin ? s_Skin : s_DefaultSkin; }
+            set => s_Skin = value;
+        }
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static string tooltip { get; set; } = "";
+        public static int depth { get; set; }
+
+        internal static void RunFrame()
+        {
+            s_Drawn = new List<string>();
+            lock (s_PendingClicks) { s_Clicks = s_PendingClicks.ToList(); s_PendingClicks.Clear(); }
+            lock (s_PendingText) { s_Text = s_PendingText.ToList(); s_PendingText.Clear(); }
+            var behaviours = EngineLoop.GuiBehaviours().ToList();
+            foreach (KeyCode k in Input.DownThisFrame)
+            {
+                var mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+                    | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+                    | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
+                if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) continue;
+                Pass(behaviours, new Event { type = EventType.KeyDown, rawType = EventType.KeyDown, keyCode = k, modifiers = mods }, false);
+            }
+            Pass(behaviours, new Event { type = EventType.Repaint, rawType = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) }, true);
+            foreach (string c in s_Clicks) s_Drawn.Add($"(no control with caption '{c}' to click)");
+            foreach (string t in s_Text) s_Drawn.Add($"(no text field took '{t}')");
+            s_Clicks.Clear(); s_Text.Clear();
+            s_LastDrawn = s_Drawn;
+            Event.current = null;
+        }
+
+        static void Pass(List<MonoBehaviour> behaviours, Event e, bool record)
+        {
+            s_Recording = record;
+            foreach (MonoBehaviour b in behaviours)
+            {
+                if (!b || !b.isActiveAndEnabled) continue;
+                Event.current = e;
+                s_Skin = null; color = Color.white; backgroundColor = Color.white; contentColor = Color.white;
+                enabled = true; changed = false; matrix = Matrix4x4.identity; s_Depth = 0;
+                s_Windows.Clear();
+                EngineLoop.SendMessage(b, "OnGUI");
+                var windows = s_Windows.ToList();
+                s_Windows.Clear();
+                foreach (var w in windows)
+                {
+                    if (record) s_Drawn.Add("Window: " + Flat(w.title));
+                    s_Depth = 1;
+                    try { w.func(w.id); }
+                    catch (ExitGUIException) { }
+                    catch (Exception ex) { Debug.LogException(ex); }
+                    s_Depth = 0;
+                }
+            }
+            s_Recording = false;
+        }
+
+        static string Flat(string s) => (s ?? "").Replace("\r", "").Replace("\n", " | ");
+        static void Record(string kind, string caption, string value = null)
+        {
+            if (!s_Recording) return;
+            string line = new string(' ', s_Depth * 2) + kind + ": " + Flat(caption) + (value != null ? " = " + Flat(value) : "") + (enabled ? "" : " (disabled)");
+            s_Drawn.Add(line);
+        }
+        static string TakeName() { string n = s_NextName; s_NextName = null; return n; }
+        static bool TakeClick(string caption, string name = null)
+        {
+            if (!s_Recording || !enabled || s_Clicks.Count == 0) return false;
+            int i = s_Clicks.FindIndex(c => c == caption || (name != null && c == name));
+            if (i < 0 && caption != null) i = s_Clicks.FindIndex(c => c.Trim() == Flat(caption).Trim());
+            if (i < 0) return false;
+            s_Clicks.RemoveAt(i);
+            return true;
+        }
+
+        // ---- controls (shared by GUI and GUILayout) ----
+        internal static void DoLabel(GUIContent c, string kind = "Label") { TakeName(); if (!string.IsNullOrEmpty(c?.Caption)) Record(kind, c.Caption); }
+        internal static bool DoButton(GUIContent c, string kind = "Button")
+        {
+            string n = TakeName();
+            Record(kind, c?.Caption ?? "");
+            if (!TakeClick(c?.Caption ?? "", n)) return false;
+            changed = true;
+            if (!string.IsNullOrEmpty(n)) s_Focused = n;
+            return true;
+        }
+        internal static bool DoToggle(bool value, GUIContent c)
+        {
+            string n = TakeName();
+            if (TakeClick(c?.Caption ?? "", n)) { value = !value; changed = true; }
+            Record("Toggle", c?.Caption ?? "", value ? "on" : "off");
+            return value;
+        }
+        internal static string DoTextField(string text, int maxLength, string kind = "TextField")
+        {
+            string n = TakeName();
+            text ??= "";
+            if (s_Recording && enabled)
+            {
+                if (TakeClick(text, n)) s_Focused = n ?? s_Focused;
+                bool focused = !string.IsNullOrEmpty(s_Focused) ? n == s_Focused : true;
+                if (s_Text.Count > 0 && focused)
+                {
+                    text = s_Text[0];
+                    s_Text.RemoveAt(0);
+                    if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+                    changed = true;
+                    if (string.IsNullOrEmpty(s_Focused) && n != null) s_Focused = n;
+                }
+            }
+            Record(string.IsNullOrEmpty(n) ? kind : kind + "[" + n + "]", text);
+            return text;
+        }
+        internal static float DoSlider(float value, float left, float right)
+        {
+            string n = TakeName();
+            string caption = n ?? "Slider";
+            if (s_Recording && enabled && s_Text.Count > 0 && !string.IsNullOrEmpty(s_Focused) && n == s_Focused
+                && float.TryParse(s_Text[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float typed))
+            {
+                s_Text.RemoveAt(0);
+                value = Math.Clamp(typed, Math.Min(left, right), Math.Max(left, right));
+                changed = true;
+            }
+            Record("Slider", caption, value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+            return value;
+        }
+        internal static int DoSelection(int selected, GUIContent[] contents, string kind)
+        {
+            string n = TakeName();
+            contents ??= Array.Empty<GUIContent>();
+            for (int i = 0; i < contents.Length; i++)
+                if (TakeClick(contents[i]?.Caption ?? "")) { if (selected != i) changed = true; selected = i; break; }
+            Record(kind, string.Join(" | ", contents.Select((c, i) => i == selected ? "[" + c?.Caption + "]" : c?.Caption)));
+            return selected;
+        }
+        internal static GUIContent[] Contents(string[] texts) => (texts ?? Array.Empty<string>()).Select(t => new GUIContent(t)).ToArray();
+        internal static GUIContent[] Contents(Texture[] images) => (images ?? Array.Empty<Texture>()).Select(t => new GUIContent(t)).ToArray();
+        internal static void BeginNested() => s_Depth++;
+        internal static void EndNested() => s_Depth = Math.Max(0, s_Depth - 1);
+
+        // ---- GUI API ----
+        public delegate void WindowFunction(int id);
+        public abstract class Scope : IDisposable
+        {
+            bool m_Disposed;
+            protected abstract void CloseScope();
+            public void Dispose() { if (m_Disposed) return; m_Disposed = true; CloseScope(); }
+        }
+        public class GroupScope : Scope { public GroupScope(Rect position) => BeginGroup(position); protected override void CloseScope() => EndGroup(); }
+        public class ScrollViewScope : Scope
+        {
+            public Vector2 scrollPosition { get; private set; }
+            public bool handleScrollWheel { get; set; } = true;
+            public ScrollViewScope(Rect position, Vector2 scrollPosition, Rect viewRect) { this.scrollPosition = BeginScrollView(position, scrollPosition, viewRect); }
+            protected override void CloseScope() => EndScrollView(handleScrollWheel);
+        }
+        public class ClipScope : Scope { public ClipScope(Rect position) { } protected override void CloseScope() { } }
+
+        public static void Label(Rect position, string text) => DoLabel(new GUIContent(text));
+        public static void Label(Rect position, Texture image) => DoLabel(new GUIContent(image));
+        public static void Label(Rect position, GUIContent content) => DoLabel(content);
+        public static void Label(Rect position, string text, GUIStyle style) => DoLabel(new GUIContent(text));
+        public static void Label(Rect position, Texture image, GUIStyle style) => DoLabel(new GUIContent(image));
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => DoLabel(content);
+        public static void Box(Rect position, string text) => DoLabel(new GUIContent(text), "Box");
+        public static void Box(Rect position, Texture image) => DoLabel(new GUIContent(image), "Box");
+        public static void Box(Rect position, GUIContent content) => DoLabel(content, "Box");
+        public static void Box(Rect position, string text, GUIStyle style) => DoLabel(new GUIContent(text), "Box");
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => DoLabel(content, "Box");
+        public static bool Button(Rect position, string text) => DoButton(new GUIContent(text));
+        public static bool Button(Rect position, Texture image) => DoButton(new GUIContent(image));
+        public static bool Button(Rect position, GUIContent content) => DoButton(content);
+        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(new GUIContent(text));
+        public static bool Button(Rect position, Texture image, GUIStyle style) => DoButton(new GUIContent(image));
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content);
+        public static bool RepeatButton(Rect position, string text) => DoButton(new GUIContent(text), "RepeatButton");
+        public static bool RepeatButton(Rect position, GUIContent content) => DoButton(content, "RepeatButton");
+        public static bool RepeatButton(Rect position, string text, GUIStyle style) => DoButton(new GUIContent(text), "RepeatButton");
+        public static bool Toggle(Rect position, bool value, string text) => DoToggle(value, new GUIContent(text));
+        public static bool Toggle(Rect position, bool value, GUIContent content) => DoToggle(value, content);
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => DoToggle(value, new GUIContent(text));
+        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => DoToggle(value, content);
+        public static string TextField(Rect position, string text) => DoTextField(text, -1);
+        public static string TextField(Rect position, string text, int maxLength) => DoTextField(text, maxLength);
+        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(text, -1);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoTextField(text, maxLength);
+        public static string TextArea(Rect position, string text) => DoTextField(text, -1, "TextArea");
+        public static string TextArea(Rect position, string text, int maxLength) => DoTextField(text, maxLength, "TextArea");
+        public static string TextArea(Rect position, string text, GUIStyle style) => DoTextField(text, -1, "TextArea");
+        public static string PasswordField(Rect position, string password, char maskChar) => DoTextField(password, -1, "PasswordField");
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => DoSlider(value, leftValue, rightValue);
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => DoSlider(value, leftValue, rightValue);
+        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => DoSlider(value, topValue, bottomValue);
+        public static int Toolbar(Rect position, int selected, string[] texts) => DoSelection(selected, Contents(texts), "Toolbar");
+        public static int Toolbar(Rect position, int selected, GUIContent[] contents) => DoSelection(selected, contents, "Toolbar");
+        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => DoSelection(selected, Contents(texts), "Toolbar");
+        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => DoSelection(selected, Contents(texts), "SelectionGrid");
+        public static int SelectionGrid(Rect position, int selected, GUIContent[] content, int xCount) => DoSelection(selected, content, "SelectionGrid");
+        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style) => DoSelection(selected, Contents(texts), "SelectionGrid");
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => AddWindow(id, clientRect, func, text);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => AddWindow(id, clientRect, func, content?.Caption);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image) => AddWindow(id, clientRect, func, image != null ? image.name : "");
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => AddWindow(id, clientRect, func, text);
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style) => AddWindow(id, clientRect, func, title?.Caption);
+        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => AddWindow(id, clientRect, func, text);
+        static Rect AddWindow(int id, Rect rect, WindowFunction func, string title)
+        {
+            if (func != null) s_Windows.Add((id, rect, func, title ?? ""));
+            return rect;
+        }
+        public static void DragWindow() { }
+        public static void DragWindow(Rect position) { }
+        public static void BringWindowToFront(int windowID) { }
+        public static void BringWindowToBack(int windowID) { }
+        public static void FocusWindow(int windowID) { }
+        public static void UnfocusWindow() { }
+
+        public static void BeginGroup(Rect position) => BeginNested();
+        public static void BeginGroup(Rect position, string text) { BeginNested(); }
+        public static void BeginGroup(Rect position, GUIStyle style) => BeginNested();
+        public static void EndGroup() => EndNested();
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginNested(); return scrollPosition; }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) { BeginNested(); return scrollPosition; }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) { BeginNested(); return scrollPosition; }
+        public static void EndScrollView() => EndNested();
+        public static void EndScrollView(bool handleScrollWheel) => EndNested();
+        public static void ScrollTo(Rect position) { }
+
+        public static void SetNextControlName(string name) => s_NextName = name;
+        public static string GetNameOfFocusedControl() => s_Focused ?? "";
+        public static void FocusControl(string name) => s_Focused = string.IsNullOrEmpty(name) ? null : name;
+    }
+
+    public class GUILayout
+    {
+        public static GUILayoutOption Width(float width) => new(GUILayoutOption.Type.fixedWidth, width);
+        public static GUILayoutOption Height(float height) => new(GUILayoutOption.Type.fixedHeight, height);
+        public static GUILayoutOption MinWidth(float minWidth) => new(GUILayoutOption.Type.minWidth, minWidth);
+        public static GUILayoutOption MaxWidth(float maxWidth) => new(GUILayoutOption.Type.maxWidth, maxWidth);
+        public static GUILayoutOption MinHeight(float minHeight) => new(GUILayoutOption.Type.minHeight, minHeight);
+        public static GUILayoutOption MaxHeight(float maxHeight) => new(GUILayoutOption.Type.maxHeight, maxHeight);
+        public static GUILayoutOption ExpandWidth(bool expand) => new(GUILayoutOption.Type.stretchWidth, expand);
+        public static GUILayoutOption ExpandHeight(bool expand) => new(GUILayoutOption.Type.stretchHeight, expand);
+
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
+        public static void Label(Texture image, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image));
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
+        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image));
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(content);
+        public static void Box(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text), "Box");
+        public static void Box(Texture image, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image), "Box");
+        public static void Box(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content, "Box");
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text), "Box");
+        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(content, "Box");
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
+        public static bool Button(Texture image, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(image));
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
+        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(image));
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content);
+        public static bool RepeatButton(string text, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text), "RepeatButton");
+        public static bool RepeatButton(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content, "RepeatButton");
+        public static bool RepeatButton(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text), "RepeatButton");
+        public static bool RepeatButton(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content, "RepeatButton");
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(text));
+        public static bool Toggle(bool value, Texture image, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(image));
+        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => GUI.DoToggle(value, content);
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(text));
+        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoToggle(value, content);
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.DoTextField(text, -1);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, -1);
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength);
+        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.DoTextField(text, -1, "TextArea");
+        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength, "TextArea");
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, -1, "TextArea");
+        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => GUI.DoTextField(password, -1, "PasswordField");
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.DoSlider(value, leftValue, rightValue);
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => GUI.DoSlider(value, leftValue, rightValue);
+        public static float VerticalSlider(float value, float topValue, float bottomValue, params GUILayoutOption[] options) => GUI.DoSlider(value, topValue, bottomValue);
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "Toolbar");
+        public static int Toolbar(int selected, Texture[] images, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(images), "Toolbar");
+        public static int Toolbar(int selected, GUIContent[] contents, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "Toolbar");
+        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "Toolbar");
+        public static int Toolbar(int selected, GUIContent[] contents, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "Toolbar");
+        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "SelectionGrid");
+        public static int SelectionGrid(int selected, GUIContent[] content, int xCount, params GUILayoutOption[] options) => GUI.DoSelection(selected, content, "SelectionGrid");
+        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "SelectionGrid");
+        public static int SelectionGrid(int selected, GUIContent[] contents, int xCount, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "SelectionGrid");
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static void BeginArea(Rect screenRect) => GUI.BeginNested();
+        public static void BeginArea(Rect screenRect, string text) => GUI.BeginNested();
+        public static void BeginArea(Rect screenRect, GUIStyle style) => GUI.BeginNested();
+        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => GUI.BeginNested();
+        public static void EndArea() => GUI.EndNested();
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
+        public static void EndScrollView() => GUI.EndNested();
+
+        public class HorizontalScope : GUI.Scope
+        {
+            public HorizontalScope(params GUILayoutOption[] options) { }
+            public HorizontalScope(GUIStyle style, params GUILayoutOption[] options) { }
+            public HorizontalScope(string text, GUIStyle style, params GUILayoutOption[] options) { }
+            public HorizontalScope(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+            protected override void CloseScope() { }
+        }
+        public class VerticalScope : GUI.Scope
+        {
+            public VerticalScope(params GUILayoutOption[] options) { }
+            public VerticalScope(GUIStyle style, params GUILayoutOption[] options) { }
+            public VerticalScope(string text, GUIStyle style, params GUILayoutOption[] options) { }
+            public VerticalScope(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+            protected override void CloseScope() { }
+        }
+        public class AreaScope : GUI.Scope
+        {
+            public AreaScope(Rect screenRect) => BeginArea(screenRect);
+            public AreaScope(Rect screenRect, string text) => BeginArea(screenRect, text);
+            public AreaScope(Rect screenRect, GUIContent content) => BeginArea(screenRect);
+            public AreaScope(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, text, style);
+            protected override void CloseScope() => EndArea();
+        }
+        public class ScrollViewScope : GUI.Scope
+        {
+            public Vector2 scrollPosition { get; private set; }
+            public bool handleScrollWheel { get; set; } = true;
+            public ScrollViewScope(Vector2 scrollPosition, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, options); }
+            public ScrollViewScope(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, options); }
+            public ScrollViewScope(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, style, options); }
+            public ScrollViewScope(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, horizontalScrollbar, verticalScrollbar, options); }
+            protected override void CloseScope() => EndScrollView();
+        }
+    }
+
+    public class GUILayoutUtility
+    {
+        public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
+        public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
+        public static Rect GetRect(GUIContent content, GUIStyle style) => new Rect(Vector2.zero, style.CalcSize(content));
+        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => new Rect(Vector2.zero, style.CalcSize(content));
+    }
+
+    // ---- fonts ----
+    public struct CharacterInfo
+    {
+        public int index, size;
+        public FontStyle style;
+        public int advance { get; set; }
+        public int glyphWidth { get; set; }
+        public int glyphHeight { get; set; }
+        public int bearing { get; set; }
+        public int minX { get; set; }
+        public int maxX { get; set; }
+        public int minY { get; set; }
+        public int maxY { get; set; }
+        public Vector2 uvBottomLeft { get; set; }
+        public Vector2 uvBottomRight { get; set; }
+        public Vector2 uvTopLeft { get; set; }
+        public Vector2 uvTopRight { get; set; }
+    }
+
+    public sealed class Font : Object
+    {
+        readonly Dictionary<(char, int, FontStyle), CharacterInfo> m_Glyphs = new();
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public string[] fontNames { get; set; } = Array.Empty<string>();
+        public Material material { get; set; }
+        public bool dynamic { get; private set; }
+        public int fontSize { get; private set; }
+        public int ascent => (int)(Math.Max(1, fontSize) * 0.8f);
+        public int lineHeight => (int)(Math.Max(1, fontSize) * 1.15f);
+        public CharacterInfo[] characterInfo { get => m_Glyphs.Values.ToArray(); set { } }
+        public static event Action<Font> textureRebuilt;
+
+        public static string[] GetOSInstalledFontNames()
+        {
+            var dirs = new[] { "/usr/share/fonts", "/usr/local/share/fonts", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts"),
+                Environment.GetFolderPath(Environment.SpecialFolder.Fonts) };
+            var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string d in dirs.Where(d => !string.IsNullOrEmpty(d) && Directory.Exists(d)))
+                foreach (string f in Directory.EnumerateFiles(d, "*.*", SearchOption.AllDirectories))
+                {
+                    string ext = Path.GetExtension(f).ToLowerInvariant();
+                    if (ext == ".ttf" || ext == ".otf" || ext == ".ttc") names.Add(Path.GetFileNameWithoutExtension(f));
+                }
+            return names.ToArray();
+        }
+        public static string[] GetPathsToOSFonts() => Array.Empty<string>();
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
+        {
+            var f = new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Font") { fontNames = fontnames ?? Array.Empty<string>(), dynamic = true, fontSize = size };
+            var tex = new Texture2D(256, 256, TextureFormat.Alpha8, false) { name = "Font Texture" };
+            f.material = new Material(Shader.Find("GUI/Text Shader")) { mainTexture = tex, name = "Font Material" };
+            return f;
+        }
+        /// <summary>A dynamic OS font renders any printable BMP character; a font without an OS face has none.</summary>
+        public bool HasCharacter(char c) => dynamic && !char.IsControl(c) && !char.IsSurrogate(c);
+        public bool HasCharacter(int c) => c >= 0 && c <= 0xFFFF && HasCharacter((char)c);
+        public void RequestCharactersInTexture(string characters) => RequestCharactersInTexture(characters, 0, FontStyle.Normal);
+        public void RequestCharactersInTexture(string characters, int size) => RequestCharactersInTexture(characters, size, FontStyle.Normal);
+        public void RequestCharactersInTexture(string characters, int size, FontStyle style)
+        {
+            if (!dynamic || characters == null) return;
+            int s = size > 0 ? size : Math.Max(1, fontSize);
+            foreach (char c in characters)
+            {
+                if (!HasCharacter(c) || m_Glyphs.ContainsKey((c, s, style))) continue;
+                int n = m_Glyphs.Count, cell = 32, perRow = 256 / cell;
+                int cx = (n % perRow) * cell, cy = (n / perRow % perRow) * cell;
+                int w = (int)(s * 0.55f), h = s;
+                float u0 = cx / 256f, v0 = cy / 256f, u1 = (cx + Math.Min(cell, w)) / 256f, v1 = (cy + Math.Min(cell, h)) / 256f;
+                m_Glyphs[(c, s, style)] = new CharacterInfo
+                {
+                    index = c, size = s, style = style, advance = w, glyphWidth = w, glyphHeight = h, minX = 0, maxX = w, minY = 0, maxY = h,
+                    uvBottomLeft = new Vector2(u0, v0), uvBottomRight = new Vector2(u1, v0), uvTopLeft = new Vector2(u0, v1), uvTopRight = new Vector2(u1, v1)
+                };
+            }
+        }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, 0, FontStyle.Normal);
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
+        {
+            int s = size > 0 ? size : Math.Max(1, fontSize);
+            return m_Glyphs.TryGetValue((ch, s, style), out info);
+        }
+    }
+}

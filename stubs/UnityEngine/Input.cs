@@ -1,0 +1,152 @@
+// Stand-in of the Unity engine (UnityEngine): Input (key and mouse state set by the host) and KeyCode.
+// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetScroll(float); a press or
+// release shows up as GetKeyDown/GetKeyUp during the next EngineLoop.Step.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_Up = new(), s_PendingDown = new(), s_PendingUp = new();
+        static float s_PendingScroll;
+        static string s_PendingChars = "";
+
+        // ---- host hooks ----
+        public static void SetKey(KeyCode key, bool down)
+        {
+            lock (s_Held)
+            {
+                if (down) { if (s_Held.Add(key)) s_PendingDown.Add(key); }
+                else if (s_Held.Remove(key)) s_PendingUp.Add(key);
+            }
+        }
+        public static void SetMousePosition(Vector3 position) => mousePosition = position;
+        public static void SetScroll(float delta) => s_PendingScroll += delta;
+
+        internal static void BeginFrame()
+        {
+            lock (s_Held)
+            {
+                s_Down.Clear(); s_Up.Clear();
+                foreach (KeyCode k in s_PendingDown) s_Down.Add(k);
+                foreach (KeyCode k in s_PendingUp) s_Up.Add(k);
+                s_PendingDown.Clear(); s_PendingUp.Clear();
+            }
+            mouseScrollDelta = new Vector2(0f, s_PendingScroll);
+            s_PendingScroll = 0f;
+            inputString = string.Concat(s_Down.Select(CharOf).Where(c => c != '\0'));
+        }
+        internal static IEnumerable<KeyCode> DownThisFrame => s_Down.ToArray();
+
+        static char CharOf(KeyCode k)
+        {
+            if (k >= KeyCode.A && k <= KeyCode.Z) return (char)('a' + (k - KeyCode.A));
+            if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9) return (char)('0' + (k - KeyCode.Alpha0));
+            if (k == KeyCode.Space) return ' ';
+            if (k == KeyCode.Return || k == KeyCode.KeypadEnter) return '\n';
+            if (k == KeyCode.Backspace) return '\b';
+            return '\0';
+        }
+
+        // ---- Unity API ----
+        public static bool GetKey(KeyCode key) { lock (s_Held) return s_Held.Contains(key) || s_Down.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetButton(string buttonName) => ButtonKeys(buttonName).Any(GetKey);
+        public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName).Any(GetKeyDown);
+        public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName).Any(GetKeyUp);
+        public static bool anyKey { get { lock (s_Held) return s_Held.Count > 0 || s_Down.Count > 0; } }
+        public static bool anyKeyDown => s_Down.Count > 0;
+        public static string inputString { get; private set; } = "";
+        public static Vector3 mousePosition { get; private set; }
+        public static Vector2 mouseScrollDelta { get; private set; }
+        public static bool mousePresent => true;
+        public static bool touchSupported => false;
+        public static int touchCount => 0;
+        public static string compositionString => "";
+        public static IMECompositionMode imeCompositionMode { get; set; }
+        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+        public static float GetAxisRaw(string axisName)
+        {
+            switch (axisName)
+            {
+                case "Mouse ScrollWheel": return mouseScrollDelta.y * 0.1f;
+                case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
+                case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
+                default: return 0f;
+            }
+        }
+        public static void ResetInputAxes() { lock (s_Held) { s_Held.Clear(); s_Down.Clear(); s_Up.Clear(); } }
+
+        static IEnumerable<KeyCode> ButtonKeys(string name) => name switch
+        {
+            "Jump" => new[] { KeyCode.Space },
+            "Submit" => new[] { KeyCode.Return, KeyCode.KeypadEnter },
+            "Cancel" => new[] { KeyCode.Escape },
+            "Fire1" => new[] { KeyCode.Mouse0, KeyCode.LeftControl },
+            "Fire2" => new[] { KeyCode.Mouse1, KeyCode.LeftAlt },
+            _ => Array.Empty<KeyCode>()
+        };
+
+        static KeyCode Parse(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return KeyCode.None;
+            string n = name.Replace(" ", "").ToLowerInvariant();
+            switch (n)
+            {
+                case "enter": return KeyCode.Return;
+                case "esc": return KeyCode.Escape;
+                case "leftctrl": return KeyCode.LeftControl;
+                case "rightctrl": return KeyCode.RightControl;
+                case "`": return KeyCode.BackQuote;
+            }
+            if (n.Length == 1 && char.IsDigit(n[0])) return KeyCode.Alpha0 + (n[0] - '0');
+            if (n.Length == 3 && n[0] == '[' && char.IsDigit(n[1])) return KeyCode.Keypad0 + (n[1] - '0');
+            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
+                if (k.ToString().ToLowerInvariant() == n) return k;
+            throw new ArgumentException($"Input Key named: {name} is unknown");
+        }
+    }
+
+    public enum IMECompositionMode { Auto, On, Off }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Delete = 127, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262,
+        Keypad7 = 263, Keypad8 = 264, Keypad9 = 265, KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268,
+        KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279,
+        PageUp = 280, PageDown = 281,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291,
+        F11 = 292, F12 = 293, F13 = 294, F14 = 295, F15 = 296,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55,
+        Alpha8 = 56, Alpha9 = 57,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108,
+        M = 109, N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120,
+        Y = 121, Z = 122,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305,
+        LeftControl = 306, RightAlt = 307, LeftAlt = 308, RightMeta = 309, RightCommand = 309, RightApple = 309,
+        LeftMeta = 310, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313,
+        Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333,
+        JoystickButton4 = 334, JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337,
+        JoystickButton8 = 338, JoystickButton9 = 339, JoystickButton10 = 340, JoystickButton11 = 341,
+        JoystickButton12 = 342, JoystickButton13 = 343, JoystickButton14 = 344, JoystickButton15 = 345,
+        JoystickButton16 = 346, JoystickButton17 = 347, JoystickButton18 = 348, JoystickButton19 = 349,
+    }
+}
