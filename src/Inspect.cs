@@ -40,7 +40,7 @@ static class Diagnostics
             // template line above is logged in every run.
             if (IsolatedEnabled) { ProbeAnimator(s, p.GetComponentInChildren<Animator>(true)); ClipInspection.Inspect(s, p); }
         }
-        Plugin.Info($"CLIENT LOCALIZATION language={Texts.Language} saddle={Texts.L("$zf_bear_saddle")} panelKey={Plugin.EditorKey.Value} concurrentEditor={Setup.adjustCustom.Value}");
+        Plugin.Info($"CLIENT LOCALIZATION language={Texts.Language} saddle={Texts.L("$zf_bear_saddle")} panelKey={Plugin.EditorKey.Value} concurrentEditor={MountUpSetup.AdjustCustom}");
         MountHud.BearIcon();
         if (IsolatedEnabled)
         {

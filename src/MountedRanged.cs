@@ -150,7 +150,7 @@ internal static class MountedRangedSittingGate {
 [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
 internal static class MountedRangedInput {
     [HarmonyPrefix]
-    [HarmonyPriority(Priority.VeryHigh + 2)]
+    [HarmonyPriority(Priority.First + 2)]
     private static void Prefix(Player __instance, ref bool attack, ref bool attackHold, ref bool secondaryAttack, ref bool secondaryAttackHold, ref bool block, ref bool blockHold, out State __state) {
         __state = default;
         if (!MountedRanged.Equipped(__instance)) {

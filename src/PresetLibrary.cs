@@ -96,13 +96,13 @@ rpc.InvokeRoutedRPC(world.GetServerPeer().m_uid,Query,p);}
 static void LoadPersonal(){try{bool migrated;var library=PersonalPresetStorage.Load(PersonalFile,LegacyPersonalFile,Write,out migrated);if(library==null){Personal=new PersonalPresets{uiScale=Plugin.UiScale.Value};return;}if(migrated)Plugin.Info("PRESETS personal account library copied from this profile; original presets, IDs, choices and favorites retained. Other profiles use the account library.");Personal=library;if(Personal.legacyChoiceScope.Length==0)EditPersonal(p=>PersonalPresetDefaults.MigrateScope(p,Scope));}catch(Exception e){Plugin.Error("Personal presets preserved, unreadable: "+e.Message);Personal=new PersonalPresets();personalFailed=true;}}
 static void LoadServer(){try{
 if(File.Exists(ServerFile)){var v2=RenteNo.PresetJson.FromJson<PresetCatalog>(File.ReadAllText(ServerFile));
-if(!PresetRules.Valid(v2)||v2.scope!=Scope)throw new InvalidDataException("Invalid server/world catalogue");Server=v2;return;}
+if(!PresetRules.Valid(v2)||v2.scope!=Scope)throw new InvalidDataException("Invalid server/world catalogue");Server=v2;InitializeStyles(v2);return;}
 string oldFile=Path.Combine(Folder,"server-presets.json"),scopeFile=Path.Combine(Folder,"legacy-server-scope.txt");
 // The unscoped legacy catalogue is adopted only when no scope marker exists or the marker matches.
 // The first adoption writes the marker, binding the file to this scope.
 if(File.Exists(oldFile)&&(!File.Exists(scopeFile)||File.ReadAllText(scopeFile)==Scope)){var c=RenteNo.PresetJson.FromJson<PresetCatalog>(File.ReadAllText(oldFile));if(!PresetRules.Valid(c))throw new InvalidDataException("Invalid legacy catalogue; original preserved");c.scope=Scope;Write(ServerFile,RenteNo.PresetJson.ToJson(c,false));if(!File.Exists(scopeFile))Write(scopeFile,Scope);Server=c;InitializeStyles(c);
 return;}
-var fresh=new PresetCatalog{scope=Scope};Write(ServerFile,RenteNo.PresetJson.ToJson(fresh,true));Server=fresh;}catch(Exception e){Server=null;Plugin.Error("Server presets preserved, not replaced: "+e.Message);}}
+var fresh=new PresetCatalog{scope=Scope};Write(ServerFile,RenteNo.PresetJson.ToJson(fresh,true));Server=fresh;InitializeStyles(fresh);}catch(Exception e){Server=null;Plugin.Error("Server presets preserved, not replaced: "+e.Message);}}
 /// <summary>
 /// This runs only on the server, for Bjorn, while scaleFormat 0 records remain. One invalid
 /// converted placement aborts the whole migration before anything is written.
@@ -114,9 +114,9 @@ static void InitializeStyles(PresetCatalog c){
 // here.
 if(c.geometryReferences.Count==0)foreach(var r in c.presets.Where(r=>r.style=="classic"&&(r.id==c.bjornDefault||r.id==c.loxDefault)))c.geometryReferences[r.species]=r.Copy();
 // The first style id of each species is skipped. Seeding stops once the catalogue holds 128
-// presets.
+// presets. Without a classic default, the style's factory preset is the source.
 bool added=false;foreach(string species in new[]{"Bjorn","Lox"})foreach(string style in RenteNo.StyleIds.For(species).Skip(1)){string key=species+"/"+style;if(!c.styleDefaults.ContainsKey(key)&&c.presets.Count<128){
-var source=RenteNo.StyleIds.Index(style)>=5&&c.geometryReferences.TryGetValue(species,out var reference)?reference:Default(species);if(source==null)continue;var s=SeedStyle(source,species,style);c.presets.Add(s);c.styleDefaults[key]=s.id;added=true;}}
+var source=RenteNo.StyleIds.Index(style)>=5&&c.geometryReferences.TryGetValue(species,out var reference)?reference:Default(species)??FactoryPresets.Get(species,style);if(source==null)continue;var s=SeedStyle(source,species,style);c.presets.Add(s);c.styleDefaults[key]=s.id;added=true;}}
 // The file is rewritten when a style was seeded, or when its text lacks a "geometryFormat" key or
 // contains "format":2.
 if(added||!File.ReadAllText(ServerFile).Contains("\"geometryFormat\"")||File.ReadAllText(ServerFile).Contains("\"format\":2")){c.revision++;Write(ServerFile,RenteNo.PresetJson.ToJson(c,false));Plugin.Info("PRESETS geometry frame 2: frozen copies of Classic references; existing records/choices/favorites unchanged; reversible JSON backup. Visual world fit pending.");}

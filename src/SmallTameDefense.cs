@@ -47,7 +47,7 @@ namespace RenteNo
             // the custom tames list that keeps Tameable.
             if (!c || !SmallTameFood.Species(Utils.GetPrefabName(c.gameObject)) || !c.IsTamed() ||
                 !c.GetComponent<Tameable>() || !c.GetComponent<Tameable>().enabled ||
-                !LetMeTameYou.LetMeTameYou.customTamesList.TryGetValue(Utils.GetPrefabName(c.gameObject), out LetMeTameYou.LetMeTameYou.TameConfig config) ||
+                !Providers.Tames.TryGetValue(Utils.GetPrefabName(c.gameObject), out TameRule config) ||
                 config == null || config.removeTameable) return false;
             return true;
         }

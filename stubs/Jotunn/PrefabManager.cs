@@ -57,8 +57,8 @@ namespace Jotunn.Managers
         }
 
         /// <summary>
-        /// A prefab added through this manager, else one of ZNetScene, else an ObjectDB item, else (only while
-        /// there is no ZNetScene, as in the start menu) any loaded GameObject of that name, prefab roots first.
+        /// A prefab added through this manager, else one of ZNetScene, else an ObjectDB item, else any loaded
+        /// GameObject of that name (the cache of loaded assets), prefab roots first.
         /// </summary>
         public GameObject GetPrefab(string name)
         {
@@ -74,13 +74,13 @@ namespace Jotunn.Managers
                 GameObject item = ObjectDB.instance.GetItemPrefab(name);
                 if (item) return item;
             }
-            if (ZNetScene.instance) return null;
             GameObject loaded = null;
             foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
             {
                 if (go.name != name) continue;
+                // A prefab root: no parent, or held directly in an inactive top-level container (not a bone inside one).
                 Transform parent = go.transform.parent;
-                if (!parent || !parent.gameObject.activeInHierarchy) return go;
+                if (!parent || !parent.parent && !parent.gameObject.activeSelf) return go;
                 if (!loaded) loaded = go;
             }
             return loaded;

@@ -90,7 +90,7 @@ public static class Setup
     /// <summary>Saddle model for a declaration: tiers 1-8 use their tier model, others the generic one.</summary>
     internal static GameObject SaddleModel(Mount mount)
     {
-        if (!genericSaddlePrefab && ZNetScene.instance) PrepareSaddles(ZNetScene.instance);
+        if (!genericSaddlePrefab) PrepareSaddles(ZNetScene.instance);
         int tier = Tier(mount);
         return tier >= 1 && tier <= tieredSaddlePrefabs.Length && tieredSaddlePrefabs[tier - 1] ? tieredSaddlePrefabs[tier - 1] : genericSaddlePrefab;
     }
@@ -124,7 +124,10 @@ public static class Setup
     static void PrepareSaddles(ZNetScene scene)
     {
         if (genericSaddlePrefab && tieredSaddlePrefabs.Length == TierNames.Length) return;
-        GameObject lox = scene.GetPrefab("Lox");
+        // The mod's saddle models are its own assets, there from the start; the replacement copies the Lox
+        // saddle, found in the scene or else among the loaded prefabs (as at the start menu).
+        GameObject lox = scene ? scene.GetPrefab("Lox") : null;
+        if (!lox) lox = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(go => go.name == "Lox" && go.GetComponent<Tameable>());
         Tameable loxTame = lox ? lox.GetComponent<Tameable>() : null;
         if (!loxTame || !loxTame.m_saddle) return;
         GameObject source = loxTame.m_saddle.gameObject;

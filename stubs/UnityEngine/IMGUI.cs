@@ -258,6 +258,7 @@ namespace UnityEngine
         static List<string> s_Text = new();
         static bool s_Recording;
         internal static string s_Focused;
+        static int s_UnnamedFields;
         static string s_NextName;
         static readonly List<(int id, Rect rect, WindowFunction func, string title)> s_Windows = new();
         static int s_Depth;
@@ -302,6 +303,7 @@ namespace UnityEngine
         static void Pass(List<MonoBehaviour> behaviours, Event e, bool record)
         {
             s_Recording = record;
+            s_UnnamedFields = 0;
             foreach (MonoBehaviour b in behaviours)
             {
                 if (!b || !b.isActiveAndEnabled) continue;
@@ -364,11 +366,13 @@ namespace UnityEngine
         internal static string DoTextField(string text, int maxLength, string kind = "TextField")
         {
             string n = TakeName();
+            // An unnamed field is known by its place among the unnamed fields drawn, so a click can focus it.
+            string id = n ?? "#" + ++s_UnnamedFields;
             text ??= "";
             if (s_Recording && enabled)
             {
-                if (TakeClick(text, n)) s_Focused = n ?? s_Focused;
-                bool focused = !string.IsNullOrEmpty(s_Focused) ? n == s_Focused : true;
+                if (TakeClick(text, n)) s_Focused = id;
+                bool focused = !string.IsNullOrEmpty(s_Focused) ? id == s_Focused : true;
                 if (s_Text.Count > 0 && focused)
                 {
                     text = s_Text[0];
@@ -504,7 +508,7 @@ namespace UnityEngine
         public static void ScrollTo(Rect position) { }
 
         public static void SetNextControlName(string name) => s_NextName = name;
-        public static string GetNameOfFocusedControl() => s_Focused ?? "";
+        public static string GetNameOfFocusedControl() => s_Focused == null || s_Focused.StartsWith("#") ? "" : s_Focused;
         public static void FocusControl(string name) => s_Focused = string.IsNullOrEmpty(name) ? null : name;
     }
 

@@ -93,7 +93,8 @@ namespace TMPro
         public List<TMP_SpriteCharacter> spriteCharacterTable { get; set; } = new();
         public List<TMP_SpriteGlyph> spriteGlyphTable { get; set; } = new();
         public List<TMP_SpriteAsset> fallbackSpriteAssets { get; set; } = new();
-        public string version { get; set; } = "1.1.0";
+        string m_Version = "1.1.0";
+        public string version { get => m_Version; set => m_Version = value; }
         public Dictionary<uint, int> glyphLookupTable => m_GlyphLookup;
 
         public void UpdateLookupTables()

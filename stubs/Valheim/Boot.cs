@@ -3,7 +3,8 @@
 // HOST HOOK (not game API). The host and the tests start the game through these static members:
 //   Game.Boot.Menu()                    the start menu: builds the placeholder prefabs (Prefabs.Create) and brings up
 //                                       the menu ObjectDB (its Awake runs, so ObjectDB patches see the items).
-//   Game.Boot.World(worldName, playerName)  enters a world as its server: the scene singletons come up as
+//   Game.Boot.World(worldName, playerName)  enters a world as its server (a -world NAME game argument names a world
+//                                       that is loaded from and saved to <persistentDataPath>/worlds_local/NAME.db): the scene singletons come up as
 //                                       MonoBehaviours (ZNet, ZoneSystem, Pathfinding, ZNetScene, ObjectDB, Game, Console, Hud, EnemyHud,
 //                                       Minimap, MessageHud, Menu, InventoryGui, TextInput, GameCamera; ZNet.Awake
 //                                       creates ZDOMan and ZRoutedRpc as in the game), a frame runs, then the local
@@ -120,7 +121,12 @@ public class Game : MonoBehaviour
             // As at a scene load, the menu's database goes and the game scene brings its own.
             UnityEngine.Object.Destroy(s_menuRoot);
             s_menuRoot = null;
-            ZNet.SetServer(true, new World(worldName, worldName));
+            // As the dedicated server's -world argument: that world is loaded from and saved to its file.
+            string[] args = Environment.GetCommandLineArgs();
+            int named = Array.IndexOf(args, "-world");
+            World world = named >= 0 && named + 1 < args.Length ? new World(args[named + 1], args[named + 1]) : new World(worldName, worldName);
+            if (named >= 0 && named + 1 < args.Length) world.m_dbPath = System.IO.Path.Combine(Application.persistentDataPath, "worlds_local", world.m_name + ".db");
+            ZNet.SetServer(true, world);
             Bring<ZNet>("_ZNet");
             Bring<ZoneSystem>("_ZoneSystem");
             Bring<Pathfinding>("_Pathfinding");

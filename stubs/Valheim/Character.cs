@@ -98,6 +98,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
             m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
             if (m_nview.IsOwner() && GetHealth() == GetMaxHealth()) SetupMaxHealth();
         }
+        // A fresh character stores its full health, so its ZDO tells it is alive.
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) SetHealth(GetMaxHealth());
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_nview.Register<float, bool>("RPC_Heal", RPC_Heal);
         m_nview.Register<bool>("RPC_SetTamed", RPC_SetTamed);

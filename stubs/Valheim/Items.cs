@@ -272,11 +272,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public bool RemoveOne()
     {
-        if (!m_nview || !m_nview.IsValid()) return false;
-        if (!m_nview.IsOwner()) { RequestOwn(); return false; }
+        // An item without a network view (a menu or fixture object) is local: it is always its own.
+        bool networked = m_nview && m_nview.IsValid();
+        if (networked && !m_nview.IsOwner()) { RequestOwn(); return false; }
         if (m_itemData.m_stack <= 1)
         {
-            ZNetScene.instance.Destroy(gameObject);
+            if (networked) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
             return true;
         }
         m_itemData.m_stack--;
@@ -433,6 +434,8 @@ public class Inventory
             {
                 Vector2i slot = FindEmptySlot(true);
                 if (slot.x < 0) break;
+                // As in the game, a rest that fits one slot goes in as the item itself.
+                if (item.m_stack <= item.m_shared.m_maxStackSize) { item.m_gridPos = slot; m_inventory.Add(item); break; }
                 ItemDrop.ItemData part = item.Clone();
                 part.m_stack = Mathf.Min(item.m_stack, item.m_shared.m_maxStackSize);
                 part.m_gridPos = slot;
@@ -697,6 +700,23 @@ public class VariantDialog : MonoBehaviour
 
     public void OnClose() => gameObject.SetActive(false);
 
+    /// <summary>The variant buttons, one per element (drawn as IMGUI so the host can click them).</summary>
+    private void OnGUI()
+    {
+        GUILayout.Label("Variants: " + m_elements.Count + " in " + string.Join("/", ElementPath()));
+        for (int i = 0; i < m_elements.Count; i++)
+            if (GUILayout.Button("Variant " + i)) { OnClick(i); return; }
+    }
+
+    private IEnumerable<string> ElementPath()
+    {
+        List<string> path = new List<string>();
+        if (m_elements.Count == 0) return path;
+        for (Transform t = m_elements[0].transform.parent; t && t != m_listRoot; t = t.parent) path.Insert(0, t.name);
+        path.Insert(0, m_listRoot ? m_listRoot.name : "");
+        return path;
+    }
+
     public void OnClick(int index)
     {
         gameObject.SetActive(false);
@@ -907,7 +927,7 @@ public class Piece : MonoBehaviour
     public bool IsCreator() => Game.instance && m_creator == Game.instance.GetPlayerProfile().GetPlayerID();
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
@@ -919,13 +939,45 @@ public class CraftingStation : MonoBehaviour
     private void Awake() => m_allStations.Add(this);
     private void OnDestroy() => m_allStations.Remove(this);
 
-    public int GetLevel() => 1;
+    /// <summary>One, plus one for each extension of this station standing within its reach.</summary>
+    public int GetLevel()
+    {
+        int level = 1;
+        foreach (StationExtension e in StationExtension.s_all)
+            if (e && e.m_craftingStation && e.m_craftingStation.m_name == m_name && Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance) level++;
+        return level;
+    }
+
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
+    public string GetHoverName() => m_name;
+
+    /// <summary>Opens the inventory with this station's recipes.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        if (hold || !player || !InventoryGui.instance) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public static CraftingStation GetCraftingStation(Vector3 point)
     {
         foreach (CraftingStation s in m_allStations) if (Vector3.Distance(s.transform.position, point) < s.m_rangeBuild) return s;
         return null;
     }
+}
+
+/// <summary>A piece that raises the level of a crafting station near it (forge bellows, anvils ...).</summary>
+public class StationExtension : MonoBehaviour
+{
+    internal static readonly List<StationExtension> s_all = new List<StationExtension>();
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    private void Awake() => s_all.Add(this);
+    private void OnDestroy() => s_all.Remove(this);
 }
 
 public class Recipe : ScriptableObject

@@ -126,6 +126,8 @@ public class World
     public long m_uid;
     public int m_worldGenVersion = 2;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
+    /// <summary>The world's save file (worlds_local/&lt;name&gt;.db); null for a world that is never written to disk.</summary>
+    internal string m_dbPath;
 
     public World() { }
 

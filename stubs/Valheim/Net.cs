@@ -69,6 +69,14 @@ public static class ZDOVars
 }
 
 /// <summary>A networked object record: typed values by key hash, an owner and revisions.</summary>
+/// <summary>The game keeps ZDO values by ZDOID here; the stand-in ZDO holds its own, so this finds the ZDO by id.</summary>
+internal static class ZDOExtraData
+{
+    internal static readonly Dictionary<ZDOID, ZDO> s_zdos = new Dictionary<ZDOID, ZDO>();
+
+    public static void Set(ZDOID zid, int hash, int value) { if (s_zdos.TryGetValue(zid, out ZDO zdo)) zdo.Set(hash, value); }
+}
+
 public class ZDO
 {
     public ZDOID m_uid = ZDOID.None;
@@ -94,6 +102,7 @@ public class ZDO
 
     public void Init()
     {
+        if (!m_uid.IsNone()) ZDOExtraData.s_zdos[m_uid] = this;
         m_valid = true;
         m_floats = new Dictionary<int, float>(); m_ints = new Dictionary<int, int>(); m_longs = new Dictionary<int, long>();
         m_strings = new Dictionary<int, string>(); m_vec3 = new Dictionary<int, Vector3>(); m_quats = new Dictionary<int, Quaternion>();
@@ -587,10 +596,11 @@ public class ZDOMan
     /// <summary>Adds every ZDO of the prefab; returns true once the scan is complete.</summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
-        if (index > 0) return true;
+        // The game walks the sectors from the index over several calls (callers start at 1); the stand-in has
+        // no sectors, so one call visits every ZDO and reports the walk complete.
         int hash = prefab.GetStableHashCode();
         foreach (ZDO z in m_objectsByID.Values) if (z.GetPrefab() == hash && z.IsValid()) zdos.Add(z);
-        index = 1;
+        index++;
         return true;
     }
 
@@ -609,6 +619,26 @@ public class ZDOMan
     }
 
     public int SavedCount() => m_saveData?.Count ?? 0;
+
+    /// <summary>Writes the last save snapshot to the world file.</summary>
+    internal void Write(BinaryWriter writer)
+    {
+        writer.Write(m_saveData?.Count ?? 0);
+        foreach (byte[] data in m_saveData ?? new List<byte[]>()) { writer.Write(data.Length); writer.Write(data); }
+    }
+
+    /// <summary>Reads the ZDOs of a saved world; the server owns them again in the new session.</summary>
+    internal void Load(BinaryReader reader)
+    {
+        int count = reader.ReadInt32();
+        for (int i = 0; i < count; i++)
+        {
+            ZDO zdo = new ZDO();
+            zdo.Deserialize(new ZPackage(reader.ReadBytes(reader.ReadInt32())));
+            zdo.SetOwnerInternal(s_sessionID);
+            m_objectsByID[zdo.m_uid] = zdo;
+        }
+    }
 
     internal void AddRemote(ZDO zdo) => m_objectsByID[zdo.m_uid] = zdo;
 }
@@ -662,6 +692,13 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(ZDOMan.GetSessionID());
         m_adminList.Add(ZDOMan.GetSessionID().ToString());
         if (m_isServer) m_connectionStatus = ConnectionStatus.Connected;
+        if (m_isServer && m_world?.m_dbPath != null && File.Exists(m_world.m_dbPath))
+        {
+            using BinaryReader reader = new BinaryReader(File.OpenRead(m_world.m_dbPath));
+            m_netTime = reader.ReadDouble();
+            m_zdoMan.Load(reader);
+            Debug.Log("Loaded world " + m_world.m_name + ": " + m_zdoMan.NrOfObjects() + " objects, time " + m_netTime.ToString("0.0"));
+        }
     }
 
     private void Start()
@@ -723,6 +760,14 @@ public class ZNet : MonoBehaviour
     {
         if (!m_isServer || m_zdoMan == null) return;
         m_zdoMan.PrepareSave();
+        if (m_world?.m_dbPath == null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(m_world.m_dbPath));
+        using (BinaryWriter writer = new BinaryWriter(File.Create(m_world.m_dbPath)))
+        {
+            writer.Write(m_netTime);
+            m_zdoMan.Write(writer);
+        }
+        Debug.Log("World saved: " + m_world.m_dbPath + " (" + m_zdoMan.SavedCount() + " objects)");
     }
 
     public bool IsServer() => m_isServer;
@@ -981,15 +1026,17 @@ public class ZNetScene : MonoBehaviour
             if (!zdo.IsValid() || m_instances.ContainsKey(zdo)) continue;
             CreateObject(zdo);
         }
-        CreateDistantObjects(currentDistantObjects);
+        int created = 0;
+        CreateDistantObjects(currentDistantObjects, int.MaxValue, ref created);
     }
 
-    private void CreateDistantObjects(List<ZDO> objects)
+    private void CreateDistantObjects(List<ZDO> objects, int maxCreatedPerFrame, ref int created)
     {
         foreach (ZDO zdo in objects)
         {
+            if (created >= maxCreatedPerFrame) return;
             if (!zdo.IsValid() || m_instances.ContainsKey(zdo)) continue;
-            CreateObject(zdo);
+            if (CreateObject(zdo)) created++;
         }
     }
 
@@ -1003,6 +1050,8 @@ public class ZNetScene : MonoBehaviour
         try
         {
             go = UnityEngine.Object.Instantiate<GameObject>(prefab, zdo.GetPosition(), zdo.GetRotation());
+            // An inactive prefab's ZNetView never woke, so nothing took the ZDO.
+            if (ZNetView.m_initZDO != null) Debug.LogWarning("ZDO " + zdo.m_uid + " not used when creating object " + prefab.name);
         }
         finally
         {

@@ -98,7 +98,12 @@ public class Player : Humanoid
         view.GetZDO().Set(ZDOVars.s_playerName, m_playerName);
     }
 
-    public long GetPlayerID() => m_playerID;
+    /// <summary>Read from the player's ZDO, as for any player in the game (the local field only before it has one).</summary>
+    public long GetPlayerID()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : m_playerID;
+    }
     public string GetPlayerName() => m_playerName;
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
@@ -175,6 +180,7 @@ public class Player : Humanoid
                 if (m_hovering) Interact(m_hovering, false, alt);
                 else if (m_doodadController != null) StopDoodadControl();
             }
+            for (int i = 1; i <= 8; i++) if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
         }
         UpdateActionQueue(Time.deltaTime);
     }
@@ -411,6 +417,33 @@ public class Player : Humanoid
         if (interactable != null && interactable.UseItem(this, item)) return true;
         Message(MessageHud.MessageType.Center, "$msg_cantuseon");
         return false;
+    }
+
+    private CraftingStation m_currentStation;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+
+    public bool HaveRequirements(Piece.Requirement[] resources)
+    {
+        foreach (Piece.Requirement req in resources)
+            if (req.m_resItem && GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return false;
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] resources)
+    {
+        foreach (Piece.Requirement req in resources)
+            if (req.m_resItem) GetInventory().RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+    }
+
+    /// <summary>A hotbar key: the item in that slot of the first inventory row is used on what the player looks at, else equipped or eaten.</summary>
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = GetInventory().GetItemAt(index - 1, 0);
+        if (item == null) return;
+        if (m_hovering && m_hovering.GetComponentInParent<Interactable>() != null) { UseItemOnHover(item); return; }
+        if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); }
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(GetInventory(), item);
     }
 
     // ---------------------------------------------------------------- attach and doodads

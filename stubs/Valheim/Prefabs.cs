@@ -180,7 +180,7 @@ public static class Prefabs
         {
             ("Resin", "$item_resin"), ("Iron", "$item_iron"), ("Silver", "$item_silver"), ("WolfPelt", "$item_wolfpelt"), ("DeerHide", "$item_deerhide"),
             ("LeatherScraps", "$item_leatherscraps"), ("TrollHide", "$item_trollhide"), ("LoxPelt", "$item_loxpelt"), ("Wood", "$item_wood"),
-            ("FineWood", "$item_finewood"), ("TrophyBjorn", "$item_trophy_bjorn"), ("Feathers", "$item_feathers"), ("AsksvinHide", "$item_asksvinhide")
+            ("FineWood", "$item_finewood"), ("BronzeNails", "$item_bronzenails"), ("TrophyBjorn", "$item_trophy_bjorn"), ("Feathers", "$item_feathers"), ("AsksvinHide", "$item_asksvinhide")
         })
             Item(name, label, Material, 50, 1f);
         for (int i = 1; i <= 12; i++) Fish("Fish" + i, "$animal_fish" + i);
@@ -195,7 +195,8 @@ public static class Prefabs
             s.m_animationState = ItemDrop.ItemData.AnimationState.Bow;
         });
         Item("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100, 0.1f);
-        Item("SaddleLox", "$item_saddlelox", ItemDrop.ItemData.ItemType.Utility, 1, 10f, s => s.m_teleportable = true);
+        GameObject loxSaddle = Item("SaddleLox", "$item_saddlelox", ItemDrop.ItemData.ItemType.Utility, 1, 10f, s => s.m_teleportable = true);
+        loxSaddle.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = new UnityEngine.Material(Shader.Find("Custom/Creature")) { name = "SaddleLox_mat" };
         Item("SaddleAsksvin", "$item_saddle_asksvin", ItemDrop.ItemData.ItemType.Utility, 1, 10f);
         Egg("ChickenEgg", "$item_chicken_egg", "Hen");
         Egg("AsksvinEgg", "$item_asksvin_egg", "Asksvin_hatchling");
@@ -245,12 +246,20 @@ public static class Prefabs
         {
             GameObject go = New(name, "piece");
             go.AddComponent<ZNetView>().m_persistent = true;
-            go.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 1f);
-            Renderer(go, new Vector3(2f, 1f, 1f));
+            BoxCollider box = go.AddComponent<BoxCollider>();
+            box.size = new Vector3(2f, 2f, 1f);
+            box.center = new Vector3(0f, 1f, 0f);
+            Renderer(go, new Vector3(2f, 2f, 1f));
             go.AddComponent<Piece>().m_name = label;
             go.AddComponent<CraftingStation>().m_name = label;
             Network.Add(go);
         }
+        GameObject bellows = New("forge_ext1", "piece");
+        bellows.AddComponent<ZNetView>().m_persistent = true;
+        Renderer(bellows, new Vector3(1f, 1f, 1f));
+        bellows.AddComponent<Piece>().m_name = "$piece_forgeext1";
+        bellows.AddComponent<StationExtension>().m_craftingStation = Get("forge").GetComponent<CraftingStation>();
+        Network.Add(bellows);
         GameObject floor = New("wood_floor", "piece");
         floor.AddComponent<ZNetView>().m_persistent = true;
         floor.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
@@ -361,8 +370,9 @@ public static class Prefabs
         Animator animator = visual.AddComponent<Animator>();
         RuntimeAnimatorController controller = new RuntimeAnimatorController { name = species + "_controller" };
         List<AnimationClip> clips = new List<AnimationClip>();
-        foreach (string clip in new[] { "idle", "walk", "run", "swim", "attack", "consume" })
-            clips.Add(new AnimationClip { name = species.ToLowerInvariant() + "_" + clip });
+        // Named as the game's creature clips are (the plugin picks its gait clips by these names).
+        foreach (string clip in new[] { "Idle", "Walk", "Run", "Swim", "Attack", "Consume" })
+            clips.Add(new AnimationClip { name = clip });
         foreach (string clip in extraClips) clips.Add(new AnimationClip { name = clip });
         controller.animationClips = clips.ToArray();
         List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
@@ -395,7 +405,14 @@ public static class Prefabs
         GameObject visual = Child(go, "Visual", Vector3.zero);
         List<Transform> bones = Skeleton(visual, 1.8f, "Armature/Hips/Spine/Spine1/Spine2/Neck/Head");
         Skin(visual, bones, new Vector3(0.5f, 1.8f, 0.3f));
-        Animator(visual, "Player", "attach_lox", "attach_asksvin", "attach_chair", "attach_bed", "bow_aim", "bow_fire", "swing_club", "swing_longsword");
+        Animator playerAnimator = Animator(visual, "Player", "attach_lox", "attach_asksvin", "attach_chair", "attach_bed", "bow_aim", "bow_fire", "swing_club", "swing_longsword");
+        RuntimeAnimatorController playerController = playerAnimator.runtimeAnimatorController;
+        // The player's bow draw flag (the bow's draw animation state) and its movement state number.
+        List<AnimatorControllerParameter> playerParameters = new List<AnimatorControllerParameter>(playerController.parameters);
+        playerParameters.Add(new AnimatorControllerParameter { name = "bow_aim", type = AnimatorControllerParameterType.Bool });
+        playerParameters.Add(new AnimatorControllerParameter { name = "statei", type = AnimatorControllerParameterType.Int });
+        playerController.parameters = playerParameters.ToArray();
+        playerAnimator.Rebind();
         Child(go, "EyePos", new Vector3(0f, 1.7f, 0f));
         Player player = go.AddComponent<Player>();
         player.m_name = "Human";
@@ -461,21 +478,23 @@ public static class Prefabs
         string[] quad = { "Armature/Hips/Spine/Spine1/Spine2/Neck/Head", "Armature/Hips/Tail" };
         string[] drake = { "Armature/Root/Spine1/Spine2/Neck1/Head", "Armature/Root/Spine1/Spine2/Uwing.l", "Armature/Root/Spine1/Spine2/Uwing.r" };
         string[] seal = { "Armature/Chest/Spine_01/Spine_02/Neck/Head", "Armature/Chest/Tail" };
+        string[] wolf = { "WolfSmooth/CG/Pelvis/Spine/Spine1/Spine2/Neck/Head", "WolfSmooth/CG/Pelvis/Tail" };
+        string[] boar = { "CG/Pelvis/Spine/Spine1/Spine2/Neck/Head", "CG/Pelvis/Tail" };
         Spec[] specs =
         {
             new Spec { Name = "Greyling", Label = "$enemy_greyling", Health = 20f, Radius = 0.4f, Height = 1f, Drops = new[] { "Resin" } },
             new Spec { Name = "Greydwarf", Label = "$enemy_greydwarf", Health = 40f, Radius = 0.5f, Height = 1.6f, Drops = new[] { "Resin" } },
             new Spec { Name = "Greydwarf_Elite", Label = "$enemy_greydwarfbrute", Health = 150f, Radius = 0.7f, Height = 2f },
             new Spec { Name = "Greydwarf_Shaman", Label = "$enemy_greydwarfshaman", Health = 60f },
-            new Spec { Name = "Hare", Label = "$enemy_hare", Faction = Character.Faction.AnimalsVeg, Health = 20f, Radius = 0.3f, Height = 0.6f, Run = 10f, Bones = quad, Drops = new[] { "LeatherScraps" } },
+            new Spec { Name = "Hare", Label = "$enemy_hare", Faction = Character.Faction.AnimalsVeg, Humanoid = false, Health = 20f, Radius = 0.3f, Height = 0.6f, Run = 10f, Bones = quad, Drops = new[] { "LeatherScraps" } },
             new Spec { Name = "Bjorn", Label = "$enemy_bjorn", Health = 450f, Radius = 0.9f, Height = 1.8f, Run = 9f, SwimDepth = 1.4f, Bones = bear, Damage = 40f, Drops = new[] { "TrophyBjorn" } },
             new Spec { Name = "Unbjorn", Label = "$enemy_unbjorn", Faction = Character.Faction.PlainsMonsters, Health = 800f, Radius = 0.9f, Height = 1.9f, Bones = bear, Damage = 60f },
             new Spec { Name = "Bjorn_spiritcaller", Label = "$enemy_bjornspiritcaller", Health = 500f, Radius = 0.9f, Height = 1.8f, Bones = bear },
             new Spec { Name = "Lox", Label = "$enemy_lox", Faction = Character.Faction.PlainsMonsters, Health = 1000f, Radius = 1.6f, Height = 3f, Run = 8f, SwimDepth = 1.6f, Bones = quad, Lox = true,
                 Food = new[] { "Cloudberry", "Barley", "Flax" }, Tameable = true, TamingTime = 3000f, FedDuration = 600f, Saddle = "SaddleLox", SaddleItem = "SaddleLox", Young = "Lox_Calf", Drops = new[] { "LoxMeat", "LoxPelt" }, Damage = 70f },
-            new Spec { Name = "Wolf", Label = "$enemy_wolf", Faction = Character.Faction.MountainMonsters, Health = 80f, Radius = 0.5f, Height = 1f, Run = 10f, Bones = quad,
+            new Spec { Name = "Wolf", Label = "$enemy_wolf", Faction = Character.Faction.MountainMonsters, Health = 80f, Radius = 0.5f, Height = 1f, Run = 10f, Bones = wolf,
                 Food = new[] { "RawMeat", "DeerMeat", "WolfMeat", "LoxMeat", "SerpentMeat" }, Tameable = true, TamingTime = 1800f, FedDuration = 600f, Commandable = true, Young = "Wolf_cub", Drops = new[] { "WolfPelt", "WolfMeat" }, Damage = 20f },
-            new Spec { Name = "Boar", Label = "$enemy_boar", Health = 10f, Radius = 0.4f, Height = 0.8f, Bones = quad,
+            new Spec { Name = "Boar", Label = "$enemy_boar", Health = 10f, Radius = 0.4f, Height = 0.8f, Bones = boar,
                 Food = new[] { "Carrot", "Raspberry", "Blueberries", "Mushroom", "Turnip" }, Tameable = true, TamingTime = 1800f, FedDuration = 600f, Young = "Boar_piggy", Drops = new[] { "RawMeat", "LeatherScraps" }, Damage = 6f },
             new Spec { Name = "Deer", Label = "$enemy_deer", Faction = Character.Faction.AnimalsVeg, Humanoid = false, Animal = true, Health = 10f, Radius = 0.5f, Height = 1.6f, Run = 10f, Bones = quad, Drops = new[] { "DeerMeat", "DeerHide" } },
             new Spec { Name = "Asksvin", Label = "$enemy_asksvin", Faction = Character.Faction.Demon, Health = 400f, Radius = 0.8f, Height = 1.8f, Run = 11f, Bones = quad,

@@ -195,7 +195,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
             m_nview.InvokeRPC("RemoveSaddle", character.transform.position);
             return true;
         }
-        m_nview.InvokeRPC("RequestControl", player.GetPlayerID());
+        m_nview.InvokeRPC("RequestControl", player.GetZDOID().UserID);
         return false;
     }
 
@@ -231,7 +231,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public void OnUseStop(Player player)
     {
         if (!m_nview || !m_nview.IsValid()) return;
-        m_nview.InvokeRPC("ReleaseControl", player.GetPlayerID());
+        m_nview.InvokeRPC("ReleaseControl", player.GetZDOID().UserID);
         if (m_attachPoint) player.AttachStop();
     }
 
@@ -257,7 +257,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         if (user == 0L) return;
         foreach (Player player in Player.GetAllPlayers())
         {
-            if (!player || player.GetPlayerID() != user) continue;
+            if (!player || player.GetZDOID().UserID != user) continue;
             m_haveValidUser = Vector3.Distance(player.transform.position, transform.position) < m_maxUseRange && !player.IsDead();
             return;
         }
@@ -265,7 +265,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
 
     public bool HaveValidUser() => m_haveValidUser;
 
-    public bool IsLocalUser() => Player.m_localPlayer && GetUser() == Player.m_localPlayer.GetPlayerID();
+    public bool IsLocalUser() => Player.m_localPlayer && GetUser() == Player.m_localPlayer.GetZDOID().UserID;
 
     public bool InUseDistance(Humanoid human)
     {

@@ -1,6 +1,7 @@
 // Stand-in of the game Valheim: the GUI side (ZInput, Hud, GuiBar, EnemyHud, Minimap, MessageHud, Menu,
 // InventoryGui, TextInput, Terminal, Console). Messages and console lines are printed to standard output;
-// Hud, EnemyHud and Minimap can describe their state as text for the host.
+// Hud, EnemyHud and Minimap can describe their state as text for the host; the crafting list of InventoryGui and the
+// TextInput field draw as IMGUI, so the host's `click`/`type` lines reach them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +24,9 @@ public class ZInput
         { "AltPlace", new[] { KeyCode.LeftShift } }, { "Forward", new[] { KeyCode.W } }, { "Backward", new[] { KeyCode.S } },
         { "Left", new[] { KeyCode.A } }, { "Right", new[] { KeyCode.D } }, { "AutoRun", new[] { KeyCode.Q } },
         { "Hide", new[] { KeyCode.R } }, { "Sit", new[] { KeyCode.X } }, { "GP", new[] { KeyCode.F } },
-        { "Console", new[] { KeyCode.F5 } }, { "Menu", new[] { KeyCode.Escape } }
+        { "Console", new[] { KeyCode.F5 } }, { "Menu", new[] { KeyCode.Escape } },
+        { "Hotbar1", new[] { KeyCode.Alpha1 } }, { "Hotbar2", new[] { KeyCode.Alpha2 } }, { "Hotbar3", new[] { KeyCode.Alpha3 } }, { "Hotbar4", new[] { KeyCode.Alpha4 } },
+        { "Hotbar5", new[] { KeyCode.Alpha5 } }, { "Hotbar6", new[] { KeyCode.Alpha6 } }, { "Hotbar7", new[] { KeyCode.Alpha7 } }, { "Hotbar8", new[] { KeyCode.Alpha8 } }
     };
 
     private static readonly Dictionary<string, int> s_resetFrame = new Dictionary<string, int>();
@@ -122,9 +125,14 @@ internal static class UiBuild
         return go;
     }
 
+    private static TMP_FontAsset s_font;
+
+    /// <summary>A label in the game's font, whose asset carries the shared font material.</summary>
     public static TextMeshProUGUI Text(Transform parent, string name)
     {
-        return Child(parent, name).AddComponent<TextMeshProUGUI>();
+        TextMeshProUGUI text = Child(parent, name).AddComponent<TextMeshProUGUI>();
+        text.font = s_font ??= new TMP_FontAsset { name = "Valheim-AveriaSerifLibre SDF", material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
+        return text;
     }
 
     public static GuiBar Bar(Transform parent, string name)
@@ -655,6 +663,8 @@ public class InventoryGui : MonoBehaviour
         m_visible = false;
         m_inventoryRoot.SetActive(false);
         m_dragItem = null;
+        m_selectedRecipe = null;
+        if (Player.m_localPlayer) Player.m_localPlayer.SetCraftingStation(null);
         CloseContainer();
     }
 
@@ -730,6 +740,65 @@ public class InventoryGui : MonoBehaviour
         m_dragItem = item;
         m_dragInventory = grid.GetInventory();
         m_dragAmount = mod == InventoryGrid.Modifier.Split ? Mathf.Max(1, item.m_stack / 2) : item.m_stack;
+    }
+
+    // ---------------------------------------------------------------- crafting (drawn as IMGUI so the host can click it)
+
+    private Recipe m_selectedRecipe;
+    private int m_craftVariant;
+
+    /// <summary>The enabled recipes the player's current station (or, without one, the inventory) can make.</summary>
+    public List<Recipe> AvailableRecipes(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        List<Recipe> list = new List<Recipe>();
+        if (!ObjectDB.instance) return list;
+        foreach (Recipe r in ObjectDB.instance.m_recipes)
+            if (r && r.m_enabled && r.m_item && (r.m_craftingStation ? station && r.m_craftingStation.m_name == station.m_name : !station)) list.Add(r);
+        return list;
+    }
+
+    private void OnGUI()
+    {
+        Player player = Player.m_localPlayer;
+        if (!m_visible || !player) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        GUILayout.Label("Crafting: " + (station ? Localization.instance.Localize(station.m_name) + " level " + station.GetLevel() : "inventory"));
+        foreach (Recipe r in AvailableRecipes(player))
+            if (GUILayout.Button(Localization.instance.Localize(r.m_item.m_itemData.m_shared.m_name))) { m_selectedRecipe = r; m_craftVariant = 0; }
+        if (!m_selectedRecipe) return;
+        ItemDrop.ItemData item = m_selectedRecipe.m_item.m_itemData;
+        StringBuilder needs = new StringBuilder();
+        foreach (Piece.Requirement req in m_selectedRecipe.m_resources)
+            if (req.m_resItem) needs.Append(Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name) + " " + player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + "/" + req.m_amount + " ");
+        GUILayout.Label(Localization.instance.Localize(item.m_shared.m_name) + " variant " + m_craftVariant + ": " + needs.ToString().TrimEnd());
+        if (item.m_shared.m_variants > 1 && GUILayout.Button("Style"))
+        {
+            m_variantDialog.m_selected = OnVariantSelected;
+            m_variantDialog.Setup(item);
+        }
+        if (GUILayout.Button("Craft")) DoCrafting(player);
+    }
+
+    private void OnVariantSelected(int index) => m_craftVariant = index;
+
+    private void DoCrafting(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (m_selectedRecipe.m_craftingStation && (!station || station.GetLevel() < m_selectedRecipe.GetRequiredStationLevel(1)))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return;
+        }
+        if (!player.HaveRequirements(m_selectedRecipe.m_resources))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        ItemDrop.ItemData made = player.GetInventory().AddItem(m_selectedRecipe.m_item.gameObject.name, m_selectedRecipe.m_amount, 1, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
+        if (made == null) return;
+        player.ConsumeResources(m_selectedRecipe.m_resources);
+        player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + made.m_shared.m_name);
     }
 
     private void OnTakeAll()
@@ -823,6 +892,14 @@ public class TextInput : MonoBehaviour
         if (!m_panel.activeSelf) return;
         if (Input.GetKeyDown(KeyCode.Escape)) Hide();
         else if (Input.GetKeyDown(KeyCode.Return)) OnEnter();
+    }
+
+    /// <summary>The dialog's text field (drawn as IMGUI so the host can type into it).</summary>
+    private void OnGUI()
+    {
+        if (!m_panel.activeSelf) return;
+        GUILayout.Label(m_topic.text);
+        m_inputField.text = GUILayout.TextField(m_inputField.text ?? "", m_inputField.characterLimit);
     }
 }
 
@@ -948,6 +1025,17 @@ public class Terminal : MonoBehaviour
             Player player = Player.m_localPlayer;
             if (!player) return;
             Tameable.TameAllInArea(player.transform.position, 20f);
+        }, isCheat: true);
+        new ConsoleCommand("save", "force saving of world", args =>
+        {
+            if (ZNet.instance && ZNet.instance.IsServer()) ZNet.instance.Save();
+        });
+        new ConsoleCommand("ghost", "Ghost mode", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (!player) return;
+            player.SetGhostMode(!player.InGhostMode());
+            args.Context.AddString("Setting ghost mode " + (player.InGhostMode() ? "TRUE" : "FALSE"));
         }, isCheat: true);
         new ConsoleCommand("pos", "print current player position", args =>
         {

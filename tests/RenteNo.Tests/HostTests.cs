@@ -10,7 +10,7 @@ namespace RenteNo.Tests;
 public class HostTests
 {
     private readonly World world;
-    public HostTests(World world) => this.world = world;
+    public HostTests(World world) => this.world = world.For(this);
 
     [Fact]
     public void ThePluginStartsAndAppliesEveryPatchClass()
