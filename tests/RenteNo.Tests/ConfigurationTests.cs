@@ -60,7 +60,8 @@ public class ConfigurationTests
         world.Clear();
         Vector3 near = world.Player.transform.position;
         Character bear = world.Spawn("Bjorn", near + new Vector3(3f, 0f, 3f)).GetComponent<Character>();
-        world.Spawn("Greyling", near + new Vector3(-3f, 0f, 3f));
+        // Tamed too, so the guarding bear does not hunt it down before zf_companion reads it.
+        world.Spawn("Greyling", near + new Vector3(-3f, 0f, 3f)).GetComponent<Character>().SetTamed(true);
         bear.SetTamed(true);
         world.Run(0.5);
         string id = bear.GetComponent<ZNetView>().GetZDO().m_uid.ToString();
