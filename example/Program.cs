@@ -60,9 +60,10 @@ internal static class Program
         switch (words.FirstOrDefault())
         {
             case null: return;
-            case "wait": Run(Seconds(rest)); return;
+            case "wait": Run(Number(rest)); return;
             case "press": Keys(rest, 0); return;
-            case "hold": string[] held = rest.Split(' '); Keys(held[0], Seconds(held.Length > 1 ? held[1] : "")); return;
+            case "hold": string[] held = rest.Split(' '); Keys(held[0], Number(held.Length > 1 ? held[1] : "")); return;
+            case "look": string[] turn = rest.Split(' '); Input.SetMouseMotion(new Vector2((float)Number(turn[0]), (float)Number(turn.Length > 1 ? turn[1] : ""))); Frame(); return;
             case "click": EngineLoop.Click(rest); Frame(); return;
             case "type": EngineLoop.Type(rest); Frame(); return;
             case "screen":
@@ -74,7 +75,7 @@ internal static class Program
         }
     }
 
-    private static double Seconds(string text) => double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double s) ? s : 0;
+    private static double Number(string text) => double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double s) ? s : 0;
 
     /// <summary>Holds the keys down for the given time (at least one frame), then lets them go.</summary>
     private static void Keys(string names, double seconds)

@@ -1,5 +1,5 @@
 // Stand-in of the Unity engine (UnityEngine): Input (key and mouse state set by the host) and KeyCode.
-// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetScroll(float); a press or
+// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetScroll(float), Input.SetMouseMotion(Vector2); a press or
 // release shows up as GetKeyDown/GetKeyUp during the next EngineLoop.Step.
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_Up = new(), s_PendingDown = new(), s_PendingUp = new();
         static float s_PendingScroll;
+        static Vector2 s_PendingMotion, s_Motion;
         static string s_PendingChars = "";
 
         // ---- host hooks ----
@@ -24,6 +25,7 @@ namespace UnityEngine
         }
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
         public static void SetScroll(float delta) => s_PendingScroll += delta;
+        public static void SetMouseMotion(Vector2 delta) => s_PendingMotion += delta;
 
         internal static void BeginFrame()
         {
@@ -36,6 +38,8 @@ namespace UnityEngine
             }
             mouseScrollDelta = new Vector2(0f, s_PendingScroll);
             s_PendingScroll = 0f;
+            s_Motion = s_PendingMotion;
+            s_PendingMotion = Vector2.zero;
             inputString = string.Concat(s_Down.Select(CharOf).Where(c => c != '\0'));
         }
         internal static IEnumerable<KeyCode> DownThisFrame => s_Down.ToArray();
@@ -79,6 +83,8 @@ namespace UnityEngine
             switch (axisName)
             {
                 case "Mouse ScrollWheel": return mouseScrollDelta.y * 0.1f;
+                case "Mouse X": return s_Motion.x;
+                case "Mouse Y": return s_Motion.y;
                 case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
                 case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
                 default: return 0f;

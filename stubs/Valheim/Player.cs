@@ -232,15 +232,17 @@ public class Player : Humanoid
         bool jump = ZInput.GetButtonDown("Jump");
         bool crouch = ZInput.GetButtonDown("Crouch");
         bool run = ZInput.GetButton("Run");
-        Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
-        if (cam) SetLookDirection(cam.forward);
+        SetMouseLook(new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")));
         SetControls(move, attack, attackHold, secondary, secondaryHold, block, blockHold, jump, crouch, run, m_autoRun, false);
     }
 
-    private void SetLookDirection(Vector3 dir)
+    /// <summary>The mouse turns the look (degrees; pitch grows downwards) and the eye, which the camera follows.</summary>
+    private void SetMouseLook(Vector2 mouse)
     {
-        SetLookDir(dir);
-        m_lookPitch = Mathf.Asin(Mathf.Clamp(dir.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouse.y, -89f, 89f);
+        Quaternion look = GetLookYaw() * Quaternion.Euler(m_lookPitch, mouse.x, 0f);
+        if (m_eye) m_eye.rotation = look;
+        SetLookDir(look * Vector3.forward);
     }
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -375,7 +377,7 @@ public class Player : Humanoid
         {
             if (!hit.collider || hit.collider.attachedRigidbody && hit.collider.attachedRigidbody.gameObject == gameObject) continue;
             if (Vector3.Distance(eye, hit.point) >= m_maxInteractDistance) break;
-            GameObject go = hit.collider.attachedRigidbody ? hit.collider.attachedRigidbody.gameObject : hit.collider.gameObject;
+            GameObject go = hit.collider.GetComponent<Hoverable>() != null || !hit.collider.attachedRigidbody ? hit.collider.gameObject : hit.collider.attachedRigidbody.gameObject;
             hover = go;
             hoverCreature = go.GetComponentInParent<Character>();
             return;

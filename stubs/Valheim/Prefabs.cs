@@ -645,7 +645,8 @@ public static class Prefabs
         model.AddComponent<MeshFilter>().sharedMesh = s_mesh;
         model.AddComponent<MeshRenderer>().sharedMaterial = s_material;
         BoxCollider box = saddle.AddComponent<BoxCollider>();
-        box.size = new Vector3(spec.Radius * 1.2f, 0.4f, spec.Radius * 1.2f);
+        box.size = new Vector3(spec.Radius * 2.4f, 0.4f, spec.Radius * 2.4f);
+        box.isTrigger = true;
         GameObject attach = Child(saddle, "attach", new Vector3(0f, 0.3f, 0f));
         Sadle sadle = saddle.AddComponent<Sadle>();
         sadle.m_attachPoint = attach.transform;
