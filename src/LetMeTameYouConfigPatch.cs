@@ -35,7 +35,8 @@ namespace RenteNo
             }
             var pet = go.GetComponent<Tameable>();
             // First registration copies the config's taming time and fed duration onto the
-            // prefab's Tameable before AddTame runs.
+            // prefab's Tameable before AddTame runs; a creature without one gets it from AddTame.
+            if (!pet) return true;
             pet.m_tamingTime = config.tamingTime;
             pet.m_fedDuration = config.feedingDuration;
             return true;

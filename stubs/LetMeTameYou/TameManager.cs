@@ -109,7 +109,7 @@ namespace LetMeTameYou
             return mini;
         }
 
-        /// <summary>Keeps an inactive copy of the Wolf's soothe effect as a donor for heart effects.</summary>
+        /// <summary>Keeps an inactive copy of the Wolf's soothe effect: the soothe effect of creatures made tameable here.</summary>
         public static void createHeartEffect()
         {
             EnsureRoot();
@@ -159,6 +159,8 @@ namespace LetMeTameYou
                     tame.m_sootheEffect = Copy(wtame.m_sootheEffect);
                     tame.m_tamedEffect = Copy(wtame.m_tamedEffect);
                 }
+                // A new tame is soothed with the (inactive) heart donor.
+                if (heartEffectGO) tame.m_sootheEffect = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = heartEffectGO } } };
             }
             if (tame.m_petEffect == null) tame.m_petEffect = new EffectList();
             if (tame.m_sootheEffect == null) tame.m_sootheEffect = new EffectList();

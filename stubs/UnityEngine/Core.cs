@@ -1,4 +1,4 @@
-// Stand-in of the Unity engine (UnityEngine): Time, Debug, Application, Screen, SystemInfo, LayerMask,
+// Stand-in of the Unity engine (UnityEngine): Time, Debug, Application, Screen, PlayerPrefs, SystemInfo, LayerMask,
 // SceneManagement placeholders.
 using System;
 using System.Diagnostics;
@@ -184,6 +184,19 @@ namespace UnityEngine
         public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
+    }
+
+    /// <summary>The player's stored preferences, kept as Unity keeps them on Linux: the file "prefs" in the
+    /// persistent data folder, one &lt;pref name="language" type="string"&gt;French&lt;/pref&gt; per value.</summary>
+    public static class PlayerPrefs
+    {
+        public static string GetString(string key, string defaultValue)
+        {
+            string file = Path.Combine(Application.persistentDataPath, "prefs");
+            if (!File.Exists(file)) return defaultValue;
+            var pref = System.Xml.Linq.XDocument.Load(file).Root?.Elements("pref").FirstOrDefault(e => (string)e.Attribute("name") == key && (string)e.Attribute("type") == "string");
+            return pref != null ? pref.Value : defaultValue;
+        }
     }
 
     public static class SystemInfo

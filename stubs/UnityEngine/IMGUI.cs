@@ -259,6 +259,7 @@ namespace UnityEngine
         static bool s_Recording;
         internal static string s_Focused;
         static int s_UnnamedFields;
+        static int s_Uncaptioned;
         static string s_NextName;
         static readonly List<(int id, Rect rect, WindowFunction func, string title)> s_Windows = new();
         static int s_Depth;
@@ -266,7 +267,8 @@ namespace UnityEngine
         static GUISkin s_DefaultSkin, s_Skin;
         public static GUISkin skin
         {
-            get { if (!s_DefaultSkin) s_DefaultSkin = new GUISkin { name = "GameSkin", hideFlags = HideFlags.HideAndDontSave }; return s_Skin ? s_Skin : s_DefaultSkin; }
+            // The built-in skin draws with the engine's own dynamic font (Arial).
+            get { if (!s_DefaultSkin) s_DefaultSkin = new GUISkin { name = "GameSkin", font = Font.CreateDynamicFontFromOSFont("Arial", 16), hideFlags = HideFlags.HideAndDontSave }; return s_Skin ? s_Skin : s_DefaultSkin; }
             set => s_Skin = value;
         }
         public static Color color { get; set; } = Color.white;
@@ -304,6 +306,7 @@ namespace UnityEngine
         {
             s_Recording = record;
             s_UnnamedFields = 0;
+            s_Uncaptioned = 0;
             foreach (MonoBehaviour b in behaviours)
             {
                 if (!b || !b.isActiveAndEnabled) continue;
@@ -347,20 +350,23 @@ namespace UnityEngine
 
         // ---- controls (shared by GUI and GUILayout) ----
         internal static void DoLabel(GUIContent c, string kind = "Label") { TakeName(); if (!string.IsNullOrEmpty(c?.Caption)) Record(kind, c.Caption); }
+        // A button or toggle with neither caption nor name is known by its place among those drawn ("#1", "#2" ...), so a click can reach it.
+        static string Place(GUIContent c, string n) => n == null && string.IsNullOrEmpty(c?.Caption) ? "#" + ++s_Uncaptioned : null;
+        static string Kind(string kind, string place) => place == null ? kind : kind + "[" + place + "]";
         internal static bool DoButton(GUIContent c, string kind = "Button")
         {
-            string n = TakeName();
-            Record(kind, c?.Caption ?? "");
-            if (!TakeClick(c?.Caption ?? "", n)) return false;
+            string n = TakeName(), place = Place(c, n);
+            Record(Kind(kind, place), c?.Caption ?? "");
+            if (!TakeClick(c?.Caption ?? "", n ?? place)) return false;
             changed = true;
             if (!string.IsNullOrEmpty(n)) s_Focused = n;
             return true;
         }
         internal static bool DoToggle(bool value, GUIContent c)
         {
-            string n = TakeName();
-            if (TakeClick(c?.Caption ?? "", n)) { value = !value; changed = true; }
-            Record("Toggle", c?.Caption ?? "", value ? "on" : "off");
+            string n = TakeName(), place = Place(c, n);
+            if (TakeClick(c?.Caption ?? "", n ?? place)) { value = !value; changed = true; }
+            Record(Kind("Toggle", place), c?.Caption ?? "", value ? "on" : "off");
             return value;
         }
         internal static string DoTextField(string text, int maxLength, string kind = "TextField")

@@ -5,7 +5,8 @@
 //                                    Time.fixedDeltaTime steps, Update, animators, LateUpdate, coroutines and
 //                                    Invoke calls, OnGUI (KeyDown events, then one Repaint pass), deferred Destroy.
 //   EngineLoop.Drawn                 what IMGUI drew in the last frame, one line per control: "Kind: caption [= value]".
-//   EngineLoop.Click(caption)        the next frame, the Button/Toggle/Toolbar/SelectionGrid entry with this caption is clicked.
+//   EngineLoop.Click(caption)        the next frame, the Button/Toggle/Toolbar/SelectionGrid entry with this caption is clicked
+//                                    (a button or toggle drawn with no caption is listed as "Toggle[#N]" and clicked as "#N").
 //   EngineLoop.Type(text)            the next frame, the focused text field (else the first one drawn) gets this text.
 //   EngineLoop.DataFolder            folder behind Application.persistentDataPath.
 //   EngineLoop.QuitRequested         set once Application.Quit was called (EngineLoop.ExitCode holds its code).

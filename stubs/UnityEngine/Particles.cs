@@ -223,6 +223,8 @@ namespace UnityEngine
             }
             Quaternion sr = Quaternion.Euler(m_ShapeRotation);
             local = sr * Vector3.Scale(local, m_ShapeScale) + m_ShapePosition;
+            // Shape scaling: the transform's scale moves where particles start (local space keeps it).
+            if (m_ScalingMode == ParticleSystemScalingMode.Shape && m_SimulationSpace != ParticleSystemSimulationSpace.World) local = Vector3.Scale(local, transform.lossyScale);
             dir = sr * dir;
             Vector3 pos = m_SimulationSpace == ParticleSystemSimulationSpace.World ? transform.TransformPoint(local) : local;
             Vector3 vel = (m_SimulationSpace == ParticleSystemSimulationSpace.World ? transform.TransformDirection(dir) : dir) * m_StartSpeed.Evaluate(0f, r01());

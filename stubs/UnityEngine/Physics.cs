@@ -459,7 +459,45 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
             if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
             if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-            Vector3 remaining = v * dt, moved = Vector3.zero;
+            if (detectCollisions) Depenetrate();
+            Sweep(v * dt, ref v, true);
+            m_Velocity = v;
+            if ((c & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation && m_AngularVelocity.sqrMagnitude > 1e-10f)
+                transform.rotation = Quaternion.AngleAxis(m_AngularVelocity.magnitude * Mathf.Rad2Deg * dt, m_AngularVelocity) * transform.rotation;
+        }
+
+        /// <summary>Another body found overlapping this one's capsule or sphere (spawned into it, grown) is pushed
+        /// out of it when lighter and dynamic; otherwise this body moves out.</summary>
+        void Depenetrate()
+        {
+            foreach (Collider mine in OwnColliders())
+            {
+                Vector3 a, b; float r;
+                if (mine is CapsuleCollider cap) cap.WorldSegment(out a, out b, out r);
+                else if (mine is SphereCollider sphere) { a = b = sphere.transform.TransformPoint(sphere.center); r = sphere.radius * sphere.MaxAbsScale(); }
+                else continue;
+                foreach (Collider c in Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore).ToList())
+                {
+                    Rigidbody other = c.attachedRigidbody;
+                    if (!other || ReferenceEquals(other, this) || Physics.GetIgnoreCollision(mine, c) || Physics.GetIgnoreLayerCollision(mine.gameObject.layer, c.gameObject.layer)) continue;
+                    Vector3 s = Collider.SegmentPoint(a, b, c.Closest(Collider.SegmentPoint(a, b, c.bounds.center)));
+                    Vector3 d = s - c.Closest(s);
+                    float dist = d.magnitude;
+                    if (dist >= r || dist < 1e-5f) continue;
+                    Vector3 push = d / dist * (r - dist), ignored = Vector3.zero;
+                    if (!other.m_IsKinematic && other.m_Mass < m_Mass) other.Sweep(-push, ref ignored, false);
+                    else Sweep(push, ref ignored, false);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Moves by <paramref name="motion"/>, stopping at and sliding along what it meets; a lighter dynamic body in
+        /// the way is pushed aside by the blocked part of the motion (as the solver shares a contact by mass).
+        /// </summary>
+        void Sweep(Vector3 motion, ref Vector3 v, bool push)
+        {
+            Vector3 remaining = motion, moved = Vector3.zero;
             var own = detectCollisions ? OwnColliders() : null;
             for (int iter = 0; iter < 4; iter++)
             {
@@ -478,16 +516,21 @@ namespace UnityEngine
                 float step = Math.Max(0f, best.distance - 0.001f);
                 transform.position += dir * step;
                 Vector3 rest = remaining - dir * step;
+                float restInto = Vector3.Dot(rest, best.normal);
+                Rigidbody other = best.collider.attachedRigidbody;
+                Physics.ReportContact(this, own, best);
+                if (push && other && !ReferenceEquals(other, this) && !other.m_IsKinematic && other.m_Mass < m_Mass && restInto < 0f)
+                {
+                    Vector3 otherV = other.m_Velocity;
+                    other.Sweep(best.normal * restInto, ref otherV, false);
+                    remaining = rest;
+                    continue;
+                }
                 float into = Vector3.Dot(v, best.normal);
                 if (into < 0f) v -= best.normal * into;
-                float restInto = Vector3.Dot(rest, best.normal);
                 remaining = restInto < 0f ? rest - best.normal * restInto : rest;
-                Physics.ReportContact(this, own, best);
             }
-            m_Velocity = v;
             transform.position += moved;
-            if ((c & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation && m_AngularVelocity.sqrMagnitude > 1e-10f)
-                transform.rotation = Quaternion.AngleAxis(m_AngularVelocity.magnitude * Mathf.Rad2Deg * dt, m_AngularVelocity) * transform.rotation;
         }
     }
 

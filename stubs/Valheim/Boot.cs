@@ -3,15 +3,15 @@
 // HOST HOOK (not game API). The host and the tests start the game through these static members:
 //   Game.Boot.Menu()                    the start menu: builds the placeholder prefabs (Prefabs.Create) and brings up
 //                                       the menu ObjectDB (its Awake runs, so ObjectDB patches see the items).
-//   Game.Boot.World(worldName, playerName)  enters a world as its server (a -world NAME game argument names a world
-//                                       that is loaded from and saved to <persistentDataPath>/worlds_local/NAME.db): the scene singletons come up as
+//   Game.Boot.World(worldName, playerName, saved)  enters a world as its server (a -world NAME game argument, or saved,
+//                                       names a world that is loaded from and saved to <persistentDataPath>/worlds_local/NAME.db): the scene singletons come up as
 //                                       MonoBehaviours (ZNet, ZoneSystem, Pathfinding, ZNetScene, ObjectDB, Game, Console, Hud, EnemyHud,
 //                                       Minimap, MessageHud, Menu, InventoryGui, TextInput, GameCamera; ZNet.Awake
 //                                       creates ZDOMan and ZRoutedRpc as in the game), a frame runs, then the local
 //                                       player spawns. Returns the local Player.
 //   Game.Boot.Frame(dt)                 runs one engine frame (EngineLoop.Step).
 //   Game.Boot.Command(line)             hands a console line to the game's console (Terminal.TryRunCommand).
-//   Game.Boot.Screen()                  the game HUD as text: hover text, mount panel, creature bars, map pins.
+//   Game.Boot.Screen()                  the game HUD as text: hover text, mount panel, creature bars, map pins, visible effects.
 //   Game.Boot.Leave()                   leaves the world (Game.Shutdown: ZNetScene.Shutdown, ZNet.Shutdown with save)
 //                                       and destroys the scene objects.
 //   Game.Boot.InWorld                   true between World() and Leave().
@@ -114,7 +114,7 @@ public class Game : MonoBehaviour
             return c;
         }
 
-        public static Player World(string worldName = "Dedicated", string playerName = "Viking")
+        public static Player World(string worldName = "Dedicated", string playerName = "Viking", bool saved = false)
         {
             if (InWorld) Leave();
             if (!s_menuRoot) Menu();
@@ -125,7 +125,7 @@ public class Game : MonoBehaviour
             string[] args = Environment.GetCommandLineArgs();
             int named = Array.IndexOf(args, "-world");
             World world = named >= 0 && named + 1 < args.Length ? new World(args[named + 1], args[named + 1]) : new World(worldName, worldName);
-            if (named >= 0 && named + 1 < args.Length) world.m_dbPath = System.IO.Path.Combine(Application.persistentDataPath, "worlds_local", world.m_name + ".db");
+            if (named >= 0 && named + 1 < args.Length || saved) world.m_dbPath = System.IO.Path.Combine(Application.persistentDataPath, "worlds_local", world.m_name + ".db");
             ZNet.SetServer(true, world);
             Bring<ZNet>("_ZNet");
             Bring<ZoneSystem>("_ZoneSystem");
@@ -164,6 +164,19 @@ public class Game : MonoBehaviour
             if (Hud.instance) sb.AppendLine(Hud.instance.DescribeState());
             if (EnemyHud.instance) { string e = EnemyHud.instance.DescribeState(); if (e.Length > 0) sb.AppendLine(e); }
             if (Minimap.instance) sb.AppendLine(Minimap.instance.DescribeState());
+            // Visible particle effects within 20 m, with the creature they stand at.
+            Player player = Player.m_localPlayer;
+            if (player)
+                foreach (ParticleSystem ps in UnityEngine.Object.FindObjectsOfType<ParticleSystem>())
+                {
+                    Vector3 at = ps.transform.position;
+                    if (ps.particleCount == 0 || Vector3.Distance(at, player.transform.position) > 20f) continue;
+                    GameObject effect = ps.transform.root.gameObject;
+                    Character near = null;
+                    foreach (Character c in Character.GetAllCharacters())
+                        if (c && c != player && Utils.DistanceXZ(c.transform.position, at) < 2f && (!near || Utils.DistanceXZ(c.transform.position, at) < Utils.DistanceXZ(near.transform.position, at))) near = c;
+                    sb.AppendLine("Effect " + Utils.GetPrefabName(effect) + (near ? " at " + near.GetHoverName() : "") + ": " + ps.particleCount + " particles, scale " + effect.transform.localScale.ToString("F2"));
+                }
             if (InventoryGui.IsVisible()) sb.AppendLine("InventoryGui: open");
             if (TextInput.IsVisible()) sb.AppendLine("TextInput: open");
             if (global::Menu.IsVisible()) sb.AppendLine("Menu: open");
@@ -174,7 +187,8 @@ public class Game : MonoBehaviour
         {
             if (!InWorld) return;
             if (Game.instance) Game.instance.Shutdown();
-            foreach (GameObject go in s_sceneRoots) if (go) UnityEngine.Object.Destroy(go);
+            // The start scene replaces the game scene before the next frame, so no frame runs with the world's singletons.
+            foreach (GameObject go in s_sceneRoots) if (go) UnityEngine.Object.DestroyImmediate(go);
             s_sceneRoots.Clear();
             InWorld = false;
             Frame(0f);

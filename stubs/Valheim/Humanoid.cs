@@ -142,6 +142,19 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_ammoItem);
 
+    /// <summary>Drops that many of the stack in front of the character (the inventory's drop).</summary>
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (amount <= 0 || item == null || !inventory.ContainsItem(item)) return false;
+        amount = Mathf.Min(amount, item.m_stack);
+        UnequipItem(item, false);
+        ItemDrop drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward + transform.up, transform.rotation);
+        if (!drop) return false;
+        if (amount == item.m_stack) inventory.RemoveItem(item); else inventory.RemoveItem(item, amount);
+        Message(MessageHud.MessageType.TopLeft, "$msg_dropped " + drop.m_itemData.m_shared.m_name, drop.m_itemData.m_stack);
+        return true;
+    }
+
     public override bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() && m_currentAttack != null || !CanMove() || IsKnockedBack() || IsStaggering()) return false;

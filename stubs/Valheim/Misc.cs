@@ -192,6 +192,9 @@ public class Localization
         if (m_instance != null) return;
         m_instance = new Localization();
         m_instance.SetupLanguage("English");
+        // The language the player chose in the game's settings, which the game keeps in its stored preferences.
+        string language = PlayerPrefs.GetString("language", "");
+        if (language != "") m_instance.SetupLanguage(language);
     }
 
     public static Action OnLanguageChange;

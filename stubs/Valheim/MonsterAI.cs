@@ -263,7 +263,7 @@ public class MonsterAI : BaseAI
             if (m_targetCreature == null && m_targetStatic == null && m_attackPlayerObjects && !character.IsTamed() && (HuntPlayer() || IsAlerted()))
                 m_targetStatic = StaticTarget.FindClosest(transform.position, m_viewRange);
         }
-        if (m_targetCreature && (m_targetCreature.IsDead() || !m_targetCreature.isActiveAndEnabled)) m_targetCreature = null;
+        if (m_targetCreature && m_targetCreature.IsDead()) m_targetCreature = null;
         if (m_targetCreature && character.IsTamed() && !BaseAI.IsEnemy(character, m_targetCreature)) m_targetCreature = null;
         canHearTarget = false;
         canSeeTarget = false;

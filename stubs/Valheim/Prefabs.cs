@@ -117,10 +117,13 @@ public static class Prefabs
             GameObject fx = New(name, "effect");
             fx.AddComponent<ZNetView>();
             fx.AddComponent<TimedDestruction>().m_timeout = 2f;
-            GameObject particles = Child(fx, "particles", Vector3.zero);
+            // The soothe effect (the taming hearts' source) emits from a sphere 1 m up, as the game's does.
+            bool soothe = name == "vfx_creature_soothed";
+            GameObject particles = Child(fx, "particles", soothe ? Vector3.up : Vector3.zero);
             ParticleSystem ps = particles.AddComponent<ParticleSystem>();
             ParticleSystem.ShapeModule shape = ps.shape;
             shape.radius = 0.3f;
+            if (soothe) shape.shapeType = ParticleSystemShapeType.Sphere;
             particles.AddComponent<ParticleSystemRenderer>();
             Network.Add(fx);
         }
@@ -638,14 +641,18 @@ public static class Prefabs
             if (t.name == "Spine2" || t.name == "Spine_02") { spine = t; break; }
         GameObject saddle = new GameObject("saddle");
         saddle.transform.SetParent(spine ? spine : creature.transform, false);
-        saddle.transform.position = creature.transform.position + Vector3.up * (spec.Height * 0.75f);
+        // The saddle sits on the back (the top of the body capsule); its box wraps the upper body and stands
+        // out of it, so the camera's ray meets the saddle before the body when the player looks at the back.
+        float back = Mathf.Max(spec.Height, spec.Radius * 2f) + 0.1f;
+        saddle.transform.position = creature.transform.position + Vector3.up * back;
         saddle.layer = creature.layer;
         GameObject model = Child(saddle, "saddletree", Vector3.zero);
         model.transform.localScale = new Vector3(spec.Radius * 1.2f, 0.2f, spec.Radius * 1.2f);
         model.AddComponent<MeshFilter>().sharedMesh = s_mesh;
         model.AddComponent<MeshRenderer>().sharedMaterial = s_material;
         BoxCollider box = saddle.AddComponent<BoxCollider>();
-        box.size = new Vector3(spec.Radius * 2.4f, 0.4f, spec.Radius * 2.4f);
+        box.size = new Vector3(spec.Radius * 2.4f, spec.Radius, spec.Radius * 2.4f);
+        box.center = new Vector3(0f, 0.2f - spec.Radius * 0.5f, 0f);
         box.isTrigger = true;
         GameObject attach = Child(saddle, "attach", new Vector3(0f, 0.3f, 0f));
         Sadle sadle = saddle.AddComponent<Sadle>();

@@ -244,6 +244,11 @@ public class Hud : MonoBehaviour
         if (m_mountPanel.activeSelf)
             sb.Append("\nHud mount: ").Append(m_mountNameText.text).Append(" health ").Append(m_mountHealthBarFast.ToString())
               .Append(" stamina ").Append(m_mountStaminaBar.ToString());
+        // Other lines shown on the mount panel (mods add their own texts there).
+        if (m_mountPanel.activeSelf)
+            foreach (TextMeshProUGUI line in m_mountPanel.GetComponentsInChildren<TextMeshProUGUI>())
+                if (line != m_mountNameText && line != m_mountHealthText && line != m_mountStaminaText && line.text.Length > 0)
+                    sb.Append(" | ").Append(line.text.Replace("\n", " | "));
         return sb.ToString();
     }
 }
@@ -365,6 +370,10 @@ public class EnemyHud : MonoBehaviour
             if (!hud.m_character) continue;
             sb.Append("EnemyHud: ").Append(hud.m_name.text.Replace("\n", " | ")).Append(" health ").Append(hud.m_healthFast.ToString());
             if (hud.m_stamina) sb.Append(" stamina ").Append(hud.m_stamina.ToString());
+            // Bars others add under the health bar: their name and how far their "Fill" reaches.
+            foreach (Transform bar in hud.m_healthRoot.transform)
+                if (bar.gameObject.activeSelf && bar.Find("Fill") is RectTransform fill)
+                    sb.Append(" | ").Append(bar.name).Append(' ').Append((fill.anchorMax.x * 100f).ToString("0")).Append('%');
             if (hud.m_gui.activeSelf == false) sb.Append(" (hidden)");
             sb.Append('\n');
         }
@@ -762,6 +771,30 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || !player) return;
+        GUILayout.Label("Inventory, weight " + player.GetInventory().GetTotalWeight().ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + (m_dragItem != null ? ": holding " + Localization.instance.Localize(m_dragItem.m_shared.m_name) + " x" + m_dragAmount : ""));
+        foreach (ItemDrop.ItemData slot in player.GetInventory().GetAllItems())
+        {
+            string amount = slot.m_shared.m_maxStackSize > 1 ? " " + slot.m_stack + "/" + slot.m_shared.m_maxStackSize : "";
+            if (GUILayout.Button(Localization.instance.Localize(slot.m_shared.m_name) + amount)) { m_playerGrid.m_onSelected(m_playerGrid, slot, slot.m_gridPos, InventoryGrid.Modifier.Select); return; }
+        }
+        // The open container's grid: one button per slot ("name x,y[: item amount]"); a click picks up or drops there.
+        Inventory held = m_currentContainer ? m_containerGrid.GetInventory() : null;
+        if (held != null)
+        {
+            string title = Localization.instance.Localize(m_currentContainer.m_name);
+            GUILayout.Label("Container: " + title + " " + held.GetWidth() + "x" + held.GetHeight() + ", weight " + held.GetTotalWeight().ToString("0.#", System.Globalization.CultureInfo.InvariantCulture));
+            for (int y = 0; y < held.GetHeight(); y++)
+                for (int x = 0; x < held.GetWidth(); x++)
+                {
+                    ItemDrop.ItemData slot = held.GetItemAt(x, y);
+                    string amount = slot != null && slot.m_shared.m_maxStackSize > 1 ? " " + slot.m_stack + "/" + slot.m_shared.m_maxStackSize : "";
+                    if (GUILayout.Button(title + " " + x + "," + y + (slot != null ? ": " + Localization.instance.Localize(slot.m_shared.m_name) + amount : "")))
+                    { m_containerGrid.m_onSelected(m_containerGrid, slot, new Vector2i(x, y), InventoryGrid.Modifier.Select); return; }
+                }
+            if (GUILayout.Button("Take all")) { OnTakeAll(); return; }
+        }
+        // The area around the panel: clicking there with an item held drops it.
+        if (m_dragItem != null && GUILayout.Button("Outside")) OnDropOutside();
         CraftingStation station = player.GetCurrentCraftingStation();
         GUILayout.Label("Crafting: " + (station ? Localization.instance.Localize(station.m_name) + " level " + station.GetLevel() : "inventory"));
         foreach (Recipe r in AvailableRecipes(player))
@@ -781,6 +814,14 @@ public class InventoryGui : MonoBehaviour
     }
 
     private void OnVariantSelected(int index) => m_craftVariant = index;
+
+    public void OnDropOutside()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_dragItem == null || !player) return;
+        if (m_dragInventory.ContainsItem(m_dragItem)) player.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
+        m_dragItem = null;
+    }
 
     private void DoCrafting(Player player)
     {
@@ -1025,6 +1066,19 @@ public class Terminal : MonoBehaviour
             Player player = Player.m_localPlayer;
             if (!player) return;
             Tameable.TameAllInArea(player.transform.position, 20f);
+        }, isCheat: true);
+        new ConsoleCommand("killall", "kill nearby creatures", args =>
+        {
+            int killed = 0;
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+            {
+                if (!c || c.IsPlayer()) continue;
+                HitData hit = new HitData();
+                hit.m_damage.m_damage = 1E+10f;
+                c.Damage(hit);
+                killed++;
+            }
+            args.Context.AddString("Killed " + killed + " monsters.");
         }, isCheat: true);
         new ConsoleCommand("save", "force saving of world", args =>
         {

@@ -168,6 +168,27 @@ public class BreedingTests
         finally { Plugin.BearPregnancy.Value = pregnancy; Plugin.BearGrowth.Value = growth; }
     }
 
+    [Fact]
+    public void APregnantFemaleMountShowsItsPregnancyAndItsExtraStaminaOnTheMountHud()
+    {
+        world.Clear();
+        var (_, female) = PregnantPair();
+        Player player = world.Player;
+        Tameable tame = female.GetComponent<Tameable>();
+        tame.UseItem(player, player.GetInventory().AddItem("Ellavex_BjornSaddle", 1, 1, 0, player.GetPlayerID(), player.GetPlayerName()));
+        for (int i = 0; i < 100 && !(tame.m_saddle && tame.m_saddle.isActiveAndEnabled); i++) world.Run(0.02);
+        try
+        {
+            tame.m_saddle.Interact(player, false, false);
+            world.Run(0.2);
+            string hud = Game.Boot.Screen().Split('\n').Single(l => l.StartsWith("Hud mount: "));
+            float stamina = tame.m_saddle.m_maxStamina * 1.1f;
+            Assert.Contains(" stamina " + stamina.ToString("0.#") + "/" + stamina.ToString("0.#"), hud);
+            Assert.Contains("Pregnancy: ", hud);
+        }
+        finally { if (player.GetDoodadController() != null) player.StopDoodadControl(); }
+    }
+
     // ------------------------------------------------------------------ job 12
 
     [Fact]
@@ -336,14 +357,15 @@ public class BreedingTests
         world.Clear();
         try
         {
-            SpeciesActivitySettings.Activate("{\"Bjorn\":{\"breeding\":false},\"Lox\":{\"riding\":false}}");
+            // As the Shift+F9 species editor saves it: written to the config and applied at once.
+            MountAdministration.SaveServerSetting(SpeciesActivitySettings.Saved, "{\"Bjorn\":{\"breeding\":false},\"Lox\":{\"riding\":false}}");
             Character male = Tamed("Bjorn", Near(2, 2), 1), female = Tamed("Bjorn", Near(3, 2), 2);
             Settle();
             Assert.False(Breed(female.GetComponent<Procreation>(), 30));
             Assert.Equal(0, Zdo(female).GetInt(ZDOVars.s_lovePoints));
             Assert.False(MountRegistry.RidingPermitted("Lox"));
         }
-        finally { SpeciesActivitySettings.Activate("{}"); }
+        finally { MountAdministration.SaveServerSetting(SpeciesActivitySettings.Saved, "{}"); }
         Assert.True(MountRegistry.RidingPermitted("Lox"));
         Assert.Throws<ArgumentException>(() => SpeciesActivityRules.Parse("{\"Player\":{\"breeding\":true}}"));
         Assert.Throws<ArgumentException>(() => SpeciesActivityRules.Parse("{\"Bjorn\":{\"spawnPairs\":3}}"));

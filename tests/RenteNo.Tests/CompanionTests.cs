@@ -111,16 +111,26 @@ public class CompanionTests
     }
 
     [Fact]
-    public void Job36_AHareThatIsNoHumanoidEatsAndChoosesNoAttackWithMonsterAI()
+    public void Job36_AHareAndADeerThatAreNoHumanoidsEatAndChooseNoAttackWithMonsterAI()
     {
         world.Clear();
-        Character hare = world.Spawn("Hare", world.Player.transform.position + new Vector3(0, 0, 8)).GetComponent<Character>();
-        Assert.False(hare is Humanoid);
-        Assert.True(hare.GetComponent<Tameable>().IsHungry());
-        ItemDrop carrot = world.Spawn("Carrot", hare.transform.position + new Vector3(1, 0, 0)).GetComponent<ItemDrop>();
-        world.Run(14);
-        Assert.False(carrot, "the hare ate the carrot");
-        Assert.Null(hare.GetComponent<MonsterAI>().SelectBestAttack(null, 1f));
+        try
+        {
+            // A Deer has an AnimalAI, as in the game; a taming rule for it gives it a MonsterAI.
+            MountAdministration.SaveServerSetting(NaturalFoodSettings.Saved, "{\"Deer\":{\"foods\":\"Carrot\",\"seconds\":5}}");
+            Character hare = world.Spawn("Hare", world.Player.transform.position + new Vector3(0, 0, 8)).GetComponent<Character>();
+            Character deer = world.Spawn("Deer", world.Player.transform.position + new Vector3(0, 0, -8)).GetComponent<Character>();
+            Assert.False(hare is Humanoid || deer is Humanoid);
+            Assert.True(deer.GetComponent<MonsterAI>());
+            Assert.True(hare.GetComponent<Tameable>().IsHungry());
+            ItemDrop carrot = world.Spawn("Carrot", hare.transform.position + new Vector3(1, 0, 0)).GetComponent<ItemDrop>();
+            ItemDrop other = world.Spawn("Carrot", deer.transform.position + new Vector3(1, 0, 0)).GetComponent<ItemDrop>();
+            world.Run(14);
+            Assert.False(carrot, "the hare ate the carrot");
+            Assert.False(other, "the deer ate the carrot");
+            Assert.Null(hare.GetComponent<MonsterAI>().SelectBestAttack(null, 1f));
+        }
+        finally { MountAdministration.SaveServerSetting(NaturalFoodSettings.Saved, "{}"); }
     }
 
     [Fact]

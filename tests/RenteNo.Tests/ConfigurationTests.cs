@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RenteNo.Tests;
 
-/// <summary>Jobs 46, 49 and 50: settings, console diagnostics and start-up lines in the shared world.</summary>
+/// <summary>Jobs 46, 48, 49 and 50: settings, the local rules after a world, console diagnostics and start-up lines in the shared world.</summary>
 [Collection("World")]
 public class ConfigurationTests
 {
@@ -102,6 +102,36 @@ public class ConfigurationTests
         }
         finally { Plugin.Meats.Value = meats; }
         Assert.Equal(5f, Plugin.ValidMeats["SerpentMeat"]);
+    }
+
+    [Fact]
+    public void Job48_TheLocalRulesComeBackWhenTheWorldIsLeft()
+    {
+        world.Clear();
+        GameObject bjorn = ZNetScene.instance.GetPrefab("Bjorn");
+        var tames = LetMeTameYou.LetMeTameYou.customTamesList;
+        var local = new LetMeTameYou.LetMeTameYou.TameConfig { PrefabName = "Hare" };
+        tames["Hare"] = local;
+        try
+        {
+            // A server's registry replaces the player's own Hare rule while the player plays there.
+            DependencyRegistrySession.Before();
+            tames["Hare"] = new LetMeTameYou.LetMeTameYou.TameConfig { PrefabName = "Hare", tamingTime = 60f };
+            DependencyRegistrySession.After();
+            Assert.True(bjorn.GetComponent<Tameable>());
+            Game.Boot.Leave();
+            Assert.Same(local, tames["Hare"]);
+            Assert.False(bjorn.GetComponent<Tameable>());
+            // The next world applies the rules again.
+            Game.Boot.World();
+            world.Run(0.5);
+            Assert.True(bjorn.GetComponent<Tameable>());
+        }
+        finally
+        {
+            tames.Remove("Hare");
+            if (!Game.Boot.InWorld) { Game.Boot.World(); world.Run(0.5); }
+        }
     }
 
     [Fact]

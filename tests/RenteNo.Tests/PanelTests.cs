@@ -27,6 +27,13 @@ public class PanelTests
     }
 
     private void Click(string caption) { EngineLoop.Click(caption); world.Run(0.1); }
+
+    /// <summary>The place ("#N") of the captionless checkbox drawn just before the line holding the text.</summary>
+    private string CheckboxBefore(string text)
+    {
+        List<string> lines = Drawn.ToList();
+        return System.Text.RegularExpressions.Regex.Match(lines[lines.FindIndex(line => line.Contains(text)) - 1], @"Toggle\[(#\d+)\]").Groups[1].Value;
+    }
     private void Type(string text) { EngineLoop.Type(text); world.Run(0.1); }
 
     /// <summary>Starts alone, with the game's inventory and menu closed, no text field focused, once the last panel has handed input back.</summary>
@@ -112,6 +119,8 @@ public class PanelTests
         ZNetView view = bjorn.GetComponent<ZNetView>();
         view.InvokeRPC("AddSaddle");
         world.Run(0.2);
+        Transform model = bjorn.GetComponent<MountPlacement>().Model;
+        float before = model.localPosition.x;
         Press(KeyCode.F9);
         Click("$enemy_bjorn · 0 ★");
         Click("model.pos.x");
@@ -122,6 +131,7 @@ public class PanelTests
         ActivePlacementRecord active = PlacementAuthority.Read(view.GetZDO());
         Assert.Equal(0.25f, active.placement.position[0]);
         Assert.Equal("classic", active.style);
+        Assert.NotEqual(before, model.localPosition.x);
         Close();
     }
 
@@ -245,6 +255,14 @@ public class PanelTests
             Click("☆");
             Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "★ Bear");
             Click("Show only my favorites on the map");
+            // The species and the animal are hidden by the bare checkboxes drawn before their names.
+            foreach (string name in new[] { "Button: Bear (1)", "Label: Bear · 0 ★" })
+            {
+                Click(CheckboxBefore(name));
+                Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_type == Minimap.PinType.Icon3);
+                Click(CheckboxBefore(name));
+                Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "★ Bear");
+            }
             Click("Show my creature markers");
             Assert.False(PresetLibrary.Personal.animalMap.enabled);
             Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_type == Minimap.PinType.Icon3);

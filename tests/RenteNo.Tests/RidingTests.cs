@@ -20,7 +20,8 @@ public class RidingTests : System.IDisposable
 
     /// <summary>
     /// Spawns the creature in front of the player, tames it, puts on its saddle with the item the
-    /// player carries (Tameable.UseItem, as the hotbar does) and mounts it with Sadle.Interact.
+    /// player carries (Tameable.UseItem, as the hotbar does) and mounts it with Sadle.Interact
+    /// (MountingIsUseOnTheSaddleTheViewPointsAt takes the player's own way: look up, press E).
     /// </summary>
     private Sadle Mount(string prefab, string saddleItem)
     {
@@ -118,10 +119,15 @@ public class RidingTests : System.IDisposable
     }
 
     [Fact]
-    public void Job29_DismountingLeavesNoFallDamage()
+    public void Job29_RiderAndMountDoNotCollideTheCameraStaysUprightAndDismountingLeavesNoFallDamage()
     {
         Sadle saddle = Mount("Lox", "SaddleLox");
         Player player = world.Player;
+        Assert.True(Physics.GetIgnoreCollision(player.GetCollider(), saddle.GetCharacter().GetCollider()));
+        Hold(0.5, KeyCode.W);
+        Transform camera = GameCamera.instance.transform;
+        Assert.InRange(Vector3.Dot(camera.right, Vector3.up), -0.01f, 0.01f);
+        Assert.InRange(Vector3.Distance(camera.position, player.transform.position), 0.5f, GameCamera.instance.m_maxDistance + 2f);
         float health = player.GetHealth();
         Tap(KeyCode.E);
         Assert.Null(player.GetDoodadController());
@@ -168,6 +174,36 @@ public class RidingTests : System.IDisposable
         Hold(1.5, KeyCode.W, KeyCode.LeftShift);
         Assert.NotNull(bjorn.transform.Find("Ellavex bear running damage/Ellavex_BearRunDamage"));
         Assert.True(!log || zdo.GetFloat(ZDOVars.s_health, 60f) < 60f, $"bjorn={bjorn.transform.position} log={log.transform.position} running={bjorn.IsRunning()} vel={bjorn.GetVelocity()} area={bjorn.transform.Find("Ellavex bear running damage/Ellavex_BearRunDamage")?.gameObject.activeSelf} state={bjorn.GetComponent<MountRiding>()?.LastState}");
+    }
+
+    [Fact]
+    public void MountingIsUseOnTheSaddleTheViewPointsAt()
+    {
+        world.Clear();
+        Player player = world.Player;
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        world.Console("devcommands");
+        try
+        {
+            world.Console("spawn Lox");
+            world.Console("tame");
+        }
+        finally { world.Console("devcommands"); }
+        Tap(KeyCode.E);
+        Tameable tame = Object.FindObjectsByType<Tameable>(FindObjectsSortMode.None).Single();
+        Assert.Equal(player.gameObject, tame.GetComponent<MonsterAI>().GetFollowTarget());
+        world.Run(1);
+        tame.UseItem(player, player.GetInventory().AddItem("SaddleLox", 1, 1, 0, player.GetPlayerID(), player.GetPlayerName()));
+        world.Run(0.5);
+        // A saddled mount's health bar carries the stamina meter (job 27).
+        Assert.Contains("| Ellavex_MountStamina 100%", Game.Boot.Screen());
+        Input.SetMouseMotion(new Vector2(0f, 40f));
+        world.Run(0.04);
+        Tap(KeyCode.E);
+        Input.SetMouseMotion(new Vector2(0f, -40f));
+        world.Run(0.1);
+        Assert.Same(tame.m_saddle, player.GetDoodadController());
+        Assert.True(player.IsAttached());
     }
 
     // ---------------------------------------------------------------- rules and error paths

@@ -20,6 +20,9 @@ public class SelfTestTests
         Assert.DoesNotContain("EDITOR052", log);
         Assert.Matches(@"ISOLATED 030 \d+ native clock checks passed", log);
         Assert.Matches(@"ISOLATED 049 \d+ mounted-control checks passed", log);
+        Assert.Matches(@"ISOLATED 041 \d+ native companion-defense checks passed", log);
+        // LetMeTameYou's AddTame makes a creature without a Tameable tameable (037 spawns such a Bjorn).
+        Assert.DoesNotContain("at RenteNo.LetMeTameYouConfigPatch.Prefix", log);
         Assert.Matches(@"ISOLATED FOOD \d+ actual prefab/quality cases", log);
         // Every numbered check of the Release018-050 chain ends in its summary line.
         foreach (string n in new[] { "018", "019", "020", "021", "022", "023", "029", "031", "032", "034", "035", "036", "037", "038", "040", "041", "042", "043", "044", "045", "046", "048", "050" })

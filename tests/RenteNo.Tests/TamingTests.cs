@@ -190,6 +190,29 @@ public class TamingTests
     }
 
     [Fact]
+    public void WithLetMeTameYouTheOwnedRulesGoToItsListAsThePrioritySays()
+    {
+        var table = new RuleTable<TameRule>();
+        table.Connect(typeof(LetMeTameYou.LetMeTameYou), "customTamesList");
+        var list = LetMeTameYou.LetMeTameYou.customTamesList;
+        string priority = MountRegistry.TamePriority.Value;
+        try
+        {
+            LetMeTameYou.LetMeTameYou.LoadDefaults();
+            MountRegistry.TamePriority.Value = "Dependencies";
+            Policy.LimitList(table);
+            Assert.Equal("Resin,Dandelion", list["Greyling"].consumeItems);
+            Assert.Equal(Plugin.BearTime.Value, list["Bjorn"].tamingTime);
+            MountRegistry.TamePriority.Value = "Taming";
+            Policy.LimitList(table);
+            Assert.Equal("Dandelion,AncientSeed", list["Greyling"].consumeItems);
+            Assert.Equal("Carrot,Turnip,Cloudberry", list["Hare"].consumeItems);
+            Assert.Equal("Raspberry,Blueberries", list["Deer"].consumeItems);
+        }
+        finally { MountRegistry.TamePriority.Value = priority; list.Clear(); }
+    }
+
+    [Fact]
     public void Job6_TheTameCommandTamesThroughTheServerCheckedFlow()
     {
         world.Clear();
@@ -229,21 +252,30 @@ public class TamingTests
     }
 
     [Fact]
-    public void ABjornEatsAWholeFishOnlyOnceItWasPickedUpAndCountsItsCoefficient()
+    public void ABjornEatsAWholeFishOnlyOnceItWasPickedUpAndDroppedFromTheInventory()
     {
         world.Clear();
         Hidden(Plugin.BearTime, 10800f, () =>
         {
-            GameObject bear = world.Spawn("Bjorn", Near(0f, 4f));
-            ItemDrop live = world.Spawn("Fish1", Near(1f, 4f)).GetComponent<ItemDrop>();
+            GameObject bear = world.Spawn("Bjorn", world.Player.transform.position + world.Player.transform.forward * 3f);
+            ItemDrop live = world.Spawn("Fish1", bear.transform.position + Vector3.right).GetComponent<ItemDrop>();
             world.Run(12);
             Assert.True(live);
             Assert.DoesNotContain(world.Log, line => line.Contains("Bjorn ate Fish1"));
-            ItemDrop.ItemData caught = live.m_itemData.Clone();
-            caught.m_pickedUp = true;
-            ZNetScene.instance.Destroy(live.gameObject);
-            ItemDrop.DropItem(caught, 1, Near(1f, 4f), Quaternion.identity);
+            live.Pickup(world.Player);
+            InventoryGui.instance.Show(null);
+            try
+            {
+                EngineLoop.Click("$animal_fish1");
+                world.Run(0.04);
+                EngineLoop.Click("Outside");
+                world.Run(0.04);
+            }
+            finally { InventoryGui.instance.Hide(); }
+            Assert.Equal(0, world.Player.GetInventory().CountItems("$animal_fish1"));
+            ItemDrop dropped = ItemDrop.GetInstances().Single(i => i);
             world.Run(12);
+            Assert.False(dropped);
             Assert.Contains(world.Log, line => line.Contains("Bjorn ate Fish1; coefficient 4,"));
             Assert.Equal(4f, Zdo(bear).GetFloat(CreatureState.MealFactor, 0f));
         });
