@@ -105,7 +105,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = AppContext.BaseDirectory;
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Host hook: the game folder under which BepInEx/config, BepInEx/plugins and the log live.</summary>
         public static void SetRoot(string gameRootFolder) => GameRootPath = Path.GetFullPath(gameRootFolder);

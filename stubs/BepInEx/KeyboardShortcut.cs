@@ -54,9 +54,6 @@ namespace BepInEx.Configuration
         /// <summary>True while the main key and exactly the modifiers are held.</summary>
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
 
-        /// <summary>True on the frame the main key goes up while exactly the modifiers are held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         private bool ModifiersHeld()
         {
             var keys = allKeys;

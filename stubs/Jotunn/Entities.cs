@@ -63,8 +63,6 @@ namespace Jotunn.Entities
             LocalizationManager.Instance.ApplyTo(Localization.instance);
         }
 
-        internal IEnumerable<string> GetLanguages() => languages.Keys;
-
         internal IReadOnlyDictionary<string, string> GetTranslations(string language) =>
             languages.TryGetValue(language, out var table) ? table : new Dictionary<string, string>();
     }

@@ -60,8 +60,6 @@ namespace LetMeTameYou
         public string controlMethod = "";
         public bool campfireVariant;
 
-        public Type ControlType => string.IsNullOrEmpty(controlMethod) ? null : Type.GetType(controlMethod, false);
-
         public static void SetControlMethod(GameObject go, string method, bool campfire)
         {
             CompanionAI companion = go.GetComponent<CompanionAI>();

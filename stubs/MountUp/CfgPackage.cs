@@ -12,16 +12,6 @@ public static class CfgPackage
     static readonly PropertyInfo[] Fields = typeof(Mount).GetProperties()
         .Where(p => p.CanRead && p.CanWrite).OrderBy(p => p.Name, StringComparer.Ordinal).ToArray();
 
-    public static ZPackage PackMounts()
-    {
-        var pkg = new ZPackage();
-        WriteTable(pkg, Setup.customMounts);
-        WriteTable(pkg, Setup.removeMounts);
-        pkg.Write(Setup.LateLoadMounts.Count);
-        foreach (string name in Setup.LateLoadMounts) pkg.Write(name);
-        return pkg;
-    }
-
     /// <summary>Replaces the tables with the received ones (in place) and applies them again.</summary>
     public static void UnpackMounts(ZPackage pkg)
     {
@@ -33,23 +23,6 @@ public static class CfgPackage
         for (int i = 0; i < late; i++) Setup.LateLoadMounts.Add(pkg.ReadString());
         Setup.SetupMountable(false);
         Setup.SetupMountable(true);
-    }
-
-    static void WriteTable(ZPackage pkg, Dictionary<string, Mount> table)
-    {
-        pkg.Write(table.Count);
-        foreach (var pair in table)
-        {
-            pkg.Write(pair.Key);
-            foreach (PropertyInfo p in Fields)
-            {
-                object value = p.GetValue(pair.Value);
-                if (p.PropertyType == typeof(string)) pkg.Write((string)value ?? "");
-                else if (p.PropertyType == typeof(int)) pkg.Write((int)value);
-                else if (p.PropertyType == typeof(float)) pkg.Write((float)value);
-                else if (p.PropertyType == typeof(Vector3)) pkg.Write((Vector3)value);
-            }
-        }
     }
 
     static void ReadTable(ZPackage pkg, Dictionary<string, Mount> table)

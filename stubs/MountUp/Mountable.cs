@@ -25,8 +25,6 @@ namespace MountUp
             if (built && view && view.IsValid()) BindSaddle(view);
         }
 
-        public GameObject getSaddle() => saddle;
-
         public float getFlyStaminaDrain()
         {
             Mount mount = Declaration();

@@ -1,7 +1,7 @@
 // Stand-in of the Unity engine (UnityEngine, Animation module): AnimationClip with transform curves
 // (SampleAnimation poses the bones named by the curve paths), AnimationCurve, AnimationEvent, Animator (declared
 // parameters, one playing state per layer advanced each frame between Update and LateUpdate, clip events
-// sent to the object), Avatar/AvatarBuilder (human bone map for GetBoneTransform), RuntimeAnimatorController.
+// sent to the object), Avatar (human bone map for GetBoneTransform), RuntimeAnimatorController.
 // Stand-in extension: RuntimeAnimatorController has a public constructor and settable animationClips/parameters,
 // because there is no asset pipeline to author controllers.
 using System;
@@ -27,16 +27,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => m_Keys.ToArray(); set => m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); }
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            m_Keys.RemoveAll(k => k.time == key.time);
-            m_Keys.Add(key);
-            m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
-            return m_Keys.IndexOf(key);
-        }
         public void RemoveKey(int index) => m_Keys.RemoveAt(index);
         public float Evaluate(float time)
         {
@@ -62,8 +52,6 @@ namespace UnityEngine
         }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
 
     public sealed class AnimationEvent
@@ -74,10 +62,6 @@ namespace UnityEngine
         public float floatParameter { get; set; }
         public int intParameter { get; set; }
         public Object objectReferenceParameter { get; set; }
-        public SendMessageOptions messageOptions { get; set; } = SendMessageOptions.RequireReceiver;
-        public AnimatorStateInfo animatorStateInfo { get; internal set; }
-        public AnimatorClipInfo animatorClipInfo { get; internal set; }
-        public bool isFiredByAnimator { get; internal set; }
     }
 
     public sealed class AnimationClip : Motion
@@ -85,24 +69,14 @@ namespace UnityEngine
         internal readonly List<(string path, Type type, string property, AnimationCurve curve)> m_Curves = new();
         AnimationEvent[] m_Events = Array.Empty<AnimationEvent>();
         public AnimationClip() { }
-        public float frameRate { get; set; } = 60f;
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop || m_Loop;
         internal bool m_Loop = true;
-        public bool humanMotion { get; set; }
         public bool empty => m_Curves.Count == 0;
         public Bounds localBounds { get; set; }
         public float length => m_Curves.Count == 0 ? 0f : m_Curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0f);
         public AnimationEvent[] events { get => (AnimationEvent[])m_Events.Clone(); set => m_Events = (value ?? Array.Empty<AnimationEvent>()).OrderBy(e => e.time).ToArray(); }
-        public void AddEvent(AnimationEvent evt) { var l = m_Events.ToList(); l.Add(evt); events = l.ToArray(); }
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
-        {
-            m_Curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
-            if (curve != null) m_Curves.Add((relativePath, type, propertyName, curve));
-        }
-        public void ClearCurves() => m_Curves.Clear();
-        public void EnsureQuaternionContinuity() { }
 
         public void SampleAnimation(GameObject go, float time)
         {
@@ -174,16 +148,12 @@ namespace UnityEngine
         internal int m_Name, m_Path, m_Tag;
         internal float m_Normalized, m_Length, m_Speed;
         internal bool m_Loop;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_Name || Animator.StringToHash(name) == m_Path;
         public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-        public int fullPathHash => m_Path;
-        public int shortNameHash => m_Name;
         public int nameHash => m_Path;
         public int tagHash => m_Tag;
         public float normalizedTime => m_Normalized;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => 1f;
         public bool loop => m_Loop;
     }
 
@@ -195,9 +165,6 @@ namespace UnityEngine
         public float weight => m_Weight;
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-
     public enum HumanBodyBones
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
@@ -205,28 +172,10 @@ namespace UnityEngine
         LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
     }
 
-    public struct HumanBone { public string boneName, humanName; }
-    public struct HumanDescription { public HumanBone[] human; }
-
     public class Avatar : Object
     {
         internal readonly Dictionary<HumanBodyBones, string> m_Human = new();
         internal Avatar() { }
-        public bool isHuman => m_Human.Count > 0;
-        public bool isValid => true;
-        public HumanDescription humanDescription => new HumanDescription { human = m_Human.Select(p => new HumanBone { humanName = p.Key.ToString(), boneName = p.Value }).ToArray() };
-    }
-
-    public static class AvatarBuilder
-    {
-        public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName) => new Avatar { name = go != null ? go.name : "" };
-        public static Avatar BuildHumanAvatar(GameObject go, HumanDescription humanDescription)
-        {
-            var a = new Avatar { name = go != null ? go.name : "" };
-            foreach (HumanBone b in humanDescription.human ?? Array.Empty<HumanBone>())
-                if (Enum.TryParse(b.humanName?.Replace(" ", ""), out HumanBodyBones hb)) a.m_Human[hb] = b.boneName;
-            return a;
-        }
     }
 
     public class Animator : Behaviour
@@ -236,7 +185,6 @@ namespace UnityEngine
         AnimatorControllerParameter[] m_Params = Array.Empty<AnimatorControllerParameter>();
         AnimationClip m_State;
         float m_StateTime;
-        readonly Dictionary<int, float> m_LayerWeights = new();
 
         public static int StringToHash(string name)
         {
@@ -256,29 +204,11 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
         public bool fireEvents { get; set; } = true;
-        public bool applyRootMotion { get; set; }
         public bool logWarnings { get; set; } = true;
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool isHuman => avatar != null && avatar.isHuman;
-        public bool isInitialized => m_Controller != null;
-        public bool hasBoundPlayables => m_Controller != null;
-        public bool isOptimizable => false;
         public int layerCount => m_Controller != null ? 1 : 0;
-        public int parameterCount => m_Params.Length;
         public AnimatorControllerParameter[] parameters => m_Params.Select(p => p.Copy()).ToArray();
-        public AnimatorControllerParameter GetParameter(int index) => m_Params[index].Copy();
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
         public Vector3 angularVelocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 bodyPosition { get => transform.position; set { } }
-        public Quaternion bodyRotation { get => transform.rotation; set { } }
-        public float humanScale => 1f;
 
         public void Rebind()
         {
@@ -323,14 +253,6 @@ namespace UnityEngine
         public void SetInteger(int id, int value) => SetInteger(Name(id), value);
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
         public void SetTrigger(int id) => SetTrigger(Name(id));
-        public void ResetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, false);
-        public void ResetTrigger(int id) => ResetTrigger(Name(id));
-        public bool IsParameterControlledByCurve(string name) => false;
-
-        public float GetLayerWeight(int layerIndex) => m_LayerWeights.TryGetValue(layerIndex, out float w) ? w : (layerIndex == 0 ? 1f : 0f);
-        public void SetLayerWeight(int layerIndex, float weight) => m_LayerWeights[layerIndex] = weight;
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
 
         AnimatorStateInfo StateInfo()
         {
@@ -344,15 +266,10 @@ namespace UnityEngine
             };
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex == 0 ? StateInfo() : default;
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
             layerIndex == 0 && m_State != null ? new[] { new AnimatorClipInfo { m_Clip = m_State, m_Weight = 1f } } : Array.Empty<AnimatorClipInfo>();
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) { clips.Clear(); clips.AddRange(GetCurrentAnimatorClipInfo(layerIndex)); }
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => GetCurrentAnimatorClipInfo(layerIndex).Length;
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
 
-        public bool HasState(int layerIndex, int stateID) => m_Controller != null && m_Controller.animationClips.Any(c => StringToHash(c.name) == stateID || StringToHash("Base Layer." + c.name) == stateID);
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
         public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
         public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
@@ -364,24 +281,12 @@ namespace UnityEngine
             m_State = c;
             if (!float.IsNegativeInfinity(normalizedTime)) m_StateTime = normalizedTime * c.length;
         }
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) { Play(stateName, layer); if (!float.IsNegativeInfinity(fixedTime)) m_StateTime = fixedTime; }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) => Play(stateHashName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             if (avatar == null || !avatar.m_Human.TryGetValue(humanBoneId, out string bone)) return null;
             return gameObject.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == bone);
         }
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { }
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { }
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { }
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { }
-        public void SetLookAtPosition(Vector3 lookAtPosition) { }
-        public void SetLookAtWeight(float weight) { }
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
 
         /// <summary>Advances the playing state by deltaTime, poses the skeleton and fires crossed clip events.</summary>
         public void Update(float deltaTime)
@@ -420,15 +325,12 @@ namespace UnityEngine
             }
         }
     }
-    public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
 
     public sealed class Animation : Behaviour
     {
         readonly List<AnimationClip> m_Clips = new();
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public bool isPlaying => false;
-        public void AddClip(AnimationClip c, string newName) { c.name = newName; m_Clips.Add(c); }
         public bool Play() => clip != null;
         public bool Play(string animation) => m_Clips.Any(c => c.name == animation);
         public void Stop() { }

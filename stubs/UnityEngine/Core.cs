@@ -29,18 +29,12 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static float smoothDeltaTime { get; private set; }
-        public static float timeSinceLevelLoad => (float)s_Time;
         public static int frameCount => s_Frame;
-        public static bool inFixedTimeStep => s_InFixed;
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
     }
@@ -49,8 +43,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
-        public static ILogger unityLogger { get; } = new Logger();
 
         static void Write(LogType type, string message)
         {
@@ -63,21 +55,14 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, Str(message));
         public static void Log(object message, Object context) => Write(LogType.Log, Str(message));
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, Str(message));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, Str(message));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, Str(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, Str(message));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Str(message)); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
         public static void Break() { }
     }
 
@@ -126,21 +111,11 @@ namespace UnityEngine
 
         public static bool isBatchMode => Environment.GetCommandLineArgs().Any(a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string productName => "Valheim";
         public static string companyName => "IronGate";
         public static string identifier => "com.IronGate.Valheim";
         public static string version => "0.221.4";
-        public static string unityVersion => "2022.3.62f1";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "valheim_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), companyName, productName);
         public static string persistentDataPath
         {
             get
@@ -165,25 +140,12 @@ namespace UnityEngine
             EngineLoop.RunMessage("OnApplicationQuit");
             quitting?.Invoke();
         }
-        public static void OpenURL(string url) { }
     }
-
-    public enum SystemLanguage { English = 10, German = 15, French = 14, Spanish = 34, Russian = 30, Unknown = 43 }
-
-    public struct Resolution { public int width, height; public int refreshRate; public override string ToString() => $"{width} x {height} @ {refreshRate}Hz"; }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     public static class Screen
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
     /// <summary>The player's stored preferences, kept as Unity keeps them on Linux: the file "prefs" in the
@@ -202,17 +164,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
-        public static int graphicsMemorySize => 0;
-        public static int maxTextureSize => 16384;
-        public static bool supportsComputeShaders => false;
-        public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => Environment.MachineName.GetHashCode().ToString("x8");
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static string processorType => System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString();
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
     }
 
     public struct LayerMask
@@ -253,18 +204,11 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "main";
-        public bool isLoaded => true;
-        public int buildIndex => 0;
         public bool IsValid() => true;
-        public GameObject[] GetRootGameObjects() =>
-            Object.LiveObjects().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray();
     }
-    public enum LoadSceneMode { Single, Additive }
     public static class SceneManager
     {
         public static Scene GetActiveScene() => default;
-        public static int sceneCount => 1;
-        public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
     }
 }
 
@@ -278,17 +222,11 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         System.Collections.Generic.List<UnityAction> m_Calls = new();
-        public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
     }
     public class UnityEvent<T0> : UnityEventBase
     {
         System.Collections.Generic.List<UnityAction<T0>> m_Calls = new();
-        public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
-        public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke(T0 a) { foreach (var c in m_Calls.ToArray()) c(a); }
     }
 }

@@ -48,9 +48,6 @@ namespace UnityEngine
             return png.ToArray();
         }
 
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToPNG(tex);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => EncodeToPNG(tex);
-
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {

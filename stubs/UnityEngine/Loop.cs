@@ -238,20 +238,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine co, IEnumerator routine, string method)
-        {
-            foreach (Coroutine c in s_Coroutines.ToArray())
-            {
-                if (!ReferenceEquals(c.m_Owner, owner)) continue;
-                if (co != null && !ReferenceEquals(c, co)) continue;
-                if (routine != null && !ReferenceEquals(c.m_Routine, routine)) continue;
-                if (method != null && c.m_MethodName != method) continue;
-                if (co == null && routine == null && method == null) continue;
-                c.m_Done = true;
-                s_Coroutines.Remove(c);
-            }
-        }
-
         internal static void StopAll(MonoBehaviour owner, bool invokesToo = true)
         {
             foreach (Coroutine c in s_Coroutines.ToArray())
@@ -259,7 +245,7 @@ namespace UnityEngine
             if (invokesToo) s_Invokes.RemoveAll(i => ReferenceEquals(i.owner, owner));
         }
 
-        // ---- Invoke / InvokeRepeating ----
+        // ---- Invoke ----
         sealed class PendingInvoke { public MonoBehaviour owner; public string name; public double next; public float repeat; }
         static readonly List<PendingInvoke> s_Invokes = new();
 
@@ -269,8 +255,6 @@ namespace UnityEngine
         }
         internal static void CancelInvoke(MonoBehaviour owner, string name) =>
             s_Invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (name == null || i.name == name));
-        internal static bool IsInvoking(MonoBehaviour owner, string name) =>
-            s_Invokes.Any(i => ReferenceEquals(i.owner, owner) && (name == null || i.name == name));
 
         static void RunInvokes()
         {

@@ -59,13 +59,6 @@ namespace UnityEngine
             }
             finally { h.Free(); }
         }
-        public void SetData(Array data)
-        {
-            int elem = Marshal.SizeOf(data.GetType().GetElementType());
-            var h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try { Marshal.Copy(h.AddrOfPinnedObject(), m_Data, 0, Math.Min(m_Data.Length, data.Length * elem)); }
-            finally { h.Free(); }
-        }
         public bool IsValid() => m_Data != null;
         public void Release() => m_Data = null;
         public void Dispose() => Release();
@@ -92,11 +85,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public int vertexCount => m_Vertices.Length;
         public int blendShapeCount => m_BlendShapes.Count;
-        public string GetBlendShapeName(int index) => m_BlendShapes[index];
-        public int GetBlendShapeIndex(string name) => m_BlendShapes.IndexOf(name);
-        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
-        public int vertexBufferCount => 2;
-        public int vertexAttributeCount => Layout().Count;
 
         T[] Read<T>(T[] data, string what)
         {
@@ -122,9 +110,6 @@ namespace UnityEngine
         public Color[] colors { get => Read(m_Colors, "colors"); set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public Color32[] colors32 { get => Read(m_Colors, "colors").Select(c => (Color32)c).ToArray(); set => m_Colors = (value ?? Array.Empty<Color32>()).Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => UV2(0); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => UV2(1); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => UV2(2); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => UV2(3); set => SetUVs(3, value); }
         Vector2[] UV2(int ch) => m_UV[ch] == null ? Array.Empty<Vector2>() : Read(m_UV[ch].Select(v => new Vector2(v.x, v.y)).ToArray(), "uv");
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = (Matrix4x4[])(value ?? Array.Empty<Matrix4x4>()).Clone(); }
         public BoneWeight[] boneWeights { get => Read(m_BoneWeights, "boneWeights"); set => m_BoneWeights = (BoneWeight[])(value ?? Array.Empty<BoneWeight>()).Clone(); }
@@ -148,7 +133,6 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => Read(m_SubMeshes[submesh], "triangles");
         public int[] GetTriangles(int submesh, bool applyBaseVertex) => GetTriangles(submesh);
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -158,22 +142,8 @@ namespace UnityEngine
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
 
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(this.vertices); }
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(this.normals); }
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(this.tangents); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(this.colors); }
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetBoneWeights(BoneWeight[] weights) => boneWeights = weights;
 
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_UV[channel] != null) uvs.AddRange(Read(m_UV[channel].ToArray(), "uv").Select(v => new Vector2(v.x, v.y))); }
         public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UV[channel] != null) uvs.AddRange(Read(m_UV[channel].ToArray(), "uv").Select(v => new Vector3(v.x, v.y, v.z))); }
@@ -201,9 +171,6 @@ namespace UnityEngine
             m_SubMeshes = new List<int[]> { Array.Empty<int>() };
             m_Bounds = default;
         }
-        public void MarkDynamic() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_Readable = false; }
 
         public void RecalculateBounds()
         {
@@ -327,57 +294,9 @@ namespace UnityEngine
             }
             return new GraphicsBuffer(GraphicsBuffer.Target.Vertex | GraphicsBuffer.Target.Raw, data, 32);
         }
-        public GraphicsBuffer GetIndexBuffer()
-        {
-            int[] all = m_SubMeshes.SelectMany(s => s).ToArray();
-            var data = new byte[all.Length * 4];
-            Buffer.BlockCopy(all, 0, data, 0, data.Length);
-            return new GraphicsBuffer(GraphicsBuffer.Target.Index | GraphicsBuffer.Target.Raw, data, 4);
-        }
 
-        internal static Mesh Primitive(PrimitiveType type)
-        {
-            var m = new Mesh { name = type.ToString() };
-            var vs = new List<Vector3>(); var tris = new List<int>(); var uvs = new List<Vector2>();
-            if (type == PrimitiveType.Sphere || type == PrimitiveType.Capsule)
-            {
-                const int rings = 8, segs = 12;
-                for (int r = 0; r <= rings; r++)
-                    for (int s = 0; s <= segs; s++)
-                    {
-                        float th = Mathf.PI * r / rings, ph = 2f * Mathf.PI * s / segs;
-                        vs.Add(new Vector3(Mathf.Sin(th) * Mathf.Cos(ph), Mathf.Cos(th), Mathf.Sin(th) * Mathf.Sin(ph)) * 0.5f);
-                        uvs.Add(new Vector2((float)s / segs, 1f - (float)r / rings));
-                    }
-                for (int r = 0; r < rings; r++)
-                    for (int s = 0; s < segs; s++)
-                    {
-                        int a = r * (segs + 1) + s, b = a + segs + 1;
-                        tris.AddRange(new[] { a, a + 1, b, b, a + 1, b + 1 });
-                    }
-            }
-            else
-            {
-                Vector3[] dirs = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
-                foreach (Vector3 n in dirs)
-                {
-                    Vector3 u = Math.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up, v = Vector3.Cross(n, u);
-                    int b = vs.Count;
-                    vs.Add((n - u - v) * 0.5f); vs.Add((n - u + v) * 0.5f); vs.Add((n + u + v) * 0.5f); vs.Add((n + u - v) * 0.5f);
-                    uvs.AddRange(new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) });
-                    tris.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
-                }
-            }
-            m.vertices = vs.ToArray();
-            m.uv = uvs.ToArray();
-            m.triangles = tris.ToArray();
-            m.RecalculateNormals();
-            m.RecalculateBounds();
-            return m;
-        }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 }
 
 namespace UnityEngine.Rendering
@@ -388,9 +307,4 @@ namespace UnityEngine.Rendering
     public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
 }

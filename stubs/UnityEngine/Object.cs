@@ -195,13 +195,6 @@ namespace UnityEngine
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindImpl(type, true).ToArray();
         public static T Load<T>(string path) where T : Object => null;
         public static Object Load(string path) => null;
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 
     /// <summary>Copies objects the way Instantiate does: serialized fields, with references inside the copied hierarchy re-pointed.</summary>

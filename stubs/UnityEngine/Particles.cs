@@ -49,14 +49,12 @@ namespace UnityEngine
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
             public uint randomSeed { get; set; }
-            public float GetCurrentSize(ParticleSystem system) => startSize;
-            public Color32 GetCurrentColor(ParticleSystem system) => startColor;
         }
 
         // module state (copied by Instantiate)
         internal float m_Duration = 5f, m_GravityModifier, m_SimulationSpeed = 1f;
         internal bool m_Loop = true, m_PlayOnAwake = true, m_EmissionEnabled = true, m_ShapeEnabled = true;
-        internal MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_StartRotation = 0f, m_RateOverTime = 10f;
+        internal MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_RateOverTime = 10f;
         internal MinMaxGradient m_StartColor = Color.white;
         internal int m_MaxParticles = 1000;
         internal ParticleSystemSimulationSpace m_SimulationSpace;
@@ -75,19 +73,9 @@ namespace UnityEngine
             internal MainModule(ParticleSystem s) { this.s = s; }
             public float duration { get => s.m_Duration; set => s.m_Duration = value; }
             public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
             public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
-            public float startLifetimeMultiplier { get => s.m_StartLifetime.constantMax; set => s.m_StartLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
-            public float startSpeedMultiplier { get => s.m_StartSpeed.constantMax; set => s.m_StartSpeed = value; }
             public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public float startSizeMultiplier { get => s.m_StartSize.constantMax; set => s.m_StartSize = value; }
-            public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
             public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
-            public float gravityModifierMultiplier { get => s.m_GravityModifier; set => s.m_GravityModifier = value; }
-            public MinMaxCurve gravityModifier { get => s.m_GravityModifier; set => s.m_GravityModifier = value.constantMax; }
-            public float simulationSpeed { get => s.m_SimulationSpeed; set => s.m_SimulationSpeed = value; }
-            public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.m_SimulationSpace; set => s.m_SimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => s.m_ScalingMode; set => s.m_ScalingMode = value; }
         }
@@ -100,7 +88,6 @@ namespace UnityEngine
             public float radius { get => s.m_Radius; set => s.m_Radius = value; }
             public float radiusThickness { get => s.m_RadiusThickness; set => s.m_RadiusThickness = Mathf.Clamp01(value); }
             public float angle { get => s.m_Angle; set => s.m_Angle = value; }
-            public float arc { get => s.m_Arc; set => s.m_Arc = value; }
             public Vector3 position { get => s.m_ShapePosition; set => s.m_ShapePosition = value; }
             public Vector3 rotation { get => s.m_ShapeRotation; set => s.m_ShapeRotation = value; }
             public Vector3 scale { get => s.m_ShapeScale; set => s.m_ShapeScale = value; }
@@ -110,8 +97,6 @@ namespace UnityEngine
             readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem s) { this.s = s; }
             public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
-            public float rateOverTimeMultiplier { get => s.m_RateOverTime.constantMax; set => s.m_RateOverTime = value; }
         }
 
         public MainModule main => new MainModule(this);
@@ -119,11 +104,7 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         public int particleCount => m_Particles.Count;
         public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && m_Emitting;
-        public bool isStopped => !m_Playing && m_Particles.Count == 0;
-        public bool isPaused => false;
         public float time { get => m_Time; set => m_Time = value; }
-        public bool useAutoRandomSeed { get; set; } = true;
         public uint randomSeed { get; set; }
 
         IEnumerable<ParticleSystem> WithChildren(bool withChildren) =>
@@ -143,7 +124,6 @@ namespace UnityEngine
         }
         public void Pause(bool withChildren = true) { foreach (var p in WithChildren(withChildren)) p.m_Playing = false; }
         public void Clear(bool withChildren = true) { foreach (var p in WithChildren(withChildren)) p.m_Particles.Clear(); }
-        public bool IsAlive(bool withChildren = true) => WithChildren(withChildren).Any(p => p.m_Playing || p.m_Particles.Count > 0);
         public void Emit(int count) { for (int i = 0; i < count && m_Particles.Count < m_MaxParticles; i++) m_Particles.Add(Spawn()); }
         public int GetParticles(Particle[] particles)
         {
@@ -153,8 +133,6 @@ namespace UnityEngine
             return n;
         }
         public int GetParticles(Particle[] particles, int size) => GetParticles(particles.Take(size).ToArray());
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles?.Length ?? 0);
-        public void SetParticles(Particle[] particles, int size) { m_Particles.Clear(); if (particles != null) m_Particles.AddRange(particles.Take(size)); }
 
         public void Simulate(float t) => Simulate(t, true, true, true);
         public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
@@ -246,8 +224,5 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Material trailMaterial { get; set; }
     }
 }

@@ -16,17 +16,8 @@ namespace UnityEngine
         MaterialPropertyBlock m_Block;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
-        public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Transform probeAnchor { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
 
         public Material sharedMaterial
         {
@@ -34,7 +25,6 @@ namespace UnityEngine
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         bool m_Instanced;
         public Material material
         {
@@ -46,7 +36,6 @@ namespace UnityEngine
             get { Instance(); return sharedMaterials; }
             set { sharedMaterials = value; m_Instanced = true; }
         }
-        public void GetMaterials(List<Material> m) { Instance(); GetSharedMaterials(m); }
         void Instance()
         {
             if (m_Instanced) return;
@@ -54,7 +43,6 @@ namespace UnityEngine
             m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
         }
 
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.CopyFrom(m_Block); }
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -70,7 +58,6 @@ namespace UnityEngine
         internal virtual Bounds MeshBounds() => new Bounds(Vector3.zero, Vector3.zero);
         Bounds? m_LocalBoundsOverride;
         public Bounds localBounds { get => m_LocalBoundsOverride ?? MeshBounds(); set => m_LocalBoundsOverride = value; }
-        public void ResetLocalBounds() => m_LocalBoundsOverride = null;
         Bounds? m_BoundsOverride;
         public Bounds bounds
         {
@@ -81,7 +68,6 @@ namespace UnityEngine
             }
             set => m_BoundsOverride = value;
         }
-        public void ResetBounds() => m_BoundsOverride = null;
         internal virtual Matrix4x4 WorldMatrix() => transform.localToWorldMatrix;
         internal static Bounds TransformBounds(Bounds local, Matrix4x4 m)
         {
@@ -96,8 +82,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
         internal override Bounds MeshBounds()
         {
             MeshFilter f = gameObject != null ? gameObject.GetComponent<MeshFilter>() : null;
@@ -112,16 +96,11 @@ namespace UnityEngine
         Mesh m_Mesh;
         Transform[] m_Bones = Array.Empty<Transform>();
         Transform m_RootBone;
-        readonly Dictionary<int, float> m_BlendWeights = new();
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = (Transform[])(value ?? Array.Empty<Transform>()).Clone(); }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
-        public float GetBlendShapeWeight(int index) => m_BlendWeights.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_BlendWeights[index] = value;
         internal override Bounds MeshBounds() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override Matrix4x4 WorldMatrix() => (m_RootBone != null ? m_RootBone : transform).localToWorldMatrix;
 
@@ -225,8 +204,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> s_Ids = new();
         static readonly Dictionary<string, Color> s_GlobalColors = new();
         static readonly Dictionary<string, Vector4> s_GlobalVectors = new();
-        static readonly Dictionary<string, float> s_GlobalFloats = new();
-        static readonly Dictionary<string, Texture> s_GlobalTextures = new();
         internal readonly List<(string name, ShaderPropertyType type)> m_Properties = new();
 
         static readonly (string, ShaderPropertyType)[] s_Common =
@@ -255,15 +232,8 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out Shader s) || !s) s_Shaders[name] = s = new Shader(name);
             return s;
         }
-        public static int PropertyToID(string name)
-        {
-            if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1;
-            return id;
-        }
         internal static string IdToName(int id) => s_Ids.FirstOrDefault(p => p.Value == id).Key ?? ("#" + id);
-        public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int maximumLOD { get; set; } = 600;
         public int GetPropertyCount() => m_Properties.Count;
         public string GetPropertyName(int index) => m_Properties[index].name;
         public ShaderPropertyType GetPropertyType(int index) => m_Properties[index].type;
@@ -276,10 +246,6 @@ namespace UnityEngine
         public static void SetGlobalVector(int id, Vector4 value) => s_GlobalVectors[IdToName(id)] = value;
         public static Vector4 GetGlobalVector(string name) => s_GlobalVectors.TryGetValue(name, out Vector4 v) ? v : (s_GlobalColors.TryGetValue(name, out Color c) ? (Vector4)c : default);
         public static Vector4 GetGlobalVector(int id) => GetGlobalVector(IdToName(id));
-        public static void SetGlobalFloat(string name, float value) => s_GlobalFloats[name] = value;
-        public static float GetGlobalFloat(string name) => s_GlobalFloats.TryGetValue(name, out float f) ? f : 0f;
-        public static void SetGlobalTexture(string name, Texture value) => s_GlobalTextures[name] = value;
-        public static Texture GetGlobalTexture(string name) => s_GlobalTextures.TryGetValue(name, out Texture t) ? t : null;
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
     }
@@ -320,25 +286,13 @@ namespace UnityEngine
         }
         public Shader shader { get => m_Shader; set => m_Shader = value; }
         public int renderQueue { get; set; } = 2000;
-        public int passCount => 1;
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public string[] shaderKeywords { get => m_Keywords.ToArray(); set { m_Keywords.Clear(); if (value != null) foreach (string k in value) m_Keywords.Add(k); } }
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue;
-        public void SetOverrideTag(string tag, string val) { }
-        public void SetPass(int pass) { }
 
         static string N(int id) => Shader.IdToName(id);
         public bool HasProperty(string n) => m_Props.Has(n) || (m_Shader != null && m_Shader.FindPropertyIndex(n) >= 0);
         public bool HasProperty(int id) => HasProperty(N(id));
-        public bool HasColor(string n) => HasProperty(n);
-        public bool HasFloat(string n) => HasProperty(n);
-        public bool HasTexture(string n) => HasProperty(n);
-        public bool HasVector(string n) => HasProperty(n);
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -353,16 +307,9 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => SetFloat(N(id), value);
         public float GetFloat(string n) => m_Props.floats.TryGetValue(n, out float f) ? f : 0f;
         public float GetFloat(int id) => GetFloat(N(id));
-        public void SetInt(string n, int value) => SetFloat(n, value);
         public int GetInt(string n) => (int)GetFloat(n);
         public void SetInteger(string n, int value) => SetFloat(n, value);
         public int GetInteger(string n) => (int)GetFloat(n);
-        public void SetVector(string n, Vector4 value) => m_Props.vectors[n] = value;
-        public void SetVector(int id, Vector4 value) => SetVector(N(id), value);
-        public Vector4 GetVector(string n) => m_Props.vectors.TryGetValue(n, out Vector4 v) ? v : (m_Props.colors.TryGetValue(n, out Color c) ? (Vector4)c : default);
-        public Vector4 GetVector(int id) => GetVector(N(id));
-        public void SetMatrix(string n, Matrix4x4 value) => m_Props.matrices[n] = value;
-        public Matrix4x4 GetMatrix(string n) => m_Props.matrices.TryGetValue(n, out Matrix4x4 m) ? m : Matrix4x4.identity;
         public void SetTexture(string n, Texture value) => m_Props.textures[n] = value;
         public void SetTexture(int id, Texture value) => SetTexture(N(id), value);
         public Texture GetTexture(string n) => m_Props.textures.TryGetValue(n, out Texture t) ? t : null;
@@ -379,13 +326,6 @@ namespace UnityEngine
             return names.ToArray();
         }
         public void GetTexturePropertyNames(List<string> outNames) { outNames.Clear(); outNames.AddRange(GetTexturePropertyNames()); }
-        public int[] GetTexturePropertyNameIDs() => GetTexturePropertyNames().Select(Shader.PropertyToID).ToArray();
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            m_Props = mat.m_Props.Copy();
-            m_Keywords.Clear();
-            foreach (string k in mat.m_Keywords) m_Keywords.Add(k);
-        }
         public void Lerp(Material start, Material end, float t)
         {
             foreach (string k in start.m_Props.colors.Keys.Intersect(end.m_Props.colors.Keys).ToList())
@@ -394,12 +334,10 @@ namespace UnityEngine
                 SetFloat(k, Mathf.Lerp(start.m_Props.floats[k], end.m_Props.floats[k], t));
         }
     }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public sealed class MaterialPropertyBlock
     {
         internal PropertyStore m_Props = new();
-        public bool isEmpty => m_Props.Empty;
         public void Clear() => m_Props = new PropertyStore();
         internal void CopyFrom(MaterialPropertyBlock other) => m_Props = other == null ? new PropertyStore() : other.m_Props.Copy();
         public bool HasProperty(string n) => m_Props.Has(n);
@@ -409,14 +347,9 @@ namespace UnityEngine
         public void SetFloat(string n, float value) => m_Props.floats[n] = value;
         public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
         public float GetFloat(string n) => m_Props.floats.TryGetValue(n, out float f) ? f : 0f;
-        public void SetInt(string n, int value) => SetFloat(n, value);
-        public void SetVector(string n, Vector4 value) => m_Props.vectors[n] = value;
-        public void SetVector(int id, Vector4 value) => SetVector(Shader.IdToName(id), value);
-        public Vector4 GetVector(string n) => m_Props.vectors.TryGetValue(n, out Vector4 v) ? v : default;
         public void SetTexture(string n, Texture value) => m_Props.textures[n] = value;
         public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
         public Texture GetTexture(string n) => m_Props.textures.TryGetValue(n, out Texture t) ? t : null;
-        public void SetMatrix(string n, Matrix4x4 value) => m_Props.matrices[n] = value;
     }
 
     // ---- textures ----
@@ -438,16 +371,8 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, m_Width), 1f / Math.Max(1, m_Height));
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
-        public void IncrementUpdateCount() => updateCount++;
 
         internal Color[] m_Pixels = Array.Empty<Color>();
         internal Color Sample(float u, float v)
@@ -485,19 +410,15 @@ namespace UnityEngine
 
         public TextureFormat format => m_Format;
         public bool linear { get; private set; }
-        public override int mipmapCount => m_Mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
         public override bool isReadable => m_Readable;
-        public bool alphaIsTransparency { get; set; }
 
-        static Texture2D s_White, s_Black, s_Gray;
+        static Texture2D s_White;
         static Texture2D Solid(ref Texture2D cache, Color c)
         {
             if (!cache) { cache = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "Solid" }; cache.SetPixels(Enumerable.Repeat(c, 16).ToArray()); cache.Apply(); }
             return cache;
         }
         public static Texture2D whiteTexture => Solid(ref s_White, Color.white);
-        public static Texture2D blackTexture => Solid(ref s_Black, Color.black);
-        public static Texture2D grayTexture => Solid(ref s_Gray, new Color(0.5f, 0.5f, 0.5f, 0.5f));
 
         Color Store(Color c)
         {
@@ -569,14 +490,6 @@ namespace UnityEngine
             updateCount++;
             if (makeNoLongerReadable) m_Readable = false;
         }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_Mips);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            m_Width = Math.Max(1, width); m_Height = Math.Max(1, height); m_Format = format; m_Mips = hasMipMap;
-            m_Pixels = new Color[m_Width * m_Height];
-            return true;
-        }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -614,14 +527,8 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool sRGB { get; private set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool IsCreated() => m_Pixels.Length == width * height && width > 0;
         public bool Create() { EnsurePixels(); return true; }
         public void Release() => m_Pixels = Array.Empty<Color>();
-        public void DiscardContents() { }
         internal void EnsurePixels() { if (m_Pixels.Length != width * height) m_Pixels = new Color[width * height]; }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
@@ -657,12 +564,6 @@ namespace UnityEngine
                 }
             RenderTexture.active = target;
         }
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src == null || dst == null) return;
-            dst.m_Pixels = (Color[])src.m_Pixels.Clone();
-        }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
     }
 
@@ -670,7 +571,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
@@ -691,8 +591,6 @@ namespace UnityEngine
     public enum SpriteMeshType { FullRect, Tight }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
 
     public class Camera : Behaviour
     {
@@ -706,7 +604,6 @@ namespace UnityEngine
             }
         }
         public static Camera[] allCameras => Object.FindImpl(typeof(Camera), false).Cast<Camera>().Where(c => c.enabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -717,30 +614,12 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public float aspect { get => m_Aspect ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => m_Aspect = value; }
         float? m_Aspect;
-        public void ResetAspect() => m_Aspect = null;
         public int pixelWidth => (int)((targetTexture != null ? targetTexture.width : Screen.width) * rect.width);
         public int pixelHeight => (int)((targetTexture != null ? targetTexture.height : Screen.height) * rect.height);
-        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get => orthographic
-                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-            set { }
-        }
-        public void ResetProjectionMatrix() { }
 
         Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -758,27 +637,6 @@ namespace UnityEngine
             Vector3 vp = WorldToViewportPoint(position);
             return new Vector3(vp.x * pixelWidth, vp.y * pixelHeight, vp.z);
         }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Vector3 v;
-            if (orthographic) v = new Vector3((position.x * 2f - 1f) * orthographicSize * aspect, (position.y * 2f - 1f) * orthographicSize, position.z);
-            else
-            {
-                float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-                v = new Vector3((position.x * 2f - 1f) * t * aspect * position.z, (position.y * 2f - 1f) * t * position.z, position.z);
-            }
-            return transform.position + transform.rotation * v;
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / Math.Max(1, pixelWidth), position.y / Math.Max(1, pixelHeight), position.z));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / Math.Max(1, pixelWidth), position.y / Math.Max(1, pixelHeight), position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 far = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane + 1f));
-            return new Ray(near, orthographic ? transform.forward : far - near);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
 
         /// <summary>No rasteriser: the target is cleared to the background colour (as a SolidColor clear does).</summary>
         public void Render()
@@ -796,7 +654,6 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public class Light : Behaviour
     {
@@ -804,31 +661,15 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float bounceIntensity { get; set; } = 1f;
-        public float shadowStrength { get; set; } = 1f;
-        public LightShadows shadows { get; set; }
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
     }
 
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
     public static class RenderSettings
     {
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-        public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
-        public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 }

@@ -23,22 +23,17 @@ namespace TMPro
     }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public enum TMP_TextElementType { Character, Sprite }
 
     public static class TMP_Settings
     {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
         public static TMP_SpriteAsset defaultSpriteAsset { get; set; }
-        public static bool enableWordWrapping { get; set; } = true;
     }
 
     public abstract class TMP_Asset : ScriptableObject
     {
         public int hashCode { get; set; }
         public Material material { get; set; }
-        public int materialHashCode { get; set; }
-        public int instanceID => GetInstanceID();
     }
 
     public class TMP_TextElement
@@ -95,7 +90,6 @@ namespace TMPro
         public List<TMP_SpriteAsset> fallbackSpriteAssets { get; set; } = new();
         string m_Version = "1.1.0";
         public string version { get => m_Version; set => m_Version = value; }
-        public Dictionary<uint, int> glyphLookupTable => m_GlyphLookup;
 
         public void UpdateLookupTables()
         {
@@ -114,7 +108,6 @@ namespace TMPro
         }
         public int GetSpriteIndexFromHashcode(int hashCode) => m_NameLookup.TryGetValue(hashCode, out int i) ? i : -1;
         public int GetSpriteIndexFromName(string name) => GetSpriteIndexFromHashcode(TMP_TextUtilities.GetSimpleHashCode(name));
-        public int GetSpriteIndexFromUnicode(uint unicode) => m_UnicodeLookup.TryGetValue(unicode, out int i) ? i : -1;
 
         internal TMP_SpriteCharacter Resolve(Func<TMP_SpriteAsset, int> find, HashSet<TMP_SpriteAsset> seen)
         {
@@ -135,14 +128,6 @@ namespace TMPro
     {
         public Font sourceFontFile { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new();
-        public Texture2D[] atlasTextures { get; set; } = Array.Empty<Texture2D>();
-        public Texture2D atlasTexture => atlasTextures.FirstOrDefault();
-        public float atlasPadding { get; set; } = 5f;
-        public static TMP_FontAsset CreateFontAsset(Font font)
-        {
-            if (font == null) return null;
-            return new TMP_FontAsset { name = font.name + " SDF", sourceFontFile = font, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
-        }
         public bool HasCharacter(char character) => HasCharacter(character, false, false);
         public bool HasCharacter(int character) => HasCharacter((char)character, false, false);
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
@@ -150,40 +135,32 @@ namespace TMPro
             if (sourceFontFile != null ? sourceFontFile.HasCharacter(character) : character < 0x250 && !char.IsControl(character)) return true;
             return searchFallbacks && fallbackFontAssetTable.Any(f => f && f != this && f.HasCharacter(character, false, tryAddCharacter));
         }
-        public bool HasCharacters(string text) => text.All(c => HasCharacter(c));
     }
 
     public struct TMP_CharacterInfo
     {
         public char character;
-        public int index, stringLength, lineNumber, pageNumber, vertexIndex, materialReferenceIndex, spriteIndex;
+        public int index, stringLength, lineNumber, spriteIndex;
         public TMP_TextElementType elementType;
         public TMP_TextElement textElement;
         public TMP_FontAsset fontAsset;
         public TMP_SpriteAsset spriteAsset;
         public Material material;
         public bool isVisible;
-        public float pointSize, scale, xAdvance, ascender, descender, baseLine, origin, aspectRatio;
+        public float pointSize, scale, xAdvance, origin;
         public Vector3 bottomLeft, topLeft, topRight, bottomRight;
-        public Color32 color, underlineColor, highlightColor;
+        public Color32 color;
         public FontStyles style;
-    }
-
-    public struct TMP_LineInfo
-    {
-        public int characterCount, visibleCharacterCount, firstCharacterIndex, lastCharacterIndex;
-        public float width, lineHeight;
     }
 
     public class TMP_TextInfo
     {
         public TMP_Text textComponent;
-        public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount, materialCount;
+        public int characterCount, spriteCount, lineCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
-        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[1];
         public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
-        public void Clear() { characterCount = spriteCount = spaceCount = wordCount = linkCount = lineCount = pageCount = 0; }
+        public void Clear() { characterCount = spriteCount = lineCount = 0; }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -198,7 +175,6 @@ namespace TMPro
         public virtual Material fontSharedMaterial { get => m_SharedMaterial ?? font?.material; set => m_SharedMaterial = value; }
         Material m_SharedMaterial;
         public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
-        public Material[] fontSharedMaterials { get => new[] { fontSharedMaterial }; set { if (value != null && value.Length > 0) fontSharedMaterial = value[0]; } }
         public TMP_SpriteAsset spriteAsset { get => m_SpriteAsset; set { m_SpriteAsset = value; m_Dirty = true; } }
         TMP_SpriteAsset m_SpriteAsset;
         public float fontSize { get => m_FontSize; set { m_FontSize = value; m_Dirty = true; } }
@@ -209,41 +185,19 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool richText { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
-        public bool autoSizeTextContainer { get; set; }
-        public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public Color faceColor { get; set; } = Color.white;
-        public Color outlineColor { get; set; } = Color.black;
-        public float outlineWidth { get; set; }
         public int maxVisibleCharacters { get => m_MaxChars; set { m_MaxChars = value; m_Dirty = true; } }
         int m_MaxChars = 99999;
         public int maxVisibleLines { get; set; } = 99999;
-        public int maxVisibleWords { get; set; } = 99999;
-        public int pageToDisplay { get; set; } = 1;
         public bool havePropertiesChanged { get; set; }
-        public bool parseCtrlCharacters { get; set; } = true;
-        public bool isTextObjectScaleStatic { get; set; }
         public new RectTransform rectTransform => transform as RectTransform;
         public TMP_TextInfo textInfo { get { if (m_Dirty || m_TextInfo == null) Parse(); return m_TextInfo; } }
         public float preferredWidth => textInfo.characterCount == 0 ? 0f : textInfo.characterInfo.Take(textInfo.characterCount).Max(c => c.topRight.x);
         public float preferredHeight => fontSize * 1.2f * Math.Max(1, textInfo.lineCount);
-        public float renderedWidth => preferredWidth;
-        public float renderedHeight => preferredHeight;
         public Bounds bounds => new Bounds(new Vector3(preferredWidth / 2f, 0f), new Vector3(preferredWidth, preferredHeight));
-        public string GetParsedText() => new string(textInfo.characterInfo.Take(textInfo.characterCount).Select(c => c.character).ToArray());
         public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { if (ignoreActiveState || isActiveAndEnabled || forceTextReparsing) Parse(); }
-        public void UpdateMeshPadding() { }
-        public void UpdateVertexData() { }
-        public void Rebuild(CanvasUpdate update) { }
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(string text) { string old = m_Text; m_Text = text; Parse(); var r = GetPreferredValues(); m_Text = old; m_Dirty = true; return r; }
 
         static readonly Regex s_Tag = new(@"<(/?)([a-zA-Z\-]+)(?:=(""[^""]*""|[^\s>]*))?([^>]*)>", RegexOptions.Compiled);
 
@@ -295,7 +249,6 @@ namespace TMPro
                 if (ch == '\n') { x = 0f; line++; lines++; }
                 float w = ch == '\n' ? 0f : size * 0.55f;
                 bool visible = !char.IsWhiteSpace(ch) && (font == null || font.HasCharacter(ch, true));
-                if (char.IsWhiteSpace(ch)) info.spaceCount++;
                 list.Add(new TMP_CharacterInfo
                 {
                     character = ch, index = i, stringLength = 1, elementType = TMP_TextElementType.Character, textElement = new TMP_Character(ch, null) { textAsset = font },
@@ -311,7 +264,6 @@ namespace TMPro
             info.characterCount = list.Count;
             info.characterInfo = list.Count > 0 ? list.ToArray() : new TMP_CharacterInfo[8];
             info.lineCount = list.Count == 0 ? 0 : lines;
-            info.wordCount = Regex.Matches(Regex.Replace(s, "<[^>]*>", " "), @"\S+").Count;
             m_TextInfo = info;
         }
 
@@ -336,16 +288,6 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         public Renderer renderer => GetComponent<Renderer>();
-        public int sortingOrder { get; set; }
     }
 
-    public class TMP_InputField : Selectable
-    {
-        public string text { get; set; } = "";
-        public TMP_Text textComponent { get; set; }
-        public int characterLimit { get; set; }
-        public bool isFocused { get; private set; }
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
-    }
 }

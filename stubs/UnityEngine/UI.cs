@@ -12,58 +12,24 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public bool isRootCanvas => rootCanvas == this;
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas top = this;
-                for (Transform t = transform.parent; t != null; t = t.parent) { Canvas c = t.GetComponent<Canvas>(); if (c != null) top = c; }
-                return top;
-            }
-        }
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasRenderer : Component
     {
         Color m_Color = Color.white;
-        float m_Alpha = 1f;
-        public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public int materialCount { get; set; }
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public float GetAlpha() => m_Alpha;
-        public void SetMaterial(Material material, int index) { }
         public void SetTexture(Texture texture) { }
         public void Clear() { }
     }
 
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
-    }
 }
 
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     public class BaseEventData
@@ -73,7 +39,6 @@ namespace UnityEngine.EventSystems
         public void Use() => used = true;
         public void Reset() => used = false;
         public object currentInputModule { get; }
-        public GameObject selectedObject { get; set; }
     }
     public class PointerEventData : BaseEventData
     {
@@ -81,30 +46,14 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; }
-        public int clickCount { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
 
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool sendNavigationEvents { get; set; } = true;
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => false;
         protected virtual void OnEnable() { if (current == null) current = this; }
         protected virtual void OnDisable() { if (current == this) current = null; }
     }
@@ -120,53 +69,25 @@ namespace UnityEngine.UI
         Color m_Color = Color.white;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public virtual Material material { get; set; }
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
         public int depth => 0;
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { var c = color; c.a = alpha; color = c; }
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = targetColor;
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         Sprite m_Sprite, m_Override;
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Sprite overrideSprite { get => m_Override ? m_Override : m_Sprite; set => m_Override = value; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool fillCenter { get; set; } = true;
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
-        public override Texture mainTexture => texture;
     }
 
     public class Text : MaskableGraphic
@@ -176,8 +97,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
     }
 
     public struct ColorBlock
@@ -204,23 +123,16 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
-        public bool IsInteractable() => interactable;
     }
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new();
     }
 
     public class Toggle : Selectable
     {
         public class ToggleEvent : UnityEvent<bool> { }
-        bool m_IsOn;
         public ToggleEvent onValueChanged { get; set; } = new();
-        public Graphic graphic { get; set; }
-        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
     public class Scrollbar : Selectable
@@ -232,7 +144,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public float value { get => m_Value; set { float v = Mathf.Clamp01(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
         public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new();
         public void SetValueWithoutNotify(float input) => m_Value = Mathf.Clamp01(input);
     }
@@ -245,9 +156,7 @@ namespace UnityEngine.UI
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
         public float value { get => m_Value; set { float v = Mathf.Clamp(value, minValue, maxValue); if (wholeNumbers) v = Mathf.Round(v); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
-        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
         public SliderEvent onValueChanged { get; set; } = new();
-        public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
     }
 
@@ -255,7 +164,6 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
         Scrollbar m_Vertical, m_Horizontal;
         Vector2 m_Normalized = new Vector2(0f, 1f);
@@ -264,14 +172,8 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Vector2 velocity { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new();
         public Scrollbar verticalScrollbar
         {
@@ -297,52 +199,19 @@ namespace UnityEngine.UI
             }
         }
         public float verticalNormalizedPosition { get => m_Normalized.y; set => normalizedPosition = new Vector2(m_Normalized.x, value); }
-        public float horizontalNormalizedPosition { get => m_Normalized.x; set => normalizedPosition = new Vector2(value, m_Normalized.y); }
-        public void StopMovement() => velocity = Vector2.zero;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
-        public Rect canvasRect => transform is RectTransform rt ? rt.rect : default;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
     }
 
-    [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-    }
-
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
-    }
-
-    public class GraphicRaycaster : UIBehaviour { }
-    public enum CanvasUpdate { Prelayout, Layout, PostLayout, PreRender, LatePreRender, MaxUpdateValue }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
 }
 
 namespace UnityEngine.AI
@@ -354,11 +223,6 @@ namespace UnityEngine.AI
         public float agentHeight { get; set; }
         public float agentSlope { get; set; }
         public float agentClimb { get; set; }
-        public float minRegionArea { get; set; }
-        public bool overrideVoxelSize { get; set; }
-        public float voxelSize { get; set; }
-        public bool overrideTileSize { get; set; }
-        public int tileSize { get; set; }
     }
 }
 

@@ -286,9 +286,11 @@ public static class Prefabs
         GameObject log = New("beech_log", "piece");
         log.AddComponent<ZNetView>().m_persistent = true;
         log.AddComponent<Rigidbody>().isKinematic = true;
-        log.AddComponent<CapsuleCollider>().height = 6f;
+        CapsuleCollider trunk = log.AddComponent<CapsuleCollider>();
+        trunk.height = 6f;
+        trunk.direction = 2;
         Renderer(log, new Vector3(0.6f, 0.6f, 6f));
-        log.AddComponent<TreeLog>();
+        log.AddComponent<TreeLog>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = Get("Wood"), m_stackMin = 5, m_stackMax = 5, m_weight = 1f });
         Network.Add(log);
 
         GameObject fire = New("fire_pit", "piece");
@@ -301,9 +303,12 @@ public static class Prefabs
         GameObject portal = New("portal_wood", "piece");
         portal.AddComponent<ZNetView>().m_persistent = true;
         portal.AddComponent<Piece>().m_name = "$piece_portal";
-        portal.AddComponent<TeleportWorld>();
-        GameObject trigger = Child(portal, "TELEPORT", new Vector3(0f, 1f, 0f));
-        trigger.AddComponent<BoxCollider>().isTrigger = true;
+        portal.AddComponent<TeleportWorld>().m_exitDistance = 2.5f;
+        // The trigger fills the portal's opening, so an arrival in front of it stands clear.
+        GameObject trigger = Child(portal, "TELEPORT", new Vector3(0f, 1.25f, 0f));
+        BoxCollider opening = trigger.AddComponent<BoxCollider>();
+        opening.size = new Vector3(2f, 2.5f, 0.4f);
+        opening.isTrigger = true;
         trigger.AddComponent<TeleportWorldTrigger>();
         Network.Add(portal);
 
@@ -667,6 +672,8 @@ public static class Prefabs
         sadle.m_maxUseRange = 10f;
         sadle.m_drownEffects = Effects("vfx_Drowning");
         sadle.m_mountIcon = s_icon;
+        // Shown only while the creature is saddled (Tameable.SetSaddle).
+        saddle.SetActive(false);
         return sadle;
     }
 

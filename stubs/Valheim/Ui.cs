@@ -270,6 +270,7 @@ public class EnemyHud : MonoBehaviour
         public GameObject m_alerted;
         public GameObject m_aware;
         public float m_hoverTimer = 99999f;
+        public bool m_isMount;
     }
 
     private static EnemyHud m_instance;
@@ -311,10 +312,15 @@ public class EnemyHud : MonoBehaviour
     {
         if (m_huds.TryGetValue(c, out HudData existing))
         {
-            existing.m_hoverTimer = 0f;
-            return;
+            if (existing.m_isMount == isMount)
+            {
+                existing.m_hoverTimer = 0f;
+                return;
+            }
+            // Mounting or dismounting swaps the creature's HUD for the mount HUD or back.
+            UnityEngine.Object.Destroy(existing.m_gui);
         }
-        HudData hud = new HudData { m_character = c, m_ai = c.GetComponent<BaseAI>(), m_hoverTimer = 0f };
+        HudData hud = new HudData { m_character = c, m_ai = c.GetComponent<BaseAI>(), m_hoverTimer = 0f, m_isMount = isMount };
         hud.m_gui = UiBuild.Child(m_hudRoot.transform, "Hud " + c.name);
         hud.m_healthRoot = UiBuild.Child(hud.m_gui.transform, "Health");
         hud.m_healthFast = UiBuild.Bar(hud.m_healthRoot.transform, "health_fast");

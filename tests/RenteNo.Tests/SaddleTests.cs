@@ -268,6 +268,56 @@ public class SaddleTests
         world.Player.AttachStop();
     }
 
+    /// <summary>Puts mount rule files in the config folder and reads the rules as the plugin does at its start;
+    /// afterwards the files are removed and the rules read again.</summary>
+    private static void WithRuleFiles(Dictionary<string, string> files, Action check)
+    {
+        string folder = Path.GetDirectoryName(Plugin.Instance.Config.ConfigFilePath);
+        try
+        {
+            foreach (var file in files) File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
+            StandaloneSettings.Configure(Plugin.Instance.Config);
+            check();
+        }
+        finally
+        {
+            foreach (var file in files) File.Delete(Path.Combine(folder, file.Key));
+            StandaloneSettings.Configure(Plugin.Instance.Config);
+        }
+    }
+
+    [Fact]
+    public void AMountRuleFileInTheConfigFolderMakesAHenRideableAndChangesTheBoarSaddle()
+    {
+        world.Clear();
+        WithRuleFiles(new() { ["RenteNo_Mounts.yml"] = "Hen:\n  mountPath: Armature/Hips/Spine/Spine1\n  saddleTier: 2\nBoar:\n  saddleTier: 3\n" }, () =>
+        {
+            Tameable hen = Tamed("Hen", -2f), boar = Tamed("Boar", 2f);
+            Assert.Equal(StandaloneMounts.ModelName, hen.m_saddle.name);
+            Assert.Equal("SaddleT2", hen.m_saddleItem.name);
+            Assert.Equal("SaddleT3", boar.m_saddleItem.name);
+            Assert.False(StandaloneMounts.UsesDefaultRig("Boar"));
+        });
+        Assert.True(StandaloneMounts.UsesDefaultRig("Boar"));
+    }
+
+    [Fact]
+    public void ABrokenRuleFileIsSkippedAndABadValueDropsOnlyItsEntry()
+    {
+        WithRuleFiles(new()
+        {
+            ["RenteNo_Mounts.yml"] = "Hen:\n  stamina: fast\nBoar:\n  saddleTier: 3\n",
+            ["RenteNo_Mounts_broken.yml"] = "Wolf:\n  saddleTier: [1\n"
+        }, () =>
+        {
+            Assert.Contains(world.Log, line => line.Contains("Skipped RenteNo_Mounts_broken.yml:"));
+            Assert.Contains(world.Log, line => line.Contains("RenteNo_Mounts.yml / Hen:"));
+            Assert.False(MountUpSetup.customMounts.ContainsKey("Hen"));
+            Assert.Equal(3, MountUpSetup.customMounts["Boar"].saddleTier);
+            Assert.True(StandaloneMounts.UsesDefaultRig("Wolf"));
+        });
+    }
+
     [Fact]
     public void ARiddenMountGoesThroughAPortalWithItsRider()
     {
@@ -277,7 +327,7 @@ public class SaddleTests
         UseSaddle(bjorn, removal: false);
         Assert.NotNull(world.Player.GetDoodadController());
         Vector3 start = world.Player.transform.position;
-        GameObject far = world.Spawn("portal_wood", start + new Vector3(40f, 0f, 40f));
+        GameObject far = world.Spawn("portal_wood", bjorn.transform.position + new Vector3(40f, 0f, 40f));
         GameObject near = world.Spawn("portal_wood", bjorn.transform.position - Vector3.up);
         try { Travel(bjorn, far); }
         finally
@@ -293,11 +343,15 @@ public class SaddleTests
 
     private void Travel(Tameable bjorn, GameObject far)
     {
-        world.Run(3);
-        Vector3 exit = far.transform.position + far.transform.forward + Vector3.up;
-        Assert.True(Vector3.Distance(world.Player.transform.position, exit) < 3f, world.Player.transform.position + " " + exit);
-        Assert.True(Vector3.Distance(bjorn.transform.position, exit) < 3f, bjorn.transform.position + " " + exit);
-        Assert.True(Vector3.Distance(Zdo(bjorn).GetPosition(), exit) < 3f);
+        Vector3 exit = far.transform.position + far.transform.forward * far.GetComponent<TeleportWorld>().m_exitDistance + Vector3.up;
+        // They arrive after the jump and stay: the arrival does not send them back.
+        foreach (double seconds in new[] { 3, 3 })
+        {
+            world.Run(seconds);
+            Assert.True(Vector3.Distance(world.Player.transform.position, exit) < 3f, world.Player.transform.position + " " + exit);
+            Assert.True(Vector3.Distance(bjorn.transform.position, exit) < 3f, bjorn.transform.position + " " + exit);
+            Assert.True(Vector3.Distance(Zdo(bjorn).GetPosition(), exit) < 3f);
+        }
     }
 
     [Fact]
