@@ -30,28 +30,17 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public string commandName { get; set; } = "";
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
-        public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
-        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
-        public bool isMouse => rawType <= EventType.MouseDrag || rawType == EventType.ContextClick;
-        public bool isScrollWheel => rawType == EventType.ScrollWheel;
         public void Use() { type = EventType.Used; }
-        public EventType GetTypeForControl(int controlID) => type;
-        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, rawType = EventType.KeyDown, keyCode = Enum.TryParse(key, true, out KeyCode k) ? k : KeyCode.None };
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextClipping { Overflow, Clip }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FocusType { Native, Keyboard = 1, Passive = 2 }
 
     public class RectOffset
     {
@@ -138,7 +127,6 @@ namespace UnityEngine
         }
         public static GUIStyle none => new GUIStyle { name = "none" };
         public float lineHeight => Size * 1.15f;
-        public bool isHeightDependantOnWidth => wordWrap && fixedHeight == 0f;
         int Size => fontSize > 0 ? fontSize : (font != null && font.fontSize > 0 ? font.fontSize : 13);
         float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f);
         static string Plain(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
@@ -159,23 +147,8 @@ namespace UnityEngine
             int count = wordWrap ? lines.Sum(l => Math.Max(1, (int)Math.Ceiling(l.Length / (double)perLine))) : lines.Length;
             return count * lineHeight + padding.vertical;
         }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Math.Min(maxWidth, CharWidth * 8 + padding.horizontal) : maxWidth;
-        }
-        public Vector2 CalcScreenSize(Vector2 contentSize) => contentSize + new Vector2(padding.horizontal, padding.vertical);
         public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
         public override string ToString() => $"GUIStyle '{name}'";
-    }
-
-    public sealed class GUISettings
-    {
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
-        public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = -1f;
-        public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f, 1f);
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -202,17 +175,10 @@ namespace UnityEngine
         public GUIStyle verticalScrollbarDownButton { get; set; } = new() { name = "verticalscrollbardownbutton" };
         public GUIStyle scrollView { get; set; } = new() { name = "scrollview" };
         public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
-        public GUISettings settings { get; } = new();
         IEnumerable<GUIStyle> All() => new[] { box, label, textField, textArea, button, toggle, window, horizontalSlider, horizontalSliderThumb,
             verticalSlider, verticalSliderThumb, horizontalScrollbar, horizontalScrollbarThumb, horizontalScrollbarLeftButton, horizontalScrollbarRightButton,
             verticalScrollbar, verticalScrollbarThumb, verticalScrollbarUpButton, verticalScrollbarDownButton, scrollView }.Concat(customStyles ?? Array.Empty<GUIStyle>());
         public GUIStyle FindStyle(string styleName) => All().FirstOrDefault(s => s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
-        public GUIStyle GetStyle(string styleName)
-        {
-            GUIStyle s = FindStyle(styleName);
-            if (s == null) { Debug.LogWarning($"Unable to find style '{styleName}' in skin '{name}' Repaint"); return GUIStyle.none; }
-            return s;
-        }
     }
 
     public sealed class GUILayoutOption
@@ -225,26 +191,13 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        static int s_Next;
         public static int hotControl { get; set; }
         public static int keyboardControl
         {
             get => string.IsNullOrEmpty(GUI.s_Focused) ? 0 : Math.Abs(GUI.s_Focused.GetHashCode()) | 1;
             set { if (value == 0) GUI.s_Focused = null; }
         }
-        public static string systemCopyBuffer { get; set; } = "";
         public static void ExitGUI() => throw new ExitGUIException();
-        public static int GetControlID(FocusType focus) => ++s_Next;
-        public static int GetControlID(int hint, FocusType focus) => ++s_Next;
-        public static int GetControlID(FocusType focus, Rect position) => ++s_Next;
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-        public static Rect GUIToScreenRect(Rect guiRect) => guiRect;
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) =>
-            GUI.matrix = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one) * GUI.matrix;
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) =>
-            GUI.matrix = Matrix4x4.TRS(pivotPoint, Quaternion.identity, new Vector3(scale.x, scale.y, 1)) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one) * GUI.matrix;
-        public static void ExitGUIIfNeeded() { }
     }
 
     public class GUI
@@ -415,7 +368,6 @@ namespace UnityEngine
             return selected;
         }
         internal static GUIContent[] Contents(string[] texts) => (texts ?? Array.Empty<string>()).Select(t => new GUIContent(t)).ToArray();
-        internal static GUIContent[] Contents(Texture[] images) => (images ?? Array.Empty<Texture>()).Select(t => new GUIContent(t)).ToArray();
         internal static void BeginNested() => s_Depth++;
         internal static void EndNested() => s_Depth = Math.Max(0, s_Depth - 1);
 
@@ -438,80 +390,26 @@ namespace UnityEngine
         public class ClipScope : Scope { public ClipScope(Rect position) { } protected override void CloseScope() { } }
 
         public static void Label(Rect position, string text) => DoLabel(new GUIContent(text));
-        public static void Label(Rect position, Texture image) => DoLabel(new GUIContent(image));
-        public static void Label(Rect position, GUIContent content) => DoLabel(content);
         public static void Label(Rect position, string text, GUIStyle style) => DoLabel(new GUIContent(text));
-        public static void Label(Rect position, Texture image, GUIStyle style) => DoLabel(new GUIContent(image));
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => DoLabel(content);
         public static void Box(Rect position, string text) => DoLabel(new GUIContent(text), "Box");
-        public static void Box(Rect position, Texture image) => DoLabel(new GUIContent(image), "Box");
         public static void Box(Rect position, GUIContent content) => DoLabel(content, "Box");
         public static void Box(Rect position, string text, GUIStyle style) => DoLabel(new GUIContent(text), "Box");
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => DoLabel(content, "Box");
         public static bool Button(Rect position, string text) => DoButton(new GUIContent(text));
-        public static bool Button(Rect position, Texture image) => DoButton(new GUIContent(image));
-        public static bool Button(Rect position, GUIContent content) => DoButton(content);
-        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(new GUIContent(text));
-        public static bool Button(Rect position, Texture image, GUIStyle style) => DoButton(new GUIContent(image));
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content);
-        public static bool RepeatButton(Rect position, string text) => DoButton(new GUIContent(text), "RepeatButton");
-        public static bool RepeatButton(Rect position, GUIContent content) => DoButton(content, "RepeatButton");
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => DoButton(new GUIContent(text), "RepeatButton");
-        public static bool Toggle(Rect position, bool value, string text) => DoToggle(value, new GUIContent(text));
-        public static bool Toggle(Rect position, bool value, GUIContent content) => DoToggle(value, content);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => DoToggle(value, new GUIContent(text));
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => DoToggle(value, content);
-        public static string TextField(Rect position, string text) => DoTextField(text, -1);
-        public static string TextField(Rect position, string text, int maxLength) => DoTextField(text, maxLength);
-        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(text, -1);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => DoTextField(text, maxLength);
-        public static string TextArea(Rect position, string text) => DoTextField(text, -1, "TextArea");
-        public static string TextArea(Rect position, string text, int maxLength) => DoTextField(text, maxLength, "TextArea");
-        public static string TextArea(Rect position, string text, GUIStyle style) => DoTextField(text, -1, "TextArea");
-        public static string PasswordField(Rect position, string password, char maskChar) => DoTextField(password, -1, "PasswordField");
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => DoSlider(value, leftValue, rightValue);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => DoSlider(value, leftValue, rightValue);
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => DoSlider(value, topValue, bottomValue);
-        public static int Toolbar(Rect position, int selected, string[] texts) => DoSelection(selected, Contents(texts), "Toolbar");
-        public static int Toolbar(Rect position, int selected, GUIContent[] contents) => DoSelection(selected, contents, "Toolbar");
-        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => DoSelection(selected, Contents(texts), "Toolbar");
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => DoSelection(selected, Contents(texts), "SelectionGrid");
-        public static int SelectionGrid(Rect position, int selected, GUIContent[] content, int xCount) => DoSelection(selected, content, "SelectionGrid");
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style) => DoSelection(selected, Contents(texts), "SelectionGrid");
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => AddWindow(id, clientRect, func, text);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => AddWindow(id, clientRect, func, content?.Caption);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image) => AddWindow(id, clientRect, func, image != null ? image.name : "");
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => AddWindow(id, clientRect, func, text);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style) => AddWindow(id, clientRect, func, title?.Caption);
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => AddWindow(id, clientRect, func, text);
         static Rect AddWindow(int id, Rect rect, WindowFunction func, string title)
         {
             if (func != null) s_Windows.Add((id, rect, func, title ?? ""));
             return rect;
         }
-        public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void BringWindowToBack(int windowID) { }
-        public static void FocusWindow(int windowID) { }
-        public static void UnfocusWindow() { }
 
         public static void BeginGroup(Rect position) => BeginNested();
-        public static void BeginGroup(Rect position, string text) { BeginNested(); }
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginNested();
         public static void EndGroup() => EndNested();
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginNested(); return scrollPosition; }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) { BeginNested(); return scrollPosition; }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) { BeginNested(); return scrollPosition; }
         public static void EndScrollView() => EndNested();
         public static void EndScrollView(bool handleScrollWheel) => EndNested();
-        public static void ScrollTo(Rect position) { }
 
         public static void SetNextControlName(string name) => s_NextName = name;
         public static string GetNameOfFocusedControl() => s_Focused == null || s_Focused.StartsWith("#") ? "" : s_Focused;
@@ -522,73 +420,27 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new(GUILayoutOption.Type.fixedWidth, width);
         public static GUILayoutOption Height(float height) => new(GUILayoutOption.Type.fixedHeight, height);
-        public static GUILayoutOption MinWidth(float minWidth) => new(GUILayoutOption.Type.minWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new(GUILayoutOption.Type.maxWidth, maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new(GUILayoutOption.Type.minHeight, minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new(GUILayoutOption.Type.maxHeight, maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new(GUILayoutOption.Type.stretchWidth, expand);
-        public static GUILayoutOption ExpandHeight(bool expand) => new(GUILayoutOption.Type.stretchHeight, expand);
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
-        public static void Label(Texture image, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image));
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image));
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(content);
         public static void Box(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text), "Box");
-        public static void Box(Texture image, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(image), "Box");
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content, "Box");
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text), "Box");
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(content, "Box");
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
-        public static bool Button(Texture image, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(image));
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(image));
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content);
         public static bool RepeatButton(string text, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text), "RepeatButton");
-        public static bool RepeatButton(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content, "RepeatButton");
-        public static bool RepeatButton(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text), "RepeatButton");
-        public static bool RepeatButton(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content, "RepeatButton");
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(text));
-        public static bool Toggle(bool value, Texture image, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(image));
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => GUI.DoToggle(value, content);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(text));
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoToggle(value, content);
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.DoTextField(text, -1);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, -1);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength);
-        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.DoTextField(text, -1, "TextArea");
-        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => GUI.DoTextField(text, maxLength, "TextArea");
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text, -1, "TextArea");
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => GUI.DoTextField(password, -1, "PasswordField");
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.DoSlider(value, leftValue, rightValue);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => GUI.DoSlider(value, leftValue, rightValue);
-        public static float VerticalSlider(float value, float topValue, float bottomValue, params GUILayoutOption[] options) => GUI.DoSlider(value, topValue, bottomValue);
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "Toolbar");
-        public static int Toolbar(int selected, Texture[] images, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(images), "Toolbar");
-        public static int Toolbar(int selected, GUIContent[] contents, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "Toolbar");
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "Toolbar");
-        public static int Toolbar(int selected, GUIContent[] contents, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "Toolbar");
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "SelectionGrid");
-        public static int SelectionGrid(int selected, GUIContent[] content, int xCount, params GUILayoutOption[] options) => GUI.DoSelection(selected, content, "SelectionGrid");
-        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, GUI.Contents(texts), "SelectionGrid");
-        public static int SelectionGrid(int selected, GUIContent[] contents, int xCount, GUIStyle style, params GUILayoutOption[] options) => GUI.DoSelection(selected, contents, "SelectionGrid");
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void BeginArea(Rect screenRect) => GUI.BeginNested();
         public static void BeginArea(Rect screenRect, string text) => GUI.BeginNested();
-        public static void BeginArea(Rect screenRect, GUIStyle style) => GUI.BeginNested();
         public static void BeginArea(Rect screenRect, string text, GUIStyle style) => GUI.BeginNested();
         public static void EndArea() => GUI.EndNested();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
@@ -635,11 +487,6 @@ namespace UnityEngine
 
     public class GUILayoutUtility
     {
-        public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
-        public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
-        public static Rect GetRect(GUIContent content, GUIStyle style) => new Rect(Vector2.zero, style.CalcSize(content));
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => new Rect(Vector2.zero, style.CalcSize(content));
     }
 
     // ---- fonts ----
@@ -673,7 +520,6 @@ namespace UnityEngine
         public int ascent => (int)(Math.Max(1, fontSize) * 0.8f);
         public int lineHeight => (int)(Math.Max(1, fontSize) * 1.15f);
         public CharacterInfo[] characterInfo { get => m_Glyphs.Values.ToArray(); set { } }
-        public static event Action<Font> textureRebuilt;
 
         public static string[] GetOSInstalledFontNames()
         {
@@ -688,7 +534,6 @@ namespace UnityEngine
                 }
             return names.ToArray();
         }
-        public static string[] GetPathsToOSFonts() => Array.Empty<string>();
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
@@ -699,9 +544,6 @@ namespace UnityEngine
         }
         /// <summary>A dynamic OS font renders any printable BMP character; a font without an OS face has none.</summary>
         public bool HasCharacter(char c) => dynamic && !char.IsControl(c) && !char.IsSurrogate(c);
-        public bool HasCharacter(int c) => c >= 0 && c <= 0xFFFF && HasCharacter((char)c);
-        public void RequestCharactersInTexture(string characters) => RequestCharactersInTexture(characters, 0, FontStyle.Normal);
-        public void RequestCharactersInTexture(string characters, int size) => RequestCharactersInTexture(characters, size, FontStyle.Normal);
         public void RequestCharactersInTexture(string characters, int size, FontStyle style)
         {
             if (!dynamic || characters == null) return;
@@ -720,8 +562,6 @@ namespace UnityEngine
                 };
             }
         }
-        public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, 0, FontStyle.Normal);
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
         {
             int s = size > 0 ? size : Math.Max(1, fontSize);

@@ -1,5 +1,5 @@
 // Stand-in of the Unity engine (UnityEngine): Input (key and mouse state set by the host) and KeyCode.
-// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetScroll(float), Input.SetMouseMotion(Vector2); a press or
+// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetMouseMotion(Vector2); a press or
 // release shows up as GetKeyDown/GetKeyUp during the next EngineLoop.Step.
 using System;
 using System.Collections.Generic;
@@ -10,9 +10,7 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_Up = new(), s_PendingDown = new(), s_PendingUp = new();
-        static float s_PendingScroll;
         static Vector2 s_PendingMotion, s_Motion;
-        static string s_PendingChars = "";
 
         // ---- host hooks ----
         public static void SetKey(KeyCode key, bool down)
@@ -24,7 +22,6 @@ namespace UnityEngine
             }
         }
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
-        public static void SetScroll(float delta) => s_PendingScroll += delta;
         public static void SetMouseMotion(Vector2 delta) => s_PendingMotion += delta;
 
         internal static void BeginFrame()
@@ -36,49 +33,21 @@ namespace UnityEngine
                 foreach (KeyCode k in s_PendingUp) s_Up.Add(k);
                 s_PendingDown.Clear(); s_PendingUp.Clear();
             }
-            mouseScrollDelta = new Vector2(0f, s_PendingScroll);
-            s_PendingScroll = 0f;
             s_Motion = s_PendingMotion;
             s_PendingMotion = Vector2.zero;
-            inputString = string.Concat(s_Down.Select(CharOf).Where(c => c != '\0'));
         }
         internal static IEnumerable<KeyCode> DownThisFrame => s_Down.ToArray();
-
-        static char CharOf(KeyCode k)
-        {
-            if (k >= KeyCode.A && k <= KeyCode.Z) return (char)('a' + (k - KeyCode.A));
-            if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9) return (char)('0' + (k - KeyCode.Alpha0));
-            if (k == KeyCode.Space) return ' ';
-            if (k == KeyCode.Return || k == KeyCode.KeypadEnter) return '\n';
-            if (k == KeyCode.Backspace) return '\b';
-            return '\0';
-        }
 
         // ---- Unity API ----
         public static bool GetKey(KeyCode key) { lock (s_Held) return s_Held.Contains(key) || s_Down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static bool GetButton(string buttonName) => ButtonKeys(buttonName).Any(GetKey);
         public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName).Any(GetKeyDown);
         public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName).Any(GetKeyUp);
-        public static bool anyKey { get { lock (s_Held) return s_Held.Count > 0 || s_Down.Count > 0; } }
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition { get; private set; }
-        public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static int touchCount => 0;
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static float GetAxisRaw(string axisName)
+        public static Vector2 mouseScrollDelta { get; }
+        public static float GetAxis(string axisName)
         {
             switch (axisName)
             {
@@ -90,7 +59,6 @@ namespace UnityEngine
                 default: return 0f;
             }
         }
-        public static void ResetInputAxes() { lock (s_Held) { s_Held.Clear(); s_Down.Clear(); s_Up.Clear(); } }
 
         static IEnumerable<KeyCode> ButtonKeys(string name) => name switch
         {
@@ -101,28 +69,7 @@ namespace UnityEngine
             "Fire2" => new[] { KeyCode.Mouse1, KeyCode.LeftAlt },
             _ => Array.Empty<KeyCode>()
         };
-
-        static KeyCode Parse(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return KeyCode.None;
-            string n = name.Replace(" ", "").ToLowerInvariant();
-            switch (n)
-            {
-                case "enter": return KeyCode.Return;
-                case "esc": return KeyCode.Escape;
-                case "leftctrl": return KeyCode.LeftControl;
-                case "rightctrl": return KeyCode.RightControl;
-                case "`": return KeyCode.BackQuote;
-            }
-            if (n.Length == 1 && char.IsDigit(n[0])) return KeyCode.Alpha0 + (n[0] - '0');
-            if (n.Length == 3 && n[0] == '[' && char.IsDigit(n[1])) return KeyCode.Keypad0 + (n[1] - '0');
-            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
-                if (k.ToString().ToLowerInvariant() == n) return k;
-            throw new ArgumentException($"Input Key named: {name} is unknown");
-        }
     }
-
-    public enum IMECompositionMode { Auto, On, Off }
 
     public enum KeyCode
     {

@@ -10,7 +10,7 @@
 //   EngineLoop.Type(text)            the next frame, the focused text field (else the first one drawn) gets this text.
 //   EngineLoop.DataFolder            folder behind Application.persistentDataPath.
 //   EngineLoop.QuitRequested         set once Application.Quit was called (EngineLoop.ExitCode holds its code).
-//   Input.SetKey(key, down), Input.SetMousePosition(pos), Input.SetScroll(delta)   player input (Input.cs).
+//   Input.SetKey(key, down), Input.SetMousePosition(pos), Input.SetMouseMotion(delta)   player input (Input.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;

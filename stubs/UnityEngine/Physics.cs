@@ -493,12 +493,14 @@ namespace UnityEngine
 
         /// <summary>
         /// Moves by <paramref name="motion"/>, stopping at and sliding along what it meets; a lighter dynamic body in
-        /// the way is pushed aside by the blocked part of the motion (as the solver shares a contact by mass).
+        /// the way is pushed aside by the blocked part of the motion (as the solver shares a contact by mass); where it
+        /// cannot give way, this body passes it (the overlap is resolved next step by pushing the lighter one out).
         /// </summary>
         void Sweep(Vector3 motion, ref Vector3 v, bool push)
         {
             Vector3 remaining = motion, moved = Vector3.zero;
             var own = detectCollisions ? OwnColliders() : null;
+            var exclude = own != null ? new List<Collider>(own) : null;
             for (int iter = 0; iter < 4; iter++)
             {
                 float dist = remaining.magnitude;
@@ -508,7 +510,7 @@ namespace UnityEngine
                 bool found = false;
                 if (own != null)
                     foreach (Collider col in own)
-                        if (Physics.SweepCollider(col, dir, dist, own, QueryTriggerInteraction.Ignore, out RaycastHit h) && (!found || h.distance < best.distance))
+                        if (Physics.SweepCollider(col, dir, dist, exclude, QueryTriggerInteraction.Ignore, out RaycastHit h) && (!found || h.distance < best.distance))
                         {
                             best = h; found = true;
                         }
@@ -523,6 +525,7 @@ namespace UnityEngine
                 {
                     Vector3 otherV = other.m_Velocity;
                     other.Sweep(best.normal * restInto, ref otherV, false);
+                    exclude.Add(best.collider);
                     remaining = rest;
                     continue;
                 }

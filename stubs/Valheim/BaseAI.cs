@@ -17,33 +17,19 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
-    public bool m_mistVision;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
     public float m_idleSoundInterval = 5f;
     public float m_idleSoundChance = 0.5f;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
-    public float m_moveMinAngle = 10f;
-    public bool m_smoothMovement = true;
-    public bool m_serpentMovement;
     public float m_jumpInterval;
-    public float m_randomCircleInterval = 2f;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
     public bool m_randomFly;
-    public float m_chanceToTakeoff = 1f;
-    public float m_chanceToLand = 1f;
-    public float m_flyAltitudeMin = 3f;
-    public float m_flyAltitudeMax = 10f;
     public bool m_avoidFire;
     public bool m_afraidOfFire;
     public bool m_avoidWater = true;
-    public bool m_avoidLava = true;
     public bool m_aggravatable;
-    public bool m_passiveAggresive;
-    public string m_spawnMessage = "";
-    public string m_deathMessage = "";
-    public string m_alertedMessage = "";
     public float m_fleeRange = 25f;
     public float m_fleeAngle = 45f;
     public float m_fleeInterval = 2f;
@@ -164,8 +150,6 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     {
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(s_haveTarget, !targetID.IsNone());
     }
-
-    public bool HaveTargetInfo() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_haveTarget, false);
 
     public TimeSpan GetTimeSinceSpawned()
     {
@@ -415,10 +399,6 @@ public class BaseAI : MonoBehaviour, IUpdateAI
         m_patrol = false;
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_patrol, false);
     }
-
-    public bool IsCharging() => m_charging != null;
-
-    public void ChargeStart(string animation) { m_charging = animation; }
 
     protected void ChargeStop() { m_charging = null; }
 

@@ -44,8 +44,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
-    public bool IsShuttingDown() => m_shuttingDown;
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile?.IncrementStat(stat, amount);
 

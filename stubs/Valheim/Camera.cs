@@ -16,7 +16,6 @@ public class GameCamera : MonoBehaviour
     public float m_raycastWidth = 0.35f;
     public float m_minWaterDistance = 0.3f;
     public bool m_shipCameraTilt = true;
-    public bool m_smoothYTilt;
     public LayerMask m_blockCameraMask;
     public float m_freeFlySpeed = 20f;
 
@@ -43,14 +42,6 @@ public class GameCamera : MonoBehaviour
     {
         float dt = Time.unscaledDeltaTime;
         UpdateCamera(dt);
-    }
-
-    public static bool InFreeFly() => m_instance && m_instance.m_freeFly;
-
-    public void ToggleFreeFly()
-    {
-        m_freeFly = !m_freeFly;
-        m_freeFlyPosition = transform.position;
     }
 
     public void UpdateCamera(float dt)
@@ -200,6 +191,4 @@ public class GameCamera : MonoBehaviour
         m_cameraShakeAmount = Mathf.Max(0f, m_cameraShakeAmount - dt * 2f);
         transform.position += UnityEngine.Random.insideUnitSphere * m_cameraShakeAmount * 0.05f;
     }
-
-    public float GetCameraShake() => m_cameraShakeAmount;
 }

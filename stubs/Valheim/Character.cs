@@ -19,7 +19,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public string m_name = "";
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
     public bool m_flying;
     public bool m_canSwim = true;
     public float m_swimDepth = 2f;
@@ -40,7 +39,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public float m_deepSnowSlowMax = 0.5f;
     public float m_health = 10f;
     public float m_regenAllHPTime = 3600f;
-    public bool m_tolerateWater = true;
     public bool m_aiSkipTarget;
     public bool m_aiCannotTargetOthers;
     public EffectList m_hitEffects = new EffectList();
@@ -70,7 +68,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     private float m_maxAirAltitude = -10000f;
     private float m_lookTransitionTime;
     private float m_lastAttackTime = -1000f;
-    private float m_standUntil;
     private int m_level = 1;
     private bool m_tamed;
     private float m_tamedCheckTime = -1000f;
@@ -260,9 +257,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
-    public bool GetWalk() => m_walk;
     public bool IsRunning() => m_running;
-    public bool IsWalking() => m_walk && m_currentVel.magnitude > 0.1f;
     public virtual bool IsCrouching() => m_crouching;
     public void SetCrouch(bool crouch) { m_crouching = crouch; }
 
@@ -312,7 +307,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual bool IsFlying() => m_flying;
     public bool IsSwimming() => InWater() && m_canSwim && !IsFlying();
     public bool InWater() => GetLiquidLevel() - transform.position.y > m_swimDepth * 0.5f;
-    public bool InLiquid() => GetLiquidLevel() > transform.position.y;
     public bool InLava() => false;
     public float GetLiquidLevel() => ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
     public bool IsKnockedBack() => m_knockbackTimer > 0f;
@@ -320,10 +314,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual bool InAttack() => m_inAttack;
     public void SetInAttack(bool inAttack) { m_inAttack = inAttack; if (inAttack) m_lastAttackTime = Time.time; }
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttackTime;
-    public void ResetAttackTimer() { m_lastAttackTime = Time.time; }
     public virtual bool IsAttached() => false;
     public virtual bool IsDebugFlying() => m_debugFly;
-    public void SetDebugFly(bool fly) { m_debugFly = fly; }
     public virtual bool HaveRider()
     {
         Tameable tame = GetComponent<Tameable>();
@@ -357,7 +349,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual Vector3 GetEyePoint() => transform.position + Vector3.up * GetHeight() * 0.9f;
     public Vector3 GetHeadPoint() => transform.position + Vector3.up * GetHeight() * 0.85f;
     public virtual float GetNoiseRange() => m_running ? 30f : 10f;
-    public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
 
     public int GetLevel() => m_level;
 

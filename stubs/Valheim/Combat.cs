@@ -30,8 +30,6 @@ public class HitData
         }
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-
-        public DamageTypes Clone() => this;
     }
 
     public DamageTypes m_damage;
@@ -277,11 +275,9 @@ public class Aoe : MonoBehaviour
     public float m_hitInterval = 1f;
     public bool m_hitOwner;
     public bool m_hitFriendly = true;
-    public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
     public bool m_hitProps = true;
     public bool m_hitTerrain = true;
-    public bool m_useTriggers;
 
     private Character m_owner;
     private float m_hitTimer;

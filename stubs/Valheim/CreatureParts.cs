@@ -21,8 +21,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
     public float GetSkillFactor(SkillType skill) => Mathf.Clamp01(GetSkillLevel(skill) / 100f);
-    public void SetSkillLevel(SkillType skill, float level) { m_levels[skill] = Mathf.Clamp(level, 0f, 100f); }
-    public void RaiseSkill(SkillType skill, float factor = 1f) { SetSkillLevel(skill, GetSkillLevel(skill) + 0.1f * factor); }
 }
 
 public class SEMan
@@ -38,9 +36,7 @@ public class SEMan
         m_nview = nview;
     }
 
-    public void AddStatusEffect(int nameHash, float duration) { m_effects[nameHash] = duration; }
     public bool HaveStatusEffect(int nameHash) => m_effects.ContainsKey(nameHash);
-    public bool RemoveStatusEffect(int nameHash) => m_effects.Remove(nameHash);
 
     public void Update(float dt)
     {
@@ -56,9 +52,6 @@ public class SEMan
 
 public class VisEquipment : MonoBehaviour
 {
-    public Transform m_rightHand;
-    public Transform m_leftHand;
-
     private string m_rightItem = "";
 
     public void SetRightItem(string name) { m_rightItem = name ?? ""; }
@@ -86,7 +79,6 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
 
@@ -117,8 +109,6 @@ public class CharacterDrop : MonoBehaviour
 public class ZSyncAnimation : MonoBehaviour
 {
     private static readonly int s_sitting = GetHash("sitting");
-
-    public bool m_smoothCharacterSpeeds = true;
 
     private ZNetView m_nview;
     private Animator m_animator;
@@ -161,7 +151,7 @@ public class ZSyncAnimation : MonoBehaviour
         if (m_animator && m_names.TryGetValue(hash, out string name) && m_parameters.Contains(name))
         {
             m_animator.SetBool(name, value);
-            if (m_sittingBools.Contains(hash)) m_animator.Play(value ? name : "idle");
+            if (m_sittingBools.Contains(hash)) m_animator.Play(value ? name : "Idle");
         }
     }
 
@@ -190,19 +180,13 @@ public class ZSyncAnimation : MonoBehaviour
         m_lastTrigger = name;
         if (m_animator && m_parameters.Contains(name)) m_animator.SetTrigger(name);
     }
-
-    public string GetLastTrigger() => m_lastTrigger;
 }
 
 public class ZSyncTransform : MonoBehaviour
 {
-    private static readonly int s_rotation = "rot".GetStableHashCode();
-
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
     public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 
     private ZNetView m_nview;
     private Rigidbody m_body;

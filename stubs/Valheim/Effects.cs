@@ -17,7 +17,6 @@ public class EffectList
         public bool m_attach;
         public bool m_follow;
         public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_randomRotation;
         public bool m_scale;
         public string m_childTransform = "";
@@ -49,13 +48,6 @@ public class EffectList
         }
         return created.ToArray();
     }
-
-    public bool HasEffects()
-    {
-        foreach (EffectData effect in m_effectPrefabs ?? Array.Empty<EffectData>())
-            if (effect != null && effect.m_enabled && effect.m_prefab) return true;
-        return false;
-    }
 }
 
 public class TimedDestruction : MonoBehaviour
@@ -82,7 +74,6 @@ public class EffectArea : MonoBehaviour
     }
 
     public Type m_type;
-    public string m_statusEffect = "";
 
     private static readonly List<EffectArea> m_allAreas = new List<EffectArea>();
     private Collider m_collider;
@@ -124,8 +115,6 @@ public class EffectArea : MonoBehaviour
             if (area && (area.m_type & Type.NoMonsters) != 0 && area.Covers(p, 1f)) return area;
         return null;
     }
-
-    public Type GetEffectType() => m_type;
 }
 
 public class LevelEffects : MonoBehaviour

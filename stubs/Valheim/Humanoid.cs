@@ -19,7 +19,6 @@ public class Humanoid : Character
         public float m_chance = 0.5f;
     }
 
-    public float m_equipStaminaDrain = 10f;
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
     public GameObject[] m_defaultItems = Array.Empty<GameObject>();
@@ -34,7 +33,6 @@ public class Humanoid : Character
     private ItemDrop.ItemData m_rightItem;
     private ItemDrop.ItemData m_leftItem;
     private ItemDrop.ItemData m_ammoItem;
-    private ItemDrop.ItemData m_hiddenRightItem;
     private Attack m_currentAttack;
     private Attack m_previousAttack;
     protected float m_attackDrawTime;
@@ -115,7 +113,6 @@ public class Humanoid : Character
     }
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -174,8 +171,6 @@ public class Humanoid : Character
     public override bool InAttack() => m_currentAttack != null || base.InAttack();
 
     public virtual float GetAttackDrawPercentage() => 0f;
-
-    public Attack GetCurrentAttack() => m_currentAttack;
 
     public Vector3 GetAimDir(Vector3 fromPoint)
     {

@@ -43,25 +43,20 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxDurability = 100f;
             public bool m_useDurability;
             public float m_food;
-            public float m_foodStamina;
             public float m_foodBurnTime;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
             public float m_aiAttackMaxAngle = 5f;
             public bool m_aiInvertAngleCheck;
             public bool m_aiWhenFlying = true;
             public bool m_aiWhenWalking = true;
             public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
             public HitData.DamageTypes m_damages;
             public float m_attackForce = 30f;
-
-            public SharedData Clone() => (SharedData)MemberwiseClone();
         }
 
         public int m_stack = 1;
@@ -94,14 +89,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 && t != ItemType.Fish && t != ItemType.None && t != ItemType.AmmoNonEquipable;
         }
 
-        public bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.Bow || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft
-                || t == ItemType.Torch || t == ItemType.Tool;
-        }
-
-        public int GetMaxStackSize() => m_shared.m_maxStackSize;
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public float GetDurabilityPercentage() { float max = GetMaxDurability(); return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max); }
 
@@ -110,8 +97,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
             return m_shared.m_weight * stack;
         }
-
-        public float GetNonStackedWeight() => m_shared.m_weight;
 
         public Sprite GetIcon()
         {
@@ -191,8 +176,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
@@ -256,8 +239,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (!inventory.AddItem(copy)) return;
         ZNetScene.instance.Destroy(gameObject);
     }
-
-    public bool CanPickup(bool autoPickupDelay = true) => m_nview && m_nview.IsValid() && (!autoPickupDelay || GetTimeSinceSpawned() > 0.5f);
 
     public void RequestOwn()
     {
@@ -372,14 +353,12 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -548,8 +527,6 @@ public class Inventory
         return n;
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
-
     public void MoveAll(Inventory fromInventory)
     {
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
@@ -635,9 +612,6 @@ public class InventoryGrid : MonoBehaviour
     public enum Modifier { Select, Split, Move, Drop }
 
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
-    public RectTransform m_gridRoot;
-    public float m_elementSpace = 70f;
 
     private Inventory m_inventory;
 
@@ -698,8 +672,6 @@ public class VariantDialog : MonoBehaviour
         }
     }
 
-    public void OnClose() => gameObject.SetActive(false);
-
     /// <summary>The variant buttons, one per element (drawn as IMGUI so the host can click them).</summary>
     private void OnGUI()
     {
@@ -734,8 +706,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public int m_width = 3;
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuard = true;
-    public bool m_autoDestroyEmpty;
     public ZNetView m_rootObjectOverride;
     public GameObject m_open;
     public GameObject m_closed;
@@ -894,11 +864,8 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
@@ -917,21 +884,12 @@ public class Piece : MonoBehaviour
     }
 
     public long GetCreator() => m_creator;
-
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        if (m_nview && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
-    }
-
-    public bool IsCreator() => Game.instance && m_creator == Game.instance.GetPlayerProfile().GetPlayerID();
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 20f;
 
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
@@ -985,12 +943,8 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
@@ -1026,13 +980,6 @@ public class ObjectDB : MonoBehaviour
             if (item) m_itemByHash[item.name.GetStableHashCode()] = item;
     }
 
-    public void CopyOtherDB(ObjectDB other)
-    {
-        m_items = new List<GameObject>(other.m_items);
-        m_recipes = new List<Recipe>(other.m_recipes);
-        UpdateRegisters();
-    }
-
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject p) ? p : null;
 
@@ -1040,16 +987,6 @@ public class ObjectDB : MonoBehaviour
     {
         foreach (Recipe r in m_recipes)
             if (r && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
-    public ItemDrop.ItemData GetItemByName(string name)
-    {
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop d = go ? go.GetComponent<ItemDrop>() : null;
-            if (d && d.m_itemData.m_shared.m_name == name) return d.m_itemData;
-        }
         return null;
     }
 }

@@ -33,7 +33,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public Vector2i(Vector2 v) { x = (int)v.x; y = (int)v.y; }
 
-    public int Magnitude() => Mathf.Abs(x) + Mathf.Abs(y);
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -124,7 +123,6 @@ public class World
     public string m_seedName = "";
     public int m_seed;
     public long m_uid;
-    public int m_worldGenVersion = 2;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     /// <summary>The world's save file (worlds_local/&lt;name&gt;.db); null for a world that is never written to disk.</summary>
     internal string m_dbPath;
@@ -160,9 +158,7 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
-    public string GetFilename() => m_filename;
     public void IncrementStat(PlayerStatType stat, float amount = 1f) { m_stats.TryGetValue(stat, out float v); m_stats[stat] = v + amount; }
-    public float GetStat(PlayerStatType stat) => m_stats.TryGetValue(stat, out float v) ? v : 0f;
 }
 
 public enum PlayerStatType
@@ -230,11 +226,8 @@ public class Localization
     private void Clear() => m_translations.Clear();
 
     public string GetSelectedLanguage() => m_language;
-    public List<string> GetLanguages() => new List<string> { "English", "French" };
 
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 
     public string Translate(string word) => m_translations.TryGetValue(word.TrimStart('$'), out string t) ? t : "[" + word.TrimStart('$') + "]";
 

@@ -56,14 +56,6 @@ public static class ZDOVars
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_overrideHoverName = "OverrideHoverName".GetStableHashCode();
     public static readonly int s_lookTarget = "LookTarget".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
 }
@@ -127,7 +119,6 @@ public class ZDO
 
     // Ownership
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => Owner;
     public void SetOwner(long uid)
     {
@@ -160,7 +151,6 @@ public class ZDO
     public void Set(int hash, long value) => Put(ref m_longs, hash, value);
     public void Set(int hash, string value) => Put(ref m_strings, hash, value ?? "");
     public void Set(int hash, Vector3 value) => Put(ref m_vec3, hash, value);
-    public void Set(int hash, Quaternion value) => Put(ref m_quats, hash, value);
     public void Set(int hash, byte[] bytes) { m_byteArrays ??= new Dictionary<int, byte[]>(); m_byteArrays[hash] = bytes == null ? null : (byte[])bytes.Clone(); IncreaseDataRevision(); }
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id) { Set(hashPair.Key, id.UserID); Set(hashPair.Value, (long)id.ID); }
 
@@ -171,7 +161,6 @@ public class ZDO
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] bytes) => Set(name.GetStableHashCode(), bytes);
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
@@ -182,7 +171,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vec3, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair)
     {
@@ -197,13 +185,8 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
-
-    public bool RemoveInt(int hash) => m_ints != null && m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats != null && m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs != null && m_longs.Remove(hash);
 
     /// <summary>Writes the full record (identity, transform and every value).</summary>
     public void Serialize(ZPackage pkg)
@@ -427,11 +410,9 @@ public class ZRpc
     private readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
     internal ZRpc m_remote;
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -445,8 +426,6 @@ public class ZRpc
     {
         if (m_functions.TryGetValue(hash, out RpcMethod m)) m.Invoke(m_remote, pkg);
     }
-
-    public bool IsConnected() => m_remote != null;
 }
 
 public class ZNetPeer
@@ -501,13 +480,11 @@ public class ZRoutedRpc
 
     public void SetUID(long uid) => m_id = uid;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
@@ -639,8 +616,6 @@ public class ZDOMan
             m_objectsByID[zdo.m_uid] = zdo;
         }
     }
-
-    internal void AddRemote(ZDO zdo) => m_objectsByID[zdo.m_uid] = zdo;
 }
 
 /// <summary>The network manager. Here the process always runs the server and hosts the local player.</summary>
@@ -771,17 +746,10 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public static bool IsSinglePlayer => m_isServer;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
-    public string GetWorldName() => m_world?.m_name ?? "";
-    public World GetWorld() => m_world;
     public DateTime GetTime() => new DateTime((long)(m_netTime * 1000.0 * 10000.0));
     public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
     public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
-    public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
-    public int GetNrOfPlayers() => m_players.Count;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public List<PlayerInfo> GetPlayerList() => m_players;
@@ -789,11 +757,8 @@ public class ZNet : MonoBehaviour
     public bool IsAdmin(long uid) => uid == ZDOMan.GetSessionID() || m_adminList.Contains(uid.ToString());
     public bool LocalPlayerIsAdminOrHost() => m_isServer;
     public void SetCharacterID(ZDOID id) { m_characterID = id; UpdatePlayerList(); }
-    public ZDOID GetCharacterID() => m_characterID;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
-    public bool IsConnected(long uid) => uid == ZDOMan.GetSessionID() || GetPeer(uid) != null;
 }
 
 /// <summary>Ties a GameObject to its ZDO and carries the object's RPCs.</summary>
@@ -809,7 +774,6 @@ public class ZNetView : MonoBehaviour
 
     private ZDO m_zdo;
     private readonly Dictionary<int, RpcMethod> m_functions = new Dictionary<int, RpcMethod>();
-    private bool m_ghost;
 
     private void Awake()
     {
@@ -869,17 +833,12 @@ public class ZNetView : MonoBehaviour
         if (m_zdo != null && m_syncInitialScale && IsOwner()) SyncScale();
     }
 
-    public void SetPersistent(bool persistent) { if (m_zdo != null) m_zdo.Persistent = persistent; }
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
-    public void SetGhost(bool ghost) => m_ghost = ghost;
-    public bool IsGhost() => m_ghost;
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public void ResetZDO() => m_zdo = null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (!IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
@@ -926,7 +885,6 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZDO> m_tempCurrentObjects = new List<ZDO>();
     private readonly List<ZDO> m_tempCurrentDistantObjects = new List<ZDO>();
     private const int ActiveArea = 2;
-    private const float ZoneSize = 64f;
 
     private void Awake()
     {
@@ -962,12 +920,8 @@ public class ZNetScene : MonoBehaviour
         if (m_instances.TryGetValue(zdo, out ZNetView v) && v == nview) m_instances.Remove(zdo);
     }
 
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
-
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) ? p : null;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
-    public bool IsPrefabZDOValid(ZDO zdo) => GetPrefab(zdo.GetPrefab()) != null;
 
     public GameObject FindInstance(ZDOID id)
     {

@@ -12,10 +12,8 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public float m_maxInteractDistance = 5f;
-    public float m_maxPlaceDistance = 5f;
     public float m_maxStamina = 100f;
     public float m_staminaRegen = 5f;
-    public float m_autoPickupRange = 2f;
     public Transform m_eye;
 
     private long m_playerID;
@@ -110,7 +108,6 @@ public class Player : Humanoid
     public float GetStamina() => m_stamina;
     public override Vector3 GetEyePoint() => m_eye ? m_eye.position : base.GetEyePoint();
     public override GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
     public Transform GetAttachPoint() => m_attachPoint;
     public override bool IsAttached() => m_attached;
     public override bool IsDebugFlying() => base.IsDebugFlying();
@@ -119,7 +116,6 @@ public class Player : Humanoid
     public bool InGhostMode() => m_ghostMode;
     public void SetGhostMode(bool ghost) { m_ghostMode = ghost; }
     public bool InCrownMode() => m_crownMode;
-    public void SetCrownMode(bool crown) { m_crownMode = crown; }
     public bool InMinorAction() => false;
     public bool IsWeaponLoaded() => m_weaponLoaded;
     public int GetActionQueueCount() => m_actionQueue.Count;

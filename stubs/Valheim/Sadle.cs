@@ -265,8 +265,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
 
     public bool HaveValidUser() => m_haveValidUser;
 
-    public bool IsLocalUser() => Player.m_localPlayer && GetUser() == Player.m_localPlayer.GetZDOID().UserID;
-
     public bool InUseDistance(Humanoid human)
     {
         if (!human) return false;

@@ -13,18 +13,15 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable, TextReceiver
     public EffectList m_sootheEffect = new EffectList();
     public EffectList m_petEffect = new EffectList();
     public bool m_commandable;
-    public float m_unsummonDistance;
     public ItemDrop m_saddleItem;
     public Sadle m_saddle;
     public bool m_dropSaddleOnDeath = true;
     public Vector3 m_dropSaddleOffset = new Vector3(0f, 1f, 0f);
     public float m_dropItemVel = 5f;
-    public List<string> m_randomStartingName = new List<string>();
 
     private ZNetView m_nview;
     private Character m_character;
     public MonsterAI m_monsterAI;
-    private Piece m_piece;
     private float m_lastPetTime;
     private float m_tamingTimer;
 

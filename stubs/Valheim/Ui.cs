@@ -59,7 +59,6 @@ public class ZInput
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
     public static bool IsGamepadActive() => false;
     public static bool IsNonClassicFunctionality() => false;
-    public static bool IsGamepadEnabled() => false;
 
     public class ButtonDef
     {
@@ -93,8 +92,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputAction(string name, KeyCode[] keys) { this.name = name; m_keys = keys; }
         public bool IsPressed() => m_keys.Any(Input.GetKey);
-        public bool WasPressedThisFrame() => m_keys.Any(Input.GetKeyDown);
-        public bool WasReleasedThisFrame() => m_keys.Any(Input.GetKeyUp);
     }
 }
 
@@ -109,10 +106,7 @@ public class GuiBar : MonoBehaviour
     public void SetValue(float value) => m_value = Mathf.Clamp(value, 0f, m_maxValue);
     public void SetMaxValue(float max) { m_maxValue = Mathf.Max(0.0001f, max); m_value = Mathf.Min(m_value, m_maxValue); }
     public float GetValue() => m_value;
-    public float GetMaxValue() => m_maxValue;
-    public float GetSmoothValue() => m_value;
     public void SetColor(Color color) => m_color = color;
-    public void SetBar(float fraction) => m_value = Mathf.Clamp01(fraction) * m_maxValue;
     public override string ToString() => m_value.ToString("0.#") + "/" + m_maxValue.ToString("0.#");
 }
 
@@ -195,7 +189,6 @@ public class Hud : MonoBehaviour
     }
 
     public static bool InRadial() => m_instance && m_instance.m_radialOpen;
-    public static bool IsUserHidden() => false;
 
     public void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
@@ -406,11 +399,7 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public long m_ownerID;
         public bool m_checked;
-        public bool m_doubleSize;
-        public bool m_animate;
-        public float m_worldSize;
         public RectTransform m_uiElement;
-        public GameObject m_checkedElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
 
@@ -483,26 +472,6 @@ public class Minimap : MonoBehaviour
         m_pinUpdateRequired = true;
     }
 
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData closest = GetClosestPin(pos, radius);
-        if (closest == null) return false;
-        RemovePin(closest);
-        return true;
-    }
-
-    public PinData GetClosestPin(Vector3 pos, float radius)
-    {
-        PinData best = null;
-        float bestDist = float.MaxValue;
-        foreach (PinData p in m_pins)
-        {
-            float d = Utils.DistanceXZ(pos, p.m_pos);
-            if (d < radius && d < bestDist) { best = p; bestDist = d; }
-        }
-        return best;
-    }
-
     public List<PinData> GetPins() => m_pins;
 
     private void UpdatePins()
@@ -572,8 +541,6 @@ public class MessageHud : MonoBehaviour
         if (m_messages.Count > 50) m_messages.RemoveAt(0);
         System.Console.WriteLine("[Message " + type + "] " + shown);
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
 
     public IReadOnlyList<string> GetMessages() => m_messages;
 }
@@ -653,8 +620,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     public static bool IsVisible() => m_instance && m_instance.m_visible;
-
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     public void Show(Container container, int activeGroup = 1)
     {
@@ -885,7 +850,6 @@ public class TextInput : MonoBehaviour
 
     private GuiInputField m_inputField = new GuiInputField();
     private TextReceiver m_queuedSign;
-    private bool m_visibleFrame;
 
     private void Awake()
     {
@@ -927,8 +891,6 @@ public class TextInput : MonoBehaviour
         Hide();
     }
 
-    public void OnCancel() => Hide();
-
     public void Hide()
     {
         m_panel.SetActive(false);
@@ -968,18 +930,6 @@ public class Terminal : MonoBehaviour
 
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
-        }
     }
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);

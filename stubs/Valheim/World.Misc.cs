@@ -45,8 +45,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLowerInvariant()); }
-    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
 }
 
 public static class Floating
@@ -202,7 +200,6 @@ public class TeleportWorld : MonoBehaviour
 {
     private static readonly int s_tag = "tag".GetStableHashCode();
 
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
 
@@ -231,8 +228,6 @@ public class TeleportWorld : MonoBehaviour
             if (portal && portal != this && portal.GetText() == tag) return portal;
         return null;
     }
-
-    public bool TargetFound() => FindTarget() != null;
 
     public void Teleport(Player player)
     {
@@ -310,16 +305,6 @@ public class PrivateArea : MonoBehaviour
             if (zdo.GetLong("pu_id" + i, 0L) == playerID) return true;
         return false;
     }
-
-    public void AddPermitted(long playerID)
-    {
-        ZDO zdo = m_nview.GetZDO();
-        int count = zdo.GetInt(s_permittedCount, 0);
-        zdo.Set("pu_id" + count, playerID);
-        zdo.Set(s_permittedCount, count + 1, false);
-    }
-
-    public void SetEnabled(bool enabled) { m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
 }
 
 public class StaticTarget : MonoBehaviour
