@@ -136,6 +136,32 @@ public class PanelTests
     }
 
     [Fact]
+    public void Job39_AChangedBjornPlacementSettingReachesTheSaddledAnimal()
+    {
+        Start();
+        Character bjorn = TestBjorn();
+        bjorn.GetComponent<ZNetView>().InvokeRPC("AddSaddle");
+        world.Run(0.5);
+        MountPlacement placement = bjorn.GetComponent<MountPlacement>();
+        Vector3 setting = Plugin.ModelPosition.Value, moved = setting + new Vector3(0.3f, 0f, 0f);
+        bool enabled = Plugin.PlacementEnabled.Value;
+        Assert.NotEqual(moved, placement.Effective.Position);
+        try
+        {
+            Plugin.PlacementEnabled.Value = true;
+            Plugin.ModelPosition.Value = moved;
+            world.Run(1);
+            Assert.Equal(moved, placement.Effective.Position);
+        }
+        finally
+        {
+            Plugin.ModelPosition.Value = setting;
+            Plugin.PlacementEnabled.Value = enabled;
+            world.Run(0.5);
+        }
+    }
+
+    [Fact]
     public void Job40_PersonalPresetsAreSavedFavouredAndDeletedAndAnAdminPublishesAServerDefault()
     {
         Start();
