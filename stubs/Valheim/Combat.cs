@@ -1,5 +1,5 @@
 // Stand-in of the game Valheim: combat (HitData, Attack, Aoe, Projectile, MovementDamage) and the things
-// that take hits (Destructible, TreeBase, TreeLog, and the DropTable a log breaks into).
+// that take hits (Destructible, TreeBase, TreeLog).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -406,8 +406,6 @@ public class TreeBase : MonoBehaviour, IDestructible
 public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
-    public DropTable m_dropWhenDestroyed = new DropTable();
-    public float m_spawnDistance = 2f;
 
     private ZNetView m_nview;
     private bool m_firstFrame = true;
@@ -431,45 +429,6 @@ public class TreeLog : MonoBehaviour, IDestructible
         if (!m_nview.IsOwner()) return;
         float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop - hit.m_damage.m_blunt;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
-        ZNetScene.instance.Destroy(gameObject);
-        // The log breaks into what it drops, spread along its length.
-        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList())
-            UnityEngine.Object.Instantiate(drop, transform.position + transform.forward * UnityEngine.Random.Range(-m_spawnDistance, m_spawnDistance) + Vector3.up * 0.5f, Quaternion.identity);
-    }
-}
-
-/// <summary>What a destroyed object drops: between m_dropMin and m_dropMax picks from m_drops, by weight.</summary>
-[Serializable]
-public class DropTable
-{
-    [Serializable]
-    public struct DropData
-    {
-        public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
-    }
-
-    public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-
-    public List<GameObject> GetDropList()
-    {
-        List<GameObject> list = new List<GameObject>();
-        if (m_drops.Count == 0) return list;
-        float total = 0f;
-        foreach (DropData d in m_drops) total += d.m_weight;
-        for (int n = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1); n > 0; n--)
-        {
-            float pick = UnityEngine.Random.Range(0f, total);
-            DropData chosen = m_drops[m_drops.Count - 1];
-            foreach (DropData d in m_drops)
-                if ((pick -= d.m_weight) <= 0f) { chosen = d; break; }
-            for (int i = UnityEngine.Random.Range(chosen.m_stackMin, chosen.m_stackMax + 1); i > 0; i--) list.Add(chosen.m_item);
-        }
-        return list;
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
     }
 }

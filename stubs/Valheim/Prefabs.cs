@@ -290,7 +290,7 @@ public static class Prefabs
         trunk.height = 6f;
         trunk.direction = 2;
         Renderer(log, new Vector3(0.6f, 0.6f, 6f));
-        log.AddComponent<TreeLog>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = Get("Wood"), m_stackMin = 5, m_stackMax = 5, m_weight = 1f });
+        log.AddComponent<TreeLog>();
         Network.Add(log);
 
         GameObject fire = New("fire_pit", "piece");
