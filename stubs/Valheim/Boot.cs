@@ -11,10 +11,13 @@
 //                                       player spawns. Returns the local Player.
 //   Game.Boot.Frame(dt)                 runs one engine frame (EngineLoop.Step).
 //   Game.Boot.Command(line)             hands a console line to the game's console (Terminal.TryRunCommand).
-//   Game.Boot.Screen()                  the game HUD as text: hover text, mount panel, creature bars, map pins, visible effects.
+//   Game.Boot.Screen()                  the game HUD as text: hover text, mount panel, creature bars, map pins, visible effects, damaged logs.
 //   Game.Boot.Leave()                   leaves the world (Game.Shutdown: ZNetScene.Shutdown, ZNet.Shutdown with save)
 //                                       and destroys the scene objects.
 //   Game.Boot.InWorld                   true between World() and Leave().
+//   Game.Boot.Join(uid)                 a client peer with that id connects to the server (ZNet.OnNewConnection); returns
+//                                       the client's end of the link, which receives what the server sends to the peer.
+//   Game.Boot.Part(uid)                 that client peer leaves.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -175,11 +178,28 @@ public class Game : MonoBehaviour
                         if (c && c != player && Utils.DistanceXZ(c.transform.position, at) < 2f && (!near || Utils.DistanceXZ(c.transform.position, at) < Utils.DistanceXZ(near.transform.position, at))) near = c;
                     sb.AppendLine("Effect " + Utils.GetPrefabName(effect) + (near ? " at " + near.GetHoverName() : "") + ": " + ps.particleCount + " particles, scale " + effect.transform.localScale.ToString("F2"));
                 }
+            // Damaged logs within 20 m, with the health they have left.
+            if (player)
+                foreach (TreeLog log in UnityEngine.Object.FindObjectsOfType<TreeLog>())
+                {
+                    float health = log.GetComponent<ZNetView>().GetZDO()?.GetFloat(ZDOVars.s_health, log.m_health) ?? log.m_health;
+                    if (health < log.m_health && Vector3.Distance(log.transform.position, player.transform.position) <= 20f) sb.AppendLine("Log " + Utils.GetPrefabName(log.gameObject) + ": health " + health + "/" + log.m_health);
+                }
             if (InventoryGui.IsVisible()) sb.AppendLine("InventoryGui: open");
             if (TextInput.IsVisible()) sb.AppendLine("TextInput: open");
             if (global::Menu.IsVisible()) sb.AppendLine("Menu: open");
             return sb.ToString().TrimEnd();
         }
+
+        public static ZRpc Join(long uid)
+        {
+            ZRpc server = new ZRpc(), client = new ZRpc { m_remote = server };
+            server.m_remote = client;
+            ZNet.instance.Join(new ZNetPeer(server, false) { m_uid = uid });
+            return client;
+        }
+
+        public static void Part(long uid) => ZNet.instance.Part(uid);
 
         public static void Leave()
         {

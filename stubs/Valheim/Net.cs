@@ -480,10 +480,19 @@ public class ZRoutedRpc
 
     public void SetUID(long uid) => m_id = uid;
 
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+
+    public void AddPeer(ZNetPeer peer) => peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
+
+    private void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        RoutedRPCData data = new RoutedRPCData();
+        data.Deserialize(pkg);
+        if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody) HandleRoutedRPC(data);
+    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
@@ -707,11 +716,15 @@ public class ZNet : MonoBehaviour
                 m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_host = peer.m_uid.ToString(), m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos });
     }
 
-    /// <summary>A client connection (used when another process-local peer joins).</summary>
+    /// <summary>A client connection (a process-local peer joining through Game.Boot.Join).</summary>
     private void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        m_routedRpc.AddPeer(peer);
     }
+
+    internal void Join(ZNetPeer peer) => OnNewConnection(peer);
+    internal void Part(long uid) => m_peers.RemoveAll(p => p.m_uid == uid);
 
     internal void RouteToPeers(ZRoutedRpc.RoutedRPCData data)
     {
@@ -840,12 +853,12 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
+    public void Register(string name, Action<long> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData rpcData)

@@ -285,7 +285,7 @@ public static class Prefabs
 
         GameObject log = New("beech_log", "piece");
         log.AddComponent<ZNetView>().m_persistent = true;
-        log.AddComponent<Rigidbody>().isKinematic = true;
+        log.AddComponent<Rigidbody>().mass = 1000f;
         CapsuleCollider trunk = log.AddComponent<CapsuleCollider>();
         trunk.height = 6f;
         trunk.direction = 2;

@@ -244,6 +244,44 @@ public class SaddleTests
     }
 
     [Fact]
+    public void Job22_AClientsQueryGetsTheHostsAnswerOnlyForThisWorldAndAConnectedPeer()
+    {
+        const long client = 4242;
+        long uid = ZNet.instance.GetWorldUID();
+        List<ZPackage> replies = new List<ZPackage>();
+        ZRpc link = Game.Boot.Join(client);
+        link.Register<ZPackage>("RoutedRPC", (rpc, wire) =>
+        {
+            ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData();
+            data.Deserialize(wire);
+            if (data.m_methodHash == "ZF_MountRegistryReply_v1".GetStableHashCode()) replies.Add(data.m_parameters.ReadPackage());
+        });
+        void Ask(long sender, long worldUID)
+        {
+            ZPackage query = new ZPackage();
+            query.Write(worldUID);
+            ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = sender, m_targetPeerID = ZDOMan.GetSessionID(), m_methodHash = "ZF_MountRegistryQuery_v1".GetStableHashCode() };
+            data.m_parameters.Write(query);
+            ZPackage wire = new ZPackage();
+            data.Serialize(wire);
+            link.Invoke("RoutedRPC", wire);
+        }
+        try
+        {
+            Ask(client, uid + 1);
+            Ask(client + 1, uid);
+            Assert.Empty(replies);
+            Ask(client, uid);
+            ZPackage reply = Assert.Single(replies);
+            Assert.Equal(uid, reply.ReadLong());
+            MountRegistrySnapshot answer = PresetJson.FromJson<MountRegistrySnapshot>(reply.ReadString());
+            Assert.Equal(MountRegistry.Scope, answer.scope);
+            Assert.Contains(answer.species, record => record.prefab == "Bjorn");
+        }
+        finally { Game.Boot.Part(client); }
+    }
+
+    [Fact]
     public void WithoutMountUpTheWolfAndBoarGetTheBuiltInRigsAndTheirTierSaddles()
     {
         world.Clear();
