@@ -9,6 +9,7 @@
 //   Prefabs.Recipes     the recipes for ObjectDB.m_recipes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public static class Prefabs
@@ -482,8 +483,12 @@ public static class Prefabs
 
     private static void BuildCreatures()
     {
-        string[] bear = { "Armature/Root/CoG/Hip/Spine_01/Spine_02/Neck/Head", "Armature/Root/CoG/Hip/Tail" };
+        // The riding mounts stand on four legs: upper leg, lower leg and foot, below the hips and the chest.
+        string[] legs = { "UpperLeg.L/LowerLeg.L/Foot.L", "UpperLeg.R/LowerLeg.R/Foot.R", "FrontUpperLeg.L/FrontLowerLeg.L/FrontFoot.L", "FrontUpperLeg.R/FrontLowerLeg.R/FrontFoot.R" };
+        string[] Legged(string hips, string chest, params string[] bones) => bones.Concat(legs.Select((leg, i) => (i < 2 ? hips : chest) + "/" + leg)).ToArray();
+        string[] bear = Legged("Armature/Root/CoG/Hip", "Armature/Root/CoG/Hip/Spine_01/Spine_02", "Armature/Root/CoG/Hip/Spine_01/Spine_02/Neck/Head", "Armature/Root/CoG/Hip/Tail");
         string[] quad = { "Armature/Hips/Spine/Spine1/Spine2/Neck/Head", "Armature/Hips/Tail" };
+        string[] lox = Legged("Armature/Hips", "Armature/Hips/Spine/Spine1/Spine2", quad);
         string[] drake = { "Armature/Root/Spine1/Spine2/Neck1/Head", "Armature/Root/Spine1/Spine2/Uwing.l", "Armature/Root/Spine1/Spine2/Uwing.r" };
         string[] seal = { "Armature/Chest/Spine_01/Spine_02/Neck/Head", "Armature/Chest/Tail" };
         string[] wolf = { "WolfSmooth/CG/Pelvis/Spine/Spine1/Spine2/Neck/Head", "WolfSmooth/CG/Pelvis/Tail" };
@@ -498,7 +503,7 @@ public static class Prefabs
             new Spec { Name = "Bjorn", Label = "$enemy_bjorn", Health = 450f, Radius = 0.9f, Height = 1.8f, Run = 9f, SwimDepth = 1.4f, Bones = bear, Damage = 40f, Drops = new[] { "TrophyBjorn" } },
             new Spec { Name = "Unbjorn", Label = "$enemy_unbjorn", Faction = Character.Faction.PlainsMonsters, Health = 800f, Radius = 0.9f, Height = 1.9f, Bones = bear, Damage = 60f },
             new Spec { Name = "Bjorn_spiritcaller", Label = "$enemy_bjornspiritcaller", Health = 500f, Radius = 0.9f, Height = 1.8f, Bones = bear },
-            new Spec { Name = "Lox", Label = "$enemy_lox", Faction = Character.Faction.PlainsMonsters, Health = 1000f, Radius = 1.6f, Height = 3f, Run = 8f, SwimDepth = 1.6f, Bones = quad, Lox = true,
+            new Spec { Name = "Lox", Label = "$enemy_lox", Faction = Character.Faction.PlainsMonsters, Health = 1000f, Radius = 1.6f, Height = 3f, Run = 8f, SwimDepth = 1.6f, Bones = lox, Lox = true,
                 Food = new[] { "Cloudberry", "Barley", "Flax" }, Tameable = true, TamingTime = 3000f, FedDuration = 600f, Saddle = "SaddleLox", SaddleItem = "SaddleLox", Young = "Lox_Calf", Drops = new[] { "LoxMeat", "LoxPelt" }, Damage = 70f },
             new Spec { Name = "Wolf", Label = "$enemy_wolf", Faction = Character.Faction.MountainMonsters, Health = 80f, Radius = 0.5f, Height = 1f, Run = 10f, Bones = wolf,
                 Food = new[] { "RawMeat", "DeerMeat", "WolfMeat", "LoxMeat", "SerpentMeat" }, Tameable = true, TamingTime = 1800f, FedDuration = 600f, Commandable = true, Young = "Wolf_cub", Drops = new[] { "WolfPelt", "WolfMeat" }, Damage = 20f },

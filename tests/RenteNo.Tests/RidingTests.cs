@@ -153,12 +153,14 @@ public class RidingTests : System.IDisposable
     }
 
     [Fact]
-    public void Job30_ARiddenMountPublishesItsGait()
+    public void Job30_ARiddenMountPublishesItsGaitAndStepsBackOnItsLegs()
     {
         Sadle saddle = Mount("Lox", "SaddleLox");
         ZDO zdo = saddle.GetCharacter().GetComponent<ZNetView>().GetZDO();
         Hold(0.5, KeyCode.W);
         Assert.True(zdo.GetBool("zf_gait_safe_v2"));
+        Hold(0.5, KeyCode.S);
+        Assert.NotNull(saddle.GetCharacter().transform.Find("Ellavex_PrivateGaitSampler"));
         Tap(KeyCode.E);
         world.Run(0.1);
         Assert.False(zdo.GetBool("zf_gait_safe_v2"));
