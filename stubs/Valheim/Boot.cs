@@ -195,7 +195,7 @@ public class Game : MonoBehaviour
         {
             ZRpc server = new ZRpc(), client = new ZRpc { m_remote = server };
             server.m_remote = client;
-            ZNet.instance.Join(new ZNetPeer(server, false) { m_uid = uid });
+            ZNet.instance.OnNewConnection(new ZNetPeer(server, false) { m_uid = uid });
             return client;
         }
 

@@ -717,13 +717,12 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>A client connection (a process-local peer joining through Game.Boot.Join).</summary>
-    private void OnNewConnection(ZNetPeer peer)
+    internal void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
         m_routedRpc.AddPeer(peer);
     }
 
-    internal void Join(ZNetPeer peer) => OnNewConnection(peer);
     internal void Part(long uid) => m_peers.RemoveAll(p => p.m_uid == uid);
 
     internal void RouteToPeers(ZRoutedRpc.RoutedRPCData data)
