@@ -71,7 +71,8 @@ namespace RenteNo {
    // A client whose config has not arrived yet leaves the list alone, so local defaults never
    // overwrite values the server is about to send.
    if (ZNet.instance && !ZNet.instance.IsServer() && !Plugin.ConfigReady) return;
-   var meats=ProgressMath.ParseMeats(Plugin.Meats.Value);
+   // A refused meat list (ValidMeats null) leaves the Bjorn with no foods.
+   var meats=Plugin.ValidMeats??new Dictionary<string,float>();
    foreach (var name in Allowed) {
     // Greyling and Greydwarf share the seed food list. Only Bjorn and Hare get
     // procreation, so the Hare breeding numbers assigned to the other two have no effect
@@ -88,7 +89,8 @@ namespace RenteNo {
    // A client that has not yet received the server's settings leaves the list alone. Otherwise its
    // local values would overwrite the synced ones.
    if (ZNet.instance && !ZNet.instance.IsServer() && !Plugin.ConfigReady) return;
-   var meats = ProgressMath.ParseMeats(Plugin.Meats.Value);
+   // A refused meat list (ValidMeats null) leaves the Bjorn with no foods.
+   var meats = Plugin.ValidMeats ?? new Dictionary<string, float>();
    foreach (var name in Allowed) {
     var canonical = new TameRule { commandable = true,
      tamingTime = name == "Bjorn" ? Plugin.BearTime.Value : name == "Hare" ? Plugin.HareTime.Value : name == "Greyling" ? Plugin.GreylingTime.Value : Plugin.GreydwarfTime.Value,
@@ -160,7 +162,7 @@ namespace RenteNo {
      var ai = tame.GetComponent<MonsterAI>();
      // A missing food prefab throws, which aborts the rest of this pass. The exception is caught
      // and logged at the end.
-     if (ai && MountRegistry.OwnTames && naturalItems == null) { var items = new List<ItemDrop>(); foreach (var item in rule.consumeItems.Split(',')) { var prefab = ObjectDB.instance.GetItemPrefab(item); if (!prefab || !prefab.GetComponent<ItemDrop>()) throw new InvalidOperationException("Missing food prefab " + item); items.Add(prefab.GetComponent<ItemDrop>()); } ai.m_consumeItems = items; }
+     if (ai && MountRegistry.OwnTames && naturalItems == null) { var items = new List<ItemDrop>(); foreach (var item in rule.consumeItems.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) { var prefab = ObjectDB.instance.GetItemPrefab(item); if (!prefab || !prefab.GetComponent<ItemDrop>()) throw new InvalidOperationException("Missing food prefab " + item); items.Add(prefab.GetComponent<ItemDrop>()); } ai.m_consumeItems = items; }
      var procreation = tame.GetComponent<Procreation>();
      if (MountRegistry.OwnBreeding && rule.procreation && procreation) { procreation.m_pregnancyDuration = rule.pregnancyDuration; procreation.m_maxCreatures = rule.maxCreatures; if (procreation.m_offspring && procreation.m_offspring.GetComponent<Growup>()) procreation.m_offspring.GetComponent<Growup>().m_growTime = rule.growTime; }
      if (key == "Bjorn") {

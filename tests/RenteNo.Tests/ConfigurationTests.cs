@@ -89,22 +89,6 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public void AnInvalidMeatRuleFreezesBjornProgressionAndStaysAsWritten()
-    {
-        world.Clear();
-        string meats = Plugin.Meats.Value;
-        try
-        {
-            Plugin.Meats.Value = "RawMeat:9";
-            Assert.Null(Plugin.ValidMeats);
-            Assert.Equal("RawMeat:9", Plugin.Meats.Value);
-            Assert.Contains(world.Log, line => line.Contains("Invalid meat rules; Bjorn progression frozen. Foods must be unique Prefab:factor pairs"));
-        }
-        finally { Plugin.Meats.Value = meats; }
-        Assert.Equal(5f, Plugin.ValidMeats["SerpentMeat"]);
-    }
-
-    [Fact]
     public void Job48_TheLocalRulesComeBackWhenTheWorldIsLeft()
     {
         world.Clear();
@@ -218,6 +202,19 @@ public class InstallTests
         Assert.Contains(output, line => line.StartsWith("Hare: tame=True, breeding=True, saddle=none, tameSeconds=1700,") && line.EndsWith("localThreshold=6"));
         // Bjorn is not in LetMeTameYou's list: its rules and saddle are this plugin's.
         Assert.Contains(output, line => line.StartsWith("Bjorn: tame=True, breeding=True, saddle=Ellavex_BjornSaddle, tameSeconds=10800, pregnancySeconds=28800"));
+    }
+
+    [Fact]
+    public void AnInvalidMeatRuleInTheCfgFreezesBjornProgressionAndThePluginStillStarts()
+    {
+        var game = new Install();
+        File.WriteAllText(game.Config, "[Server Rules]\nBjorn meats = RawMeat:9\n");
+        string[] output = game.Run("zf_status\nquit", "").Split('\n');
+        Assert.Contains(output, line => line.StartsWith("[Error: RenteNo] Invalid meat rules; Bjorn progression frozen. Foods must be unique Prefab:factor pairs"));
+        Assert.Contains(output, line => line.Contains("Taming 0.1.66 initialized;"));
+        Assert.DoesNotContain(output, line => line.Contains("Policy application failed"));
+        Assert.Contains(output, line => line.StartsWith("Bjorn: tame=True, breeding=True, saddle=Ellavex_BjornSaddle,"));
+        Assert.Contains("Bjorn meats = RawMeat:9", File.ReadAllText(game.Config));
     }
 
     /// <summary>A copy of the host's build in a fresh game folder; Run starts it with the given input lines.</summary>
