@@ -26,10 +26,10 @@ namespace RenteNo
   static internal bool HasPregnancyStart(ZDO z)
   { return z.GetLong(PregnancyStart, -1L) >= 0L || z.GetBool(SignedPregnancy, false); }
   /// <summary>
-  /// A ZDO without a stored health counts as dead, so only a creature with health left is alive.
+  /// A ZDO without a stored health counts as alive; only a stored health of zero or less is dead.
   /// </summary>
   static internal bool Alive(ZDO z)
-  { return z.GetFloat(ZDOVars.s_health, 0f) > 0f; }
+  { return z.GetFloat(ZDOVars.s_health, 1f) > 0f; }
   /// <summary>
   /// Only the owning peer may write these keys, and zdo is null whenever false is returned.
   /// </summary>

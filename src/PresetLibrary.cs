@@ -102,7 +102,7 @@ string oldFile=Path.Combine(Folder,"server-presets.json"),scopeFile=Path.Combine
 // The first adoption writes the marker, binding the file to this scope.
 if(File.Exists(oldFile)&&(!File.Exists(scopeFile)||File.ReadAllText(scopeFile)==Scope)){var c=RenteNo.PresetJson.FromJson<PresetCatalog>(File.ReadAllText(oldFile));if(!PresetRules.Valid(c))throw new InvalidDataException("Invalid legacy catalogue; original preserved");c.scope=Scope;Write(ServerFile,RenteNo.PresetJson.ToJson(c,false));if(!File.Exists(scopeFile))Write(scopeFile,Scope);Server=c;InitializeStyles(c);
 return;}
-var fresh=new PresetCatalog{scope=Scope};Write(ServerFile,RenteNo.PresetJson.ToJson(fresh,true));Server=fresh;InitializeStyles(fresh);}catch(Exception e){Server=null;Plugin.Error("Server presets preserved, not replaced: "+e.Message);}}
+var fresh=new PresetCatalog{scope=Scope};Write(ServerFile,RenteNo.PresetJson.ToJson(fresh,true));Server=fresh;}catch(Exception e){Server=null;Plugin.Error("Server presets preserved, not replaced: "+e.Message);}}
 /// <summary>
 /// This runs only on the server, for Bjorn, while scaleFormat 0 records remain. One invalid
 /// converted placement aborts the whole migration before anything is written.
@@ -114,9 +114,9 @@ static void InitializeStyles(PresetCatalog c){
 // here.
 if(c.geometryReferences.Count==0)foreach(var r in c.presets.Where(r=>r.style=="classic"&&(r.id==c.bjornDefault||r.id==c.loxDefault)))c.geometryReferences[r.species]=r.Copy();
 // The first style id of each species is skipped. Seeding stops once the catalogue holds 128
-// presets. Without a classic default, the style's factory preset is the source.
+// presets.
 bool added=false;foreach(string species in new[]{"Bjorn","Lox"})foreach(string style in RenteNo.StyleIds.For(species).Skip(1)){string key=species+"/"+style;if(!c.styleDefaults.ContainsKey(key)&&c.presets.Count<128){
-var source=RenteNo.StyleIds.Index(style)>=5&&c.geometryReferences.TryGetValue(species,out var reference)?reference:Default(species)??FactoryPresets.Get(species,style);if(source==null)continue;var s=SeedStyle(source,species,style);c.presets.Add(s);c.styleDefaults[key]=s.id;added=true;}}
+var source=RenteNo.StyleIds.Index(style)>=5&&c.geometryReferences.TryGetValue(species,out var reference)?reference:Default(species);if(source==null)continue;var s=SeedStyle(source,species,style);c.presets.Add(s);c.styleDefaults[key]=s.id;added=true;}}
 // The file is rewritten when a style was seeded, or when its text lacks a "geometryFormat" key or
 // contains "format":2.
 if(added||!File.ReadAllText(ServerFile).Contains("\"geometryFormat\"")||File.ReadAllText(ServerFile).Contains("\"format\":2")){c.revision++;Write(ServerFile,RenteNo.PresetJson.ToJson(c,false));Plugin.Info("PRESETS geometry frame 2: frozen copies of Classic references; existing records/choices/favorites unchanged; reversible JSON backup. Visual world fit pending.");}

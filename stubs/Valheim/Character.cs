@@ -363,12 +363,10 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public void SetupMaxHealth()
     {
-        int level = GetLevel();
-        float factor = level <= 1 ? 1f : 1f + (level - 1);
-        SetMaxHealth(m_health * factor);
+        SetMaxHealth(GetMaxHealthBase() * GetLevel());
     }
 
-    public float GetMaxHealthBase() => m_health * (m_level <= 1 ? 1f : m_level);
+    public float GetMaxHealthBase() => m_health;
 
     public virtual void SetMaxHealth(float health)
     {

@@ -324,7 +324,6 @@ public class MonsterAI : BaseAI
 
     public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt)
     {
-        if (!humanoid) return null;
         m_updateWeaponTimer -= dt;
         if (m_updateWeaponTimer <= 0f && !humanoid.InAttack())
         {

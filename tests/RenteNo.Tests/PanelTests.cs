@@ -92,14 +92,14 @@ public class PanelTests
     }
 
     [Fact]
-    public void Job38_F9OpensTheCalibrationPanelWithTheFactoryPresets()
+    public void Job38_F9OpensTheCalibrationPanelWithAnEmptyServerLibraryOnAFreshWorld()
     {
         Start();
         Press(KeyCode.F9);
         Assert.Contains("Window: RenteNo 0.1.66 · Presets and calibration", Drawn);
         Click("Server");
-        Assert.True(Shows("Button: Nordic · Calibration initiale — Bjorn / nordic · Server"));
-        Assert.Equal(26, Drawn.Count(line => line.Contains("Calibration initiale — Bjorn /")));
+        Assert.True(Shows("Toolbar: [Server] | My presets | Favorites"));
+        Assert.DoesNotContain(Drawn, line => line.EndsWith(" · Server"));
         Assert.True(Shows("Button: Apply to this animal") && Shows("TextField[model.pos.x]: 0") && Shows("Button: Theme: Wood") && Shows("Toolbar: [Saddle] | Rider | Panniers"));
         Assert.True(MountPanel.Blocked);
         Click("Variant and lineage ▸");
@@ -343,8 +343,9 @@ public class PanelTests
         try
         {
             var answers = new List<string>();
+            // A fresh world's catalogue is empty: an admin first publishes a style default.
+            PresetLibrary.Change("upsertDefault", FactoryPresets.Get("Bjorn", "nordic"), "", "Bjorn");
             PresetRecord nordic = PresetLibrary.Default("Bjorn", "nordic");
-            Assert.Equal("Calibration initiale — Bjorn / nordic", nordic.name);
             int revision = PresetLibrary.Server.revision;
             PresetLibrary.Change("delete", null, nordic.id, "Bjorn", (ok, code) => answers.Add(ok + " " + code));
             PresetRecord stale = nordic.Copy();
