@@ -83,9 +83,9 @@ namespace RenteNo
                         // The clone gets the configured fed duration before feeding, so IsHungry
                         // is judged against the same window the config declares.
                         tame.m_fedDuration = definition.fedDuration;
-                        AccessTools.Method(typeof(Tameable), "OnConsumedItem").Invoke(tame, [seed.GetComponent<ItemDrop>()]);
                         AccessTools.Field(typeof(Tameable), "m_character")
                             .SetValue(tame, go.GetComponent<Character>());
+                        AccessTools.Method(typeof(Tameable), "OnConsumedItem").Invoke(tame, [seed.GetComponent<ItemDrop>()]);
                         Check(view.GetZDO().GetLong(ZDOVars.s_tameLastFeeding) == ZNet.instance.GetTime().Ticks
                             && !tame.IsHungry(), $"{species} native ancient-seed callback refreshes feeding timer", ref checks);
                     }

@@ -9,8 +9,8 @@ namespace FirstPersonMode
         void Update()
         {
             if (!Player.m_localPlayer) return;
-            if (Util.Functions.IsFirstPerson) Util.Functions.HandleScrollOutDetection();
-            else Util.Functions.HandleNotFirstPersonMode();
+            if (Util.Functions.IsFirstPerson) Util.Functions.HandleScrollOutDetection(GameCamera.instance, Player.m_localPlayer);
+            else Util.Functions.HandleNotFirstPersonMode(GameCamera.instance, Player.m_localPlayer);
         }
     }
 }
@@ -25,7 +25,7 @@ namespace FirstPersonMode.Util
         static int inSteps;
 
         /// <summary>In third person: enough scrolling in enters first person.</summary>
-        public static void HandleNotFirstPersonMode()
+        public static void HandleNotFirstPersonMode(GameCamera camera, Player player)
         {
             float wheel = ZInput.GetMouseScrollWheel();
             if (wheel > 0f) inSteps++;
@@ -36,7 +36,7 @@ namespace FirstPersonMode.Util
         }
 
         /// <summary>In first person: scrolling out leaves it.</summary>
-        public static void HandleScrollOutDetection()
+        public static void HandleScrollOutDetection(GameCamera camera, Player player)
         {
             if (ZInput.GetMouseScrollWheel() < 0f) IsFirstPerson = false;
         }

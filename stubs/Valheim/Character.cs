@@ -368,7 +368,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         SetMaxHealth(m_health * factor);
     }
 
-    public float GetMaxHealthBase() => m_health * (m_level <= 1 ? 1f : m_level);
+    public float GetMaxHealthBase() => m_health;
 
     public virtual void SetMaxHealth(float health)
     {

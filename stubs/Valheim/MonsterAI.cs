@@ -183,12 +183,7 @@ public class MonsterAI : BaseAI
     {
         if (!IsSleeping())
         {
-            if (m_fallAsleepDistance > 0f && !m_targetCreature && !m_character.IsTamed() && !Player.IsPlayerInRange(transform.position, m_fallAsleepDistance))
-            {
-                m_sleepTimer += dt;
-                if (m_sleepTimer > 5f) Sleep();
-            }
-            else m_sleepTimer = 0f;
+            if (m_fallAsleepDistance > 0f && !Player.IsPlayerInRange(transform.position, m_fallAsleepDistance)) Sleep();
             return;
         }
         m_sleepTimer += dt;
@@ -199,6 +194,7 @@ public class MonsterAI : BaseAI
     private void Sleep()
     {
         if (IsSleeping() || !m_nview.IsOwner()) return;
+        m_targetCreature = null;
         m_nview.InvokeRPC(ZRoutedRpc.Everybody, "RPC_Sleep");
     }
 

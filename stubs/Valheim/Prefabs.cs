@@ -202,6 +202,7 @@ public static class Prefabs
         GameObject loxSaddle = Item("SaddleLox", "$item_saddlelox", ItemDrop.ItemData.ItemType.Utility, 1, 10f, s => s.m_teleportable = true);
         loxSaddle.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = new UnityEngine.Material(Shader.Find("Custom/Creature")) { name = "SaddleLox_mat" };
         Item("SaddleAsksvin", "$item_saddle_asksvin", ItemDrop.ItemData.ItemType.Utility, 1, 10f);
+        Item("SaddleMoose", "$item_saddle_moose", ItemDrop.ItemData.ItemType.Utility, 1, 10f);
         Egg("ChickenEgg", "$item_chicken_egg", "Hen");
         Egg("AsksvinEgg", "$item_asksvin_egg", "Asksvin_hatchling");
     }
@@ -512,7 +513,8 @@ public static class Prefabs
             new Spec { Name = "Deer", Label = "$enemy_deer", Faction = Character.Faction.AnimalsVeg, Humanoid = false, Animal = true, Health = 10f, Radius = 0.5f, Height = 1.6f, Run = 10f, Bones = quad, Drops = new[] { "DeerMeat", "DeerHide" } },
             new Spec { Name = "Asksvin", Label = "$enemy_asksvin", Faction = Character.Faction.Demon, Health = 400f, Radius = 0.8f, Height = 1.8f, Run = 11f, Bones = quad,
                 Food = new[] { "Carrot", "Turnip", "Barley" }, Tameable = true, TamingTime = 2400f, Commandable = true, Saddle = "SaddleAsksvin", SaddleItem = "SaddleAsksvin", Young = "Asksvin_hatchling", Drops = new[] { "AsksvinHide" }, Damage = 40f },
-            new Spec { Name = "Moose", Label = "$enemy_moose", Faction = Character.Faction.AnimalsVeg, Health = 300f, Radius = 1f, Height = 2.4f, Bones = quad, Young = "Moose_calf", Drops = new[] { "DeerHide" }, Damage = 30f },
+            new Spec { Name = "Moose", Label = "$enemy_moose", Faction = Character.Faction.AnimalsVeg, Health = 300f, Radius = 1f, Height = 2.4f, Bones = quad,
+                Tameable = true, TamingTime = 2400f, Commandable = true, Saddle = "SaddleMoose", SaddleItem = "SaddleMoose", Young = "Moose_calf", Drops = new[] { "DeerHide" }, Damage = 30f },
             new Spec { Name = "Volture", Label = "$enemy_volture", Faction = Character.Faction.Demon, Health = 200f, Radius = 0.5f, Height = 1f, Flying = true, Bones = drake, Damage = 30f },
             new Spec { Name = "Seal", Label = "$enemy_seal", Faction = Character.Faction.AnimalsVeg, Health = 80f, Radius = 0.6f, Height = 0.8f, Swim = 6f, SwimDepth = 0.5f, Bones = seal },
             new Spec { Name = "Troll", Label = "$enemy_troll", Health = 600f, Radius = 1.2f, Height = 5f, Bones = quad, Drops = new[] { "TrollHide" }, Damage = 70f },
