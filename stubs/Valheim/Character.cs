@@ -123,7 +123,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         if (!m_nview.IsOwner()) return;
         if (m_knockbackTimer > 0f) m_knockbackTimer -= dt;
         UpdateMotion(dt);
-        m_seman.Update(dt);
         if (transform.position.y < m_maxAirAltitude - 4f && IsOnGround()) m_maxAirAltitude = transform.position.y;
     }
 
@@ -339,7 +338,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Faction GetFaction() => m_faction;
     public string GetGroup() => m_group;
     public BaseAI GetBaseAI() => m_baseAI;
-    public SEMan GetSEMan() => m_seman;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Collider GetCollider() => m_collider;
     public Vector3 GetVelocity() => m_body ? m_body.linearVelocity : m_currentVel;

@@ -27,26 +27,11 @@ public class SEMan
 {
     private readonly Character m_character;
     private readonly ZNetView m_nview;
-    private readonly Dictionary<int, float> m_effects = new Dictionary<int, float>();
-    private readonly List<int> m_expired = new List<int>();
 
     public SEMan(Character character, ZNetView nview)
     {
         m_character = character;
         m_nview = nview;
-    }
-
-    public bool HaveStatusEffect(int nameHash) => m_effects.ContainsKey(nameHash);
-
-    public void Update(float dt)
-    {
-        m_expired.Clear();
-        foreach (int key in new List<int>(m_effects.Keys))
-        {
-            m_effects[key] -= dt;
-            if (m_effects[key] <= 0f) m_expired.Add(key);
-        }
-        foreach (int key in m_expired) m_effects.Remove(key);
     }
 }
 

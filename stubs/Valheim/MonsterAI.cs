@@ -18,7 +18,6 @@ public class MonsterAI : BaseAI
     public float m_fleeIfLowHealth;
     public float m_fleeTimeSinceHurt = 20f;
     public bool m_fleeInLava = true;
-    public bool m_fleePheromones = true;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
     public float m_minAttackInterval;
@@ -126,11 +125,6 @@ public class MonsterAI : BaseAI
             Flee(dt, m_targetCreature.transform.position);
             m_lastKnownTargetPos = transform.position;
             m_updateTargetTimer = 1f;
-            return true;
-        }
-        if (m_fleePheromones && m_targetCreature != null && character.GetSEMan().HaveStatusEffect("Pheromones".GetStableHashCode()))
-        {
-            Flee(dt, m_targetCreature.transform.position);
             return true;
         }
         if ((!IsAlerted() || m_targetStatic == null && m_targetCreature == null) && UpdateConsumeItem(humanoid, dt)) return true;

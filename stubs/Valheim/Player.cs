@@ -102,7 +102,11 @@ public class Player : Humanoid
         ZNetView view = GetComponent<ZNetView>();
         return view && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : m_playerID;
     }
-    public string GetPlayerName() => m_playerName;
+    public string GetPlayerName()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        return view && view.IsValid() ? view.GetZDO().GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
+    }
     public override bool IsPlayer() => true;
     public Skills GetSkills() => m_skills;
     public float GetStamina() => m_stamina;

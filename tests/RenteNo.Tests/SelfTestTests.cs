@@ -19,7 +19,7 @@ public class SelfTestTests
         (string log, string game) = Host(closeInput: true, "-batchmode", "-mods", "-zf-clock-regression");
         Assert.DoesNotContain("EDITOR052", log);
         // The checks that pass on the stand-ins keep passing (README "I." names the others and why they fail).
-        foreach (string n in new[] { "019", "024", "030", "039", "041", "049" })
+        foreach (string n in new[] { "019", "024", "030", "039", "041", "044", "049" })
             Assert.Matches($@"ISOLATED {n} \d+ .*checks passed", log);
         Assert.Matches(@"ISOLATED FOOD \d+ actual prefab/quality cases, \d+ .*checks passed", log);
         Assert.Contains("ISOLATED PRESETS Managed JSON/save/reload/atomic-backup passed", log);
