@@ -65,7 +65,5 @@ namespace BepInEx.Configuration
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
         public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
         public override int GetHashCode() => allKeys == null ? 0 : allKeys.Aggregate(17, (h, k) => h * 31 + (int)k);
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }

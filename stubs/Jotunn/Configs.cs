@@ -51,8 +51,6 @@ namespace Jotunn.Configs
         public bool Enabled { get; set; } = true;
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
-        public Recipe GetRecipe() => GetRecipe(PrefabManager.Instance.GetPrefab(Item)?.GetComponent<ItemDrop>());
-
         internal Recipe GetRecipe(ItemDrop item)
         {
             if (!item) Main.Log.LogWarning($"Recipe for {Item}: item prefab not found.");

@@ -41,8 +41,6 @@ namespace Jotunn.Entities
     {
         public CustomRecipe(Recipe recipe) => Recipe = recipe;
 
-        public CustomRecipe(RecipeConfig recipeConfig) : this(recipeConfig.GetRecipe()) { }
-
         public Recipe Recipe { get; set; }
 
         public override string ToString() => Recipe ? Recipe.name : "(no recipe)";

@@ -54,18 +54,12 @@ namespace LetMeTameYou
     {
     }
 
-    /// <summary>Which AI drives a companion and whether its campfire variant is on.</summary>
+    /// <summary>Marks a companion whose AI the caller chose; this replacement has no other control method to switch to.</summary>
     public class CompanionAI : MonoBehaviour
     {
-        public string controlMethod = "";
-        public bool campfireVariant;
-
         public static void SetControlMethod(GameObject go, string method, bool campfire)
         {
-            CompanionAI companion = go.GetComponent<CompanionAI>();
-            if (!companion) companion = go.AddComponent<CompanionAI>();
-            companion.controlMethod = method ?? "";
-            companion.campfireVariant = campfire;
+            if (!go.GetComponent<CompanionAI>()) go.AddComponent<CompanionAI>();
         }
     }
 }

@@ -15,19 +15,14 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     public class AnimationCurve
     {
         List<Keyframe> m_Keys = new();
         public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToList(); }
-        public Keyframe[] keys { get => m_Keys.ToArray(); set => m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); }
         public int length => m_Keys.Count;
         public Keyframe this[int index] => m_Keys[index];
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
         public float Evaluate(float time)
         {
             if (m_Keys.Count == 0) return 0f;
@@ -45,13 +40,6 @@ namespace UnityEngine
             }
             return m_Keys[^1].value;
         }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     public sealed class AnimationEvent
@@ -69,12 +57,9 @@ namespace UnityEngine
         internal readonly List<(string path, Type type, string property, AnimationCurve curve)> m_Curves = new();
         AnimationEvent[] m_Events = Array.Empty<AnimationEvent>();
         public AnimationClip() { }
-        public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop || m_Loop;
         internal bool m_Loop = true;
-        public bool empty => m_Curves.Count == 0;
-        public Bounds localBounds { get; set; }
         public float length => m_Curves.Count == 0 ? 0f : m_Curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0f);
         public AnimationEvent[] events { get => (AnimationEvent[])m_Events.Clone(); set => m_Events = (value ?? Array.Empty<AnimationEvent>()).OrderBy(e => e.time).ToArray(); }
 
@@ -122,18 +107,10 @@ namespace UnityEngine
         public Dictionary<string, string> stateTags { get; set; } = new();
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; if (controller != null) { animationClips = controller.animationClips; parameters = controller.parameters; } }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-    }
-
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
-        public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; }
         public float defaultFloat { get; set; }
         public int defaultInt { get; set; }
@@ -145,16 +122,9 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_Name, m_Path, m_Tag;
-        internal float m_Normalized, m_Length, m_Speed;
-        internal bool m_Loop;
+        internal int m_Tag;
         public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-        public int nameHash => m_Path;
         public int tagHash => m_Tag;
-        public float normalizedTime => m_Normalized;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public bool loop => m_Loop;
     }
 
     public struct AnimatorClipInfo
@@ -207,8 +177,6 @@ namespace UnityEngine
         public bool logWarnings { get; set; } = true;
         public int layerCount => m_Controller != null ? 1 : 0;
         public AnimatorControllerParameter[] parameters => m_Params.Select(p => p.Copy()).ToArray();
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 angularVelocity => Vector3.zero;
 
         public void Rebind()
         {
@@ -226,7 +194,6 @@ namespace UnityEngine
             m_StateTime = 0f;
         }
 
-        string Name(int id) => m_Params.FirstOrDefault(p => p.nameHash == id)?.name;
         bool Has(string name, AnimatorControllerParameterType type)
         {
             var p = m_Params.FirstOrDefault(x => x.name == name);
@@ -238,40 +205,23 @@ namespace UnityEngine
         void Set(string name, AnimatorControllerParameterType type, object value) { if (name != null && Has(name, type)) m_Values[name] = value; }
 
         public bool GetBool(string name) => Get<bool>(name, AnimatorControllerParameterType.Bool);
-        public bool GetBool(int id) => GetBool(Name(id));
         public void SetBool(string name, bool value) => Set(name, AnimatorControllerParameterType.Bool, value);
-        public void SetBool(int id, bool value) => SetBool(Name(id), value);
-        public float GetFloat(string name) => Get<float>(name, AnimatorControllerParameterType.Float);
-        public float GetFloat(int id) => GetFloat(Name(id));
         public void SetFloat(string name, float value) => Set(name, AnimatorControllerParameterType.Float, value);
-        public void SetFloat(int id, float value) => SetFloat(Name(id), value);
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
         public int GetInteger(string name) => Get<int>(name, AnimatorControllerParameterType.Int);
-        public int GetInteger(int id) => GetInteger(Name(id));
         public void SetInteger(string name, int value) => Set(name, AnimatorControllerParameterType.Int, value);
-        public void SetInteger(int id, int value) => SetInteger(Name(id), value);
         public void SetTrigger(string name) => Set(name, AnimatorControllerParameterType.Trigger, true);
-        public void SetTrigger(int id) => SetTrigger(Name(id));
 
         AnimatorStateInfo StateInfo()
         {
             if (m_State == null) return default;
             string tag = m_Controller != null && m_Controller.stateTags.TryGetValue(m_State.name, out string tg) ? tg : "";
-            float len = Math.Max(1e-5f, m_State.length);
-            return new AnimatorStateInfo
-            {
-                m_Name = StringToHash(m_State.name), m_Path = StringToHash("Base Layer." + m_State.name), m_Tag = StringToHash(tag),
-                m_Normalized = m_StateTime / len, m_Length = m_State.length, m_Speed = speed, m_Loop = m_State.isLooping
-            };
+            return new AnimatorStateInfo { m_Tag = StringToHash(tag) };
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex == 0 ? StateInfo() : default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
             layerIndex == 0 && m_State != null ? new[] { new AnimatorClipInfo { m_Clip = m_State, m_Weight = 1f } } : Array.Empty<AnimatorClipInfo>();
-        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) { clips.Clear(); clips.AddRange(GetCurrentAnimatorClipInfo(layerIndex)); }
 
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
-        public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
         public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
@@ -324,16 +274,5 @@ namespace UnityEngine
                 if (a.isActiveAndEnabled && a.m_Controller != null) a.Update(dt);
             }
         }
-    }
-
-    public sealed class Animation : Behaviour
-    {
-        readonly List<AnimationClip> m_Clips = new();
-        public AnimationClip clip { get; set; }
-        public bool isPlaying => false;
-        public bool Play() => clip != null;
-        public bool Play(string animation) => m_Clips.Any(c => c.name == animation);
-        public void Stop() { }
-        public void Sample() { if (clip != null) clip.SampleAnimation(gameObject, 0f); }
     }
 }

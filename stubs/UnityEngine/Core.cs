@@ -54,39 +54,11 @@ namespace UnityEngine
         static string Str(object o) => o == null ? "Null" : o.ToString();
 
         public static void Log(object message) => Write(LogType.Log, Str(message));
-        public static void Log(object message, Object context) => Write(LogType.Log, Str(message));
         public static void LogWarning(object message) => Write(LogType.Warning, Str(message));
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, Str(message));
         public static void LogError(object message) => Write(LogType.Error, Str(message));
-        public static void LogError(object message, Object context) => Write(LogType.Error, Str(message));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Str(message)); }
-        public static void Break() { }
     }
-
-    public interface ILogger
-    {
-        bool logEnabled { get; set; }
-        void Log(LogType logType, object message);
-    }
-    public class Logger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public void Log(LogType logType, object message)
-        {
-            if (!logEnabled) return;
-            switch (logType)
-            {
-                case LogType.Warning: Debug.LogWarning(message); break;
-                case LogType.Error: case LogType.Assert: case LogType.Exception: Debug.LogError(message); break;
-                default: Debug.Log(message); break;
-            }
-        }
-    }
-
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7, LinuxEditor = 16 }
 
     public static class Application
     {
@@ -110,12 +82,8 @@ namespace UnityEngine
         }
 
         public static bool isBatchMode => Environment.GetCommandLineArgs().Any(a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
-        public static bool isPlaying => true;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string productName => "Valheim";
         public static string companyName => "IronGate";
-        public static string identifier => "com.IronGate.Valheim";
-        public static string version => "0.221.4";
         public static string persistentDataPath
         {
             get
@@ -177,7 +145,6 @@ namespace UnityEngine
             "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "", "smoke", ""
         };
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] : "";
         public static int NameToLayer(string layerName)
@@ -201,42 +168,18 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name => "main";
-        public bool IsValid() => true;
-    }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => default;
-    }
+    /// <summary>The scene module's namespace, imported by MountStamina.cs.</summary>
+    public static class SceneManager { }
 }
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public class UnityEventBase { }
-    public class UnityEvent : UnityEventBase
-    {
-        System.Collections.Generic.List<UnityAction> m_Calls = new();
-        public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
-    }
     public class UnityEvent<T0> : UnityEventBase
     {
         System.Collections.Generic.List<UnityAction<T0>> m_Calls = new();
         public void Invoke(T0 a) { foreach (var c in m_Calls.ToArray()) c(a); }
-    }
-}
-
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class FormerlySerializedAsAttribute : Attribute
-    {
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-        public string oldName { get; }
     }
 }

@@ -25,15 +25,8 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Layout;
         public EventType rawType { get; internal set; } = EventType.Layout;
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public EventModifiers modifiers { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
-        public int button { get; set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
         public void Use() { type = EventType.Used; }
     }
 
@@ -52,7 +45,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
         public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
@@ -66,12 +58,6 @@ namespace UnityEngine
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
-        public static GUIContent none => new GUIContent("");
         internal string Caption => !string.IsNullOrEmpty(text) ? text : image != null ? image.name : "";
         public override string ToString() => text;
     }
@@ -125,7 +111,6 @@ namespace UnityEngine
             contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
         }
-        public static GUIStyle none => new GUIStyle { name = "none" };
         public float lineHeight => Size * 1.15f;
         int Size => fontSize > 0 ? fontSize : (font != null && font.fontSize > 0 ? font.fontSize : 13);
         float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f);
@@ -147,7 +132,6 @@ namespace UnityEngine
             int count = wordWrap ? lines.Sum(l => Math.Max(1, (int)Math.Ceiling(l.Length / (double)perLine))) : lines.Length;
             return count * lineHeight + padding.vertical;
         }
-        public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
         public override string ToString() => $"GUIStyle '{name}'";
     }
 
@@ -161,32 +145,12 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new() { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
         public GUIStyle toggle { get; set; } = new() { name = "toggle", padding = new RectOffset(15, 0, 3, 0) };
         public GUIStyle window { get; set; } = new() { name = "window", padding = new RectOffset(8, 8, 20, 8) };
-        public GUIStyle horizontalSlider { get; set; } = new() { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new() { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider { get; set; } = new() { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb { get; set; } = new() { name = "verticalsliderthumb" };
-        public GUIStyle horizontalScrollbar { get; set; } = new() { name = "horizontalscrollbar" };
-        public GUIStyle horizontalScrollbarThumb { get; set; } = new() { name = "horizontalscrollbarthumb" };
-        public GUIStyle horizontalScrollbarLeftButton { get; set; } = new() { name = "horizontalscrollbarleftbutton" };
-        public GUIStyle horizontalScrollbarRightButton { get; set; } = new() { name = "horizontalscrollbarrightbutton" };
-        public GUIStyle verticalScrollbar { get; set; } = new() { name = "verticalscrollbar" };
-        public GUIStyle verticalScrollbarThumb { get; set; } = new() { name = "verticalscrollbarthumb" };
-        public GUIStyle verticalScrollbarUpButton { get; set; } = new() { name = "verticalscrollbarupbutton" };
-        public GUIStyle verticalScrollbarDownButton { get; set; } = new() { name = "verticalscrollbardownbutton" };
-        public GUIStyle scrollView { get; set; } = new() { name = "scrollview" };
         public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
-        IEnumerable<GUIStyle> All() => new[] { box, label, textField, textArea, button, toggle, window, horizontalSlider, horizontalSliderThumb,
-            verticalSlider, verticalSliderThumb, horizontalScrollbar, horizontalScrollbarThumb, horizontalScrollbarLeftButton, horizontalScrollbarRightButton,
-            verticalScrollbar, verticalScrollbarThumb, verticalScrollbarUpButton, verticalScrollbarDownButton, scrollView }.Concat(customStyles ?? Array.Empty<GUIStyle>());
-        public GUIStyle FindStyle(string styleName) => All().FirstOrDefault(s => s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
     }
 
     public sealed class GUILayoutOption
     {
-        internal enum Type { fixedWidth, fixedHeight, minWidth, maxWidth, minHeight, maxHeight, stretchWidth, stretchHeight }
-        internal Type type;
-        internal object value;
-        internal GUILayoutOption(Type type, object value) { this.type = type; this.value = value; }
+        internal GUILayoutOption() { }
     }
 
     public static class GUIUtility
@@ -231,7 +195,6 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static string tooltip { get; set; } = "";
-        public static int depth { get; set; }
 
         internal static void RunFrame()
         {
@@ -379,15 +342,13 @@ namespace UnityEngine
             protected abstract void CloseScope();
             public void Dispose() { if (m_Disposed) return; m_Disposed = true; CloseScope(); }
         }
-        public class GroupScope : Scope { public GroupScope(Rect position) => BeginGroup(position); protected override void CloseScope() => EndGroup(); }
+        public class GroupScope : Scope { protected override void CloseScope() => EndGroup(); }
         public class ScrollViewScope : Scope
         {
-            public Vector2 scrollPosition { get; private set; }
             public bool handleScrollWheel { get; set; } = true;
-            public ScrollViewScope(Rect position, Vector2 scrollPosition, Rect viewRect) { this.scrollPosition = BeginScrollView(position, scrollPosition, viewRect); }
             protected override void CloseScope() => EndScrollView(handleScrollWheel);
         }
-        public class ClipScope : Scope { public ClipScope(Rect position) { } protected override void CloseScope() { } }
+        public class ClipScope : Scope { protected override void CloseScope() { } }
 
         public static void Label(Rect position, string text) => DoLabel(new GUIContent(text));
         public static void Label(Rect position, string text, GUIStyle style) => DoLabel(new GUIContent(text));
@@ -405,7 +366,6 @@ namespace UnityEngine
         }
         public static void DragWindow(Rect position) { }
 
-        public static void BeginGroup(Rect position) => BeginNested();
         public static void EndGroup() => EndNested();
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginNested(); return scrollPosition; }
         public static void EndScrollView() => EndNested();
@@ -418,8 +378,8 @@ namespace UnityEngine
 
     public class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new(GUILayoutOption.Type.fixedWidth, width);
-        public static GUILayoutOption Height(float height) => new(GUILayoutOption.Type.fixedHeight, height);
+        public static GUILayoutOption Width(float width) => new();
+        public static GUILayoutOption Height(float height) => new();
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content);
@@ -440,64 +400,42 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginArea(Rect screenRect) => GUI.BeginNested();
-        public static void BeginArea(Rect screenRect, string text) => GUI.BeginNested();
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => GUI.BeginNested();
         public static void EndArea() => GUI.EndNested();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) { GUI.BeginNested(); return scrollPosition; }
         public static void EndScrollView() => GUI.EndNested();
 
         public class HorizontalScope : GUI.Scope
         {
             public HorizontalScope(params GUILayoutOption[] options) { }
-            public HorizontalScope(GUIStyle style, params GUILayoutOption[] options) { }
-            public HorizontalScope(string text, GUIStyle style, params GUILayoutOption[] options) { }
-            public HorizontalScope(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
             protected override void CloseScope() { }
         }
         public class VerticalScope : GUI.Scope
         {
             public VerticalScope(params GUILayoutOption[] options) { }
             public VerticalScope(GUIStyle style, params GUILayoutOption[] options) { }
-            public VerticalScope(string text, GUIStyle style, params GUILayoutOption[] options) { }
-            public VerticalScope(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
             protected override void CloseScope() { }
         }
         public class AreaScope : GUI.Scope
         {
             public AreaScope(Rect screenRect) => BeginArea(screenRect);
-            public AreaScope(Rect screenRect, string text) => BeginArea(screenRect, text);
-            public AreaScope(Rect screenRect, GUIContent content) => BeginArea(screenRect);
-            public AreaScope(Rect screenRect, string text, GUIStyle style) => BeginArea(screenRect, text, style);
             protected override void CloseScope() => EndArea();
         }
         public class ScrollViewScope : GUI.Scope
         {
             public Vector2 scrollPosition { get; private set; }
-            public bool handleScrollWheel { get; set; } = true;
             public ScrollViewScope(Vector2 scrollPosition, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, options); }
             public ScrollViewScope(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, alwaysShowHorizontal, alwaysShowVertical, options); }
-            public ScrollViewScope(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, style, options); }
-            public ScrollViewScope(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) { this.scrollPosition = BeginScrollView(scrollPosition, horizontalScrollbar, verticalScrollbar, options); }
             protected override void CloseScope() => EndScrollView();
         }
-    }
-
-    public class GUILayoutUtility
-    {
     }
 
     // ---- fonts ----
     public struct CharacterInfo
     {
-        public int index, size;
-        public FontStyle style;
         public int advance { get; set; }
         public int glyphWidth { get; set; }
         public int glyphHeight { get; set; }
-        public int bearing { get; set; }
         public int minX { get; set; }
         public int maxX { get; set; }
         public int minY { get; set; }
@@ -517,9 +455,6 @@ namespace UnityEngine
         public Material material { get; set; }
         public bool dynamic { get; private set; }
         public int fontSize { get; private set; }
-        public int ascent => (int)(Math.Max(1, fontSize) * 0.8f);
-        public int lineHeight => (int)(Math.Max(1, fontSize) * 1.15f);
-        public CharacterInfo[] characterInfo { get => m_Glyphs.Values.ToArray(); set { } }
 
         public static string[] GetOSInstalledFontNames()
         {
@@ -557,7 +492,7 @@ namespace UnityEngine
                 float u0 = cx / 256f, v0 = cy / 256f, u1 = (cx + Math.Min(cell, w)) / 256f, v1 = (cy + Math.Min(cell, h)) / 256f;
                 m_Glyphs[(c, s, style)] = new CharacterInfo
                 {
-                    index = c, size = s, style = style, advance = w, glyphWidth = w, glyphHeight = h, minX = 0, maxX = w, minY = 0, maxY = h,
+                    advance = w, glyphWidth = w, glyphHeight = h, minX = 0, maxX = w, minY = 0, maxY = h,
                     uvBottomLeft = new Vector2(u0, v0), uvBottomRight = new Vector2(u1, v0), uvTopLeft = new Vector2(u0, v1), uvTopRight = new Vector2(u1, v1)
                 };
             }

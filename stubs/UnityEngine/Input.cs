@@ -41,10 +41,6 @@ namespace UnityEngine
         // ---- Unity API ----
         public static bool GetKey(KeyCode key) { lock (s_Held) return s_Held.Contains(key) || s_Down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetButton(string buttonName) => ButtonKeys(buttonName).Any(GetKey);
-        public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName).Any(GetKeyDown);
-        public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName).Any(GetKeyUp);
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; }
         public static float GetAxis(string axisName)
@@ -59,16 +55,6 @@ namespace UnityEngine
                 default: return 0f;
             }
         }
-
-        static IEnumerable<KeyCode> ButtonKeys(string name) => name switch
-        {
-            "Jump" => new[] { KeyCode.Space },
-            "Submit" => new[] { KeyCode.Return, KeyCode.KeypadEnter },
-            "Cancel" => new[] { KeyCode.Escape },
-            "Fire1" => new[] { KeyCode.Mouse0, KeyCode.LeftControl },
-            "Fire2" => new[] { KeyCode.Mouse1, KeyCode.LeftAlt },
-            _ => Array.Empty<KeyCode>()
-        };
     }
 
     public enum KeyCode

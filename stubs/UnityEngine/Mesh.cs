@@ -23,8 +23,6 @@ namespace UnityEngine
             boneIndex0 == o.boneIndex0 && boneIndex1 == o.boneIndex1 && boneIndex2 == o.boneIndex2 && boneIndex3 == o.boneIndex3;
         public override bool Equals(object o) => o is BoneWeight b && Equals(b);
         public override int GetHashCode() => boneIndex0.GetHashCode() ^ weight0.GetHashCode();
-        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
-        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
     public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
@@ -36,11 +34,6 @@ namespace UnityEngine
         public int count { get; }
         public int stride { get; }
         public Target target { get; }
-        public GraphicsBuffer(Target target, int count, int stride)
-        {
-            this.target = target; this.count = count; this.stride = stride;
-            m_Data = new byte[count * stride];
-        }
         internal GraphicsBuffer(Target target, byte[] data, int stride)
         {
             this.target = target; this.stride = stride; count = stride > 0 ? data.Length / stride : 0;
@@ -59,7 +52,6 @@ namespace UnityEngine
             }
             finally { h.Free(); }
         }
-        public bool IsValid() => m_Data != null;
         public void Release() => m_Data = null;
         public void Dispose() => Release();
     }
@@ -131,8 +123,6 @@ namespace UnityEngine
             set { m_SubMeshes = new List<int[]> { (int[])(value ?? Array.Empty<int>()).Clone() }; }
         }
         public int[] GetTriangles(int submesh) => Read(m_SubMeshes[submesh], "triangles");
-        public int[] GetTriangles(int submesh, bool applyBaseVertex) => GetTriangles(submesh);
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -140,13 +130,9 @@ namespace UnityEngine
             m_SubMeshes[submesh] = (int[])(triangles ?? Array.Empty<int>()).Clone();
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(this.vertices); }
 
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_UV[channel] != null) uvs.AddRange(Read(m_UV[channel].ToArray(), "uv").Select(v => new Vector2(v.x, v.y))); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UV[channel] != null) uvs.AddRange(Read(m_UV[channel].ToArray(), "uv").Select(v => new Vector3(v.x, v.y, v.z))); }
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UV[channel] != null) uvs.AddRange(Read(m_UV[channel].ToArray(), "uv")); }
         void SetUV(int channel, IEnumerable<Vector4> values, int dim)
         {
@@ -155,12 +141,8 @@ namespace UnityEngine
             m_UV[channel] = list.Count == 0 ? null : list;
             m_UVDim[channel] = list.Count == 0 ? 0 : dim;
         }
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.Select(v => new Vector4(v.x, v.y, 0, 0)), 2);
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUV(channel, uvs?.Select(v => new Vector4(v.x, v.y, v.z, 0)), 3);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUV(channel, uvs, 4);
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs?.Select(v => new Vector4(v.x, v.y, 0, 0)), 2);
-        public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs?.Select(v => new Vector4(v.x, v.y, v.z, 0)), 3);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, uvs, 4);
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -223,12 +205,12 @@ namespace UnityEngine
         }
 
         // ---- vertex layout: stream 0 interleaves position, normal, tangent, color, uv0..7 (float32) ----
-        struct Attr { public VertexAttribute a; public int dim; public int offset; public VertexAttributeFormat fmt; }
+        struct Attr { public VertexAttribute a; public int dim; public int offset; }
         List<Attr> Layout()
         {
             var l = new List<Attr>();
             int off = 0;
-            void Add(VertexAttribute a, int dim) { l.Add(new Attr { a = a, dim = dim, offset = off, fmt = VertexAttributeFormat.Float32 }); off += dim * 4; }
+            void Add(VertexAttribute a, int dim) { l.Add(new Attr { a = a, dim = dim, offset = off }); off += dim * 4; }
             if (m_Vertices.Length > 0) Add(VertexAttribute.Position, 3);
             if (m_Normals.Length == m_Vertices.Length && m_Normals.Length > 0) Add(VertexAttribute.Normal, 3);
             if (m_Tangents.Length == m_Vertices.Length && m_Tangents.Length > 0) Add(VertexAttribute.Tangent, 4);

@@ -20,7 +20,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Destroyed;
         [NonSerialized] internal string m_Name = "";
         [NonSerialized] internal HideFlags m_HideFlags;
-        [NonSerialized] internal bool m_DontDestroy;
 
         public Object() { Register(); }
 
@@ -80,13 +79,8 @@ namespace UnityEngine
             if (IsNullOrDead(obj)) return;
             DestroyNow(obj);
         }
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (IsNullOrDead(target)) return;
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.m_DontDestroy = true;
-            else target.m_DontDestroy = true;
-        }
+        // One scene is ever loaded here, so no object is unloaded with it.
+        public static void DontDestroyOnLoad(Object target) { }
 
         internal static void DestroyNow(Object obj)
         {
@@ -119,10 +113,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, true, position, rotation);
 
         // ---- finding ----
-        internal static List<Object> LiveObjects()
-        {
-            lock (s_lock) return s_live.Values.ToList();
-        }
         static List<Object> OfType(Type type)
         {
             lock (s_lock)
@@ -148,22 +138,10 @@ namespace UnityEngine
             }
         }
         public static T[] FindObjectsOfType<T>() where T : Object => FindImpl(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindImpl(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => FindImpl(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindImpl(type, includeInactive).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => (T)FindImpl(typeof(T), false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindImpl(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => FindImpl(type, false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindImpl(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             FindImpl(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindImpl(type, false).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
-            FindImpl(type, findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => (T)FindImpl(typeof(T), false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindImpl(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => (T)FindImpl(typeof(T), false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindImpl(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
     }
 
     public enum FindObjectsInactive { Exclude, Include }
@@ -192,9 +170,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindImpl(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindImpl(type, true).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
     }
 
     /// <summary>Copies objects the way Instantiate does: serialized fields, with references inside the copied hierarchy re-pointed.</summary>

@@ -11,8 +11,6 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
     public struct MinMaxCurve
     {
@@ -23,7 +21,6 @@ namespace UnityEngine
         public float curveMultiplier { get; set; }
         public AnimationCurve curve { get; set; }
         public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; curve = null; }
-        public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
         public float Evaluate(float time) => mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(time) * curveMultiplier : constantMax;
         public float Evaluate(float time, float lerpFactor) => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, lerpFactor) : Evaluate(time);
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -47,13 +44,12 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public float rotation { get; set; }
             public uint randomSeed { get; set; }
         }
 
         // module state (copied by Instantiate)
         internal float m_Duration = 5f, m_GravityModifier, m_SimulationSpeed = 1f;
-        internal bool m_Loop = true, m_PlayOnAwake = true, m_EmissionEnabled = true, m_ShapeEnabled = true;
+        internal bool m_Loop = true, m_PlayOnAwake = true, m_EmissionEnabled = true;
         internal MinMaxCurve m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f, m_RateOverTime = 10f;
         internal MinMaxGradient m_StartColor = Color.white;
         internal int m_MaxParticles = 1000;
@@ -71,11 +67,7 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal MainModule(ParticleSystem s) { this.s = s; }
-            public float duration { get => s.m_Duration; set => s.m_Duration = value; }
-            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
             public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.m_SimulationSpace; set => s.m_SimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => s.m_ScalingMode; set => s.m_ScalingMode = value; }
         }
@@ -83,48 +75,21 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_ShapeEnabled; set => s.m_ShapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
             public float radius { get => s.m_Radius; set => s.m_Radius = value; }
             public float radiusThickness { get => s.m_RadiusThickness; set => s.m_RadiusThickness = Mathf.Clamp01(value); }
-            public float angle { get => s.m_Angle; set => s.m_Angle = value; }
-            public Vector3 position { get => s.m_ShapePosition; set => s.m_ShapePosition = value; }
             public Vector3 rotation { get => s.m_ShapeRotation; set => s.m_ShapeRotation = value; }
-            public Vector3 scale { get => s.m_ShapeScale; set => s.m_ShapeScale = value; }
-        }
-        public struct EmissionModule
-        {
-            readonly ParticleSystem s;
-            internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
         }
 
         public MainModule main => new MainModule(this);
         public ShapeModule shape => new ShapeModule(this);
-        public EmissionModule emission => new EmissionModule(this);
         public int particleCount => m_Particles.Count;
         public bool isPlaying => m_Playing;
-        public float time { get => m_Time; set => m_Time = value; }
-        public uint randomSeed { get; set; }
 
         IEnumerable<ParticleSystem> WithChildren(bool withChildren) =>
             withChildren ? gameObject.GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
-        public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var p in WithChildren(withChildren)) { p.m_Playing = true; p.m_Emitting = true; } }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            foreach (var p in WithChildren(withChildren))
-            {
-                p.m_Emitting = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.m_Particles.Clear(); p.m_Playing = false; }
-            }
-        }
-        public void Pause(bool withChildren = true) { foreach (var p in WithChildren(withChildren)) p.m_Playing = false; }
-        public void Clear(bool withChildren = true) { foreach (var p in WithChildren(withChildren)) p.m_Particles.Clear(); }
-        public void Emit(int count) { for (int i = 0; i < count && m_Particles.Count < m_MaxParticles; i++) m_Particles.Add(Spawn()); }
         public int GetParticles(Particle[] particles)
         {
             if (particles == null) return 0;
@@ -132,10 +97,7 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) particles[i] = m_Particles[i];
             return n;
         }
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles.Take(size).ToArray());
 
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
         public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
         {
@@ -222,7 +184,5 @@ namespace UnityEngine
 
     public sealed class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; }
-        public Mesh mesh { get; set; }
     }
 }

@@ -11,22 +11,11 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum SimulationMode { FixedUpdate, Update, Script }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14,
         FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126
-    }
-    public enum PhysicMaterialCombine { Average, Minimum, Multiply, Maximum }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicMaterialCombine frictionCombine, bounceCombine;
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
     }
 
     public struct RaycastHit
@@ -34,56 +23,22 @@ namespace UnityEngine
         internal Vector3 m_Point, m_Normal;
         internal float m_Distance;
         internal Collider m_Collider;
-        internal int m_FaceID;
-        internal Vector2 m_UV;
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform => m_Collider != null ? (rigidbody != null ? rigidbody.transform : m_Collider.transform) : null;
-        public int triangleIndex => m_FaceID;
-        public Vector3 barycentricCoordinate { get; set; }
-        public Vector2 textureCoord => m_UV;
-        public Vector2 lightmapCoord => m_UV;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
     }
 
     public struct ContactPoint
     {
-        internal Vector3 m_Point, m_Normal;
-        internal Collider m_This, m_Other;
-        internal float m_Separation;
-        public Vector3 point => m_Point;
+        internal Vector3 m_Normal;
         public Vector3 normal => m_Normal;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
-        public float separation => m_Separation;
-        public Vector3 impulse => Vector3.zero;
     }
 
     public class Collision
     {
         internal ContactPoint[] m_Contacts = Array.Empty<ContactPoint>();
-        internal Collider m_Collider;
-        internal Vector3 m_RelativeVelocity, m_Impulse;
-        public Collider collider => m_Collider;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Component body => (Component)rigidbody ?? m_Collider;
-        public Vector3 relativeVelocity => m_RelativeVelocity;
-        public Vector3 impulse => m_Impulse;
         public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
-        public int contactCount => m_Contacts.Length;
-        public ContactPoint GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
-        public int GetContacts(List<ContactPoint> contacts) { contacts.Clear(); contacts.AddRange(m_Contacts); return m_Contacts.Length; }
     }
 
     public abstract class Collider : Component
@@ -92,10 +47,6 @@ namespace UnityEngine
         internal bool m_IsTrigger;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicMaterial material { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public bool providesContacts { get; set; }
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
         internal bool Usable => !m_Destroyed && m_Enabled && gameObject != null && gameObject.activeInHierarchy;
 
@@ -120,14 +71,6 @@ namespace UnityEngine
         internal abstract bool Cast(Vector3 origin, Vector3 dir, float maxDistance, float inflate, out float distance, out Vector3 normal);
 
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Cast(ray.origin, ray.direction, maxDistance, 0f, out float d, out Vector3 n)) return false;
-            hitInfo = new RaycastHit { m_Collider = this, m_Distance = d, m_Normal = n, m_Point = ray.origin + ray.direction * d };
-            return true;
-        }
 
         internal float MaxAbsScale() { Vector3 s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); }
 
@@ -302,7 +245,6 @@ namespace UnityEngine
         Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override Bounds LocalBounds() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override Vector3 Closest(Vector3 p) { Bounds b = LocalBounds(); return ClosestLocalBox(b.center, b.extents, p); }
         internal override bool Cast(Vector3 o, Vector3 d, float max, float inflate, out float t, out Vector3 n)
@@ -337,7 +279,6 @@ namespace UnityEngine
             return hit;
         }
     }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
     public class TerrainCollider : Collider
     {
@@ -352,30 +293,17 @@ namespace UnityEngine
         float m_Mass = 1f, m_Drag, m_AngularDrag = 0.05f;
         bool m_UseGravity = true, m_IsKinematic;
         bool m_Sleeping;
-        Vector3 m_CenterOfMass;
 
-        public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
         public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
         public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
         public float mass { get => m_Mass; set => m_Mass = Math.Max(1e-7f, value); }
-        public float drag { get => m_Drag; set => m_Drag = value; }
         public float linearDamping { get => m_Drag; set => m_Drag = value; }
-        public float angularDrag { get => m_AngularDrag; set => m_AngularDrag = value; }
         public float angularDamping { get => m_AngularDrag; set => m_AngularDrag = value; }
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public Vector3 centerOfMass { get => m_CenterOfMass; set => m_CenterOfMass = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(m_CenterOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -392,44 +320,10 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: m_Velocity += force; break;
             }
         }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (m_IsKinematic) return;
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) m_Torque += mode == ForceMode.Force ? torque / m_Mass : torque;
-            else m_AngularVelocity += mode == ForceMode.Impulse ? torque / m_Mass : torque;
-        }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = worldCenterOfMass - explosionPosition;
-            if (d.magnitude > explosionRadius) return;
-            AddForce((d.normalized + Vector3.up * upwardsModifier).normalized * explosionForce * (1f - d.magnitude / Math.Max(1e-5f, explosionRadius)), mode);
-        }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
-        public void WakeUp() => m_Sleeping = false;
-        public bool IsSleeping() => m_Sleeping;
-        public void ResetCenterOfMass() => m_CenterOfMass = Vector3.zero;
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            var cols = OwnColliders();
-            if (cols.Count == 0) return position;
-            Bounds b = cols[0].bounds;
-            foreach (Collider c in cols) b.Encapsulate(c.bounds);
-            return b.ClosestPoint(position);
-        }
 
         internal List<Collider> OwnColliders() =>
             gameObject.GetComponentsInChildren<Collider>().Where(c => c.Usable && !c.isTrigger && ReferenceEquals(c.attachedRigidbody, this)).ToList();
 
-        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo) => SweepTest(direction, out hitInfo, Mathf.Infinity, QueryTriggerInteraction.UseGlobal);
-        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance) => SweepTest(direction, out hitInfo, maxDistance, QueryTriggerInteraction.UseGlobal);
         public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
@@ -444,8 +338,6 @@ namespace UnityEngine
                 }
             return found;
         }
-        public RaycastHit[] SweepTestAll(Vector3 direction, float maxDistance = Mathf.Infinity, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SweepTest(direction, out RaycastHit h, maxDistance, queryTriggerInteraction) ? new[] { h } : Array.Empty<RaycastHit>();
 
         internal void Integrate(float dt)
         {
@@ -539,25 +431,16 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static bool autoSimulation { get => simulationMode == SimulationMode.FixedUpdate; set => simulationMode = value ? SimulationMode.FixedUpdate : SimulationMode.Script; }
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
 
         static readonly HashSet<(int, int)> s_Ignored = new();
         static readonly HashSet<(int, int)> s_IgnoredLayers = new();
         static (int, int) Pair(int a, int b) => a < b ? (a, b) : (b, a);
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (collider1 == null || collider2 == null) return;
@@ -566,12 +449,6 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
             collider1 != null && collider2 != null && s_Ignored.Contains(Pair(collider1.GetInstanceID(), collider2.GetInstanceID()));
-        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            var p = Pair(layer1, layer2);
-            if (ignore) s_IgnoredLayers.Add(p); else s_IgnoredLayers.Remove(p);
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoredLayers.Contains(Pair(layer1, layer2));
 
         public static void SyncTransforms() { }
@@ -588,9 +465,8 @@ namespace UnityEngine
             foreach (var pair in s_Contacts)
                 if (!s_NewContacts.Contains(pair) && pair.Item1 && pair.Item2)
                 {
-                    var c = new Collision { m_Collider = pair.Item2 };
-                    Send(pair.Item1, "OnCollisionExit", c);
-                    Send(pair.Item2, "OnCollisionExit", new Collision { m_Collider = pair.Item1 });
+                    Send(pair.Item1, "OnCollisionExit", new Collision());
+                    Send(pair.Item2, "OnCollisionExit", new Collision());
                 }
             s_Contacts = s_NewContacts;
             UpdateTriggers();
@@ -686,47 +562,17 @@ namespace UnityEngine
         }
 
         // Raycast
-        public static bool Raycast(Vector3 origin, Vector3 direction) => CastOne(origin, 0f, direction, out _, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => CastOne(origin, 0f, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => CastOne(origin, 0f, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastOne(origin, 0f, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => CastOne(origin, 0f, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => CastOne(origin, 0f, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => CastOne(origin, 0f, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastOne(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray) => Raycast(ray.origin, ray.direction);
-        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray.origin, ray.direction, maxDistance);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray.origin, ray.direction, out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => CastAll(origin, 0f, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => CastAll(origin, 0f, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => CastAll(origin, 0f, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray.origin, ray.direction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray.origin, ray.direction, maxDistance);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results) => Fill(CastAll(origin, 0f, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance) => Fill(CastAll(origin, 0f, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => Fill(CastAll(origin, 0f, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results) => RaycastNonAlloc(ray.origin, ray.direction, results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         // Linecast
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, out _, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => Linecast(start, end, out hitInfo, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Linecast(start, end, out hitInfo, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             Vector3 d = end - start;
@@ -734,40 +580,20 @@ namespace UnityEngine
         }
 
         // SphereCast
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo) => CastOne(origin, radius, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => CastOne(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => CastOne(origin, radius, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastOne(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius) => CastOne(ray.origin, radius, ray.direction, out _, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance) => CastOne(ray.origin, radius, ray.direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask) => CastOne(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo) => CastOne(ray.origin, radius, ray.direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) => CastOne(ray.origin, radius, ray.direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) => CastOne(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastOne(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction) => CastAll(origin, radius, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance) => CastAll(origin, radius, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).ToArray();
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => CastAll(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results) => Fill(CastAll(origin, radius, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance) => Fill(CastAll(origin, radius, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), results);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => Fill(CastAll(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal), results);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Fill(CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         // Overlaps
         static List<Collider> Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
             Candidates(layerMask, q).Where(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToList();
-        public static bool CheckSphere(Vector3 position, float radius) => Overlap(position, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal).Count > 0;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask) => Overlap(position, radius, layerMask, QueryTriggerInteraction.UseGlobal).Count > 0;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Overlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
         public static Collider[] OverlapSphere(Vector3 position, float radius) => Overlap(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => Overlap(position, radius, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) => OverlapSphereNonAlloc(position, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var l = Overlap(position, radius, layerMask, queryTriggerInteraction);
@@ -775,23 +601,6 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = l[i];
             return n;
         }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            if (orientation == default(Quaternion) && orientation.w == 0f) orientation = Quaternion.identity;
-            Quaternion inv = Quaternion.Inverse(orientation);
-            return Candidates(layerMask, queryTriggerInteraction).Where(c =>
-            {
-                Vector3 p = c.Closest(center);
-                Vector3 l = inv * (p - center);
-                return Math.Abs(l.x) <= halfExtents.x && Math.Abs(l.y) <= halfExtents.y && Math.Abs(l.z) <= halfExtents.z;
-            }).ToArray();
-        }
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Any(c =>
-            {
-                Vector3 q = Collider.SegmentPoint(start, end, c.bounds.center);
-                return (c.Closest(q) - q).sqrMagnitude <= radius * radius;
-            });
 
         // ---- rigidbody support ----
         internal static bool SweepCollider(Collider own, Vector3 dir, float maxDistance, List<Collider> exclude, QueryTriggerInteraction q, out RaycastHit hit)
@@ -834,18 +643,8 @@ namespace UnityEngine
         internal static void ReportContact(Rigidbody body, List<Collider> own, RaycastHit hit)
         {
             Collider mine = own.Count > 0 ? own[0] : null;
-            var forMe = new Collision
-            {
-                m_Collider = hit.collider,
-                m_RelativeVelocity = body.linearVelocity,
-                m_Contacts = new[] { new ContactPoint { m_Point = hit.point, m_Normal = hit.normal, m_This = mine, m_Other = hit.collider } }
-            };
-            var forOther = new Collision
-            {
-                m_Collider = mine,
-                m_RelativeVelocity = -body.linearVelocity,
-                m_Contacts = new[] { new ContactPoint { m_Point = hit.point, m_Normal = -hit.normal, m_This = hit.collider, m_Other = mine } }
-            };
+            var forMe = new Collision { m_Contacts = new[] { new ContactPoint { m_Normal = hit.normal } } };
+            var forOther = new Collision { m_Contacts = new[] { new ContactPoint { m_Normal = -hit.normal } } };
             if (mine == null) return;
             var pair = (mine, hit.collider);
             if (!s_NewContacts.Add(pair)) return;

@@ -15,7 +15,6 @@ namespace UnityEngine
         internal Material[] m_Materials = Array.Empty<Material>();
         MaterialPropertyBlock m_Block;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
 
@@ -25,36 +24,16 @@ namespace UnityEngine
             set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-        bool m_Instanced;
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { sharedMaterial = value; m_Instanced = true; }
-        }
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set { sharedMaterials = value; m_Instanced = true; }
-        }
-        void Instance()
-        {
-            if (m_Instanced) return;
-            m_Instanced = true;
-            m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
-        }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.CopyFrom(m_Block); }
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { m_Block = null; return; }
             m_Block ??= new MaterialPropertyBlock();
             m_Block.CopyFrom(properties);
         }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         internal virtual Bounds MeshBounds() => new Bounds(Vector3.zero, Vector3.zero);
         Bounds? m_LocalBoundsOverride;
         public Bounds localBounds { get => m_LocalBoundsOverride ?? MeshBounds(); set => m_LocalBoundsOverride = value; }
@@ -89,8 +68,6 @@ namespace UnityEngine
         }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-
     public class SkinnedMeshRenderer : Renderer
     {
         Mesh m_Mesh;
@@ -100,7 +77,6 @@ namespace UnityEngine
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = (Transform[])(value ?? Array.Empty<Transform>()).Clone(); }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
         public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; }
         internal override Bounds MeshBounds() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override Matrix4x4 WorldMatrix() => (m_RootBone != null ? m_RootBone : transform).localToWorldMatrix;
 
@@ -185,23 +161,12 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Instanced;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
-        public Mesh mesh
-        {
-            get
-            {
-                if (!m_Instanced && m_Mesh != null) { m_Mesh = Object.Instantiate(m_Mesh); m_Instanced = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Instanced = true; }
-        }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_Shaders = new();
-        static readonly Dictionary<string, int> s_Ids = new();
         static readonly Dictionary<string, Color> s_GlobalColors = new();
         static readonly Dictionary<string, Vector4> s_GlobalVectors = new();
         internal readonly List<(string name, ShaderPropertyType type)> m_Properties = new();
@@ -232,22 +197,14 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out Shader s) || !s) s_Shaders[name] = s = new Shader(name);
             return s;
         }
-        internal static string IdToName(int id) => s_Ids.FirstOrDefault(p => p.Value == id).Key ?? ("#" + id);
-        public int renderQueue { get; set; } = 2000;
         public int GetPropertyCount() => m_Properties.Count;
         public string GetPropertyName(int index) => m_Properties[index].name;
         public ShaderPropertyType GetPropertyType(int index) => m_Properties[index].type;
         public int FindPropertyIndex(string name) => m_Properties.FindIndex(p => p.name == name);
         public static void SetGlobalColor(string name, Color value) => s_GlobalColors[name] = value;
-        public static void SetGlobalColor(int id, Color value) => s_GlobalColors[IdToName(id)] = value;
         public static Color GetGlobalColor(string name) => s_GlobalColors.TryGetValue(name, out Color c) ? c : (s_GlobalVectors.TryGetValue(name, out Vector4 v) ? (Color)v : default);
-        public static Color GetGlobalColor(int id) => GetGlobalColor(IdToName(id));
         public static void SetGlobalVector(string name, Vector4 value) => s_GlobalVectors[name] = value;
-        public static void SetGlobalVector(int id, Vector4 value) => s_GlobalVectors[IdToName(id)] = value;
         public static Vector4 GetGlobalVector(string name) => s_GlobalVectors.TryGetValue(name, out Vector4 v) ? v : (s_GlobalColors.TryGetValue(name, out Color c) ? (Vector4)c : default);
-        public static Vector4 GetGlobalVector(int id) => GetGlobalVector(IdToName(id));
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 
     /// <summary>Named property values shared by Material and MaterialPropertyBlock.</summary>
@@ -260,7 +217,6 @@ namespace UnityEngine
         public Dictionary<string, Vector2> offsets = new(), scales = new();
         public Dictionary<string, Matrix4x4> matrices = new();
         public bool Has(string n) => colors.ContainsKey(n) || floats.ContainsKey(n) || vectors.ContainsKey(n) || textures.ContainsKey(n) || matrices.ContainsKey(n);
-        public bool Empty => colors.Count + floats.Count + vectors.Count + textures.Count + matrices.Count == 0;
         public PropertyStore Copy() => new PropertyStore
         {
             colors = new(colors), floats = new(floats), vectors = new(vectors), textures = new(textures),
@@ -290,30 +246,18 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
 
-        static string N(int id) => Shader.IdToName(id);
         public bool HasProperty(string n) => m_Props.Has(n) || (m_Shader != null && m_Shader.FindPropertyIndex(n) >= 0);
-        public bool HasProperty(int id) => HasProperty(N(id));
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
         public void SetColor(string n, Color value) => m_Props.colors[n] = value;
-        public void SetColor(int id, Color value) => SetColor(N(id), value);
         public Color GetColor(string n) => m_Props.colors.TryGetValue(n, out Color c) ? c : (m_Props.vectors.TryGetValue(n, out Vector4 v) ? (Color)v : (n == "_Color" ? Color.white : default));
-        public Color GetColor(int id) => GetColor(N(id));
         public void SetFloat(string n, float value) => m_Props.floats[n] = value;
-        public void SetFloat(int id, float value) => SetFloat(N(id), value);
         public float GetFloat(string n) => m_Props.floats.TryGetValue(n, out float f) ? f : 0f;
-        public float GetFloat(int id) => GetFloat(N(id));
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetInteger(string n, int value) => SetFloat(n, value);
-        public int GetInteger(string n) => (int)GetFloat(n);
         public void SetTexture(string n, Texture value) => m_Props.textures[n] = value;
-        public void SetTexture(int id, Texture value) => SetTexture(N(id), value);
         public Texture GetTexture(string n) => m_Props.textures.TryGetValue(n, out Texture t) ? t : null;
-        public Texture GetTexture(int id) => GetTexture(N(id));
         public void SetTextureOffset(string n, Vector2 value) => m_Props.offsets[n] = value;
         public Vector2 GetTextureOffset(string n) => m_Props.offsets.TryGetValue(n, out Vector2 v) ? v : Vector2.zero;
         public void SetTextureScale(string n, Vector2 value) => m_Props.scales[n] = value;
@@ -325,31 +269,13 @@ namespace UnityEngine
             foreach (string k in m_Props.textures.Keys) if (!names.Contains(k)) names.Add(k);
             return names.ToArray();
         }
-        public void GetTexturePropertyNames(List<string> outNames) { outNames.Clear(); outNames.AddRange(GetTexturePropertyNames()); }
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (string k in start.m_Props.colors.Keys.Intersect(end.m_Props.colors.Keys).ToList())
-                SetColor(k, Color.Lerp(start.m_Props.colors[k], end.m_Props.colors[k], t));
-            foreach (string k in start.m_Props.floats.Keys.Intersect(end.m_Props.floats.Keys).ToList())
-                SetFloat(k, Mathf.Lerp(start.m_Props.floats[k], end.m_Props.floats[k], t));
-        }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal PropertyStore m_Props = new();
-        public void Clear() => m_Props = new PropertyStore();
         internal void CopyFrom(MaterialPropertyBlock other) => m_Props = other == null ? new PropertyStore() : other.m_Props.Copy();
-        public bool HasProperty(string n) => m_Props.Has(n);
         public void SetColor(string n, Color value) => m_Props.colors[n] = value;
-        public void SetColor(int id, Color value) => SetColor(Shader.IdToName(id), value);
-        public Color GetColor(string n) => m_Props.colors.TryGetValue(n, out Color c) ? c : default;
-        public void SetFloat(string n, float value) => m_Props.floats[n] = value;
-        public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
-        public float GetFloat(string n) => m_Props.floats.TryGetValue(n, out float f) ? f : 0f;
-        public void SetTexture(string n, Texture value) => m_Props.textures[n] = value;
-        public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
-        public Texture GetTexture(string n) => m_Props.textures.TryGetValue(n, out Texture t) ? t : null;
     }
 
     // ---- textures ----
@@ -371,7 +297,6 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public virtual bool isReadable => true;
         public uint updateCount { get; internal set; }
 
         internal Color[] m_Pixels = Array.Empty<Color>();
@@ -396,21 +321,19 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         TextureFormat m_Format;
-        bool m_Mips, m_Readable = true;
+        bool m_Readable = true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             m_Width = Math.Max(1, width); m_Height = Math.Max(1, height);
-            m_Format = textureFormat; m_Mips = mipChain;
+            m_Format = textureFormat;
             this.linear = linear;
             m_Pixels = Enumerable.Repeat(new Color(0.8039216f, 0.8039216f, 0.8039216f, 1f), m_Width * m_Height).ToArray();
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount > 1, linear) { }
 
         public TextureFormat format => m_Format;
         public bool linear { get; private set; }
-        public override bool isReadable => m_Readable;
 
         static Texture2D s_White;
         static Texture2D Solid(ref Texture2D cache, Color c)
@@ -437,39 +360,20 @@ namespace UnityEngine
             else { x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height; }
             return m_Pixels[y * m_Width + x];
         }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public Color GetPixelBilinear(float u, float v) { CheckReadable(); return Sample(u, v); }
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
         public Color[] GetPixels() { CheckReadable(); return (Color[])m_Pixels.Clone(); }
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
-            return r;
-        }
         public Color32[] GetPixels32() { CheckReadable(); return m_Pixels.Select(c => (Color32)c).ToArray(); }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             m_Pixels[y * m_Width + x] = Store(color);
         }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int miplevel)
         {
             if (miplevel != 0) return;
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors, 0);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -478,13 +382,7 @@ namespace UnityEngine
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             updateCount++;
@@ -516,7 +414,7 @@ namespace UnityEngine
     {
         static RenderTexture s_Active;
         static readonly List<RenderTexture> s_Pool = new();
-        internal bool m_Temporary, m_InPool;
+        internal bool m_InPool;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
@@ -527,17 +425,14 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool sRGB { get; private set; }
-        public bool Create() { EnsurePixels(); return true; }
         public void Release() => m_Pixels = Array.Empty<Color>();
         internal void EnsurePixels() { if (m_Pixels.Length != width * height) m_Pixels = new Color[width * height]; }
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             RenderTexture rt = s_Pool.FirstOrDefault(r => r && r.m_InPool && r.width == width && r.height == height && r.format == format);
             if (rt != null) { rt.m_InPool = false; return rt; }
-            rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { m_Temporary = true, name = "TempBuffer" };
+            rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
             rt.EnsurePixels();
             s_Pool.Add(rt);
             return rt;
@@ -548,8 +443,6 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
             RenderTexture target = dest ?? RenderTexture.active;
@@ -564,7 +457,6 @@ namespace UnityEngine
                 }
             RenderTexture.active = target;
         }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
     }
 
     public sealed class Sprite : Object
@@ -574,12 +466,8 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-        public Vector2[] uv => new[] { new Vector2(rect.xMin / texture.width, rect.yMax / texture.height), new Vector2(rect.xMax / texture.width, rect.yMax / texture.height), new Vector2(rect.xMin / texture.width, rect.yMin / texture.height), new Vector2(rect.xMax / texture.width, rect.yMin / texture.height) };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
@@ -610,7 +498,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public int cullingMask { get; set; } = -1;
@@ -654,14 +541,10 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
     }
 
@@ -669,7 +552,5 @@ namespace UnityEngine
     {
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static bool fog { get; set; }
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
     }
 }

@@ -22,7 +22,6 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, Converted = 65535
     }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TMP_TextElementType { Character, Sprite }
 
     public static class TMP_Settings
@@ -32,7 +31,6 @@ namespace TMPro
 
     public abstract class TMP_Asset : ScriptableObject
     {
-        public int hashCode { get; set; }
         public Material material { get; set; }
     }
 
@@ -54,10 +52,8 @@ namespace TMPro
 
     public class TMP_SpriteGlyph : Glyph
     {
-        public Sprite sprite { get; set; }
         public TMP_SpriteGlyph() { }
         public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex) : base(index, metrics, glyphRect, scale, atlasIndex) { }
-        public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex, Sprite sprite) : this(index, metrics, glyphRect, scale, atlasIndex) { this.sprite = sprite; }
     }
 
     public class TMP_SpriteCharacter : TMP_TextElement
@@ -89,7 +85,6 @@ namespace TMPro
         public List<TMP_SpriteGlyph> spriteGlyphTable { get; set; } = new();
         public List<TMP_SpriteAsset> fallbackSpriteAssets { get; set; } = new();
         string m_Version = "1.1.0";
-        public string version { get => m_Version; set => m_Version = value; }
 
         public void UpdateLookupTables()
         {
@@ -128,8 +123,6 @@ namespace TMPro
     {
         public Font sourceFontFile { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new();
-        public bool HasCharacter(char character) => HasCharacter(character, false, false);
-        public bool HasCharacter(int character) => HasCharacter((char)character, false, false);
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
         {
             if (sourceFontFile != null ? sourceFontFile.HasCharacter(character) : character < 0x250 && !char.IsControl(character)) return true;
@@ -139,28 +132,20 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
-        public int index, stringLength, lineNumber, spriteIndex;
         public TMP_TextElementType elementType;
         public TMP_TextElement textElement;
-        public TMP_FontAsset fontAsset;
-        public TMP_SpriteAsset spriteAsset;
-        public Material material;
         public bool isVisible;
-        public float pointSize, scale, xAdvance, origin;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight;
+        public float scale;
+        public Vector3 bottomLeft, topRight;
         public Color32 color;
-        public FontStyles style;
     }
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
-        public int characterCount, spriteCount, lineCount;
+        public int characterCount, spriteCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
         public TMP_TextInfo() { }
-        public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
-        public void Clear() { characterCount = spriteCount = lineCount = 0; }
+        public void Clear() { characterCount = spriteCount = 0; }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -169,8 +154,6 @@ namespace TMPro
         TMP_TextInfo m_TextInfo;
         bool m_Dirty = true;
         public virtual string text { get => m_Text; set { m_Text = value ?? ""; m_Dirty = true; havePropertiesChanged = true; } }
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public virtual Material fontSharedMaterial { get => m_SharedMaterial ?? font?.material; set => m_SharedMaterial = value; }
         Material m_SharedMaterial;
@@ -182,21 +165,15 @@ namespace TMPro
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public Vector4 margin { get; set; }
         public int maxVisibleCharacters { get => m_MaxChars; set { m_MaxChars = value; m_Dirty = true; } }
         int m_MaxChars = 99999;
         public int maxVisibleLines { get; set; } = 99999;
         public bool havePropertiesChanged { get; set; }
         public new RectTransform rectTransform => transform as RectTransform;
         public TMP_TextInfo textInfo { get { if (m_Dirty || m_TextInfo == null) Parse(); return m_TextInfo; } }
-        public float preferredWidth => textInfo.characterCount == 0 ? 0f : textInfo.characterInfo.Take(textInfo.characterCount).Max(c => c.topRight.x);
-        public float preferredHeight => fontSize * 1.2f * Math.Max(1, textInfo.lineCount);
-        public Bounds bounds => new Bounds(new Vector3(preferredWidth / 2f, 0f), new Vector3(preferredWidth, preferredHeight));
-        public void ForceMeshUpdate() => ForceMeshUpdate(false, false);
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { if (ignoreActiveState || isActiveAndEnabled || forceTextReparsing) Parse(); }
 
         static readonly Regex s_Tag = new(@"<(/?)([a-zA-Z\-]+)(?:=(""[^""]*""|[^\s>]*))?([^>]*)>", RegexOptions.Compiled);
@@ -204,12 +181,11 @@ namespace TMPro
         void Parse()
         {
             m_Dirty = false;
-            var info = m_TextInfo ?? new TMP_TextInfo(this);
+            var info = m_TextInfo ?? new TMP_TextInfo();
             info.Clear();
             var list = new List<TMP_CharacterInfo>();
             string s = m_Text ?? "";
             float x = 0f, size = Math.Max(1f, fontSize), line = 0;
-            int lines = 1;
             Color32 col = color;
             for (int i = 0; i < s.Length; i++)
             {
@@ -227,18 +203,14 @@ namespace TMPro
                                 float sw = size * (sc.glyph != null && sc.glyph.metrics.height > 0 ? sc.glyph.metrics.width / sc.glyph.metrics.height : 1f) * sc.scale;
                                 list.Add(new TMP_CharacterInfo
                                 {
-                                    character = (char)57344, index = i, stringLength = m.Length, elementType = TMP_TextElementType.Sprite, textElement = sc,
-                                    spriteAsset = sc.textAsset as TMP_SpriteAsset, spriteIndex = (sc.textAsset as TMP_SpriteAsset)?.spriteCharacterTable.IndexOf(sc) ?? -1,
-                                    isVisible = true, pointSize = size, scale = sc.scale, color = col, lineNumber = (int)line,
-                                    bottomLeft = new Vector3(x, -size * 0.2f - line * size * 1.2f), topRight = new Vector3(x + sw, size * 0.8f - line * size * 1.2f),
-                                    topLeft = new Vector3(x, size * 0.8f - line * size * 1.2f), bottomRight = new Vector3(x + sw, -size * 0.2f - line * size * 1.2f),
-                                    xAdvance = x + sw
+                                    elementType = TMP_TextElementType.Sprite, textElement = sc, isVisible = true, scale = sc.scale, color = col,
+                                    bottomLeft = new Vector3(x, -size * 0.2f - line * size * 1.2f), topRight = new Vector3(x + sw, size * 0.8f - line * size * 1.2f)
                                 });
                                 x += sw;
                                 info.spriteCount++;
                             }
                         }
-                        else if (tag == "br") { x = 0f; line++; lines++; }
+                        else if (tag == "br") { x = 0f; line++; }
                         else if (tag == "color" && m.Groups[1].Value == "" && ColorUtility.TryParseHtmlString(m.Groups[3].Value.Trim('"'), out Color c)) col = c;
                         else if (tag == "color" && m.Groups[1].Value == "/") col = color;
                         i += m.Length - 1;
@@ -246,16 +218,14 @@ namespace TMPro
                     }
                 }
                 char ch = s[i];
-                if (ch == '\n') { x = 0f; line++; lines++; }
+                if (ch == '\n') { x = 0f; line++; }
                 float w = ch == '\n' ? 0f : size * 0.55f;
                 bool visible = !char.IsWhiteSpace(ch) && (font == null || font.HasCharacter(ch, true));
                 list.Add(new TMP_CharacterInfo
                 {
-                    character = ch, index = i, stringLength = 1, elementType = TMP_TextElementType.Character, textElement = new TMP_Character(ch, null) { textAsset = font },
-                    fontAsset = font, isVisible = visible, pointSize = size, scale = 1f, color = col, lineNumber = (int)line,
-                    bottomLeft = new Vector3(x, -size * 0.2f - line * size * 1.2f), topRight = new Vector3(x + w, size * 0.8f - line * size * 1.2f),
-                    topLeft = new Vector3(x, size * 0.8f - line * size * 1.2f), bottomRight = new Vector3(x + w, -size * 0.2f - line * size * 1.2f),
-                    xAdvance = x + w
+                    elementType = TMP_TextElementType.Character, textElement = new TMP_Character(ch, null) { textAsset = font },
+                    isVisible = visible, scale = 1f, color = col,
+                    bottomLeft = new Vector3(x, -size * 0.2f - line * size * 1.2f), topRight = new Vector3(x + w, size * 0.8f - line * size * 1.2f)
                 });
                 x += w;
             }
@@ -263,7 +233,6 @@ namespace TMPro
                 if (k >= maxVisibleCharacters) { var c = list[k]; c.isVisible = false; list[k] = c; }
             info.characterCount = list.Count;
             info.characterInfo = list.Count > 0 ? list.ToArray() : new TMP_CharacterInfo[8];
-            info.lineCount = list.Count == 0 ? 0 : lines;
             m_TextInfo = info;
         }
 
@@ -287,7 +256,6 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text
     {
-        public Renderer renderer => GetComponent<Renderer>();
     }
 
 }

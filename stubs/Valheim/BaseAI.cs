@@ -25,10 +25,8 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     public float m_jumpInterval;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
-    public bool m_randomFly;
     public bool m_avoidFire;
     public bool m_afraidOfFire;
-    public bool m_avoidWater = true;
     public bool m_aggravatable;
     public float m_fleeRange = 25f;
     public float m_fleeAngle = 45f;
@@ -53,7 +51,6 @@ public class BaseAI : MonoBehaviour, IUpdateAI
     private Vector3 m_fleeTarget = Vector3.zero;
     private float m_fleeTargetUpdateTime = -1000f;
     private float m_jumpTimer;
-    private string m_charging;
     private float m_idleSoundTimer;
 
     public static List<IUpdateAI> Instances => s_instances;
@@ -400,7 +397,7 @@ public class BaseAI : MonoBehaviour, IUpdateAI
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_patrol, false);
     }
 
-    protected void ChargeStop() { m_charging = null; }
+    protected void ChargeStop() { }
 
     public bool AvoidFire(float dt, Character moveToTarget, bool superAfraid)
     {

@@ -66,7 +66,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     private bool m_groundContact = true;
     private float m_lastGroundTouch;
     private float m_maxAirAltitude = -10000f;
-    private float m_lookTransitionTime;
     private float m_lastAttackTime = -1000f;
     private int m_level = 1;
     private bool m_tamed;
@@ -265,7 +264,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         if (dir.sqrMagnitude <= Mathf.Epsilon) return;
         m_lookDir = dir.normalized;
-        m_lookTransitionTime = transitionTime;
         dir.y = 0f;
         if (dir.sqrMagnitude > Mathf.Epsilon) m_lookYaw = Quaternion.LookRotation(dir.normalized);
     }

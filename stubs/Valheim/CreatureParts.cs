@@ -52,10 +52,6 @@ public class SEMan
 
 public class VisEquipment : MonoBehaviour
 {
-    private string m_rightItem = "";
-
-    public void SetRightItem(string name) { m_rightItem = name ?? ""; }
-    public string GetRightItem() => m_rightItem;
 }
 
 public class CharacterAnimEvent : MonoBehaviour
@@ -117,7 +113,6 @@ public class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
     private readonly HashSet<int> m_sittingBools = new HashSet<int>();
-    private string m_lastTrigger = "";
 
     public static int GetHash(string name) => Animator.StringToHash(name);
 
@@ -155,8 +150,6 @@ public class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public bool GetBool(string name) => m_bools.TryGetValue(GetHash(name), out bool v) && v;
-
     public void SetFloat(string name, float value)
     {
         m_names[GetHash(name)] = name;
@@ -177,7 +170,6 @@ public class ZSyncAnimation : MonoBehaviour
 
     private void RPC_SetTrigger(long sender, string name)
     {
-        m_lastTrigger = name;
         if (m_animator && m_parameters.Contains(name)) m_animator.SetTrigger(name);
     }
 }

@@ -112,7 +112,6 @@ public class Humanoid : Character
         return m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null;
     }
 
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -124,14 +123,13 @@ public class Humanoid : Character
         m_rightItem = item;
         item.m_equipped = true;
         if (triggerEquipEffects) m_equipEffects.Create(transform.position + Vector3.up, transform.rotation);
-        if (m_visEquipment) m_visEquipment.SetRightItem(item.m_dropPrefab ? item.m_dropPrefab.name : "");
         return true;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
-        if (m_rightItem == item) { m_rightItem = null; if (m_visEquipment) m_visEquipment.SetRightItem(""); }
+        if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;

@@ -18,7 +18,6 @@ public interface IMonoUpdater
 {
     void CustomFixedUpdate(float fixedDeltaTime);
     void CustomUpdate(float deltaTime, float time);
-    void CustomLateUpdate(float deltaTime);
 }
 
 public interface IUpdateAI

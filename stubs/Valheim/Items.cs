@@ -36,14 +36,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
             public int m_variants;
             public float m_durabilityPerLevel = 50f;
             public float m_maxDurability = 100f;
             public bool m_useDurability;
-            public float m_food;
-            public float m_foodBurnTime;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType;
             public Attack m_attack = new Attack();
@@ -207,8 +204,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) Load();
     }
 
-    public float GetTimeSinceSpawned() => Time.time - m_spawnTime;
-
     public string GetHoverText()
     {
         string text = m_itemData.m_shared.m_name;
@@ -341,7 +336,6 @@ public class Inventory
     public Action m_onChanged;
 
     private string m_name;
-    private Sprite m_bkg;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private int m_width;
     private int m_height;
@@ -349,10 +343,9 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name; m_bkg = bkg; m_width = w; m_height = h;
+        m_name = name; m_width = w; m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -869,10 +862,6 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
-    public CraftingStation m_craftingStation;
-    public Requirement[] m_resources = new Requirement[0];
 
     private ZNetView m_nview;
     private long m_creator;
@@ -889,7 +878,6 @@ public class Piece : MonoBehaviour
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public Sprite m_icon;
     public float m_rangeBuild = 20f;
 
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
@@ -982,11 +970,4 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject p) ? p : null;
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-            if (r && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
 }

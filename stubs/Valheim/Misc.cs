@@ -31,15 +31,10 @@ public struct Vector2i : IEquatable<Vector2i>
     public int y;
 
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public Vector2i(Vector2 v) { x = (int)v.x; y = (int)v.y; }
 
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public static Vector2i operator +(Vector2i a, Vector2i b) => new Vector2i(a.x + b.x, a.y + b.y);
-    public static Vector2i operator -(Vector2i a, Vector2i b) => new Vector2i(a.x - b.x, a.y - b.y);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -120,10 +115,7 @@ public static class FileHelpers
 public class World
 {
     public string m_name = "";
-    public string m_seedName = "";
-    public int m_seed;
     public long m_uid;
-    public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     /// <summary>The world's save file (worlds_local/&lt;name&gt;.db); null for a world that is never written to disk.</summary>
     internal string m_dbPath;
 
@@ -132,8 +124,6 @@ public class World
     public World(string name, string seed)
     {
         m_name = name;
-        m_seedName = seed;
-        m_seed = seed.GetStableHashCode();
         // The saved world carries a fixed id; here the id follows from the name so a world keeps it across runs.
         m_uid = ((long)(uint)name.GetStableHashCode() << 16) | (uint)(ushort)seed.GetStableHashCode();
     }
@@ -142,7 +132,6 @@ public class World
 public class PlayerProfile
 {
     public string m_filename;
-    public FileHelpers.FileSource m_fileSource;
     private string m_playerName = "";
     private long m_playerID;
     private readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
@@ -150,7 +139,6 @@ public class PlayerProfile
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
     {
         m_filename = filename ?? "";
-        m_fileSource = fileSource;
         m_playerName = m_filename;
         m_playerID = Utils.GenerateUID();
     }
@@ -228,8 +216,6 @@ public class Localization
     public string GetSelectedLanguage() => m_language;
 
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-
-    public string Translate(string word) => m_translations.TryGetValue(word.TrimStart('$'), out string t) ? t : "[" + word.TrimStart('$') + "]";
 
     public string Localize(string text)
     {

@@ -38,7 +38,6 @@ public class MonsterAI : BaseAI
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
     private Vector3 m_lastKnownTargetPos = Vector3.zero;
-    private bool m_beenAtLastPos;
     private ItemDrop m_consumeTarget;
     private float m_consumeSearchTimer;
     private float m_timeSinceAttacking;
@@ -279,7 +278,6 @@ public class MonsterAI : BaseAI
         m_targetCreature = attacker;
         m_targetStatic = null;
         m_lastKnownTargetPos = attacker.transform.position;
-        m_beenAtLastPos = false;
     }
 
     public override void OnDamaged(float damage, Character attacker)

@@ -239,7 +239,6 @@ public class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream, Encoding.UTF8); m_reader = new BinaryReader(m_stream, Encoding.UTF8); }
     public ZPackage(byte[] data) : this() { Load(data); }
-    public ZPackage(byte[] data, int dataSize) : this() { m_writer.Write(data, 0, dataSize); m_stream.Position = 0L; }
     public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64)); }
 
     public void Load(byte[] data) { Clear(); m_writer.Write(data); m_stream.Position = 0L; }
@@ -411,8 +410,6 @@ public class ZRpc
     internal ZRpc m_remote;
 
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -434,7 +431,6 @@ public class ZNetPeer
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos = Vector3.zero;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
 
@@ -481,9 +477,6 @@ public class ZRoutedRpc
     public void SetUID(long uid) => m_id = uid;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
 
     public void AddPeer(ZNetPeer peer) => peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
 
@@ -540,12 +533,11 @@ public class ZDOMan
 
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint m_nextUid = 1u;
-    private readonly int m_width;
     public Action<ZDO> m_onZDODestroyed;
     private List<byte[]> m_saveData;
     private int m_forceSent;
 
-    public ZDOMan(int width) { s_instance = this; m_width = width; }
+    public ZDOMan(int width) { s_instance = this; }
 
     public static long GetSessionID() => s_sessionID;
 
@@ -639,10 +631,7 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
-        public bool m_publicPosition;
-        public Vector3 m_position;
     }
 
     private static ZNet m_instance;
@@ -660,7 +649,6 @@ public class ZNet : MonoBehaviour
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
     private readonly List<string> m_adminList = new List<string>();
-    private bool m_publicReferencePosition;
 
     public static void SetServer(bool server, World world)
     {
@@ -709,11 +697,11 @@ public class ZNet : MonoBehaviour
         if (zdo != null)
         {
             string name = zdo.GetString(ZDOVars.s_playerName, "");
-            m_players.Add(new PlayerInfo { m_name = name, m_host = "local", m_characterID = m_characterID, m_publicPosition = m_publicReferencePosition, m_position = zdo.GetPosition() });
+            m_players.Add(new PlayerInfo { m_name = name, m_characterID = m_characterID });
         }
         foreach (ZNetPeer peer in m_peers)
             if (peer.IsReady())
-                m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_host = peer.m_uid.ToString(), m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos });
+                m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID });
     }
 
     /// <summary>A client connection (a process-local peer joining through Game.Boot.Join).</summary>
@@ -844,8 +832,6 @@ public class ZNetView : MonoBehaviour
         transform.localScale = scale;
         if (m_zdo != null && m_syncInitialScale && IsOwner()) SyncScale();
     }
-
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();

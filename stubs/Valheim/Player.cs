@@ -42,7 +42,6 @@ public class Player : Humanoid
     private float m_queuedSecondAttackTimer;
     private bool m_weaponLoaded;
     private bool m_teleporting;
-    private bool m_distantTeleport;
     private float m_teleportTimer;
     private Vector3 m_teleportTargetPos = Vector3.zero;
     private Quaternion m_teleportTargetRot = Quaternion.identity;
@@ -513,7 +512,6 @@ public class Player : Humanoid
     {
         if (IsTeleporting()) return false;
         m_teleporting = true;
-        m_distantTeleport = distantTeleport;
         m_teleportTimer = 0f;
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;

@@ -179,7 +179,7 @@ public static class Prefabs
             ("Cloudberry", "$item_cloudberries"), ("Raspberry", "$item_raspberries"), ("Blueberries", "$item_blueberries"), ("Mushroom", "$item_mushroomcommon"),
             ("Barley", "$item_barley"), ("Flax", "$item_flax"), ("AncientSeed", "$item_ancientseed"), ("Acorn", "$item_acorn")
         })
-            Item(name, label, Consumable, 50, 0.5f, s => { s.m_food = 20f; s.m_foodBurnTime = 1200f; });
+            Item(name, label, Consumable, 50, 0.5f);
         foreach (var (name, label) in new[]
         {
             ("Resin", "$item_resin"), ("Iron", "$item_iron"), ("Silver", "$item_silver"), ("WolfPelt", "$item_wolfpelt"), ("DeerHide", "$item_deerhide"),
@@ -208,7 +208,7 @@ public static class Prefabs
 
     private static void Fish(string name, string label)
     {
-        GameObject go = Item(name, label, ItemDrop.ItemData.ItemType.Fish, 1, 1f, s => s.m_food = 30f);
+        GameObject go = Item(name, label, ItemDrop.ItemData.ItemType.Fish, 1, 1f);
         go.AddComponent<Fish>();
     }
 
@@ -594,7 +594,6 @@ public static class Prefabs
             ai = monster;
         }
         ai.m_pathAgentType = spec.Radius > 1.2f ? Pathfinding.AgentType.TrollSize : spec.Radius > 0.8f ? Pathfinding.AgentType.HorseSize : Pathfinding.AgentType.Humanoid;
-        ai.m_randomFly = spec.Flying;
         ai.m_afraidOfFire = spec.Faction == Character.Faction.AnimalsVeg;
         ai.m_avoidFire = true;
 

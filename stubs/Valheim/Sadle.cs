@@ -7,8 +7,6 @@ public interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -55,8 +53,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     }
 
     public bool IsValid() => this && m_nview && m_nview.IsValid();
-    public Component GetControlledComponent() => m_character;
-    public Vector3 GetPosition() => transform.position;
     public Character GetCharacter() => m_character;
     public Tameable GetTameable() => m_tambable;
     public float GetRiderSkill() => m_rideSkill;

@@ -45,17 +45,10 @@ public class ZInput
         return keys.Any(Input.GetKeyDown);
     }
 
-    public static bool GetButtonUp(string name)
-    {
-        if (Reset(name) || !s_buttons.TryGetValue(name, out KeyCode[] keys)) return false;
-        return keys.Any(Input.GetKeyUp);
-    }
-
     public static void ResetButtonStatus(string name) => s_resetFrame[name] = Time.frameCount;
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
     public static bool IsGamepadActive() => false;
     public static bool IsNonClassicFunctionality() => false;
@@ -97,16 +90,11 @@ namespace UnityEngine.InputSystem
 
 public class GuiBar : MonoBehaviour
 {
-    public RectTransform m_bar;
-    public Color m_color = Color.white;
-
     private float m_value = 1f;
     private float m_maxValue = 1f;
 
     public void SetValue(float value) => m_value = Mathf.Clamp(value, 0f, m_maxValue);
     public void SetMaxValue(float max) { m_maxValue = Mathf.Max(0.0001f, max); m_value = Mathf.Min(m_value, m_maxValue); }
-    public float GetValue() => m_value;
-    public void SetColor(Color color) => m_color = color;
     public override string ToString() => m_value.ToString("0.#") + "/" + m_maxValue.ToString("0.#");
 }
 
@@ -132,9 +120,7 @@ internal static class UiBuild
     public static GuiBar Bar(Transform parent, string name)
     {
         GameObject go = Child(parent, name);
-        GuiBar bar = go.AddComponent<GuiBar>();
-        bar.m_bar = Child(go.transform, "bar").GetComponent<RectTransform>();
-        return bar;
+        return go.AddComponent<GuiBar>();
     }
 }
 
@@ -396,9 +382,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save;
-        public long m_ownerID;
-        public bool m_checked;
         public RectTransform m_uiElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
@@ -456,7 +439,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
     {
-        PinData pin = new PinData { m_type = type, m_name = name, m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        PinData pin = new PinData { m_type = type, m_name = name, m_pos = pos };
         int icon = (int)type;
         if (icon >= 0 && icon < m_icons.Length) pin.m_icon = m_icons[icon];
         m_pins.Add(pin);
@@ -549,7 +532,6 @@ public class MessageHud : MonoBehaviour
 public class Menu : MonoBehaviour
 {
     private static Menu m_instance;
-    public static Menu instance => m_instance;
 
     public GameObject m_root;
 
@@ -918,13 +900,11 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
             Context = context;
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
@@ -941,10 +921,8 @@ public class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
         public bool OnlyServer;
         public bool IsSecret;
-        public bool OnlyAdmin;
         private ConsoleEvent action;
         private ConsoleEventFailable actionFailable;
 
@@ -956,23 +934,13 @@ public class Terminal : MonoBehaviour
             this.action = action;
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
-            bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-        {
-            Init(command, description, isCheat, isNetwork, onlyServer, isSecret, onlyAdmin);
-            actionFailable = action;
-        }
-
         private void Init(string command, string description, bool isCheat, bool isNetwork, bool onlyServer, bool isSecret, bool onlyAdmin)
         {
             Command = command.ToLower();
             Description = description;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
             OnlyServer = onlyServer;
             IsSecret = isSecret;
-            OnlyAdmin = onlyAdmin;
             commands[Command] = this;
         }
 

@@ -97,7 +97,6 @@ public class Fish : MonoBehaviour, IMonoUpdater
     }
 
     public void CustomUpdate(float deltaTime, float time) { }
-    public void CustomLateUpdate(float deltaTime) { }
 }
 
 public class SpawnSystem : MonoBehaviour
@@ -137,7 +136,6 @@ public class Pathfinding : MonoBehaviour
 
     public class AgentSettings
     {
-        public AgentType m_agentType;
         public NavMeshBuildSettings m_build;
         public bool m_canWalk = true;
         public bool m_avoidWater;
@@ -145,7 +143,7 @@ public class Pathfinding : MonoBehaviour
         public float m_swimDepth;
         public int m_areaMask = -1;
 
-        public AgentSettings(AgentType type) { m_agentType = type; }
+        public AgentSettings() { }
     }
 
     private static Pathfinding m_instance;
@@ -179,7 +177,7 @@ public class Pathfinding : MonoBehaviour
     private AgentSettings AddAgent(AgentType type, AgentSettings copy = null)
     {
         while ((int)type + 1 > m_agentSettings.Count) m_agentSettings.Add(null);
-        AgentSettings settings = new AgentSettings(type);
+        AgentSettings settings = new AgentSettings();
         if (copy != null)
         {
             settings.m_build = copy.m_build;
@@ -215,11 +213,6 @@ public class TeleportWorld : MonoBehaviour
     private void OnDestroy() { s_portals.Remove(this); }
 
     public string GetText() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_tag, "") : "";
-
-    public void SetText(string text)
-    {
-        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(s_tag, text ?? "");
-    }
 
     private TeleportWorld FindTarget()
     {
