@@ -174,7 +174,6 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
         public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
         public int layerCount => m_Controller != null ? 1 : 0;
         public AnimatorControllerParameter[] parameters => m_Params.Select(p => p.Copy()).ToArray();
 
@@ -198,7 +197,7 @@ namespace UnityEngine
         {
             var p = m_Params.FirstOrDefault(x => x.name == name);
             if (p != null && (p.type == type || (type == AnimatorControllerParameterType.Bool && p.type == AnimatorControllerParameterType.Trigger))) return true;
-            if (logWarnings && m_Controller != null) Debug.LogWarning($"Parameter '{name}' does not exist.");
+            if (m_Controller != null) Debug.LogWarning($"Parameter '{name}' does not exist.");
             return false;
         }
         T Get<T>(string name, AnimatorControllerParameterType type) => name != null && Has(name, type) && m_Values.TryGetValue(name, out object v) && v is T t ? t : default;

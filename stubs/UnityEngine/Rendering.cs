@@ -442,8 +442,7 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
+        public static void Blit(Texture source, RenderTexture dest)
         {
             RenderTexture target = dest ?? RenderTexture.active;
             if (target == null || source == null) return;
@@ -452,7 +451,7 @@ namespace UnityEngine
             for (int y = 0; y < target.height; y++)
                 for (int x = 0; x < target.width; x++)
                 {
-                    float u = (x + 0.5f) / target.width * scale.x + offset.x, v = (y + 0.5f) / target.height * scale.y + offset.y;
+                    float u = (x + 0.5f) / target.width, v = (y + 0.5f) / target.height;
                     target.m_Pixels[y * target.width + x] = source.Sample(u, v);
                 }
             RenderTexture.active = target;

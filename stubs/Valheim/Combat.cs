@@ -13,23 +13,15 @@ public class HitData
     {
         public float m_damage;
         public float m_blunt;
-        public float m_slash;
-        public float m_pierce;
         public float m_chop;
         public float m_pickaxe;
-        public float m_fire;
-        public float m_frost;
-        public float m_lightning;
-        public float m_poison;
-        public float m_spirit;
 
         public void Modify(float multiplier)
         {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
-            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+            m_damage *= multiplier; m_blunt *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier;
         }
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_blunt;
     }
 
     public DamageTypes m_damage;
@@ -64,19 +56,14 @@ public class HitData
     public void Serialize(ZPackage pkg)
     {
         DamageTypes d = m_damage;
-        foreach (float v in new[] { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit }) pkg.Write(v);
+        foreach (float v in new[] { d.m_damage, d.m_blunt, d.m_chop, d.m_pickaxe }) pkg.Write(v);
         pkg.Write(m_dodgeable); pkg.Write(m_blockable); pkg.Write(m_pushForce); pkg.Write(m_backstabBonus); pkg.Write(m_staggerMultiplier);
         pkg.Write(m_point); pkg.Write(m_dir); pkg.Write((int)m_hitType); pkg.Write((int)m_skill); pkg.Write(m_attacker);
     }
 
     public void Deserialize(ZPackage pkg)
     {
-        m_damage = new DamageTypes
-        {
-            m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_slash = pkg.ReadSingle(), m_pierce = pkg.ReadSingle(), m_chop = pkg.ReadSingle(),
-            m_pickaxe = pkg.ReadSingle(), m_fire = pkg.ReadSingle(), m_frost = pkg.ReadSingle(), m_lightning = pkg.ReadSingle(), m_poison = pkg.ReadSingle(),
-            m_spirit = pkg.ReadSingle()
-        };
+        m_damage = new DamageTypes { m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_chop = pkg.ReadSingle(), m_pickaxe = pkg.ReadSingle() };
         m_dodgeable = pkg.ReadBool(); m_blockable = pkg.ReadBool(); m_pushForce = pkg.ReadSingle(); m_backstabBonus = pkg.ReadSingle(); m_staggerMultiplier = pkg.ReadSingle();
         m_point = pkg.ReadVector3(); m_dir = pkg.ReadVector3(); m_hitType = (HitType)pkg.ReadInt(); m_skill = (Skills.SkillType)pkg.ReadInt(); m_attacker = pkg.ReadZDOID();
     }

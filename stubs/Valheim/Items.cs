@@ -38,9 +38,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_weight = 1f;
             public bool m_teleportable = true;
             public int m_variants;
-            public float m_durabilityPerLevel = 50f;
-            public float m_maxDurability = 100f;
-            public bool m_useDurability;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType;
             public Attack m_attack = new Attack();
@@ -86,9 +83,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 && t != ItemType.Fish && t != ItemType.None && t != ItemType.AmmoNonEquipable;
         }
 
-        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetDurabilityPercentage() { float max = GetMaxDurability(); return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max); }
-
         public float GetWeight(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
@@ -110,7 +104,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (m_crafterID != 0L) sb.Append("\n$item_crafter: ").Append(m_crafterName);
             if (!m_shared.m_teleportable) sb.Append("\n$item_noteleport");
             if (m_shared.m_maxQuality > 1) sb.Append("\n$item_quality: ").Append(m_quality);
-            if (m_shared.m_useDurability) sb.Append("\n$item_durability: ").Append(Mathf.CeilToInt(GetDurabilityPercentage() * 100f)).Append("%");
             sb.Append("\n$item_weight: ").Append(GetWeight(stackOverride).ToString("0.0", CultureInfo.InvariantCulture));
             return Localization.instance.Localize(sb.ToString());
         }

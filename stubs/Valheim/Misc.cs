@@ -198,7 +198,7 @@ public class Localization
         { "hud_saddle_already", "Already has a saddle" }, { "msg_cantopen", "You can't open this" }, { "msg_inuse", "In use" },
         { "msg_blocked", "Blocked" }, { "msg_noteleport", "You can't teleport with these items" }, { "inventory_pickup", "Pick up" },
         { "piece_container_open", "Open" }, { "piece_container_empty", "Empty" }, { "item_weight", "Weight" },
-        { "item_quality", "Quality" }, { "item_durability", "Durability" }, { "item_crafter", "Crafted by" },
+        { "item_quality", "Quality" }, { "item_crafter", "Crafted by" },
         { "item_noteleport", "Cannot be teleported" }
     };
 
