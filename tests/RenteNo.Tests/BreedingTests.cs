@@ -5,6 +5,7 @@ using System.Threading;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static RenteNo.Tests.World;
 
 namespace RenteNo.Tests;
 
@@ -14,10 +15,6 @@ public class BreedingTests
 {
     private readonly World world;
     public BreedingTests(World world) => this.world = world.For(this);
-
-    private Vector3 Near(float x, float z) => world.Player.transform.position + new Vector3(x, 0f, z);
-
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
     /// <summary>A tamed, fed adult with the given sex, as the game leaves it after taming and a meal.</summary>
     private Character Tamed(string prefab, Vector3 at, int sex)
@@ -46,7 +43,7 @@ public class BreedingTests
     /// <summary>A tamed Bjorn pair next to the player; the female is pregnant.</summary>
     private (Character male, Character female) PregnantPair()
     {
-        Character male = Tamed("Bjorn", Near(2, 2), 1), female = Tamed("Bjorn", Near(3, 2), 2);
+        Character male = Tamed("Bjorn", world.Near(2, 2), 1), female = Tamed("Bjorn", world.Near(3, 2), 2);
         Settle();
         Assert.True(Breed(female.GetComponent<Procreation>()));
         return (male, female);
@@ -60,7 +57,7 @@ public class BreedingTests
     public void EachBjornGetsASexShownInItsHoverTextAndOverItsHead()
     {
         world.Clear();
-        Character bear = world.Spawn("Bjorn", Near(0, 3)).GetComponent<Character>();
+        Character bear = world.Spawn("Bjorn", world.Near(0, 3)).GetComponent<Character>();
         Settle();
         int sex = Zdo(bear).GetInt("zf_sex_v1");
         Assert.Contains(sex, new[] { 1, 2 });
@@ -112,14 +109,14 @@ public class BreedingTests
     public void AConceptionHappensOnlyAfterTheHostGrantsThePair()
     {
         world.Clear();
-        Character male = Tamed("Bjorn", Near(2, 2), 1), other = Tamed("Bjorn", Near(3, 2), 1);
+        Character male = Tamed("Bjorn", world.Near(2, 2), 1), other = Tamed("Bjorn", world.Near(3, 2), 1);
         Settle();
         // Two males: no compatible partner, no love, no pregnancy.
         Assert.False(Breed(male.GetComponent<Procreation>(), 30));
         Assert.Equal(0, Zdo(male).GetInt(ZDOVars.s_lovePoints));
         ZNetScene.instance.Destroy(other.gameObject);
         // Through the native attempts the owner asks the host, the host reserves the pair and grants it.
-        Character female = Tamed("Bjorn", Near(2, 3), 2), second = Tamed("Bjorn", Near(3, 3), 2);
+        Character female = Tamed("Bjorn", world.Near(2, 3), 2), second = Tamed("Bjorn", world.Near(3, 3), 2);
         Settle();
         Assert.True(Breed(female.GetComponent<Procreation>()));
         Assert.Equal(0, Zdo(female).GetInt(ZDOVars.s_lovePoints));
@@ -299,7 +296,7 @@ public class BreedingTests
     public void MalesAreLargerAndStrongerAndFemalesCarryMoreMountStamina()
     {
         world.Clear();
-        Character male = Tamed("Lox", Near(3, 3), 1), female = Tamed("Lox", Near(-3, 3), 2);
+        Character male = Tamed("Lox", world.Near(3, 3), 1), female = Tamed("Lox", world.Near(-3, 3), 2);
         Settle();
         Assert.Equal(1000f * 1.1f, male.GetMaxHealth(), 2);
         Assert.Equal(1000f, female.GetMaxHealth(), 2);
@@ -331,10 +328,10 @@ public class BreedingTests
     public void DeerAreDoesOrStagsByLevelAndAnAsksvinKeepsItsCoatWhenGrown()
     {
         world.Clear();
-        Character doe = world.Spawn("Deer", Near(3, 3)).GetComponent<Character>();
-        Character stag = world.Spawn("Deer", Near(-3, 3)).GetComponent<Character>();
+        Character doe = world.Spawn("Deer", world.Near(3, 3)).GetComponent<Character>();
+        Character stag = world.Spawn("Deer", world.Near(-3, 3)).GetComponent<Character>();
         stag.SetLevel(2);
-        Character young = world.Spawn("Asksvin_hatchling", Near(0, 4)).GetComponent<Character>();
+        Character young = world.Spawn("Asksvin_hatchling", world.Near(0, 4)).GetComponent<Character>();
         Settle();
         Assert.True(Plugin.ConfigReady);
         Assert.Equal(Texts.L("$zf_doe") + "/" + Texts.L("$zf_stag"), doe.GetHoverName() + "/" + stag.GetHoverName());
@@ -359,7 +356,7 @@ public class BreedingTests
         {
             // As the Shift+F9 species editor saves it: written to the config and applied at once.
             MountAdministration.SaveServerSetting(SpeciesActivitySettings.Saved, "{\"Bjorn\":{\"breeding\":false},\"Lox\":{\"riding\":false}}");
-            Character male = Tamed("Bjorn", Near(2, 2), 1), female = Tamed("Bjorn", Near(3, 2), 2);
+            Character male = Tamed("Bjorn", world.Near(2, 2), 1), female = Tamed("Bjorn", world.Near(3, 2), 2);
             Settle();
             Assert.False(Breed(female.GetComponent<Procreation>(), 30));
             Assert.Equal(0, Zdo(female).GetInt(ZDOVars.s_lovePoints));

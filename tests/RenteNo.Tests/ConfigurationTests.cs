@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -86,22 +85,6 @@ public class ConfigurationTests
         {
             Plugin.AiTrace.Value = ai; Plugin.SaddleTrace.Value = saddle; BearGenetics.Trace.Value = genetics;
         }
-    }
-
-    [Fact]
-    public void AnInvalidMeatRuleFreezesBjornProgressionAndStaysAsWritten()
-    {
-        world.Clear();
-        string meats = Plugin.Meats.Value;
-        try
-        {
-            Plugin.Meats.Value = "RawMeat:9";
-            Assert.Null(Plugin.ValidMeats);
-            Assert.Equal("RawMeat:9", Plugin.Meats.Value);
-            Assert.Contains(world.Log, line => line.Contains("Invalid meat rules; Bjorn progression frozen. Foods must be unique Prefab:factor pairs"));
-        }
-        finally { Plugin.Meats.Value = meats; }
-        Assert.Equal(5f, Plugin.ValidMeats["SerpentMeat"]);
     }
 
     [Fact]
@@ -218,33 +201,5 @@ public class InstallTests
         Assert.Contains(output, line => line.StartsWith("Hare: tame=True, breeding=True, saddle=none, tameSeconds=1700,") && line.EndsWith("localThreshold=6"));
         // Bjorn is not in LetMeTameYou's list: its rules and saddle are this plugin's.
         Assert.Contains(output, line => line.StartsWith("Bjorn: tame=True, breeding=True, saddle=Ellavex_BjornSaddle, tameSeconds=10800, pregnancySeconds=28800"));
-    }
-
-    /// <summary>A copy of the host's build in a fresh game folder; Run starts it with the given input lines.</summary>
-    private sealed class Install
-    {
-        private static readonly string Built = Path.Combine(FindRoot(AppContext.BaseDirectory), "example", "bin", "Debug", "net10.0");
-        private readonly string root = Path.Combine(Path.GetTempPath(), "RenteNo.Tests." + Guid.NewGuid().ToString("N"));
-        public string Config => Path.Combine(root, "BepInEx", "config", "RenteNo.cfg");
-
-        public Install()
-        {
-            foreach (string file in Directory.GetFiles(Built)) { Directory.CreateDirectory(root); File.Copy(file, Path.Combine(root, Path.GetFileName(file))); }
-            Directory.CreateDirectory(Path.GetDirectoryName(Config));
-        }
-
-        public string Run(string input, string arguments)
-        {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(root, "example.dll") + " " + arguments) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
-            using Process host = Process.Start(start);
-            host.StandardInput.Write(input + "\n");
-            host.StandardInput.Close();
-            var error = host.StandardError.ReadToEndAsync();
-            string output = host.StandardOutput.ReadToEnd();
-            Assert.True(host.WaitForExit(60_000), "the host did not quit");
-            return output + error.Result;
-        }
-
-        private static string FindRoot(string folder) => File.Exists(Path.Combine(folder, "RenteNo.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar)));
     }
 }

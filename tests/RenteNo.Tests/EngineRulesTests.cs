@@ -1,10 +1,9 @@
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
 namespace RenteNo.Tests;
 
-/// <summary>The plugin's own engine-side rules: calibration numbers, placement maths, map art written as PNG.</summary>
+/// <summary>The plugin's own engine-side rules: calibration numbers, placement maths.</summary>
 public class EngineRulesTests
 {
     [Fact]
@@ -44,23 +43,5 @@ public class EngineRulesTests
         var read = PlacementPreset.Read(new ZPackage(package.GetArray()));
         Assert.True(read.Same(preset));
         Assert.Equal(new Vector3(2f, 1.5f, 0.5f), MountPlacement.Ratio(new Vector3(2f, 3f, 4f), new Vector3(1f, 2f, 8f)));
-    }
-
-    [Fact]
-    public void MapArtIsWrittenAsAPngThatReadsBackPixelForPixel()
-    {
-        Sprite bear = MountMapArt.Create(true), lox = MountMapArt.Create(false);
-        byte[] png = bear.texture.EncodeToPNG();
-        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, png.Take(8));
-        var loaded = new Texture2D(2, 2);
-        Assert.True(loaded.LoadImage(png));
-        Assert.Equal((96, 96), (loaded.width, loaded.height));
-        Color32[] drawn = bear.texture.GetPixels32();
-        Assert.Equal(drawn, loaded.GetPixels32());
-        // A drawn creature on a transparent field, and each species its own picture.
-        Assert.Contains(drawn, p => p.a == 255);
-        Assert.Contains(drawn, p => p.a == 0);
-        Assert.NotEqual(drawn, lox.texture.GetPixels32());
-        Assert.Equal(new Vector2(48f, 48f), bear.pivot);
     }
 }

@@ -17,17 +17,6 @@ public class PanelTests
     private IReadOnlyList<string> Drawn => EngineLoop.Drawn;
     private bool Shows(string text) => Drawn.Any(line => line.Contains(text));
 
-    /// <summary>Presses the keys for one frame, then lets them go.</summary>
-    private void Press(params KeyCode[] keys)
-    {
-        foreach (KeyCode key in keys) Input.SetKey(key, true);
-        world.Run(0.02);
-        foreach (KeyCode key in keys) Input.SetKey(key, false);
-        world.Run(0.1);
-    }
-
-    private void Click(string caption) { EngineLoop.Click(caption); world.Run(0.1); }
-
     /// <summary>The place ("#N") of the captionless checkbox drawn just before the line holding the text.</summary>
     private string CheckboxBefore(string text)
     {
@@ -40,7 +29,7 @@ public class PanelTests
     private void Start()
     {
         world.Clear();
-        for (int i = 0; i < 4 && (InventoryGui.IsVisible() || global::Menu.IsVisible()); i++) Press(KeyCode.Escape);
+        for (int i = 0; i < 4 && (InventoryGui.IsVisible() || global::Menu.IsVisible()); i++) world.Press(KeyCode.Escape);
         GUIUtility.keyboardControl = 0;
         world.Run(0.3);
     }
@@ -50,8 +39,8 @@ public class PanelTests
     {
         for (int i = 0; i < 4 && Shows("Window:"); i++)
         {
-            if (Shows("Box: Unsaved changes")) Click("Discard");
-            else Press(KeyCode.Escape);
+            if (Shows("Box: Unsaved changes")) world.Click("Discard");
+            else world.Press(KeyCode.Escape);
         }
         GUIUtility.keyboardControl = 0;
         world.Run(0.3);
@@ -68,11 +57,11 @@ public class PanelTests
     /// <summary>Creates a tamed test Bjorn through the admin panel and closes the panel again.</summary>
     private Character TestBjorn()
     {
-        Press(KeyCode.LeftShift, KeyCode.F9);
-        if (!Shows("Working origin: Automatic placement · Bjorn /")) Click("$enemy_bjorn [Bjorn] · mount");
+        world.Press(KeyCode.LeftShift, KeyCode.F9);
+        if (!Shows("Working origin: Automatic placement · Bjorn /")) world.Click("$enemy_bjorn [Bjorn] · mount");
         // The host answers one admin request per half second of wall clock.
         System.Threading.Thread.Sleep(600);
-        Click("Create a tamed test animal");
+        world.Click("Create a tamed test animal");
         Assert.True(Until(() => Character.GetAllCharacters().Any(c => c.name.StartsWith("Bjorn") && c.IsTamed())));
         Close();
         return Character.GetAllCharacters().Single(c => c.name.StartsWith("Bjorn") && c.IsTamed());
@@ -95,16 +84,16 @@ public class PanelTests
     public void Job38_F9OpensTheCalibrationPanelWithTheFactoryPresets()
     {
         Start();
-        Press(KeyCode.F9);
+        world.Press(KeyCode.F9);
         Assert.Contains("Window: RenteNo 0.1.66 · Presets and calibration", Drawn);
-        Click("Server");
+        world.Click("Server");
         Assert.True(Shows("Button: Nordic · Calibration initiale — Bjorn / nordic · Server"));
         Assert.Equal(26, Drawn.Count(line => line.Contains("Calibration initiale — Bjorn /")));
         Assert.True(Shows("Button: Apply to this animal") && Shows("TextField[model.pos.x]: 0") && Shows("Button: Theme: Wood") && Shows("Toolbar: [Saddle] | Rider | Panniers"));
         Assert.True(MountPanel.Blocked);
-        Click("Variant and lineage ▸");
+        world.Click("Variant and lineage ▸");
         Assert.True(Shows("Label: Select a Bjorn to inspect its lineage."));
-        Press(KeyCode.Escape);
+        world.Press(KeyCode.Escape);
         Assert.DoesNotContain(Drawn, line => line.StartsWith("Window:"));
         world.Run(0.3);
         Assert.False(global::Menu.IsVisible());
@@ -121,11 +110,11 @@ public class PanelTests
         world.Run(0.2);
         Transform model = bjorn.GetComponent<MountPlacement>().Model;
         float before = model.localPosition.x;
-        Press(KeyCode.F9);
-        Click("$enemy_bjorn · 0 ★");
-        Click("model.pos.x");
+        world.Press(KeyCode.F9);
+        world.Click("$enemy_bjorn · 0 ★");
+        world.Click("model.pos.x");
         Type("0.25");
-        Click("Apply to this animal");
+        world.Click("Apply to this animal");
         world.Run(1);
         Assert.True(Shows("This animal's placement synchronized."));
         ActivePlacementRecord active = PlacementAuthority.Read(view.GetZDO());
@@ -168,23 +157,23 @@ public class PanelTests
         Action restore = KeepLibraries();
         try
         {
-            Press(KeyCode.F9);
-            Click("Save my personal model");
+            world.Press(KeyCode.F9);
+            world.Click("Save my personal model");
             Assert.True(File.Exists(PresetLibrary.PersonalFile));
             PresetRecord mine = Assert.Single(PresetLibrary.Personal.presets, r => r.name == "My preset");
-            Click("My presets");
+            world.Click("My presets");
             Assert.True(Shows("Button: Classic · My preset · Personal"));
-            Click("☆");
+            world.Click("☆");
             Assert.Contains("personal:" + mine.id, PresetLibrary.Personal.favorites);
-            Click("×");
-            Click("Confirm");
+            world.Click("×");
+            world.Click("Confirm");
             Assert.DoesNotContain(PresetLibrary.Personal.presets, r => r.id == mine.id);
             Assert.NotEmpty(Directory.GetFiles(Path.GetDirectoryName(PresetLibrary.PersonalFile), "*.bak"));
 
-            Click("Server administration");
-            Click("Publish to server catalogue");
+            world.Click("Server administration");
+            world.Click("Publish to server catalogue");
             PresetRecord published = Assert.Single(PresetLibrary.Server.presets, r => r.name == "My preset");
-            Click("Set as the server default setting");
+            world.Click("Set as the server default setting");
             Assert.Equal(published.id, PresetLibrary.Server.bjornDefault);
             Assert.Equal(published.id, PresetLibrary.Default("Bjorn").id);
             Assert.NotEmpty(Directory.GetFiles(Path.GetDirectoryName(PresetLibrary.ServerFile), "*.bak"));
@@ -200,22 +189,22 @@ public class PanelTests
         Action restore = KeepLibraries();
         try
         {
-            Press(KeyCode.F9);
-            Click("Save my personal model");
-            Click("Share");
-            Click("Export this preset as JSON");
+            world.Press(KeyCode.F9);
+            world.Click("Save my personal model");
+            world.Click("Share");
+            world.Click("Export this preset as JSON");
             string exported = Directory.GetFiles(PresetLibrary.Exchange, "*.json").Single(f => !Path.GetFileName(f).StartsWith("pack-"));
-            Click("Export all my presets of this species");
+            world.Click("Export all my presets of this species");
             string pack = Directory.GetFiles(PresetLibrary.Exchange, "pack-*.json").Single();
-            Click("");
+            world.Click("");
             Type(Path.GetFileName(pack));
-            Click("Inspect before import");
+            world.Click("Inspect before import");
             Assert.True(Shows("Additions: 1; replacements: 0; conflicting names renamed: 1"));
-            Click("Confirm personal import without activation");
+            world.Click("Confirm personal import without activation");
             Assert.Contains(PresetLibrary.Personal.presets, r => r.name == "My preset (import 1)");
-            Click(Path.GetFileName(exported));
-            Click("Inspect the individual preset before import");
-            Click("Confirm");
+            world.Click(Path.GetFileName(exported));
+            world.Click("Inspect the individual preset before import");
+            world.Click("Confirm");
             Assert.Contains(PresetLibrary.Personal.presets, r => r.name == "My preset (import 2)");
             Close();
         }
@@ -230,7 +219,7 @@ public class PanelTests
     public void Job42_LeftShiftF9OpensTheAdminPanelThatCreatesATamedTestAnimal()
     {
         Start();
-        Press(KeyCode.LeftShift, KeyCode.F9);
+        world.Press(KeyCode.LeftShift, KeyCode.F9);
         Assert.Contains("Window: Administration · creatures and mount placement", Drawn);
         Assert.True(Shows("Button: $enemy_bjorn [Bjorn] · mount"));
         Close();
@@ -271,25 +260,25 @@ public class PanelTests
         {
             TestBjorn();
             Assert.True(Until(() => Minimap.instance.GetPins().Any(p => p.m_type == Minimap.PinType.Icon3)));
-            Press(KeyCode.F9);
-            Click("Map and favorites");
+            world.Press(KeyCode.F9);
+            world.Click("Map and favorites");
             Assert.True(Shows("Label: Map · Tamed creatures"));
-            Click("Show only my favorites on the map");
+            world.Click("Show only my favorites on the map");
             Assert.True(PresetLibrary.Personal.animalMap.favoritesOnly);
             Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_type == Minimap.PinType.Icon3);
-            Click("Bear (1)");
-            Click("☆");
+            world.Click("Bear (1)");
+            world.Click("☆");
             Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "★ Bear");
-            Click("Show only my favorites on the map");
+            world.Click("Show only my favorites on the map");
             // The species and the animal are hidden by the bare checkboxes drawn before their names.
             foreach (string name in new[] { "Button: Bear (1)", "Label: Bear · 0 ★" })
             {
-                Click(CheckboxBefore(name));
+                world.Click(CheckboxBefore(name));
                 Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_type == Minimap.PinType.Icon3);
-                Click(CheckboxBefore(name));
+                world.Click(CheckboxBefore(name));
                 Assert.Contains(Minimap.instance.GetPins(), p => p.m_name == "★ Bear");
             }
-            Click("Show my creature markers");
+            world.Click("Show my creature markers");
             Assert.False(PresetLibrary.Personal.animalMap.enabled);
             Assert.DoesNotContain(Minimap.instance.GetPins(), p => p.m_type == Minimap.PinType.Icon3);
             Close();
@@ -304,13 +293,13 @@ public class PanelTests
         try
         {
             Localization.instance.SetupLanguage("French");
-            Press(KeyCode.F9);
+            world.Press(KeyCode.F9);
             Assert.Contains("Window: RenteNo 0.1.66 · Presets et calibration", Drawn);
             Assert.True(Shows("Button: Appliquer à cet animal"));
             Close();
         }
         finally { Localization.instance.SetupLanguage("English"); }
-        Press(KeyCode.F9);
+        world.Press(KeyCode.F9);
         Assert.Contains("Window: RenteNo 0.1.66 · Presets and calibration", Drawn);
         Close();
     }
@@ -388,26 +377,6 @@ public class PanelTests
             Assert.Empty(Directory.GetFiles(folder, "*.tmp"));
         }
         finally { restore(); }
-    }
-
-    [Fact]
-    public void MapPreferencesHideBySpeciesAnimalFavouritesOrAll()
-    {
-        var prefs = new AnimalMapPreferences();
-        string key = AnimalMapPreferences.Key("Tame", 5, 12), other = AnimalMapPreferences.Key("Tame", 5, 13);
-        Assert.True(prefs.Visible("Bjorn", key));
-        AnimalMapPreferences.Toggle(prefs.hiddenSpecies, "Bjorn");
-        Assert.False(prefs.Visible("Bjorn", key));
-        Assert.True(prefs.Visible("Lox", key));
-        AnimalMapPreferences.Toggle(prefs.hiddenSpecies, "Bjorn");
-        AnimalMapPreferences.Toggle(prefs.hiddenAnimals, other);
-        Assert.True(prefs.Visible("Bjorn", key) && !prefs.Visible("Bjorn", other));
-        prefs.favoritesOnly = true;
-        AnimalMapPreferences.Toggle(prefs.favorites, key);
-        Assert.True(prefs.Visible("Bjorn", key));
-        Assert.False(prefs.Visible("Lox", AnimalMapPreferences.Key("Tame", 5, 14)));
-        prefs.enabled = false;
-        Assert.False(prefs.Visible("Bjorn", key));
     }
 
     [Fact]

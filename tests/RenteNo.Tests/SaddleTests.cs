@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static RenteNo.Tests.World;
 
 namespace RenteNo.Tests;
 
@@ -15,8 +16,6 @@ public class SaddleTests
     public SaddleTests(World world) => this.world = world.For(this);
 
     private Vector3 Ahead(float distance, float side = 0f) => world.Player.transform.position + world.Player.transform.forward * distance + world.Player.transform.right * side;
-
-    private static void Click(World world, string caption) { EngineLoop.Click(caption); world.Run(0.04); }
 
     /// <summary>A tamed creature of the species, spawned in front of the player.</summary>
     private Tameable Tamed(string species, float side = 0f)
@@ -30,8 +29,6 @@ public class SaddleTests
         Assert.True(tame && tame.IsTamed(), string.Join("|", said) + " go=" + (bool)go);
         return tame;
     }
-
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
     [Fact]
     public void BjornSaddleIsCraftedAtTheForgeAndMakesATamedBjornRideable()
@@ -51,11 +48,11 @@ public class SaddleTests
         CraftingStation forge = CraftingStation.GetCraftingStation(Ahead(3f, 4f));
         world.Player.Interact(forge.gameObject, false, false);
         world.Run(0.04);
-        Click(world, "Makeshift saddle");
-        Click(world, "Style");
+        world.Click("Makeshift saddle");
+        world.Click("Style");
         Assert.Contains(EngineLoop.Drawn, line => line.Contains("ZF_SaddleStyleScroll"));
-        Click(world, "Variant 1");
-        Click(world, "Craft");
+        world.Click("Variant 1");
+        world.Click("Craft");
         InventoryGui.instance.Hide();
         ItemDrop.ItemData saddle = Assert.Single(inventory.GetAllItems());
         Assert.Equal(Saddle.Id, saddle.m_dropPrefab.name);

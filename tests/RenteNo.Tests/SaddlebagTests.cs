@@ -48,15 +48,6 @@ public class SaddlebagTests
         Assert.Equal(lox.gameObject, world.Player.GetHoverObject());
     }
 
-    private void Press(params KeyCode[] keys)
-    {
-        foreach (KeyCode key in keys) Input.SetKey(key, true);
-        world.Run(0.02);
-        foreach (KeyCode key in keys) Input.SetKey(key, false);
-    }
-
-    private void Click(string caption) { EngineLoop.Click(caption); world.Run(0.04); }
-
     /// <summary>Runs frames paced to the wall clock, as the host runs them: the saddlebags act on an open
     /// request in their Update, which follows real time (every 0.2 s), not game time.</summary>
     private void Play(double seconds)
@@ -74,7 +65,7 @@ public class SaddlebagTests
     private void Pack(Tameable lox, Action<Inventory> change)
     {
         InFront(lox);
-        Press(KeyCode.Tab);
+        world.Press(KeyCode.Tab);
         Play(0.5);
         change(Assert.IsType<MountPackContainer>(MountPacks.Current.Invoke(InventoryGui.instance)).GetInventory());
         InventoryGui.instance.Hide();
@@ -88,20 +79,20 @@ public class SaddlebagTests
         Items.AddItem(MountPacks.Id, 1, 1, 0, 0, "");
         Items.AddItem("Wood", 5, 1, 0, 0, "");
         InFront(lox);
-        Press(KeyCode.Alpha1);
+        world.Press(KeyCode.Alpha1);
         world.Run(0.2);
         ZDO zdo = lox.GetComponent<ZNetView>().GetZDO();
         Assert.True(zdo.GetBool(MountPackStorage.Have, false));
         Assert.Equal(0, Items.CountItems("$zf_mount_packs"));
 
         InFront(lox);
-        Press(KeyCode.Tab);
+        world.Press(KeyCode.Tab);
         Play(0.5);
         Assert.Contains("Label: Container: " + Bags + " " + MountPacks.Columns.Value + "x" + MountPacks.Rows.Value + ", weight 0", EngineLoop.Drawn);
-        Click("$item_wood 5/50");
-        Click(Bags + " 0,0");
+        world.Click("$item_wood 5/50");
+        world.Click(Bags + " 0,0");
         Assert.Contains("Button: " + Bags + " 0,0: $item_wood 5/50", EngineLoop.Drawn);
-        Press(KeyCode.Tab);
+        world.Press(KeyCode.Tab);
         Play(0.3);
         Assert.False(InventoryGui.IsVisible());
         Assert.Equal(0, Items.CountItems("$item_wood"));
@@ -190,7 +181,7 @@ public class SaddlebagTests
         MountPackStorage storage = Equip(lox);
         Pack(lox, cargo => cargo.AddItem("Wood", 5, 1, 0, 0, ""));
         InFront(lox);
-        Press(KeyCode.LeftShift, KeyCode.Tab);
+        world.Press(KeyCode.LeftShift, KeyCode.Tab);
         Play(0.3);
         Assert.True(storage.Equipped);
         Assert.DoesNotContain(ItemDrop.GetInstances(), d => d && MountPacks.IsItem(d.m_itemData));
@@ -199,7 +190,7 @@ public class SaddlebagTests
 
         Pack(lox, cargo => cargo.RemoveItem(cargo.GetAllItems().Single()));
         InFront(lox);
-        Press(KeyCode.LeftShift, KeyCode.Tab);
+        world.Press(KeyCode.LeftShift, KeyCode.Tab);
         Play(0.3);
         Assert.False(storage.Equipped);
         Assert.Single(ItemDrop.GetInstances(), d => d && MountPacks.IsItem(d.m_itemData));

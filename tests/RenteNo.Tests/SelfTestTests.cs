@@ -1,9 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static RenteNo.Tests.Install;
 
 namespace RenteNo.Tests;
 
@@ -43,34 +43,5 @@ public class SelfTestTests
         Assert.DoesNotContain("ISOLATED 0", log);
         Assert.DoesNotContain("PREFAB Bjorn: present", log);
         Directory.Delete(game, true);
-    }
-
-    /// <summary>Runs the host with the game arguments in a fresh game folder; returns its output and the folder.</summary>
-    private static (string log, string game) Host(bool closeInput, params string[] args)
-    {
-        string tests = AppContext.BaseDirectory;
-        string project = tests;
-        while (!File.Exists(Path.Combine(project, "RenteNo.Tests.csproj"))) project = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(project));
-        string build = Path.Combine(project, "..", "..", "example", Path.GetRelativePath(project, tests));
-        string game = Path.Combine(Path.GetTempPath(), "RenteNo.SelfTest." + Guid.NewGuid().ToString("N"));
-        foreach (string file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
-        {
-            string relative = Path.GetRelativePath(build, file);
-            if (relative.StartsWith("BepInEx" + Path.DirectorySeparatorChar)) continue;
-            string target = Path.Combine(game, relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(file, target);
-        }
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { WorkingDirectory = game, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(game, "example.dll"));
-        foreach (string arg in args) start.ArgumentList.Add(arg);
-        using Process host = Process.Start(start);
-        var output = host.StandardOutput.ReadToEndAsync();
-        var errors = host.StandardError.ReadToEndAsync();
-        if (closeInput) host.StandardInput.Close();
-        bool exited = host.WaitForExit(120_000);
-        if (!exited) host.Kill(true);
-        Assert.True(exited, "the host did not end");
-        return (output.Result + errors.Result, game);
     }
 }

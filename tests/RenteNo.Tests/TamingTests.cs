@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
+using static RenteNo.Tests.World;
 
 namespace RenteNo.Tests;
 
@@ -12,8 +13,6 @@ public class TamingTests
 {
     private readonly World world;
     public TamingTests(World world) => this.world = world.For(this);
-
-    private Vector3 Near(float x, float z) => world.Player.transform.position + new Vector3(x, 0f, z);
 
     /// <summary>Runs the body with the player hidden (the game's ghost mode) and a setting changed, then puts both back.</summary>
     private void Hidden<T>(ConfigEntry<T> entry, T value, Action body)
@@ -24,18 +23,16 @@ public class TamingTests
         finally { entry.Value = old; world.Player.SetGhostMode(false); world.Run(0.1); }
     }
 
-    private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
-
     [Fact]
     public void Job1_AWildBjornEatsDroppedMeatAndIsTamedWithinItsBudget()
     {
         world.Clear();
         Hidden(Plugin.BearTime, 10f, () =>
         {
-            GameObject bear = world.Spawn("Bjorn", Near(0f, 4f));
-            world.Spawn("LoxMeat", Near(1f, 4f));
+            GameObject bear = world.Spawn("Bjorn", world.Near(0f, 4f));
+            world.Spawn("LoxMeat", world.Near(1f, 4f));
             world.Run(20);
-            ZDO zdo = Zdo(bear);
+            ZDO zdo = Zdo(bear.transform);
             Assert.Contains(world.Log, line => line.Contains("Bjorn ate LoxMeat; coefficient 2,"));
             Assert.Equal(2f, zdo.GetFloat(CreatureState.MealFactor, 0f));
             Assert.True(zdo.GetLong(CreatureState.MealEnd, -1L) > zdo.GetLong(CreatureState.MealStart, -1L));
@@ -53,10 +50,10 @@ public class TamingTests
             try
             {
                 Plugin.HareTime.Value = 6f; world.Run(0.1);
-                GameObject greyling = world.Spawn("Greyling", Near(-3f, 4f));
-                GameObject rabbit = world.Spawn("Hare", Near(3f, 4f));
-                world.Spawn("Dandelion", Near(-3f, 5f));
-                world.Spawn("Carrot", Near(3f, 5f));
+                GameObject greyling = world.Spawn("Greyling", world.Near(-3f, 4f));
+                GameObject rabbit = world.Spawn("Hare", world.Near(3f, 4f));
+                world.Spawn("Dandelion", world.Near(-3f, 5f));
+                world.Spawn("Carrot", world.Near(3f, 5f));
                 world.Run(16);
                 Assert.DoesNotContain(ItemDrop.GetInstances(), i => i);
                 Assert.True(greyling.GetComponent<Character>().IsTamed());
@@ -72,10 +69,10 @@ public class TamingTests
         world.Clear();
         Hidden(Plugin.AddedTameSpeed, 4f, () =>
         {
-            GameObject greydwarf = world.Spawn("Greydwarf", Near(0f, 4f));
-            world.Spawn("AncientSeed", Near(0f, 5f));
+            GameObject greydwarf = world.Spawn("Greydwarf", world.Near(0f, 4f));
+            world.Spawn("AncientSeed", world.Near(0f, 5f));
             world.Run(14);
-            ZDO zdo = Zdo(greydwarf);
+            ZDO zdo = Zdo(greydwarf.transform);
             float before = zdo.GetFloat(ZDOVars.s_tameTimeLeft, -1f);
             world.Run(3.05);
             float after = zdo.GetFloat(ZDOVars.s_tameTimeLeft, -1f);
@@ -90,8 +87,8 @@ public class TamingTests
         world.Clear();
         Hidden(Plugin.HareTime, 1800f, () =>
         {
-            world.Spawn("Hare", Near(0f, 4f));
-            world.Spawn("Turnip", Near(0f, 5f));
+            world.Spawn("Hare", world.Near(0f, 4f));
+            world.Spawn("Turnip", world.Near(0f, 5f));
             bool hearts = false;
             for (int i = 0; i < 40 && !hearts; i++)
             {
@@ -111,11 +108,11 @@ public class TamingTests
             MountAdministration.SaveServerSetting(NaturalFoodSettings.Saved, "{\"Troll\":{\"foods\":\"RawMeat\",\"seconds\":6}}");
             Hidden(Plugin.AddedTameSpeed, 2f, () =>
             {
-                GameObject troll = world.Spawn("Troll", Near(0f, 5f));
-                world.Spawn("RawMeat", Near(1.5f, 5f));
+                GameObject troll = world.Spawn("Troll", world.Near(0f, 5f));
+                world.Spawn("RawMeat", world.Near(1.5f, 5f));
                 world.Run(16);
                 Assert.True(troll.GetComponent<Character>().IsTamed());
-                Assert.True(Zdo(troll).GetBool(RememberFoodTamedAnimal.Key, false));
+                Assert.True(Zdo(troll.transform).GetBool(RememberFoodTamedAnimal.Key, false));
             });
         }
         finally { MountAdministration.SaveServerSetting(NaturalFoodSettings.Saved, "{}"); }
@@ -150,7 +147,7 @@ public class TamingTests
         world.Clear();
         WithRuleFile(NeckRule, () =>
         {
-            Tameable neck = world.Spawn("Neck", Near(0f, 2f)).GetComponent<Tameable>();
+            Tameable neck = world.Spawn("Neck", world.Near(0f, 2f)).GetComponent<Tameable>();
             Inventory inventory = world.Player.GetInventory();
             ItemDrop.ItemData resin = inventory.AddItem("Resin", 3, 1, 0, 0L, "");
             try
@@ -175,7 +172,7 @@ public class TamingTests
         Assert.Equal("$piece_workbench", tool.m_craftingStation.m_name);
         WithRuleFile(NeckRule + "  procreation: true\n  egg: chicken(600)\n", () =>
         {
-            GameObject neck = world.Spawn("Neck", Near(0f, 3f));
+            GameObject neck = world.Spawn("Neck", world.Near(0f, 3f));
             GameObject egg = ZNetScene.instance.GetPrefab("NeckEgg_LMTY");
             Assert.NotNull(egg);
             Assert.Same(egg, neck.GetComponent<Procreation>().m_offspring);
@@ -216,7 +213,7 @@ public class TamingTests
     public void Job6_TheTameCommandTamesThroughTheServerCheckedFlow()
     {
         world.Clear();
-        GameObject boar = world.Spawn("Boar", Near(0f, 3f));
+        GameObject boar = world.Spawn("Boar", world.Near(0f, 3f));
         world.Console("devcommands");
         try
         {
@@ -236,11 +233,12 @@ public class TamingTests
         {
             Plugin.Meats.Value = "RawMeat:9";
             Assert.Null(Plugin.ValidMeats);
+            Assert.Equal("RawMeat:9", Plugin.Meats.Value);
             Assert.Contains(world.Log, line => line.StartsWith("[Error: RenteNo] Invalid meat rules; Bjorn progression frozen."));
             Hidden(Plugin.BearTime, 10f, () =>
             {
-                GameObject bear = world.Spawn("Bjorn", Near(0f, 4f));
-                ZDO zdo = Zdo(bear);
+                GameObject bear = world.Spawn("Bjorn", world.Near(0f, 4f));
+                ZDO zdo = Zdo(bear.transform);
                 zdo.Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
                 world.Run(7);
                 Assert.Equal(-1f, zdo.GetFloat(ZDOVars.s_tameTimeLeft, -1f));
@@ -277,7 +275,7 @@ public class TamingTests
             world.Run(12);
             Assert.False(dropped);
             Assert.Contains(world.Log, line => line.Contains("Bjorn ate Fish1; coefficient 4,"));
-            Assert.Equal(4f, Zdo(bear).GetFloat(CreatureState.MealFactor, 0f));
+            Assert.Equal(4f, Zdo(bear.transform).GetFloat(CreatureState.MealFactor, 0f));
         });
     }
 
@@ -288,9 +286,9 @@ public class TamingTests
         world.Console("devcommands");
         try
         {
-            GameObject far = world.Spawn("Boar", Near(0f, 25f));
-            GameObject wolf = world.Spawn("Wolf", Near(2f, 3f));
-            GameObject boar = world.Spawn("Boar", Near(-2f, 3f));
+            GameObject far = world.Spawn("Boar", world.Near(0f, 25f));
+            GameObject wolf = world.Spawn("Wolf", world.Near(2f, 3f));
+            GameObject boar = world.Spawn("Boar", world.Near(-2f, 3f));
             AdministrativeTaming.Forbidden.Value = "Boar";
             Assert.Contains("Creatures tamed: 1; skipped (already tamed, forbidden, unavailable or unsupported): 0", world.Console("tame"));
             Assert.True(wolf.GetComponent<Character>().IsTamed());
@@ -337,7 +335,7 @@ public class TamingTests
         world.Clear();
         WithRuleFile(NeckRule, () =>
         {
-            Tameable neck = world.Spawn("Neck", Near(0f, 2f)).GetComponent<Tameable>();
+            Tameable neck = world.Spawn("Neck", world.Near(0f, 2f)).GetComponent<Tameable>();
             Inventory inventory = world.Player.GetInventory();
             try
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -50,6 +51,24 @@ public sealed class World : ILogListener
 
     public void Run(double seconds) { for (double t = 0; t < seconds; t += 0.02) Game.Boot.Frame(0.02f); }
 
+    /// <summary>A point on the ground this far from the player.</summary>
+    public Vector3 Near(float x, float z) => Player.transform.position + new Vector3(x, 0f, z);
+
+    /// <summary>Presses the keys for one frame, then lets them go (the host's `press` line).</summary>
+    public void Press(params KeyCode[] keys)
+    {
+        foreach (KeyCode key in keys) Input.SetKey(key, true);
+        Run(0.02);
+        foreach (KeyCode key in keys) Input.SetKey(key, false);
+        Run(0.1);
+    }
+
+    /// <summary>Clicks the panel control with that caption (the host's `click` line).</summary>
+    public void Click(string caption) { EngineLoop.Click(caption); Run(0.1); }
+
+    /// <summary>The network object (ZDO) of a creature or item.</summary>
+    public static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+
     /// <summary>Removes every creature but the player and every dropped item, so a test starts alone.</summary>
     public void Clear()
     {
@@ -81,3 +100,53 @@ public sealed class World : ILogListener
 
 [CollectionDefinition("World")]
 public sealed class WorldCollection : ICollectionFixture<World> { }
+
+/// <summary>
+/// The host's build copied into a game folder of its own (without a BepInEx folder the build may hold), as an admin
+/// installs the game; Run starts the host there as a child process, so the shared world is left alone.
+/// </summary>
+public sealed class Install
+{
+    private static readonly string Built = Path.Combine(FindRoot(AppContext.BaseDirectory), "example", "bin", "Debug", "net10.0");
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "RenteNo.Tests." + Guid.NewGuid().ToString("N"));
+    public string Config => Path.Combine(Root, "BepInEx", "config", "RenteNo.cfg");
+
+    public Install()
+    {
+        foreach (string file in Directory.GetFiles(Built, "*", SearchOption.AllDirectories))
+        {
+            string relative = Path.GetRelativePath(Built, file);
+            if (relative.StartsWith("BepInEx" + Path.DirectorySeparatorChar)) continue;
+            string target = Path.Combine(Root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(Config));
+    }
+
+    /// <summary>Runs the host with the game arguments and returns what it printed. The input lines are typed and
+    /// the input then ends; with null it stays open, so only the game itself ends the run.</summary>
+    public string Run(string input, params string[] args)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(Root, "example.dll"));
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        using Process host = Process.Start(start);
+        var output = host.StandardOutput.ReadToEndAsync();
+        var errors = host.StandardError.ReadToEndAsync();
+        if (input != null) { if (input.Length > 0) host.StandardInput.WriteLine(input); host.StandardInput.Close(); }
+        bool exited = host.WaitForExit(120_000);
+        if (!exited) host.Kill(true);
+        Assert.True(exited, "the host did not end");
+        return output.Result + errors.Result;
+    }
+
+    /// <summary>The self-tests' start: the host in a fresh game folder, its input ended at once or left open; returns its output and the folder.</summary>
+    public static (string log, string game) Host(bool closeInput, params string[] args)
+    {
+        var game = new Install();
+        return (game.Run(closeInput ? "" : null, args), game.Root);
+    }
+
+    private static string FindRoot(string folder) => File.Exists(Path.Combine(folder, "RenteNo.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar)));
+}
