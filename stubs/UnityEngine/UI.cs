@@ -52,7 +52,6 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
-        public string text { get; set; } = "";
     }
 
     [RequireComponent(typeof(RectTransform))]

@@ -25,15 +25,11 @@ public class Skills : MonoBehaviour
 
 public class SEMan
 {
-    private readonly Character m_character;
-    private readonly ZNetView m_nview;
     private readonly Dictionary<int, float> m_effects = new Dictionary<int, float>();
     private readonly List<int> m_expired = new List<int>();
 
     public SEMan(Character character, ZNetView nview)
     {
-        m_character = character;
-        m_nview = nview;
     }
 
     public bool HaveStatusEffect(int nameHash) => m_effects.ContainsKey(nameHash);
@@ -56,14 +52,6 @@ public class VisEquipment : MonoBehaviour
 
 public class CharacterAnimEvent : MonoBehaviour
 {
-    private Character m_character;
-    private Animator m_animator;
-
-    private void Awake()
-    {
-        m_character = GetComponentInParent<Character>();
-        m_animator = GetComponent<Animator>();
-    }
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -181,13 +169,11 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncScale;
 
     private ZNetView m_nview;
-    private Rigidbody m_body;
     private Vector3 m_lastScale = Vector3.one;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
     }
 
     private void LateUpdate()

@@ -854,8 +854,6 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
     }
 
-    public string m_name = "";
-
     private ZNetView m_nview;
     private long m_creator;
 

@@ -254,21 +254,21 @@ public static class Prefabs
             box.size = new Vector3(2f, 2f, 1f);
             box.center = new Vector3(0f, 1f, 0f);
             Renderer(go, new Vector3(2f, 2f, 1f));
-            go.AddComponent<Piece>().m_name = label;
+            go.AddComponent<Piece>();
             go.AddComponent<CraftingStation>().m_name = label;
             Network.Add(go);
         }
         GameObject bellows = New("forge_ext1", "piece");
         bellows.AddComponent<ZNetView>().m_persistent = true;
         Renderer(bellows, new Vector3(1f, 1f, 1f));
-        bellows.AddComponent<Piece>().m_name = "$piece_forgeext1";
+        bellows.AddComponent<Piece>();
         bellows.AddComponent<StationExtension>().m_craftingStation = Get("forge").GetComponent<CraftingStation>();
         Network.Add(bellows);
         GameObject floor = New("wood_floor", "piece");
         floor.AddComponent<ZNetView>().m_persistent = true;
         floor.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
         Renderer(floor, new Vector3(2f, 0.2f, 2f));
-        floor.AddComponent<Piece>().m_name = "$piece_woodfloor";
+        floor.AddComponent<Piece>();
         floor.AddComponent<StaticTarget>();
         Network.Add(floor);
 
@@ -276,7 +276,7 @@ public static class Prefabs
         chest.AddComponent<ZNetView>().m_persistent = true;
         chest.AddComponent<BoxCollider>().size = new Vector3(1f, 0.8f, 0.6f);
         Renderer(chest, new Vector3(1f, 0.8f, 0.6f));
-        chest.AddComponent<Piece>().m_name = "$piece_chestwood";
+        chest.AddComponent<Piece>();
         Container container = chest.AddComponent<Container>();
         container.m_name = "$piece_chestwood";
         container.m_width = 5;
@@ -298,12 +298,12 @@ public static class Prefabs
         fire.AddComponent<ZNetView>().m_persistent = true;
         fire.AddComponent<SphereCollider>().radius = 3f;
         fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Fire | EffectArea.Type.Heat;
-        fire.AddComponent<Piece>().m_name = "$piece_firepit";
+        fire.AddComponent<Piece>();
         Network.Add(fire);
 
         GameObject portal = New("portal_wood", "piece");
         portal.AddComponent<ZNetView>().m_persistent = true;
-        portal.AddComponent<Piece>().m_name = "$piece_portal";
+        portal.AddComponent<Piece>();
         portal.AddComponent<TeleportWorld>().m_exitDistance = 2.5f;
         // The trigger fills the portal's opening, so an arrival in front of it stands clear.
         GameObject trigger = Child(portal, "TELEPORT", new Vector3(0f, 1.25f, 0f));
@@ -315,7 +315,7 @@ public static class Prefabs
 
         GameObject ward = New("guard_stone", "piece");
         ward.AddComponent<ZNetView>().m_persistent = true;
-        ward.AddComponent<Piece>().m_name = "$piece_guardstone";
+        ward.AddComponent<Piece>();
         ward.AddComponent<PrivateArea>();
         Network.Add(ward);
     }

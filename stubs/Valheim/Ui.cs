@@ -55,9 +55,8 @@ public class ZInput
 
     public class ButtonDef
     {
-        public string m_name;
         public UnityEngine.InputSystem.InputAction ButtonAction { get; }
-        public ButtonDef(string name, KeyCode[] keys) { m_name = name; ButtonAction = new UnityEngine.InputSystem.InputAction(name, keys); }
+        public ButtonDef(string name, KeyCode[] keys) { ButtonAction = new UnityEngine.InputSystem.InputAction(name, keys); }
     }
 
     private readonly Dictionary<string, ButtonDef> m_buttonDefs = new Dictionary<string, ButtonDef>();

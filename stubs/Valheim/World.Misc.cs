@@ -268,7 +268,6 @@ public class PrivateArea : MonoBehaviour
 {
     private static readonly int s_permittedCount = "permitted".GetStableHashCode();
 
-    public string m_name = "Guard stone";
     public float m_radius = 10f;
 
     private static List<PrivateArea> m_allAreas = new List<PrivateArea>();
