@@ -1,6 +1,6 @@
 // Stand-in of the Unity engine (UnityEngine): Input (key and mouse state set by the host) and KeyCode.
-// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetMouseMotion(Vector2); a press or
-// release shows up as GetKeyDown/GetKeyUp during the next EngineLoop.Step.
+// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetMouseMotion(Vector2); a press
+// shows up as GetKeyDown during the next EngineLoop.Step.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_Up = new(), s_PendingDown = new(), s_PendingUp = new();
+        static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_PendingDown = new();
         static Vector2 s_PendingMotion, s_Motion;
 
         // ---- host hooks ----
@@ -18,7 +18,7 @@ namespace UnityEngine
             lock (s_Held)
             {
                 if (down) { if (s_Held.Add(key)) s_PendingDown.Add(key); }
-                else if (s_Held.Remove(key)) s_PendingUp.Add(key);
+                else s_Held.Remove(key);
             }
         }
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
@@ -28,10 +28,9 @@ namespace UnityEngine
         {
             lock (s_Held)
             {
-                s_Down.Clear(); s_Up.Clear();
+                s_Down.Clear();
                 foreach (KeyCode k in s_PendingDown) s_Down.Add(k);
-                foreach (KeyCode k in s_PendingUp) s_Up.Add(k);
-                s_PendingDown.Clear(); s_PendingUp.Clear();
+                s_PendingDown.Clear();
             }
             s_Motion = s_PendingMotion;
             s_PendingMotion = Vector2.zero;
