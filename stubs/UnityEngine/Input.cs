@@ -1,6 +1,6 @@
 // Stand-in of the Unity engine (UnityEngine): Input (key and mouse state set by the host) and KeyCode.
-// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetMouseMotion(Vector2); a press or
-// release shows up as GetKeyDown/GetKeyUp during the next EngineLoop.Step.
+// Host hooks: Input.SetKey(KeyCode, bool), Input.SetMousePosition(Vector3), Input.SetMouseMotion(Vector2); a press
+// shows up as GetKeyDown during the next EngineLoop.Step.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_Up = new(), s_PendingDown = new(), s_PendingUp = new();
+        static readonly HashSet<KeyCode> s_Held = new(), s_Down = new(), s_PendingDown = new();
         static Vector2 s_PendingMotion, s_Motion;
 
         // ---- host hooks ----
@@ -18,7 +18,7 @@ namespace UnityEngine
             lock (s_Held)
             {
                 if (down) { if (s_Held.Add(key)) s_PendingDown.Add(key); }
-                else if (s_Held.Remove(key)) s_PendingUp.Add(key);
+                else s_Held.Remove(key);
             }
         }
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
@@ -28,10 +28,9 @@ namespace UnityEngine
         {
             lock (s_Held)
             {
-                s_Down.Clear(); s_Up.Clear();
+                s_Down.Clear();
                 foreach (KeyCode k in s_PendingDown) s_Down.Add(k);
-                foreach (KeyCode k in s_PendingUp) s_Up.Add(k);
-                s_PendingDown.Clear(); s_PendingUp.Clear();
+                s_PendingDown.Clear();
             }
             s_Motion = s_PendingMotion;
             s_PendingMotion = Vector2.zero;
@@ -41,10 +40,6 @@ namespace UnityEngine
         // ---- Unity API ----
         public static bool GetKey(KeyCode key) { lock (s_Held) return s_Held.Contains(key) || s_Down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetButton(string buttonName) => ButtonKeys(buttonName).Any(GetKey);
-        public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName).Any(GetKeyDown);
-        public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName).Any(GetKeyUp);
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; }
         public static float GetAxis(string axisName)
@@ -59,16 +54,6 @@ namespace UnityEngine
                 default: return 0f;
             }
         }
-
-        static IEnumerable<KeyCode> ButtonKeys(string name) => name switch
-        {
-            "Jump" => new[] { KeyCode.Space },
-            "Submit" => new[] { KeyCode.Return, KeyCode.KeypadEnter },
-            "Cancel" => new[] { KeyCode.Escape },
-            "Fire1" => new[] { KeyCode.Mouse0, KeyCode.LeftControl },
-            "Fire2" => new[] { KeyCode.Mouse1, KeyCode.LeftAlt },
-            _ => Array.Empty<KeyCode>()
-        };
     }
 
     public enum KeyCode

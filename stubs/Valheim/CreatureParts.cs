@@ -25,34 +25,18 @@ public class Skills : MonoBehaviour
 
 public class SEMan
 {
-    private readonly Character m_character;
-    private readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)
     {
-        m_character = character;
-        m_nview = nview;
     }
 }
 
 public class VisEquipment : MonoBehaviour
 {
-    private string m_rightItem = "";
-
-    public void SetRightItem(string name) { m_rightItem = name ?? ""; }
-    public string GetRightItem() => m_rightItem;
 }
 
 public class CharacterAnimEvent : MonoBehaviour
 {
-    private Character m_character;
-    private Animator m_animator;
-
-    private void Awake()
-    {
-        m_character = GetComponentInParent<Character>();
-        m_animator = GetComponent<Animator>();
-    }
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -102,7 +86,6 @@ public class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
     private readonly HashSet<int> m_sittingBools = new HashSet<int>();
-    private string m_lastTrigger = "";
 
     public static int GetHash(string name) => Animator.StringToHash(name);
 
@@ -140,8 +123,6 @@ public class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public bool GetBool(string name) => m_bools.TryGetValue(GetHash(name), out bool v) && v;
-
     public void SetFloat(string name, float value)
     {
         m_names[GetHash(name)] = name;
@@ -162,7 +143,6 @@ public class ZSyncAnimation : MonoBehaviour
 
     private void RPC_SetTrigger(long sender, string name)
     {
-        m_lastTrigger = name;
         if (m_animator && m_parameters.Contains(name)) m_animator.SetTrigger(name);
     }
 }
@@ -174,13 +154,11 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncScale;
 
     private ZNetView m_nview;
-    private Rigidbody m_body;
     private Vector3 m_lastScale = Vector3.one;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
     }
 
     private void LateUpdate()

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -209,39 +208,11 @@ public class InstallTests
     {
         var game = new Install();
         File.WriteAllText(game.Config, "[Server Rules]\nBjorn meats = RawMeat:9\n");
-        string[] output = game.Run("zf_status\nquit", "").Split('\n');
+        string[] output = game.Run("zf_status\nquit").Split('\n');
         Assert.Contains(output, line => line.StartsWith("[Error: RenteNo] Invalid meat rules; Bjorn progression frozen. Foods must be unique Prefab:factor pairs"));
         Assert.Contains(output, line => line.Contains("Taming 0.1.66 initialized;"));
         Assert.DoesNotContain(output, line => line.Contains("Policy application failed"));
         Assert.Contains(output, line => line.StartsWith("Bjorn: tame=True, breeding=True, saddle=Ellavex_BjornSaddle,"));
         Assert.Contains("Bjorn meats = RawMeat:9", File.ReadAllText(game.Config));
-    }
-
-    /// <summary>A copy of the host's build in a fresh game folder; Run starts it with the given input lines.</summary>
-    private sealed class Install
-    {
-        private static readonly string Built = Path.Combine(FindRoot(AppContext.BaseDirectory), "example", "bin", "Debug", "net10.0");
-        private readonly string root = Path.Combine(Path.GetTempPath(), "RenteNo.Tests." + Guid.NewGuid().ToString("N"));
-        public string Config => Path.Combine(root, "BepInEx", "config", "RenteNo.cfg");
-
-        public Install()
-        {
-            foreach (string file in Directory.GetFiles(Built)) { Directory.CreateDirectory(root); File.Copy(file, Path.Combine(root, Path.GetFileName(file))); }
-            Directory.CreateDirectory(Path.GetDirectoryName(Config));
-        }
-
-        public string Run(string input, string arguments)
-        {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(root, "example.dll") + " " + arguments) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
-            using Process host = Process.Start(start);
-            host.StandardInput.Write(input + "\n");
-            host.StandardInput.Close();
-            var error = host.StandardError.ReadToEndAsync();
-            string output = host.StandardOutput.ReadToEnd();
-            Assert.True(host.WaitForExit(60_000), "the host did not quit");
-            return output + error.Result;
-        }
-
-        private static string FindRoot(string folder) => File.Exists(Path.Combine(folder, "RenteNo.sln")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar)));
     }
 }
