@@ -35,6 +35,7 @@ internal static class AdministrativeTaming
         internal int Changed;
         internal int Skipped;
         internal readonly Dictionary<ZDOID, long> Waiting = new();
+        internal readonly Dictionary<ZDOID, bool> Confirming = new();
     }
     private sealed class Callback
     {
@@ -158,6 +159,16 @@ internal static class AdministrativeTaming
             registered.Add(rpc, new());
         }
         if (batches.Count == 0 && callbacks.Count == 0 && seen.Count == 0) return;
+        // Acks that arrived before the owner's tamed state are counted once that state is seen here.
+        foreach (var entry in batches.ToArray())
+            foreach (var item in entry.Value.Confirming.ToArray())
+            {
+                var zdo = ZDOMan.instance.GetZDO(item.Key);
+                if (zdo is null || !zdo.GetBool(ZDOVars.s_tamed) || !entry.Value.Waiting.TryGetValue(item.Key, out var peer) || zdo.GetOwner() != peer) continue;
+                entry.Value.Confirming.Remove(item.Key); entry.Value.Waiting.Remove(item.Key);
+                if (item.Value) entry.Value.Changed++; else entry.Value.Skipped++;
+                Finish(entry.Key);
+            }
         // An expired batch counts its unanswered targets as skipped and still delivers a summary.
         foreach (var id in batches.Where(b => b.Value.Until < Time.realtimeSinceStartup).Select(b => b.Key).ToArray())
         { batches[id].Skipped += batches[id].Waiting.Count; batches[id].Waiting.Clear(); Finish(id); }
@@ -326,6 +337,8 @@ internal static class AdministrativeTaming
             // Accepted only from the peer the grant was sent to, and only once per target.
             if (p.GetPos() != p.Size() || !batches.TryGetValue(id, out var batch) || !batch.Waiting.TryGetValue(uid, out var peer) || sender != peer) return;
             var zdo = ZDOMan.instance.GetZDO(uid);
+            // The owner's forced send may arrive after this ack; Tick rechecks until the batch expires.
+            if (ok && zdo is not null && zdo.GetOwner() == peer && !zdo.GetBool(ZDOVars.s_tamed)) { batch.Confirming[uid] = fresh; return; }
             ok = ok && zdo is not null && zdo.GetOwner() == peer && zdo.GetBool(ZDOVars.s_tamed);
             batch.Waiting.Remove(uid);
             if (ok && fresh) batch.Changed++; else batch.Skipped++;
