@@ -196,7 +196,8 @@ internal static class AutomaticSaddles {
         PlacementLifecycle.Ending ||
         Time.realtimeSinceStartup < next) return; next = Time.realtimeSinceStartup + 2f;
     // The registry is requeued only when the set of supplied mounts changed.
-    var before = supplied.Count; Prepare(); if (supplied.Count != before) MountRegistry.Queue();
+    var before = supplied.ToArray(); Prepare();
+    if (supplied.Count != before.Length || before.Any(kvp => !supplied.TryGetValue(kvp.Key, out var m) || m != kvp.Value)) MountRegistry.Queue();
     foreach (var character in Character.GetAllCharacters())
       if (character && character.gameObject.activeInHierarchy && !character.IsDead() &&
           !character.GetComponent<Growup>() &&
