@@ -438,9 +438,13 @@ namespace RenteNo
         internal static void Backup(BepInEx.Configuration.ConfigFile config)
         {
             string path = config.ConfigFilePath;
-            // The millisecond UTC stamp gives each backup a separate name; copying with overwrite
-            // off throws rather than replacing an existing backup.
-            if (File.Exists(path)) File.Copy(path, path + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ".bak", false);
+            // The millisecond UTC stamp, plus a counter when that name is already taken, gives
+            // each backup a separate name; copying with overwrite off never replaces a backup.
+            if (!File.Exists(path)) return;
+            string stamp = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
+            string target = path + "." + stamp + ".bak";
+            for (int n = 1; File.Exists(target); n++) target = path + "." + stamp + "-" + n + ".bak";
+            File.Copy(path, target, false);
         }
         internal static void Apply()
         {
