@@ -26,10 +26,12 @@ namespace RenteNo
         {
             string path = config.ConfigFilePath;
             if (!File.Exists(path)) return null;
-            // The stamp has 100ns resolution. Copy without overwrite throws if that name already
-            // exists. Returns null when there is no file to copy.
-            string backup = path + "." + DateTime.UtcNow.ToString(
-                "yyyyMMddHHmmssfffffff") + ".bak";
+            // The stamp has 100ns resolution; a counter is added when that name is already taken,
+            // so the copy never replaces a backup. Returns null when there is no file to copy.
+            string stamp = path + "." + DateTime.UtcNow.ToString(
+                "yyyyMMddHHmmssfffffff");
+            string backup = stamp + ".bak";
+            for (int i = 1; File.Exists(backup); i++) backup = stamp + "-" + i + ".bak";
             File.Copy(path, backup, false);
             return backup;
         }
