@@ -119,7 +119,7 @@ namespace RenteNo
                 record.SetPrefab(target.name.GetStableHashCode()); record.SetOwner(ZDOMan.GetSessionID()); record.Set(ZDOVars.s_health, 500f);
                 records.Add(record);
                 // Registered in the scene's instance map. Cleanup removes every record here before
-                // resetting it.
+                // destroying it.
                 AccessTools.Field(typeof(ZNetView), "m_zdo").SetValue(view, record); instances[record] = view;
                 foreach (var type in new[] { typeof(Character), typeof(Tameable), typeof(BaseAI) })
                 {
@@ -351,8 +351,8 @@ namespace RenteNo
                 MountPacks.End(); Player.m_localPlayer = oldPlayer; Player.m_localPlayerExists = exists; dbField.SetValue(null, oldDb); guiField.SetValue(null, oldGui);
                 MountPacks.Columns.Value = oldColumns; MountPacks.Rows.Value = oldRows; MountPacks.MaxPairs.Value = oldPairs; MountPacks.OpenKey.Value = oldOpen; MountPacks.RemoveKey.Value = oldRemove;
                 foreach (var o in objects) if (o) UnityEngine.Object.DestroyImmediate(o);
-                // Each record leaves the instance map before it is reset.
-                foreach (var z in records) { instances.Remove(z); z.Reset(); }
+                // Each record leaves the instance map before it is destroyed.
+                foreach (var z in records) { instances.Remove(z); ZDOMan.instance.DestroyZDO(z); }
                 if (oldCache) named["Ellavex_MountSaddlebags".GetStableHashCode()] = oldBag; else named.Remove("Ellavex_MountSaddlebags".GetStableHashCode());
                 // Runs after the live ObjectDB is reinstated so the recipe resolves against it
                 // again.
