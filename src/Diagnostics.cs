@@ -265,8 +265,8 @@ internal static class Release036Diagnostics
             // afterwards.
             PlacementLifecycle.Ending = false;
             foreach (GameObject target in objects) if (target) UnityEngine.Object.DestroyImmediate(target);
-            // Test ZDOs are reset so none outlive the run.
-            foreach (ZDO record in records) record.Reset();
+            // Test ZDOs are destroyed through the manager so none outlive the run.
+            foreach (ZDO record in records) { record.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(record); }
             Player.m_localPlayer = localPrevious; Plugin.ConfigReady = readyPrevious; PlacementLifecycle.Ending = endingPrevious; PresetLibrary.Server = catalogPrevious;
         }
     }
