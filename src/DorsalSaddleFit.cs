@@ -312,7 +312,7 @@ namespace RenteNo
                 mount.transform.up * (size * 0.17f);
             Vector3 axisViaMesh = Vector3.up * 0.32f;
             // Placed so that the saddle mesh point 0.32 up lands on the raised seat.
-            Vector3 contact = seatAssembled - generationRotation * Vector3.Scale(fittedScale, placed.MultiplyPoint3x4(axisViaMesh));
+            Vector3 contact = seatAssembled - generationRotation * Vector3.Scale(fittedScale, placed.MultiplyVector(axisViaMesh));
             PlacementPreset p = legacy.Copy();
             p.Anchor = p.SeatAnchor = anchor;
             p.Position = mount.Visual.InverseTransformVector(contact - joint.position);
