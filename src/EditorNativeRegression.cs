@@ -71,6 +71,10 @@ internal static class EditorNativeRegression
         FieldInfo worldField = AccessTools.Field(typeof(ZNet), "m_world");
         object previousHost = hostField.GetValue(null);
         object previousWorld = worldField.GetValue(null);
+        object previousServer = serverField.GetValue(null);
+        object previousScene = sceneField.GetValue(null);
+        object previousManager = managerField.GetValue(null);
+        object previousRouter = routerField.GetValue(null);
         FieldInfo registryWorld = AccessTools.Field(typeof(MountRegistry), "world");
         object previousWorldUid = registryWorld.GetValue(null);
         MountRegistrySnapshot previousRegistry = MountRegistry.Snapshot;
@@ -497,12 +501,11 @@ internal static class EditorNativeRegression
             foreach (GameObject model in objects) if (model) UnityEngine.Object.DestroyImmediate(model);
             foreach (ZDO record in records) record.Reset();
             UnityEngine.Object.DestroyImmediate(root);
-            // These four singletons are cleared and not restored, because only the host flag and
-            // the world were captured beforehand.
-            serverField.SetValue(null, null);
-            sceneField.SetValue(null, null);
-            managerField.SetValue(null, null);
-            routerField.SetValue(null, null);
+            // These four singletons are put back to the values captured beforehand.
+            serverField.SetValue(null, previousServer);
+            sceneField.SetValue(null, previousScene);
+            managerField.SetValue(null, previousManager);
+            routerField.SetValue(null, previousRouter);
             hostField.SetValue(null, previousHost);
             worldField.SetValue(null, previousWorld);
             AccessTools.Property(typeof(Game), "instance").SetValue(null, previousGame, null);
