@@ -63,7 +63,7 @@ internal static class ExternalMount053NativeRegression {
         string oldAllow=MountRegistry.Allow.Value,oldRideAllow=MountRegistry.RideAllow.Value,oldForbidden=MountRegistry.Forbidden.Value,oldControl=MountRegistry.ExternalControls.Value;
         bool oldRanged=Plugin.MountedRangedWeapons.Value, oldPrefer=Plugin.PreferExternalCombat.Value;
         Player player=Player.m_localPlayer; Harmony harmony=new Harmony("Ellavex.External053.Fixture");
-        ConfigEntry<bool> enabled=null; bool oldEnabled=false; var rows=new List<ResultRow>();
+        ConfigEntry<bool> enabled=null; bool oldEnabled=false; var rows=new List<ResultRow>(); object oldInventory=null;
         try{
             string root=Path.Combine(PresetLibrary.Folder,"diagnostics","external053"); Directory.CreateDirectory(root);
             string path=Path.Combine(root,"migration.cfg"); const string original="[Mount Bridge]\nAllowed mounted prefabs = Bjorn,Lox,Asksvin,Moose\n\n[Personal sentinel]\nFavorite name = Tova preserved\n";
@@ -105,7 +105,7 @@ internal static class ExternalMount053NativeRegression {
 
             var p=player; Check(p!=null,"native fixture player exists");
             // A fresh 8x4 inventory makes the stack sums below count only items this run adds.
-            SetField(p,typeof(Humanoid),"m_inventory",new Inventory("external053",null,8,4));
+            oldInventory=AccessTools.Field(typeof(Humanoid),"m_inventory").GetValue(p); SetField(p,typeof(Humanoid),"m_inventory",new Inventory("external053",null,8,4));
             Type provider=AppDomain.CurrentDomain.GetAssemblies().Select(a=>a.GetType("OdinHorse.MountedAttacks",false)).FirstOrDefault(t=>t!=null);
             // The provider's setting is forced on for the run and its old value is restored in
             // finally.
@@ -206,7 +206,7 @@ internal static class ExternalMount053NativeRegression {
             harmony.UnpatchSelf(); views.Clear(); if(enabled!=null)enabled.Value=oldEnabled;
             foreach(var kv in fields)kv.Key.SetValue(null,kv.Value); MountRegistry.Allow.Value=oldAllow;MountRegistry.RideAllow.Value=oldRideAllow;MountRegistry.Forbidden.Value=oldForbidden;MountRegistry.ExternalControls.Value=oldControl;MountRegistry.Snapshot=oldSnapshot;recordsField.SetValue(null,oldRecords);Plugin.MountedRangedWeapons.Value=oldRanged;Plugin.PreferExternalCombat.Value=oldPrefer;
             // The Unity bool operator skips a player that is absent or destroyed.
-            if(player){SetField(player,typeof(Player),"m_doodadController",null);SetField(player,typeof(Player),"m_attached",false);SetField(player,typeof(Player),"m_attachPoint",null);SetField(player,typeof(Humanoid),"m_rightItem",null);}
+            if(player){SetField(player,typeof(Player),"m_doodadController",null);SetField(player,typeof(Player),"m_attached",false);SetField(player,typeof(Player),"m_attachPoint",null);SetField(player,typeof(Humanoid),"m_rightItem",null);if(oldInventory!=null)SetField(player,typeof(Humanoid),"m_inventory",oldInventory);}
         }
     }
     internal static void SetField(object target,Type type,string field,object value)=>AccessTools.Field(type,field).SetValue(target,value);
