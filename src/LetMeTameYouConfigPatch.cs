@@ -54,7 +54,7 @@ namespace RenteNo
                     var pet = tame.gameObject.GetComponent<Tameable>();
                     // The soothe effect is swapped only for creatures whose BaseAI has m_avoidFire
                     // set, read by reflection.
-                    if (pet != null && (bool)AccessTools.Field(typeof(BaseAI), "m_avoidFire").GetValue(pet.m_monsterAI))
+                    if (pet != null && pet.m_monsterAI != null && (bool)AccessTools.Field(typeof(BaseAI), "m_avoidFire").GetValue(pet.m_monsterAI))
                     {
                         AccessTools.Field(typeof(Tameable), "m_sootheEffect")
                             .SetValue(pet, tame.config.fireChangeEffects);
@@ -70,12 +70,13 @@ namespace RenteNo
                 foreach (LetMeTameYou.TameManager.ModifiedTame tame in LetMeTameYou.TameManager.modifiedTameList)
                 {
                     Tameable pet = tame.gameObject.GetComponent<Tameable>();
-                    if ((bool)AccessTools.Field(typeof(BaseAI), "m_avoidFire").GetValue(pet.m_monsterAI))
+                    if (pet != null && pet.m_monsterAI != null && (bool)AccessTools.Field(typeof(BaseAI), "m_avoidFire").GetValue(pet.m_monsterAI))
                     {
                         AccessTools.Field(typeof(Tameable), "m_sootheEffect")
                             .SetValue(pet, tame.config.fireChangeEffects);
                     }
                     if (tame != null && tame.gameObject.GetComponent<Tameable>() != null
+                        && tame.gameObject.GetComponent<Tameable>().m_monsterAI != null
                         && !Policy.Blocks(tame.config))
                         ForceEllavexTameAi(tame.gameObject.GetComponent<Tameable>());
                 }
