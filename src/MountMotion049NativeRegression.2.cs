@@ -163,6 +163,7 @@ internal static class MountMotion049NativeRegression {
           Inspect(clip.name + " @ " + normalized);
         }
         Check(row.maxLegacyDrift>.010f, sp + " " + style + " negative control detects the former independently positioned rider");
+        Rig();
         // The preview is shifted 0.30 right and turned 20 degrees. The seat must ignore this and
         // stay where the approved draft's seat offset puts it relative to the native bone.
         PlacementPreset preview=draft.Copy(); preview.Position+=Vector3.right*.30f; preview.Rotation+=Vector3.up*20f;
