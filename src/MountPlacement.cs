@@ -235,11 +235,13 @@ namespace RenteNo
             // Scale is stored as a ratio to the native local scale. A local 0.6 over a native 0.5
             // gives 1.2.
             Quaternion desiredModelTurn = Quaternion.Inverse(modelTurn) * Model.rotation;
+            Quaternion modelReference = Model.GetComponent<SaddleStyleRenderer>() is SaddleStyleRenderer renderer && renderer && renderer.AuthoredGeometry
+                ? Visual.rotation : Bone.rotation * Quaternion.Inverse(AnchorRest(Effective?.Anchor ?? ""));
             return new PlacementPreset
             {
                 Style = Style, Enabled = true,
                 Position = Visual.InverseTransformVector(desiredModel - Bone.position),
-                Rotation = (Quaternion.Inverse(Visual.rotation) * desiredModelTurn).eulerAngles,
+                Rotation = (Quaternion.Inverse(modelReference) * desiredModelTurn).eulerAngles,
                 Scale = Ratio(Model.localScale, modelScale),
                 Seat = Visual.InverseTransformVector(
                     desiredSeat - (Resolve(Effective?.SeatAnchor ?? "") ?? NativeBone).position),
