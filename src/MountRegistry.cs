@@ -150,7 +150,7 @@ namespace RenteNo {
         // Accept must come first: Send reads Snapshot and does nothing until Ready.
         Accept(next); foreach (ZNetPeer peer in world.GetConnectedPeers()) Send(peer.m_uid);
         Policy.QueueRefresh();
-      } catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is SerializationException) { Diagnostic("registry", ex.Message); }
+      } catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is SerializationException || ex is InvalidDataException) { Diagnostic("registry", ex.Message); }
     }
     static void Accept(MountRegistrySnapshot snapshot) { Snapshot = snapshot; records = snapshot.species.ToDictionary(r => r.prefab, StringComparer.Ordinal); }
     static void Send(long peer) { if (!Ready || rpc == null) return; var p = new ZPackage(); p.Write(world.GetWorldUID()); p.Write(PresetJson.ToJson(Snapshot)); rpc.InvokeRoutedRPC(peer, Reply, p); }

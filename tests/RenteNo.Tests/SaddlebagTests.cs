@@ -157,6 +157,11 @@ public class SaddlebagTests
             Play(0.5);
             Assert.Equal((2, 4), (storage.Inventory.GetWidth(), storage.Inventory.GetHeight()));
             Assert.Contains("2 pair(s) (0 / 8 slots)", lox.GetHoverText());
+            // A refused override is reported, and the registry that stands is kept.
+            MountRegistry.CapacityJson.Value = "{\"Lox\":null}";
+            world.Run(0.1);
+            Assert.Contains(world.Log, line => line.Contains("MOUNT BRIDGE registry: Invalid species capacity overrides"));
+            Assert.Equal(2, storage.Capacity.pairs);
             // Back to the "Maximum equipped pairs" of 1: both pairs stay on, no third fits.
             MountRegistry.CapacityJson.Value = "{}";
             world.Run(0.1);
