@@ -32,13 +32,13 @@ namespace RenteNo
     static class GuardMurEditorBanner
     {
         static readonly MethodInfo TargetMethodInfo = AccessTools.Method(
-            typeof(MountUp.MountUp), "PlayerUpdate_Patch");
+            AccessTools.TypeByName("MountUp.MountUp"), "PlayerUpdate_Patch");
         /// <summary>
-        /// The target method is private on a class that is always referenced, so only the method
-        /// lookup can fail; Prepare then skips the patch instead of throwing.
+        /// The target method is private on a class that is found by name, so either lookup can
+        /// fail; Prepare then skips the patch instead of throwing.
         /// </summary>
         static readonly MethodInfo Hide = AccessTools.Method(
-            typeof(MountUp.MountUp), "displayKeybinds");
+            AccessTools.TypeByName("MountUp.MountUp"), "displayKeybinds");
 
         [HarmonyPrepare]
         static bool Prepare() => TargetMethodInfo != null && Hide != null;
