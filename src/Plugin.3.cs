@@ -136,6 +136,7 @@ namespace RenteNo
             Config.SaveOnConfigSet = false;
             ConfigMigrations.Apply();
             Config.Save();
+            Config.SaveOnConfigSet = true;
             ValidateRules();
             Texts.Register();
             MountPanel.Create();
