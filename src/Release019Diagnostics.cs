@@ -31,7 +31,7 @@ namespace RenteNo
                     var renderers=prefab.GetComponentsInChildren<Renderer>(true).Where(r=>r is MeshRenderer||r is SkinnedMeshRenderer).ToArray();
                     var material=renderers[0].sharedMaterial;
                     var result=SaddleStyles.Geometry(mount,style,fixture.transform,SaddleStyles.Bounds(renderers,prefab.transform),material);
-                    foreach(var mesh in result.GetComponentsInChildren<MeshFilter>().Select(f=>f.sharedMesh))
+                    foreach(var mesh in result.GetComponentsInChildren<MeshFilter>(true).Select(f=>f.sharedMesh))
                     {
                         Require(mesh.vertexCount==mesh.uv.Length&&mesh.vertexCount==mesh.normals.Length,"Real Unity UV/normal import",ref count);
                         // Squared length between 0.9 and 1.1 allows for rounding in unit normals.
