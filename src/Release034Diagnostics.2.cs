@@ -519,9 +519,9 @@ namespace RenteNo
                 foreach (var record in records)
                 {
                     instances.Remove(record);
-                    // Each record is taken out of the scene map before Reset, so no stale view
-                    // stays attached to a ZDO.
-                    record.Reset();
+                    // Each record is taken out of the scene map before it is destroyed through
+                    // the ZDO manager, so no stale view stays attached to a ZDO.
+                    ZDOMan.instance.DestroyZDO(record);
                 }
                 prefabs.Remove(StringExtensionMethods.GetStableHashCode("Ellavex_MountSaddlebags"));
                 Plugin.ConfigReady = oldConfigReady;
