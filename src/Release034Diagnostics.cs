@@ -315,10 +315,11 @@ namespace RenteNo
                 { if(!objects.Contains(d.gameObject))objects.Add(d.gameObject); var z=d.GetComponent<ZNetView>().GetZDO(); if(!records.Contains(z))records.Add(z); }
                 MountPacks.End(); Player.m_localPlayer = oldLocal; Player.m_localPlayerExists = oldExists; instanceField.SetValue(null, oldObjectDB);
                 MountPacks.Columns.Value = oldColumns; MountPacks.Rows.Value = oldRows; MountPacks.MaxPairs.Value = oldMax;
+                ((System.Collections.Generic.List<PrivateArea>)AccessTools.Field(typeof(PrivateArea),"m_allAreas").GetValue(null)).RemoveAll(a=>a&&objects.Contains(a.gameObject));
                 foreach (var go in objects) if (go) UnityEngine.Object.DestroyImmediate(go);
-                // Removes the test ZDOs from the scene map before resetting them, so no entry
-                // points at a reset record.
-                foreach (var z in records) { instances.Remove(z); z.Reset(); }
+                // Removes the test ZDOs from the scene map before destroying them through the ZDO
+                // manager, so no entry points at a destroyed record.
+                foreach (var z in records) { instances.Remove(z); z.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(z); }
                 named.Remove("Ellavex_MountSaddlebags".GetStableHashCode());
                 Plugin.ConfigReady = oldConfig; PlacementLifecycle.Ending = oldEnding;
             }
