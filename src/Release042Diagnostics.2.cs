@@ -174,10 +174,10 @@ namespace RenteNo
             {
                 harmony.UnpatchSelf(); selected=null; Plugin.AddedTameSpeed.Value=speed; Plugin.ConfigReady=oldReady; PlacementLifecycle.Ending=oldClosing;
                 foreach(var obj in objects) if(obj) UnityEngine.Object.DestroyImmediate(obj);
-                // Spawned ZDOs are removed from the instance map and reset, then the prefab table
+                // Spawned ZDOs are removed from the instance map and destroyed through ZDOMan, then the prefab table
                 // is rebuilt from the snapshot, which also removes Boar and every fish prefab
                 // entry.
-                foreach(ZDO zdo in records){instances.Remove(zdo);zdo.Reset();} names.Clear(); foreach(var kvp in savedNames)names.Add(kvp.Key,kvp.Value);
+                foreach(ZDO zdo in records){instances.Remove(zdo);zdo.SetOwner(ZDOMan.GetSessionID());ZDOMan.instance.DestroyZDO(zdo);} names.Clear(); foreach(var kvp in savedNames)names.Add(kvp.Key,kvp.Value);
                 // Fish.Instances is reset to its earlier contents, so destroyed test fish do not
                 // linger in the static list.
                 Fish.Instances.Clear(); Fish.Instances.AddRange(previousFish); oldInstance.SetValue(null,previousDatabase); pathProp.SetValue(null,previousPath); time.SetValue(net,oldTime); tameField.SetValue(null,oldTame); cacheField.SetValue(null,oldCache); TameManager.zns=oldZns;
