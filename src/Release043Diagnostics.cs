@@ -184,7 +184,7 @@ namespace RenteNo {
                 BearDefense.End();
                 // Objects are destroyed before their ZDOs leave the instance table and are reset.
                 foreach (GameObject value in objects) if (value) UnityEngine.Object.DestroyImmediate(value);
-                foreach (ZDO key in records) { instances.Remove(key); key.Reset(); }
+                foreach (ZDO key in records) { instances.Remove(key); ZDOMan.instance.DestroyZDO(key); }
                 characters.Clear(); characters.AddRange(oldCharacters);
                 // Refilled in place so every holder of the dictionary reference sees the restored
                 // rules.
