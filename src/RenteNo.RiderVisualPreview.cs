@@ -29,6 +29,8 @@ internal static class RiderVisualPreview
         {
             return;
         }
+        // A preview left by another mount is undone before the rider's pose is kept.
+        Restore();
         source = mount;
         visual = character;
         position = character.localPosition;
