@@ -33,6 +33,7 @@ internal static class Riding047NativeRegression
         bool controls = Plugin.CommonControls.Value;
         bool stable = MountedView.Stable.Value;
         Player player = Player.m_localPlayer;
+        Vector3 playerPosition = player ? player.transform.position : Vector3.zero;
         MountPackVisual pack = new();
         List<GameObject> packModels = new();
         try
@@ -283,6 +284,7 @@ internal static class Riding047NativeRegression
                 Set(player, typeof(Player), "m_doodadController", null);
                 Set(player, typeof(Player), "m_attached", false);
                 Set(player, typeof(Player), "m_attachPoint", null);
+                player.transform.position = playerPosition;
             }
             MountedView.Reset();
             Plugin.CommonControls.Value = controls;
