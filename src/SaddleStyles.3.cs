@@ -468,10 +468,11 @@ internal sealed class SaddleStyleRenderer : MonoBehaviour
         {
             // Renderers under existing style geometry are excluded so they are never captured as
             // native.
-            native = model.GetComponentsInChildren<Renderer>(true).Where(r =>
+            Renderer[] found = model.GetComponentsInChildren<Renderer>(true).Where(r =>
                 (r is MeshRenderer || r is SkinnedMeshRenderer) && !r.GetComponentInParent<SaddleGeometryLifetime>(true)).ToArray();
-            if (native.Length == 0) return;
-            bounds = SaddleStyles.Bounds(native, model);
+            if (found.Length == 0) return;
+            bounds = SaddleStyles.Bounds(found, model);
+            native = found;
             // The original enabled flags are saved once, so Restore can put back exactly the state
             // found.
             enabledBefore = native.Select(r => r.enabled).ToArray();
