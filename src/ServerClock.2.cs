@@ -22,11 +22,14 @@ internal static class ServerClock
 
     internal static void RegisterPrefab()
     {
+        GameObject holder = new(Prefab + "_Container");
+        holder.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(holder);
         GameObject go = new(Prefab);
         go.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(go);
-        // The prefab is inactive while the view is added so its Awake does not run on the
-        // template.
+        go.transform.SetParent(holder.transform, false);
+        // The prefab is inactive while the view is added, and stays under an inactive holder
+        // afterwards, so its Awake does not run on the template.
         go.AddComponent<ZNetView>().m_persistent = true;
         PrefabManager.Instance.AddPrefab(go);
         go.SetActive(true);
