@@ -37,6 +37,7 @@ internal static class StandaloneSettings
         local.speciesActivities = SpeciesActivitySettings.StartupRules();
         Activate(local);
         payload = PresetJson.ToJson(local, false);
+        if (payload.Length > MaxBytes) throw new InvalidDataException("Standalone rules exceed size limit.");
     }
     internal static void Tick()
     {
