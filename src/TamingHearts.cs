@@ -57,7 +57,7 @@ namespace RenteNo
                 Plugin.Info("Registered native Boar taming hearts; owner-only native progress call, collider footprint and network scale.");
             }
             catch (Exception ex) { if (!warned) { warned = true; Plugin.Error("Taming heart registration unavailable; progression unchanged: " + ex); } }
-            finally { UnityEngine.Object.Destroy(donor); }
+            finally { if (template) UnityEngine.Object.DontDestroyOnLoad(donor); else UnityEngine.Object.Destroy(donor); }
         }
 
         internal static bool Ready(Tameable tame)
