@@ -292,10 +292,10 @@ namespace RenteNo
         {
             if (!ZNet.instance || !ZNetScene.instance || !Plugin.ConfigReady || PlacementLifecycle.Ending ||
                 Time.realtimeSinceStartup < next) return;
-            // Runs at most every 2 real-time seconds. The registry is queued only when the
-            // supplied count changed.
-            next = Time.realtimeSinceStartup + 2; int before = supplied.Count; Prepare();
-            if (supplied.Count != before) MountRegistry.Queue();
+            // Runs at most every 2 real-time seconds. The registry is queued only when the set of
+            // supplied mounts changed.
+            next = Time.realtimeSinceStartup + 2; KeyValuePair<string, MountRule>[] before = supplied.ToArray(); Prepare();
+            if (supplied.Count != before.Length || before.Any(old => !supplied.TryGetValue(old.Key, out MountRule rule) || rule != old.Value)) MountRegistry.Queue();
             foreach (Character character in Character.GetAllCharacters())
                 if (character && character.gameObject.activeInHierarchy && !character.IsDead() && !character.GetComponent<Growup>())
                 {
