@@ -99,11 +99,12 @@ namespace RenteNo
             {
                 // Renderers under a SaddleGeometryLifetime are generated, and are never captured
                 // as native.
-                native = model.GetComponentsInChildren<Renderer>(true)
+                Renderer[] found = model.GetComponentsInChildren<Renderer>(true)
                     .Where(r => (r is MeshRenderer || r is SkinnedMeshRenderer) && !r.GetComponentInParent<SaddleGeometryLifetime>(true)).ToArray();
-                // current stays unchanged, so the next call tries again.
-                if (native.Length == 0) return;
-                bounds = SaddleStyles.Bounds(native, model);
+                // current stays unchanged, so the next call tries again; so does a throw from Bounds.
+                if (found.Length == 0) return;
+                bounds = SaddleStyles.Bounds(found, model);
+                native = found;
                 // enabledBefore is indexed in parallel with native.
                 enabledBefore = native.Select(r => r.enabled).ToArray();
             }
