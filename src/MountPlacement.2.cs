@@ -197,7 +197,9 @@ internal sealed class MountPlacement : MonoBehaviour
         // to the current anchor. Saving while the carrier is turned would otherwise bake the turn
         // into the preset.
         var model = Visual.InverseTransformVector(modelMotion.inverse.MultiplyPoint3x4(Model.position) - Bone.position);
-        var modelRotation = (Quaternion.Inverse(Visual.rotation) * (Quaternion.Inverse(modelTurn) * Model.rotation)).eulerAngles;
+        var modelReference = Model.GetComponent<SaddleStyleRenderer>() is SaddleStyleRenderer renderer && renderer && renderer.AuthoredGeometry
+            ? Visual.rotation : Bone.rotation * Quaternion.Inverse(AnchorRest(Effective?.Anchor ?? ""));
+        var modelRotation = (Quaternion.Inverse(modelReference) * (Quaternion.Inverse(modelTurn) * Model.rotation)).eulerAngles;
         var seat = Visual.InverseTransformVector(seatMotion.inverse.MultiplyPoint3x4(Seat.position) -
             (Resolve(Effective?.SeatAnchor ?? "") ?? NativeBone).position);
         var seatRotation = (Quaternion.Inverse(Visual.rotation) * (Quaternion.Inverse(seatTurn) * Seat.rotation)).eulerAngles;
