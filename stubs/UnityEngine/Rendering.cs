@@ -92,7 +92,7 @@ namespace UnityEngine
             Vector3[] n = ReadAll(src, VertexAttribute.Normal, readable ? src.normals : null);
             BoneWeight[] w = readable ? src.boneWeights : ReadWeights(src);
             Matrix4x4[] bind = src.bindposes;
-            Matrix4x4 toLocal = Matrix4x4.TRS(transform.position, transform.rotation, useScale ? Vector3.one : transform.lossyScale).inverse;
+            Matrix4x4 toLocal = Matrix4x4.TRS(transform.position, transform.rotation, useScale ? transform.lossyScale : Vector3.one).inverse;
             Matrix4x4 noScaleLocal = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, useScale ? Vector3.one : transform.lossyScale);
             var ov = new Vector3[v.Length];
             var on = new Vector3[n.Length == v.Length ? v.Length : 0];
