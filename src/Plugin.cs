@@ -149,9 +149,8 @@ public sealed class Plugin : BaseUnityPlugin
         StandaloneSettings.Configure(Config);
         MountedView.Configure(Config);
         // Auto-save is turned off so the migrations can set several values with one Save at the
-        // end. It stays off afterwards, so later writes must call Save themselves, as
-        // ValidateRules does.
-        Config.SaveOnConfigSet = false; ConfigMigrations.Apply(); Config.Save();
+        // end, and turned back on so a setting changed in game is kept.
+        Config.SaveOnConfigSet = false; ConfigMigrations.Apply(); Config.Save(); Config.SaveOnConfigSet = true;
         // Runs after the migrations and Save, so ValidMeats is parsed from the migrated meat text.
         ValidateRules();
         Texts.Register();
