@@ -199,7 +199,7 @@ internal static class Release031Diagnostics
                 if (g) UnityEngine.Object.DestroyImmediate(g);
             // These ZDOs were created in the shared ZDOMan from the caller and must not outlive
             // it.
-            foreach (ZDO z in zdos) z.Reset();
+            foreach (ZDO z in zdos) { z.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(z); }
         }
         void Assert(bool ok, string reason)
         {

@@ -355,8 +355,8 @@ namespace RenteNo
                 // forced session end. It is then set to the saved value below.
                 PlacementLifecycle.Ending=false;
                 foreach(var go in objects) if(go)UnityEngine.Object.DestroyImmediate(go);
-                // Fixture ZDOs are reset so their ids and keys do not outlive the test.
-                foreach(var zdo in records)zdo.Reset();
+                // Fixture ZDOs are destroyed through the manager so their ids and keys do not outlive the test.
+                foreach(var zdo in records)ZDOMan.instance.DestroyZDO(zdo);
                 Plugin.ConfigReady=oldConfig; PlacementLifecycle.Ending=oldEnding; PresetLibrary.Server=oldPresets;
             }
         }

@@ -447,7 +447,7 @@ internal static class Release035Diagnostics
             // Patches are removed first so the restore steps below run against native methods.
             hooks.UnpatchSelf(); held.Clear(); fixtures.Clear(); gui = null; selected = null; player = null;
             // Recovery drops created during the run are collected here so the loops below destroy
-            // their objects and reset their ZDOs.
+            // their objects and destroy their ZDOs.
             foreach (ItemDrop d in Drops().Where(d => !oldDrops.Contains(d.GetInstanceID())))
             { if (!objects.Contains(d.gameObject)) objects.Add(d.gameObject); ZDO zdo = d.GetComponent<ZNetView>().GetZDO(); if (!records.Contains(zdo)) records.Add(zdo); }
             MountPacks.End(); Player.m_localPlayer = priorLocal; Player.m_localPlayerExists = wasLocalExists;
@@ -455,7 +455,7 @@ internal static class Release035Diagnostics
             MountPacks.Columns.Value = priorColumns; MountPacks.Rows.Value = priorRows; MountPacks.MaxPairs.Value = priorPairs;
             MountPacks.OpenKey.Value = priorOpen; MountPacks.RemoveKey.Value = priorRemove;
             foreach (GameObject o in objects) if (o) UnityEngine.Object.DestroyImmediate(o);
-            foreach (ZDO zdo in records) { instances.Remove(zdo); zdo.Reset(); }
+            foreach (ZDO zdo in records) { instances.Remove(zdo); ZDOMan.instance.DestroyZDO(zdo); }
             // The bag prefab entry is restored if one existed, otherwise removed, leaving the
             // scene's prefab map as found.
             if (priorBagPrefab) prefabs[StringExtensionMethods.GetStableHashCode("Ellavex_MountSaddlebags")] = priorBag; else prefabs.Remove(StringExtensionMethods.GetStableHashCode("Ellavex_MountSaddlebags"));

@@ -357,8 +357,8 @@ namespace RenteNo
                 foreach (Emission e in emitted) foreach (GameObject go in e.Objects) if (go) { ZNetView nv = go.GetComponent<ZNetView>(); if (nv && nv.IsValid()) { var z = nv.GetZDO(); instances.Remove(z); nv.ResetZDO(); records.Add(z); } UnityEngine.Object.DestroyImmediate(go); }
                 emitted.Clear();
                 foreach (GameObject go in objects) { if (go) { ZNetView nv = go.GetComponent<ZNetView>(); if (nv && nv.IsValid()) { instances.Remove(nv.GetZDO()); nv.ResetZDO(); } UnityEngine.Object.DestroyImmediate(go); } }
-                // Distinct stops a ZDO that appears in records twice from being reset twice.
-                foreach (ZDO z in records.Distinct()) z.Reset();
+                // Distinct stops a ZDO that appears in records twice from being destroyed twice.
+                foreach (ZDO z in records.Distinct()) { z.SetOwner(ZDOMan.GetSessionID()); ZDOMan.instance.DestroyZDO(z); }
                 names.Clear(); foreach (KeyValuePair<int, GameObject> e in savedNames) names.Add(e.Key, e.Value);
                 netTime.SetValue(net, originalTime); wtame.SetValue(null, originalWtame); modified.SetValue(null, originalModified);
                 TameManager.heartEffectGO = originalHeart; TameManager.zns = originalScene; Plugin.ConfigReady = originalReady; PlacementLifecycle.Ending = originalEnding; Plugin.ValidMeats = originalValidMeats;

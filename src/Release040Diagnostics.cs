@@ -306,10 +306,10 @@ namespace RenteNo
                 active.Clear(); foreach (KeyValuePair<string, TameRule> rule in rules) active.Add(rule.Key, rule.Value);
                 db.SetValue(null, realDb); time.SetValue(net, oldTime); matched.SetValue(null, oldMatch);
                 modified.SetValue(null, oldModified); Plugin.ConfigReady = ready; PlacementLifecycle.Ending = ending;
-                // Views are destroyed before their records leave the scene map and are reset, so
+                // Views are destroyed before their records leave the scene map and are destroyed, so
                 // no map entry outlives its record.
                 foreach (GameObject go in objects) if (go) UnityEngine.Object.DestroyImmediate(go);
-                foreach (ZDO area in records) { instances.Remove(area); area.Reset(); }
+                foreach (ZDO area in records) { instances.Remove(area); ZDOMan.instance.DestroyZDO(area); }
             }
         }
 

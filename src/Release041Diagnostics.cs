@@ -181,9 +181,9 @@ namespace RenteNo
                 // Defense components are released before their objects are destroyed so their RPC
                 // callbacks are unregistered first.
                 foreach (GameObject go in objects) if (go) { SmallTameDefense defense = go.GetComponent<SmallTameDefense>(); if (defense) defense.Release(); UnityEngine.Object.DestroyImmediate(go); }
-                // The test ZDOs are removed from the scene map and reset so none of them outlive
+                // The test ZDOs are removed from the scene map and destroyed so none of them outlive
                 // the test.
-                foreach (ZDO zdo in records) { instances.Remove(zdo); zdo.Reset(); }
+                foreach (ZDO zdo in records) { instances.Remove(zdo); ZDOMan.instance.DestroyZDO(zdo); }
                 characters.Clear(); characters.AddRange(original); netTime.SetValue(net, oldNetTime); Plugin.ConfigReady = ready; PlacementLifecycle.Ending = ending; zoneInstance.SetValue(null, oldZone);
                 // Rules are refilled from the copy rather than reassigned, which keeps the shared
                 // dictionary instance that other code holds.

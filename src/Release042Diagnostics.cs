@@ -36,7 +36,7 @@ namespace RenteNo
             {
                 if(o.GetComponent<MonsterAI>()==null)ProviderProbe.AddTame(o,new TameRule{consumeItems="",procreation=false});
                 var nv=o.GetComponent<ZNetView>();var ch=o.GetComponent<Character>();var ai=o.GetComponent<MonsterAI>();var tm=GetOrAddComponent<Tameable>(o);
-                // Every hand-made ZDO is recorded so the finally block can remove and reset it.
+                // Every hand-made ZDO is recorded so the finally block can remove and destroy it.
                 ZDO z=ZDOMan.instance.CreateNewZDO(o.transform.position,StringExtensionMethods.GetStableHashCode(o.name));records.Add(z);
                 // Owning the ZDO from this session lets owner-only code run. 135 turns ownership
                 // off to test the non-owner path.
@@ -188,7 +188,7 @@ namespace RenteNo
                 // reset.
                 h.UnpatchSelf();selected=null;Plugin.AddedTameSpeed.Value=oldSpeed;Plugin.ConfigReady=oldReady;PlacementLifecycle.Ending=oldEnding;
                 foreach(GameObject o in objects)if(o!=null)UnityEngine.Object.DestroyImmediate(o);
-                foreach(ZDO z in records){instances.Remove(z);z.Reset();}
+                foreach(ZDO z in records){instances.Remove(z);ZDOMan.instance.DestroyZDO(z);}
                 // Clears and refills the same dictionary the scene holds, so the scene's reference
                 // sees the restored contents.
                 names.Clear();foreach(var pair in originalNames)names.Add(pair.Key,pair.Value);

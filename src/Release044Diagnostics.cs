@@ -259,7 +259,7 @@ PlacementLifecycle.Ending=false;ownedGuard.Release();selected=null;}
 Plugin.Info($"ISOLATED 044 {checks} checks passed; offline follow/stale avatar, allied protection, ranged self defense, actual native Sleep negative control and UpdateAI movement/attack dispatch, rebind/reconnect, command override and ownership/lifecycle. Roster/actor initialization, sensing, weapon selection and movement/attack execution supplied; no loaded-world raid or two-client qualification.");
 }
 catch(Exception error){Plugin.Error("ISOLATED 044 FAILED "+error);}
-finally{guardHarmony.UnpatchSelf();selected=null;weapon=null;BearDefense.End();foreach(var o in objects)if(o)UnityEngine.Object.DestroyImmediate(o);foreach(var r in records){instances.Remove(r);r.Reset();}chars.Clear();chars.AddRange(charState);players.Clear();players.AddRange(playerState);roster.Clear();roster.AddRange(rosterState);zoneInstance.SetValue(null,zone);Plugin.ConfigReady=config;PlacementLifecycle.Ending=end;}
+finally{guardHarmony.UnpatchSelf();selected=null;weapon=null;BearDefense.End();foreach(var o in objects)if(o)UnityEngine.Object.DestroyImmediate(o);foreach(var r in records){instances.Remove(r);ZDOMan.instance.DestroyZDO(r);}chars.Clear();chars.AddRange(charState);players.Clear();players.AddRange(playerState);roster.Clear();roster.AddRange(rosterState);zoneInstance.SetValue(null,zone);Plugin.ConfigReady=config;PlacementLifecycle.Ending=end;}
 
         // Throws on the first failed check, so only the first failure is logged, and counts every
         // check that passes for the summary.

@@ -322,8 +322,8 @@ namespace RenteNo
                 Plugin.ConfigReady = ready; PlacementLifecycle.Ending = ending;
                 foreach (var leaked in objects) if (leaked) UnityEngine.Object.DestroyImmediate(leaked);
                 // Records passed to Bind as saved are not added again, so each created record is
-                // removed and reset only once.
-                foreach (var record in records) { instances.Remove(record); record.Reset(); }
+                // removed and destroyed only once.
+                foreach (var record in records) { instances.Remove(record); ZDOMan.instance.DestroyZDO(record); }
                 chars.Clear(); chars.AddRange(allChars); players.Clear(); players.AddRange(allPlayers);
             }
         }

@@ -186,9 +186,9 @@ namespace RenteNo
             {
                 if (hookRemoved) hookHarmony.Patch(setup, transpiler: preserve);
                 foreach (var go in objects) if (go) UnityEngine.Object.DestroyImmediate(go);
-                // Removes the instance-map entry before resetting the ZDO, so the scene never
-                // keeps a reset record.
-                foreach (var z in records) { instances.Remove(z); z.Reset(); }
+                // Removes the instance-map entry before destroying the ZDO, so the scene never
+                // keeps a destroyed record.
+                foreach (var z in records) { instances.Remove(z); ZDOMan.instance.DestroyZDO(z); }
                 // Distinct is needed because one cached material can sit under more than one key.
                 // Without it the same object would be destroyed twice.
                 foreach (var material in materials.Values.Except(priorMaterials.Values).Distinct()) if (material) UnityEngine.Object.DestroyImmediate(material);

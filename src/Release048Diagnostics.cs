@@ -457,9 +457,9 @@ namespace RenteNo
                     if (view && view.IsValid()) { s.instances.Remove(view.GetZDO()); view.ResetZDO(); }
                     Object.DestroyImmediate(o);
                 }
-                // Only ZDOs created by Spawn are reset; saved ZDOs passed in belong to another
+                // Only ZDOs created by Spawn are destroyed; saved ZDOs passed in belong to another
                 // spawned object that appears in this list.
-                foreach (var zdo in s.records) zdo.Reset();
+                foreach (var zdo in s.records) ZDOMan.instance.DestroyZDO(zdo);
                 s.named.Clear();
                 foreach (var pair in oldNamed) s.named[pair.Key] = pair.Value;
                 netTime.SetValue(ZNet.instance, oldTime);

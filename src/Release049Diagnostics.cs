@@ -133,7 +133,7 @@ namespace RenteNo
                 if (riding) riding.Release();
                 selected = null; shell = null; live = true; occupied = true; attacks = 0;
                 foreach (GameObject o in objects) if (o) UnityEngine.Object.DestroyImmediate(o);
-                if (zdo != null) { instances.Remove(zdo); zdo.Reset(); }
+                if (zdo != null) { instances.Remove(zdo); ZDOMan.instance.DestroyZDO(zdo); }
                 world.SetValue(null, priorWorld); records.SetValue(null, priorRecords); MountRegistry.Snapshot = priorSnapshot;
                 Plugin.ConfigReady = config; PlacementLifecycle.Ending = ending; Plugin.CommonControls.Value = common; Plugin.ChargeEnabled.Value = charging;
             }

@@ -160,8 +160,8 @@ namespace RenteNo
             finally
             {
                 foreach (GameObject candidate in instantiated) { if (candidate != null) Object.DestroyImmediate(candidate); }
-                // Reset runs after removal from the scene map so no view keeps a cleared ZDO.
-                foreach (ZDO zdo in zdos) { instances.Remove(zdo); zdo.Reset(); }
+                // Destruction runs after removal from the scene map so no view keeps a cleared ZDO.
+                foreach (ZDO zdo in zdos) { instances.Remove(zdo); ZDOMan.instance.DestroyZDO(zdo); }
                 // The texture is destroyed before the sprite that references it.
                 foreach (Sprite pixel in sprites) { if (pixel.texture != null) Object.DestroyImmediate(pixel.texture); Object.DestroyImmediate(pixel); }
                 Plugin.ConfigReady = configReady; PlacementLifecycle.Ending = ending;
