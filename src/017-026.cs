@@ -137,7 +137,7 @@ namespace RenteNo {
                     GameObject visuals=SaddleStyles.Geometry("Bjorn",style,fixture.transform,default(Bounds),mat);
                     // Every mesh must stay under 65535 vertices so 16-bit index buffers can hold
                     // it.
-                    V(visuals.GetComponentsInChildren<MeshFilter>().All(f=>f.sharedMesh.vertexCount<65535),"16-bit renderer batches");
+                    V(visuals.GetComponentsInChildren<MeshFilter>(true).All(f=>f.sharedMesh.vertexCount<65535),"16-bit renderer batches");
                     V(!visuals.GetComponentsInChildren<Collider>(true).Any(),"Cosmetic model has no physical component");
                     // The style is stored in the native variant index and then normalised before
                     // the item is saved.

@@ -38,7 +38,7 @@ namespace RenteNo
                         Require(mesh.normals.All(n=>n.sqrMagnitude>0.9f&&n.sqrMagnitude<1.1f),"Authored normals normalized",ref count);
                         Require(mesh.tangents.Length==mesh.vertexCount && mesh.tangents.All(t=>MovementMath.Finite(t.x)&&MovementMath.Finite(t.y)&&MovementMath.Finite(t.z)),"Real Unity tangent generation",ref count);
                     }
-                    Require(result.GetComponentsInChildren<Collider>().Length==0,"No geometry physics/animal dimension change",ref count);
+                    Require(result.GetComponentsInChildren<Collider>(true).Length==0,"No geometry physics/animal dimension change",ref count);
                     // Each generated object is destroyed inside the loop, so objects from earlier
                     // styles do not pile up under the shared fixture.
                     Object.Destroy(result);

@@ -83,8 +83,8 @@ namespace RenteNo
                     if (idle) idle.SampleAnimation(animator.gameObject, 0f);
                     var geometry = SaddleStyles.Geometry(species, id, visual, new Bounds(), material); geometry.transform.localPosition = origin;
                     var flex = geometry.AddComponent<SaddleFlex>(); flex.Bind(placement, null);
-                    var skins = geometry.GetComponentsInChildren<SkinnedMeshRenderer>();
-                    Require(skins.Length >= 4 && skins.Length <= 9, "Bounded material/skinning batches " + species + id, ref checks); Require(!geometry.GetComponentInChildren<Collider>(), "Saddle skin never changes physics", ref checks);
+                    var skins = geometry.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                    Require(skins.Length >= 4 && skins.Length <= 9, "Bounded material/skinning batches " + species + id, ref checks); Require(!geometry.GetComponentInChildren<Collider>(true), "Saddle skin never changes physics", ref checks);
                     // Up to 14 clips whose names contain a movement word, each sampled at four
                     // phases of its length. For example, a 2 s clip is sampled at 0, 0.5, 1 and
                     // 1.5 s.
