@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Jotunn.Managers;
@@ -7,9 +8,12 @@ using LetMeTameYou;
 using static LetMeTameYou.LetMeTameYou;
 namespace RenteNo
 {
-    [HarmonyPatch(typeof(LetMeTameYou.TameManager), nameof(LetMeTameYou.TameManager.AddTame))]
+    [HarmonyPatch]
     static class LetMeTameYouConfigPatch
     {
+        // Found by name, so Prepare skips the patch when LetMeTameYou is not installed.
+        static MethodBase TargetMethod() => AccessTools.Method(AccessTools.TypeByName("LetMeTameYou.TameManager"), nameof(LetMeTameYou.TameManager.AddTame));
+        static bool Prepare() => TargetMethod() != null;
         static readonly HashSet<string> Applied = new HashSet<string>();
         // LMTY's Tameable.Tame transpiler cannot handle Ellavex's nav path (it removes
         // MonsterAI.Follow while the transpiled Tame/Update still expects it). Keep the
