@@ -71,10 +71,11 @@ internal sealed class StyledSaddleEquip : MonoBehaviour
     static void Load()
     {
         string file=FilePath;if(loadedFile==file)return;
-        escrows=File.Exists(file)?PresetJson.FromJson<SaddleEscrows>(File.ReadAllText(file)):new SaddleEscrows();
-        loadedFile=file;
-        // A missing list or more than 128 entries throws. Load itself never writes the file.
-        if(escrows.entries==null||escrows.entries.Count>128)throw new InvalidDataException("Invalid saddle escrow; original file preserved");
+        SaddleEscrows loaded=File.Exists(file)?PresetJson.FromJson<SaddleEscrows>(File.ReadAllText(file)):new SaddleEscrows();
+        // A missing list or more than 128 entries throws before anything is replaced, so the next
+        // call reads the file again. Load itself never writes the file.
+        if(loaded.entries==null||loaded.entries.Count>128)throw new InvalidDataException("Invalid saddle escrow; original file preserved");
+        escrows=loaded;loadedFile=file;
     }
     static void Save()=>PresetLibrary.Write(loadedFile,PresetJson.ToJson(escrows,false));
     internal static bool Use(Tameable t,Humanoid user,ItemDrop.ItemData item,ref bool result)

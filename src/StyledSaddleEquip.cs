@@ -26,10 +26,10 @@ internal sealed class StyledSaddleEquip:MonoBehaviour {
  private void OnDestroy(){ Release(); }
  private static string FilePath=>System.IO.Path.Combine(PresetLibrary.Folder,"escrow",Player.m_localPlayer.GetPlayerID()+".json");
  /// <summary>
- /// The file is read once per player path; more than 128 entries throws, and the file on disk is
- /// left untouched.
+ /// A valid file is read once per player path; more than 128 entries throws, so the next call reads
+ /// it again, and the file on disk is left untouched.
  /// </summary>
- private static void Load(){ var f=FilePath; if(loadedFile==f)return; escrows=System.IO.File.Exists(f)?PresetJson.FromJson<SaddleEscrows>(System.IO.File.ReadAllText(f)):new(); loadedFile=f; if(escrows.entries==null || escrows.entries.Count>128)throw new System.IO.InvalidDataException("Invalid saddle escrow; original file preserved"); }
+ private static void Load(){ var f=FilePath; if(loadedFile==f)return; SaddleEscrows loaded=System.IO.File.Exists(f)?PresetJson.FromJson<SaddleEscrows>(System.IO.File.ReadAllText(f)):new(); if(loaded.entries==null || loaded.entries.Count>128)throw new System.IO.InvalidDataException("Invalid saddle escrow; original file preserved"); escrows=loaded; loadedFile=f; }
  private static void Save()=>PresetLibrary.Write(loadedFile,PresetJson.ToJson(escrows,false));
  /// <summary>
  /// Returning false skips the native UseItem, with result telling the caller whether the item was

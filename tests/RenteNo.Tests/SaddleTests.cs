@@ -160,6 +160,23 @@ public class SaddleTests
         Assert.Contains("Equip refused; saddle returned.", MessageHud.instance.GetMessages());
         string escrow = Path.Combine(PresetLibrary.Folder, "escrow", world.Player.GetPlayerID() + ".json");
         Assert.DoesNotContain(Zdo(bjorn).GetString("zf_saddle_animal_v1", "?"), File.ReadAllText(escrow));
+
+        // An escrow over 128 entries is refused on every try: nothing is added to it and the saddle stays.
+        long id = world.Player.GetPlayerID();
+        string name = world.Player.GetPlayerName();
+        world.Player.SetPlayerID(id + 1, name);
+        string full = Path.Combine(PresetLibrary.Folder, "escrow", (id + 1) + ".json");
+        string entries = PresetJson.ToJson(new SaddleEscrows { entries = Enumerable.Range(0, 129).Select(_ => new SaddleEscrow()).ToList() }, false);
+        File.WriteAllText(full, entries);
+        try
+        {
+            bjorn.transform.position = Ahead(2.5f);
+            for (int i = 0; i < 2; i++)
+                Assert.Throws<InvalidDataException>(() => bjorn.UseItem(world.Player, back));
+            Assert.Equal(entries, File.ReadAllText(full));
+            Assert.Contains(back, inventory.GetAllItems());
+        }
+        finally { world.Player.SetPlayerID(id, name); File.Delete(full); }
     }
 
     [Fact]
